@@ -1,0 +1,9 @@
+using RobotControl.BooleanLogicParser;
+
+namespace RobotControl.BooleanLogicParser
+{
+    public class NegationToken : Token
+    {
+        public NegationToken() { }
+    }
+}

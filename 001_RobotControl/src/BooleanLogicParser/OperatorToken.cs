@@ -1,0 +1,12 @@
+namespace RobotControl.BooleanLogicParser
+{
+    public class OrToken : Token, OperatorToken
+    {
+        public OrToken() { }
+    }
+
+    public class AndToken : Token, OperatorToken
+    {
+        public AndToken() { }
+    }
+}

@@ -1,0 +1,9 @@
+namespace CollisionDetection
+{
+    public enum collPrimitiveTypes
+    {
+        AABB,
+        OBB,
+        mesh
+    }
+}

@@ -1,0 +1,8 @@
+namespace RobotControl.Kinematic
+{
+    public enum JointType
+    { 
+        Angular,
+        Linear
+    }
+}

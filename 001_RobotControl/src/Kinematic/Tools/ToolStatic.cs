@@ -1,0 +1,9 @@
+namespace RobotControl.Kinematic.Tools
+{
+    public class ToolStatic : Tool
+    {
+        public ToolStatic()
+        {
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using RobotControl.PkgUserInterface.Apps.Elements.Events;
+
+namespace RobotControl.PkgUserInterface.Apps.Elements.Ribbon
+{
+}

@@ -1,0 +1,52 @@
+using RobotControl.PkgUserInterface.Apps.Elements.Events;
+using RobotControl.PkgUserInterface.Apps.Elements.Ribbon;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace RobotControl.PkgUserInterface.Apps.Elements.Ribbon
+{
+    /// <summary>
+    /// Interaction logic for RibbonMenuButton.xaml
+    /// </summary>
+    public partial class RibbonMenuButton : UserControl, IRibbonTabItem
+    { 
+
+        /// <summary>
+        /// Class Variables
+        /// </summary>
+        public string Identifier { get; private set; } = "";
+
+        /// <summary>
+        /// UI Event
+        /// </summary>
+        public event AppUIEventHandler UIEvent;
+
+        /// <summary>
+        /// Sends a AppUIEvent to the one who needs it
+        /// </summary>
+        /// <param name="appEvent">A class which represents the event</param> 
+        protected void RaiseAppUIEvent(AppUIEvent appEvent)
+        {
+            UIEvent?.Invoke(appEvent);
+        }
+
+        /// <summary>
+        /// Init
+        /// </summary>
+        public RibbonMenuButton(string identifier, string label)
+        {
+            InitializeComponent(); 
+            Identifier = identifier;
+
+            ButtonText.Text = label; 
+        }
+
+        public void SetVisible(bool isVisible) {
+            Visibility = isVisible == true ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e) {
+            RaiseAppUIEvent(new ClickEvent(Identifier, true));
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace RobotControl.ProgramEditor {
+    public abstract class EditOperation
+    {
+    }
+}

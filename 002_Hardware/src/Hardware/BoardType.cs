@@ -1,0 +1,7 @@
+namespace Hardware
+{
+    /// <summary>
+    /// prozesweit möglicher Board-Typ
+    /// </summary>
+    public enum BoardType { NotConnected, Unknown, Phytec, Raspberry };
+}

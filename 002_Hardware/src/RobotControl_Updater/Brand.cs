@@ -1,0 +1,4 @@
+namespace RobotControl_Updater
+{
+    enum Brand { BELBEFEN, TALSANIA };
+}
