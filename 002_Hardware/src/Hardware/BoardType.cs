@@ -1,4 +1,4 @@
-namespace Hardware
+namespace RobotControl.Hardware
 {
     /// <summary>
     /// prozesweit möglicher Board-Typ

@@ -9,7 +9,7 @@ using System.Net.NetworkInformation;
 using Renci.SshNet;
 using log4net;
 
-namespace Hardware {
+namespace RobotControl.Hardware {
   public class RemoteServices {
     public static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
     public string IpAddress = "192.168.3.11";
@@ -128,7 +128,8 @@ namespace Hardware {
       string command = "tar -c " + ShellQuote(folder) + " -zf " + ShellQuote(tarFile);
       string resultString;
       try {
-        ExecuteCommand(command, flagSilent, false, out resultString, TimeSpan.FromMinutes(5));
+        if(!ExecuteCommand(command, flagSilent, false, out resultString, TimeSpan.FromMinutes(5)))
+          return false;
 
         if(!flagSilent) {
           log.InfoFormat("Compressed data file: {0}", command);
@@ -148,7 +149,8 @@ namespace Hardware {
         command = "killall -9 RobotControl TinyCtrl";
       string resultString;
       try {
-        ExecuteCommand(command, flagSilent, sudo, out resultString, TimeSpan.FromSeconds(1));
+        if(!ExecuteCommand(command, flagSilent, sudo, out resultString, TimeSpan.FromSeconds(1)))
+          return false;
 
         if(!flagSilent) {
           log.InfoFormat("killall RobotControl executed on remote system");
@@ -164,7 +166,8 @@ namespace Hardware {
       string command = "kill " + ShellQuote(threadID);
       string resultString;
       try {
-        ExecuteCommand(command, flagSilent, sudo, out resultString, TimeSpan.FromSeconds(1));
+        if(!ExecuteCommand(command, flagSilent, sudo, out resultString, TimeSpan.FromSeconds(1)))
+          return false;
 
         if(!flagSilent) {
           log.InfoFormat("kill {0} started on remote system..", threadID);
@@ -180,7 +183,8 @@ namespace Hardware {
       string command = "unzip -o " + ShellQuote(zipFile);
       string resultString;
       try {
-        ExecuteCommand(command, flagSilent, false, out resultString, TimeSpan.FromMinutes(1));
+        if(!ExecuteCommand(command, flagSilent, false, out resultString, TimeSpan.FromMinutes(1)))
+          return false;
 
         if(!flagSilent) {
           log.InfoFormat("Unzipped data file: {0}", command);
@@ -196,7 +200,8 @@ namespace Hardware {
       string command = String.Format("chmod 777 {0}", ShellQuote(target));
       string resultString;
       try {
-        ExecuteCommand(command, flagSilent, sudo, out resultString, TimeSpan.FromSeconds(1));
+        if(!ExecuteCommand(command, flagSilent, sudo, out resultString, TimeSpan.FromSeconds(1)))
+          return false;
         return true;
       } catch(Exception e) {
         log.ErrorFormat("Could not make file '{0}' executable: {1}", target, e.Message);
@@ -380,8 +385,8 @@ namespace Hardware {
       return availableMemory;
     }
 
-    public List<Renci.SshNet.Sftp.SftpFile> ListDirectory(string directory) {
-      List<Renci.SshNet.Sftp.SftpFile> entries = new List<Renci.SshNet.Sftp.SftpFile>();
+    public List<Renci.SshNet.Sftp.ISftpFile> ListDirectory(string directory) {
+      List<Renci.SshNet.Sftp.ISftpFile> entries = new List<Renci.SshNet.Sftp.ISftpFile>();
       try {
         using(SftpClient client = new SftpClient(SshConnectionInfo)) {
           client.Connect();
@@ -587,7 +592,7 @@ namespace Hardware {
               int numEntries;
               ok2 = Int32.TryParse(nonConfigEnvCheck.Trim(), out numEntries) && numEntries > 0;
               if(ok2) {
-                ShellExecuteCommand("cat /etc/environment | sed \"s/.*ALSA_CONFIG_DIR=.*$/ALSA_CONFIG_DIR=/usr/share/alsa/g\" >> /tmp/environmentVariables.txt", stream, TimeSpan.FromSeconds(5));
+                ShellExecuteCommand("cat /etc/environment | sed \"s|.*ALSA_CONFIG_DIR=.*$|ALSA_CONFIG_DIR=/usr/share/alsa|g\" >> /tmp/environmentVariables.txt", stream, TimeSpan.FromSeconds(5));
                 ShellExecuteCommand("mv /tmp/environmentVariables.txt /etc/environment", stream, TimeSpan.FromSeconds(5));
               } else {
                 ShellExecuteCommand("echo \"ALSA_CONFIG_DIR=/usr/share/alsa\" >> /etc/environment", stream, TimeSpan.FromSeconds(5));

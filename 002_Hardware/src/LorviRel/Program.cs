@@ -20,7 +20,7 @@ namespace LorviRel
         [STAThread]
         static void Main(string[] args)
         {
-            AttachConsole(ATTACH_PARENT_PROCESS);
+            try { AttachConsole(ATTACH_PARENT_PROCESS); } catch (EntryPointNotFoundException) { } // Mono has no kernel32 console API
 
             bool belbefen = false, talsania = false, expert = false, install = false;
             String config = "";
