@@ -10,7 +10,7 @@ namespace RobotControl.Tests;
 public class UpdaterTests
 {
     private const string Home = "/home/robot/";
-    private static readonly string Root = FindRoot();
+    internal static readonly string Root = FindRoot();
 
     private static string FindRoot()
     {

@@ -180,24 +180,24 @@ namespace CollisionDetection
             {
                 //read CAD file
                 meshfn = fn + "Joint0.obj";
-                ((CollisionPrimitiveMesh)primitives[9]).LoadFromFile(meshfn);
+                ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx]).LoadFromFile(meshfn);
 
                 meshfn = fn + "Joint1.obj";
-                ((CollisionPrimitiveMesh)primitives[10]).LoadFromFile(meshfn);
+                ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx+1]).LoadFromFile(meshfn);
 
                 meshfn = fn + "Joint2.obj";
-                ((CollisionPrimitiveMesh)primitives[11]).LoadFromFile(meshfn);
+                ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx+2]).LoadFromFile(meshfn);
 
                 // The first table matrix is translated by ot, the second is raised by lz0, and the
                 // third is offset by lx1 along Y and lz2 along Z.
-                transMat[9] = new Matrix44();
-                transMat[9].SetColumnVector(3,ot);
+                transMat[twoAxisTableFirstIdx] = new Matrix44();
+                transMat[twoAxisTableFirstIdx].SetColumnVector(3,ot);
                 Vector3 c=new Vector3(0,0,lenght[0]);
-                transMat[10] = new Matrix44();
-                transMat[10].SetColumnVector(3,c);
+                transMat[twoAxisTableFirstIdx+1] = new Matrix44();
+                transMat[twoAxisTableFirstIdx+1].SetColumnVector(3,c);
                 c=new Vector3(0,lenght[1],lenght[2]);
-                transMat[11] = new Matrix44();
-                transMat[11].SetColumnVector(3,c);
+                transMat[twoAxisTableFirstIdx+2] = new Matrix44();
+                transMat[twoAxisTableFirstIdx+2].SetColumnVector(3,c);
 
                 flagTwoAxisTable=true;
             }

@@ -203,33 +203,33 @@ namespace CollisionDetection
             try
             {
                 string fnCollshape;
-                // The meshes are loaded into primitives 10, 11 and 12, and their offsets go into
-                // transMat 10–12.
+                // The meshes are loaded into the table slots from twoAxisTableFirstIdx (14–16),
+                // and their offsets go into the transMat entries of the same index.
                 fnCollshape = fn + "Joint0.obj";
-                ((CollisionPrimitiveMesh)primitives[10]).LoadFromFile(fnCollshape);
+                ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx]).LoadFromFile(fnCollshape);
                 fnCollshape = fn + "Joint1.obj";
-                ((CollisionPrimitiveMesh)primitives[11]).LoadFromFile(fnCollshape);
+                ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx + 1]).LoadFromFile(fnCollshape);
                 fnCollshape = fn + "Joint2.obj";
-                ((CollisionPrimitiveMesh)primitives[12]).LoadFromFile(fnCollshape);
+                ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx + 2]).LoadFromFile(fnCollshape);
 
                 int nrTris = 0;
                 // Counts the triangles of the three loaded meshes for the log.
-                nrTris = ((CollisionPrimitiveMesh)primitives[10]).trisOriginal.Count + ((CollisionPrimitiveMesh)primitives[11]).trisOriginal.Count + ((CollisionPrimitiveMesh)primitives[12]).trisOriginal.Count; ;
+                nrTris = ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx]).trisOriginal.Count + ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx + 1]).trisOriginal.Count + ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx + 2]).trisOriginal.Count; ;
                 log.InfoFormat("Collision Shapes Table: {0} polygons", nrTris.ToString());
 
-                transMat[10] = new Matrix44();
-                // transMat[10] translates by the placement ot, transMat[11] lifts by lz0, and
-                // transMat[12] shifts by lx1 along y and lz2 along z. Example: lz0 = 300, lx1 = 0
+                transMat[twoAxisTableFirstIdx] = new Matrix44();
+                // The first table matrix translates by the placement ot, the second lifts by lz0,
+                // and the third shifts by lx1 along y and lz2 along z. Example: lz0 = 300, lx1 = 0
                 // and lz2 = 150 give (0, 0, 300) and (0, 0, 150).
-                transMat[10].SetColumnVector(3, ot);
+                transMat[twoAxisTableFirstIdx].SetColumnVector(3, ot);
 
                 Vector3 distTmp = new Vector3(0, 0, distt[0]);
-                transMat[11] = new Matrix44();
-                transMat[11].SetColumnVector(3, distTmp);
+                transMat[twoAxisTableFirstIdx + 1] = new Matrix44();
+                transMat[twoAxisTableFirstIdx + 1].SetColumnVector(3, distTmp);
 
                 distTmp = new Vector3(0, distt[1], distt[2]);
-                transMat[12] = new Matrix44();
-                transMat[12].SetColumnVector(3, distTmp);
+                transMat[twoAxisTableFirstIdx + 2] = new Matrix44();
+                transMat[twoAxisTableFirstIdx + 2].SetColumnVector(3, distTmp);
 
                 flagTwoAxisTable = true;
             }
@@ -262,9 +262,9 @@ namespace CollisionDetection
                 {
                     for (int i = 0; i < primitives.Count; i++)
                     {
-                        // Example: with nrOfExternalAxis = 2, slots 8 and 9 are skipped, and slots
-                        // 10 and up are skipped unless a two-axis table was added.
-                        if ((i >= 8 && i < 8 + nrOfExternalAxis) || (i > 9 && !flagTwoAxisTable)) // if we add an external axis exclude them from test. This is due to the prolem that we cannot determine which external axes belongs to which robot.
+                        // Each axis owns two slots: with nrOfExternalAxis = 1, slots 8 and 9 are
+                        // skipped, and slots 10 and up are skipped unless a two-axis table was added.
+                        if ((i >= 8 && i < 8 + 2 * nrOfExternalAxis) || (i > 9 && !flagTwoAxisTable)) // if we add an external axis exclude them from test. This is due to the prolem that we cannot determine which external axes belongs to which robot.
                             continue; 
 
                         // In the self-test, i < 2 drops the base and the first link, i > 7 drops

@@ -489,9 +489,9 @@ namespace CollisionDetection
 
             // Joint travel is the tool translation minus cartOffset. A translation of (550, 300,
             // 200) with the default offset gives x 500, y 250 and z 150.
-            float x = p.mat[0, 3] - cartOffset.x;
-            float y = p.mat[1, 3] - cartOffset.y;
-            float z = p.mat[2, 3] - cartOffset.z;
+            float x = (float)(p.mat[0, 3] - cartOffset.x);
+            float y = (float)(p.mat[1, 3] - cartOffset.y);
+            float z = (float)(p.mat[2, 3] - cartOffset.z);
 
             if (m_bVariableJoints)
             {

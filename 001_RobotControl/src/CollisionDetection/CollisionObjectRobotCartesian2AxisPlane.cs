@@ -9,7 +9,6 @@
  */
 using OpenTK;
 using RobotControl.Visualization.Material;
-using RobotControl.Model;
 using RobotControl.DataTypes;
 using System;
 using System.IO;

@@ -124,7 +124,7 @@ namespace CollisionDetection
             position = new RobotState(p);
 
             // Calculate base matrix
-            Matrix44 offsetMatrix = new Matrix44(offsetPos, offsetOri);
+            Matrix44 offsetMatrix = new Matrix44(OffsetTrans, OffsetOri);
 
             // Add offset from extcal
             AddLinearAxisPositionOffset(p.axis, ref offsetMatrix);

@@ -1,8 +1,9 @@
 /*
  * Builds the collision model of a rotary delta robot: a base mesh and three arm meshes placed 120
  * degrees apart around Z. Init reads the arm offset from the Kinematic element of the XML
- * configuration, loads one arm mesh for all three arms and then calls the base class. SetPosition
- * places the base at the offset pose and swings each arm about Y by its joint angle in degrees.
+ * configuration, loads the base mesh and one arm mesh for all three arms and then calls the base
+ * class. SetPosition places the base at the offset pose and swings each arm about Y by its joint
+ * angle in degrees.
  */
 using System;
 using System.Collections.Generic;
@@ -115,8 +116,8 @@ namespace CollisionDetection
 				string meshname;
 
 				meshname = path_only + "Joint0.obj";
-				// Joint1.obj is the single mesh loaded into primitives 1 to 3, one copy per arm;
-				// primitives[0] gets no mesh here.
+				(this.primitives[0] as CollisionPrimitiveMesh).LoadFromFile(meshname);
+				// Joint1.obj is the single mesh loaded into primitives 1 to 3, one copy per arm.
 				meshname = path_only + "Joint1.obj";
 				(this.primitives[1] as CollisionPrimitiveMesh).LoadFromFile(meshname);
 				(this.primitives[2] as CollisionPrimitiveMesh).LoadFromFile(meshname);

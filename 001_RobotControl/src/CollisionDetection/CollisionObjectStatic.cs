@@ -31,8 +31,9 @@ namespace CollisionDetection
             int nrProm = co.primitives.Count;
             for (int i = 0; i < nrProm; i++)
             {
-                lock (primitives[0])
-                    primitives[0].TestCollision(co.primitives[i]);
+                foreach (CollisionPrimitive cp in primitives)
+                    lock (cp)
+                        cp.TestCollision(co.primitives[i]);
             }
             return 0;
         }
@@ -65,7 +66,7 @@ namespace CollisionDetection
             for (int i = 0; i < no; i++)
             {
                 Vector3 _isp = new Vector3();
-                saf = primitives[i].TestIntersectionWithSegment(end, start,ref _isp);
+                saf = primitives[i].TestIntersectionWithSegment(start, end,ref _isp);
                 primitives[i].hit = -1;
                 if ((saf > 0.0) && (saf < msaf))
                 {

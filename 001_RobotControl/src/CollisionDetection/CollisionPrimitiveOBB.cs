@@ -96,12 +96,9 @@ public class CollisionPrimitiveOBB : CollisionPrimitive {
         xMin = yMin = zMin = float.MaxValue;
         xMax = yMax = zMax = float.MinValue; 
         foreach(Vector3 v in ep) {
-            if (Math.Abs(xMin - xMax) > 1e-05)
-            { if (xMin > v.x) xMin = v.x; if (xMax < v.x) xMax = v.x; }
-            if (Math.Abs(yMin - yMax) > 1e-05)
-            { if (yMin > v.y) yMin = v.y; if (yMax < v.y) yMax = v.y; }
-            if (Math.Abs(zMin - zMax) > 1e-05)
-            { if (zMin > v.z) zMin = v.z; if (zMax < v.z) zMax = v.z; }
+            if (xMin > v.x) xMin = v.x; if (xMax < v.x) xMax = v.x;
+            if (yMin > v.y) yMin = v.y; if (yMax < v.y) yMax = v.y;
+            if (zMin > v.z) zMin = v.z; if (zMax < v.z) zMax = v.z;
         }
     }
 

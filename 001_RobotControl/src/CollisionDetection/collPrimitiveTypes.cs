@@ -1,6 +1,6 @@
 namespace CollisionDetection
 {
-    public enum collPrimitiveTypes
+    public enum CollPrimitiveTypes
     {
         AABB,
         OBB,

@@ -103,7 +103,7 @@ namespace RobotControl.Kinematic.Tools
                         {
                             // Zero-based conversion: ChannelOpen="5" becomes index 4.
                             this.m_dOutOpen = channel - 1;
-                            m_digitalOutputNames[this.m_dOutOpen] = App.LoadString("ToolClose");
+                            m_digitalOutputNames[this.m_dOutOpen] = App.LoadString("ToolOpen");
                         }
                     }
                     // ToolCloseMask ############################################################################
@@ -119,7 +119,7 @@ namespace RobotControl.Kinematic.Tools
                         {
                             // Zero-based like the others: ChannelClose="2" gives 1.
                             this.m_dOutClose = channel - 1;
-                            m_digitalOutputNames[this.m_dOutClose] = App.LoadString("ToolOpen");
+                            m_digitalOutputNames[this.m_dOutClose] = App.LoadString("ToolClose");
                         }
                     }
                 }

@@ -151,7 +151,7 @@ namespace RobotControl.PkgProgramEditor.AppCommand
             {
                 // Load parameters from app function
                 int paramCounter = 0;
-                foreach (App.AppFunction.Parameter param in AppManager.Instance.Apps[app].AppFunctions[function].Parameters)
+                foreach (Apps.App.AppFunction.Parameter param in AppManager.Instance.Apps[app].AppFunctions[function].Parameters)
                 {
                     gParameters.RowDefinitions.Add(new RowDefinition());
                     string value = "";
@@ -169,10 +169,10 @@ namespace RobotControl.PkgProgramEditor.AppCommand
                     Control ctrl = null;
                     switch (param.UIHint)
                     {
-                        case App.AppFunction.Parameter.UIHintType.Text:
+                        case Apps.App.AppFunction.Parameter.UIHintType.Text:
                             ctrl = CreateTextBox(param.Name, value);
                             break;
-                        case App.AppFunction.Parameter.UIHintType.Number:
+                        case Apps.App.AppFunction.Parameter.UIHintType.Number:
                             double dblValue = 0;
                             if (!string.IsNullOrEmpty(value))
                             {
@@ -183,7 +183,7 @@ namespace RobotControl.PkgProgramEditor.AppCommand
                             }
                             ctrl = CreateNumberBox(param.Name, dblValue);
                             break;
-                        case App.AppFunction.Parameter.UIHintType.Checkbox:
+                        case Apps.App.AppFunction.Parameter.UIHintType.Checkbox:
                             bool boolValue = false;
                             if (!string.IsNullOrEmpty(value))
                             {
@@ -195,7 +195,7 @@ namespace RobotControl.PkgProgramEditor.AppCommand
                             break;
                         // Dropdown has no editor of its own and, like any unknown hint, logs a
                         // warning and falls back to a text box.
-                        case App.AppFunction.Parameter.UIHintType.Dropdown:
+                        case Apps.App.AppFunction.Parameter.UIHintType.Dropdown:
                         default:
                             log.WarnFormat("Command App: Unknown parameter type \"{0}\" for app \"{1}\", function \"{2}\": creating text entry as fallback", param.UIHint.ToString(), app, function);
                             ctrl = CreateTextBox(param.Name, value);
