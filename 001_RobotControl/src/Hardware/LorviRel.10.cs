@@ -107,9 +107,9 @@ namespace RobotControl.Hardware
                     }
 
                     if( requestPositions )
-                        SendCommand( "VAR GetNrVariableList" );
-                    else
                         SendCommand( "VAR GetPosVariableList" );
+                    else
+                        SendCommand( "VAR GetNrVariableList" );
 
                     var startTimestamp = DateTime.Now;
                     bool waiting = true;
@@ -375,7 +375,7 @@ namespace RobotControl.Hardware
 
                 var currentTimestamp = DateTime.Now;
                 var startTimestamp = currentTimestamp;
-                while( m_embeddedConfiguratorVersionMajor == 0 || m_embeddedConfiguratorVersionMinor == 0 )
+                while( m_embeddedConfiguratorFound == null )
                 {
                     if( currentTimestamp - startTimestamp > timeout )
                         throw new RequestTimedOutException( "GetEmbeddedConfiguratorVersion" );

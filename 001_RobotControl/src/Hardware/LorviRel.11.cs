@@ -10,20 +10,10 @@
  */
 using log4net;
 using RobotControl.DataTypes;
-using RobotControl.Geometry;
-using RobotControl.Geometry.Decisions;
-using RobotControl.Geometry.Rules;
 using RobotControl.Hardware.AmpParameter;
 using RobotControl.Kinematic;
-using RobotControl.Navigation;
-using RobotControl.NativePkg;
-using RobotControl.PkgCommon;
 using RobotControl.PkgUserInterface;
 using RobotControl.PkgUserInterface.Message;
-using RobotControl.RobotModel;
-using RobotControl.Settings;
-using RobotControl.Sim;
-using RobotControl.TrajectoryGeneration;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

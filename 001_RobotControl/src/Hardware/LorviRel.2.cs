@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
-using RobotControl.Threading;
-using RobotControl.CYVIRELMessages;
 using RobotControl.DataTypes;
 using RobotControl.Hardware.Camera;
 using RobotControl.Kinematic;
@@ -264,7 +262,7 @@ namespace RobotControl.Hardware
 
                 //lines
                 List<Vector3> linePoints = new List<Vector3>();
-                float mapError = float.Parse(split[5]);
+                float mapError = float.Parse(split[5], CultureInfo.InvariantCulture);
                 int mapping = int.Parse(split[7]);
                 for (int i = 8; i < split.Length - 3; i += 4)
                 {
@@ -714,6 +712,8 @@ namespace RobotControl.Hardware
                     {
                         IsConnected = true;
                         SendCommand("CMD GetVersion");
+                        // Pull the controller configuration off the read thread
+                        Task.Factory.StartNew(RequestConfigurationServices);
                     }
                     int i_start = msg_rest.IndexOf(TOKEN_CRISTART);
                     int i_end = msg_rest.IndexOf(TOKEN_CRIEND) + TOKEN_CRIEND.Length;

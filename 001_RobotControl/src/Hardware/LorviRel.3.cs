@@ -4,21 +4,14 @@ using System.Globalization;
 using System.Linq;
 using RobotControl.Apps;
 using RobotControl.DataTypes;
-using RobotControl.DataTypes.MachineState;
 using RobotControl.Hardware;
 using RobotControl.PkgUserInterface.Apps.Elements.Events;
-using RobotControl.PkgUserInterface.Apps.Init;
-using RobotControl.PkgUserInterface.Scenes;
 using System.Threading.Tasks;
-using RobotControl.ZeroConfiguration;
-using RobotControl.PkgUserInterface.CustomScreens;
 using RobotControl.PkgUserInterface.Message;
 using System.Security.Cryptography;
 using System.Net.Sockets;
 using Multimedia.Joystick;
-using RobotControl.GripperFrames;
 using System.Collections.Concurrent;
-using static RobotControl.PkgUserInterface.HelperWindows.UserFrameViewPanel;
 
 namespace RobotControl.Hardware
 {
@@ -432,7 +425,7 @@ namespace RobotControl.Hardware
 						break;
 					//APP <name> UIUpdate ...
 					case "UIUpdate":                    //Update UI element
-						UIUpdate uiupdate = new UIUpdate();
+						UIImageUpdate uiupdate = new UIImageUpdate();
 						uiupdate.app = AppManager.Instance.Get(appid);
 						if (uiupdate.app == null)
 						{
@@ -478,7 +471,7 @@ namespace RobotControl.Hardware
 									if (uiupdate.base64 != TOKEN_CRIEND)
 									{
 										//                                         v non-Blocking                                       
-										Task.Factory.StartNew(uiupdate.age);
+										Task.Factory.StartNew(uiupdate.SetImage);
 									}
 									else
 									{

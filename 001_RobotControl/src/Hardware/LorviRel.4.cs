@@ -6,21 +6,12 @@ using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using log4net;
-using RobotControl.Calibration;
-using RobotControl.CARTdata;
-using RobotControl.Collision;
 using RobotControl.DataTypes;
-using RobotControl.Devices;
-using RobotControl.Hardware.Simulation;
 using RobotControl.Navigation;
-using RobotControl.PkgConfiguration;
-using RobotControl.PkgController;
 using RobotControl.PkgHardware;
-using RobotControl.PkgManipulation;
 using RobotControl.PkgUserInterface.Message;
 using RobotControl.Programs;
 using RobotControl.Sensors;
-using RobotControl.Tools;
 
 namespace RobotControl.Hardware
 {
@@ -469,8 +460,8 @@ namespace RobotControl.Hardware
                         m_VariableNamesLock.EnterWriteLock();
                         try
                         {
-                            m_VariableNames = new string[fields.Length - 4];
-                            Array.Copy(fields, 4, m_VariableNames, 0, fields.Length - 4);
+                            m_VariableNames = new string[fields.Length - 5];
+                            Array.Copy(fields, 4, m_VariableNames, 0, fields.Length - 5);
                         }
                         finally
                         {
@@ -483,8 +474,8 @@ namespace RobotControl.Hardware
                         m_VariableNamesLock.EnterWriteLock();
                         try
                         {
-                            m_VariableNames = new string[fields.Length - 4];
-                            Array.Copy(fields, 4, m_VariableNames, 0, fields.Length - 4);
+                            m_VariableNames = new string[fields.Length - 5];
+                            Array.Copy(fields, 4, m_VariableNames, 0, fields.Length - 5);
                         }
                         finally
                         {
@@ -558,7 +549,7 @@ namespace RobotControl.Hardware
             }
 
             // only eval if singular values are flying in.
-            if (fields[3] == "ValueNrVariable")
+            else if (fields[3] == "ValueNrVariable")
             {
                 string name = fields[4];
                 double value = double.Parse(fields[5], CultureInfo.InvariantCulture);
@@ -585,7 +576,7 @@ namespace RobotControl.Hardware
                         {
                             // --- next: UpTimeComplete
                             int tpdays, tphours, tpminutes;
-                            HandleTimeValues(fvalue, out tpdays, out tphours, out tpminutes);
+                            DecodeTime(fvalue, out tpdays, out tphours, out tpminutes);
                             log.InfoFormat("SystemVar UpTimeComplete: {0} days, {1} hours, {2} min",
                                             tpdays.ToString("###0"),
                                             tphours.ToString("#0"),
@@ -596,7 +587,7 @@ namespace RobotControl.Hardware
                         {
                             // --- next: UpTimeLast
                             int tpdays, tphours, tpminutes;
-                            HandleTimeValues(fvalue, out tpdays, out tphours, out tpminutes);
+                            DecodeTime(fvalue, out tpdays, out tphours, out tpminutes);
                             log.InfoFormat("SystemVar UpTimeLast:     {0} days, {1} hours, {2} min",
                                             tpdays.ToString("###0"),
                                             tphours.ToString("#0"),
@@ -607,7 +598,7 @@ namespace RobotControl.Hardware
                         {
                             // --- next: UpTimeEnabled
                             int tpdays, tphours, tpminutes;
-                            HandleTimeValues(fvalue, out tpdays, out tphours, out tpminutes);
+                            DecodeTime(fvalue, out tpdays, out tphours, out tpminutes);
                             log.InfoFormat("SystemVar UpTimeEnabled:     {0} days, {1} hours, {2} min",
                                             tpdays.ToString("###0"),
                                             tphours.ToString("#0"),
@@ -618,7 +609,7 @@ namespace RobotControl.Hardware
                         {
                             // --- next: UpTimeMotion
                             int tpdays, tphours, tpminutes;
-                            HandleTimeValues(fvalue, out tpdays, out tphours, out tpminutes);
+                            DecodeTime(fvalue, out tpdays, out tphours, out tpminutes);
                             log.InfoFormat("SystemVar UpTimeMotion:     {0} days, {1} hours, {2} min",
                                             tpdays.ToString("###0"),
                                             tphours.ToString("#0"),

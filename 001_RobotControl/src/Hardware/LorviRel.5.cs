@@ -7,9 +7,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using static RobotControl.Hardware.KUKAKSS;
-using static RobotControl.Hardware.CYVIRELDataTypes;
-using static Tools.ConsoleTool;
 
 namespace RobotControl.Hardware
 {

@@ -1,4 +1,3 @@
-using RobotControl.Configuration;
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
 using RobotControl.Programs;
@@ -104,13 +103,13 @@ namespace RobotControl.Hardware
                                         int.TryParse(msgParts[i], out curAxisMessageID);
                                         break;
                                     case curAxisMotionMinIdx:
-                                        double.TryParse(msgParts[i], out curAxisMotionMin);
+                                        double.TryParse(msgParts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out curAxisMotionMin);
                                         break;
                                     case curAxisMotionMaxIdx:
-                                        double.TryParse(msgParts[i], out curAxisMotionMax);
+                                        double.TryParse(msgParts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out curAxisMotionMax);
                                         break;
                                     case curAxisMotionVelocityMaxIdx:
-                                        double.TryParse(msgParts[i], out curAxisMotionVelocityMax);
+                                        double.TryParse(msgParts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out curAxisMotionVelocityMax);
                                         break;
                                 }
                             }

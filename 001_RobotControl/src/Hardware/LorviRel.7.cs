@@ -610,7 +610,7 @@ namespace RobotControl.Hardware
                 }
                 catch (RequestTimedOutException)
                 {
-                    m_LicenseFeatures.Clear();
+                    m_LicenseFeatures?.Clear();
                     throw;
                 }
                 finally

@@ -10,9 +10,7 @@ using RobotControl.Kinematic;
 using RobotControl.Programs;
 
 using Newtonsoft.Json;
-using RobotControl.Diagnostics;
 
-using RobotControl.Hardware.Extensions;
 
 namespace RobotControl.Hardware
 {
@@ -39,7 +37,7 @@ namespace RobotControl.Hardware
 					timestamp = DateTime.Now;
 				}
 				if (DOutResetStates == null || DOutErrorStates == null || timestamp - timestampStart >= timeout)
-					throw new RequestTimedOutException("GetCloud");
+					throw new RequestTimedOutException("GetDOutDefaults");
 				return new Tuple<DataTypes.DOutTargetState[], DataTypes.DOutTargetState[]>(DOutResetStates, DOutErrorStates);
 			});
 		}
@@ -219,7 +217,7 @@ namespace RobotControl.Hardware
 			return Task.Factory.StartNew(() =>
 			{
 				bool triggersReceived = false;
-				DataTypes.ChangedHandler handler = (sender) => {
+				DataTypes.ChangedHandler handler = () => {
 					triggersReceived = true;
 				};
 				try
@@ -525,21 +523,21 @@ namespace RobotControl.Hardware
 
 		public void SetRobotOffset(double posX, double posY, double posZ, double oriA, double oriB, double oriC)
 		{
-			SendCommand(string.Format("CONFIG SetRobotOffset {0} {1} {2} {3} {4} {5}",
+			SendCommand(string.Format(System.Globalization.CultureInfo.InvariantCulture, "CONFIG SetRobotOffset {0} {1} {2} {3} {4} {5}",
 									  posX, posY, posZ,
 									  oriA, oriB, oriC));
 		}
 
 		public void SetGantryLength(double lengthX, double lengthY, double lengthZ)
 		{
-			SendCommand(string.Format("CONFIG SetGantryLength {0} {1} {2}",
+			SendCommand(string.Format(System.Globalization.CultureInfo.InvariantCulture, "CONFIG SetGantryLength {0} {1} {2}",
 									  lengthX, lengthY, lengthZ));
 		}
 
 		public void SetGroundPlate(double xMin, double xMax,
 								   double yMin, double yMax, double z)
 		{
-			SendCommand(string.Format("CONFIG SetGroundPlate {0} {1} {2} {3} {4}",
+			SendCommand(string.Format(System.Globalization.CultureInfo.InvariantCulture, "CONFIG SetGroundPlate {0} {1} {2} {3} {4}",
 									  xMin, xMax, yMin, yMax, z));
 		}
 
@@ -551,8 +549,8 @@ namespace RobotControl.Hardware
 			cmd.Append("CONFIG SetKinematicLimits");
 			for (int i = 0; i < limits.Count && i < 9; ++i)
 			{
-				cmd.Append(' ').Append(limits[i][0]);
-				cmd.Append(' ').Append(limits[i][1]);
+				cmd.Append(' ').Append(limits[i][0].ToString(System.Globalization.CultureInfo.InvariantCulture));
+				cmd.Append(' ').Append(limits[i][1].ToString(System.Globalization.CultureInfo.InvariantCulture));
 			}
 			SendCommand(cmd.ToString());
 		}

@@ -14,10 +14,7 @@ using System.Security.Cryptography;
 using System.Linq;
 using OpenTK;
 using RobotControl.Hardware;
-using static RobotControl.PkgUserInterface.ModelPreview;
 using System.Diagnostics;
-using RobotControl.Hardware.HardwarePanels;
-using RobotControl.Hardware.HardwarePanels.UI;
 using System.Linq.Expressions;
 using System.Diagnostics.Eventing.Reader;
 using System.Windows.Markup;
@@ -25,68 +22,12 @@ using System.Windows.Threading;
 using log4net;
 using System.Runtime.Remoting.Messaging;
 using System.Threading.Tasks;
-using RobotControl.IO;
 using Vector3 = RobotControl.DataTypes.Vector3;
 
 namespace RobotControl.Hardware
 {
     public partial class LorviRel : HardwareProtocol, IDisposable
     {
-        public class UploadException : Exception
-        {
-            public UploadException(string details) : base(details) { }
-            public UploadException(string details, Exception inner) : base(details, inner) { }
-        }
-
-        public class NotConnectedException : Exception
-        {
-            public NotConnectedException() : base("LorviRel is not connected to the RTS") { }
-        }
-
-        public class ConnectionLostException : Exception
-        {
-            public ConnectionLostException() : base("Lost connection to RTS") { }
-        }
-
-        public class RequestTimedOutException : Exception
-        {
-            public RequestTimedOutException() : base("Request timed out") { }
-            public RequestTimedOutException(string requestName) : base("Request '" + requestName + "' timed out") { }
-        }
-
-
-        public class TranslateKinematicResult
-        {
-            public int MessageID;
-            public Vector3 Coordinates;
-            public Vector3 Orientation;
-        }
-
-        private class DownloadData
-        {
-            public bool IsMissingChunk = false;
-            public int DownloadMode = 0;
-            public int ChunkCount = 0;
-            public bool IsDownloadComplete = false;
-            public bool IsDownloadFailed => ErrorMessage != null;
-            public string ErrorMessage = null;
-            public bool DownloadSuccess = false;
-            public string DownloadFileName = null;
-            public int RequestID = 0;
-        }
-
-        private class AudioData
-        {
-            // name of wave files as received from core
-            public readonly List<string> Waves = new List<string>();
-            // contains the true if we are currently downloading the list of wave files from the core 
-            public bool IsDownloadingWaveList = false;
-            // contains the true if the last download of the list of wave files from the core was successful
-            public bool DownloadWasSuccessful = false;
-            // ensures that only a thread can request for the core for the waves list
-            public readonly Mutex WaveListMutex = new Mutex();
-        }
-
         private void RequestUserFrames()
         {
             SendCommand("CMD RequestUserFrames");
@@ -115,9 +56,14 @@ namespace RobotControl.Hardware
             SendCommand("CMD Gripper " + state.ToString(CultureInfo.InvariantCulture));
         }
 
+        /// <summary>
+        /// Sets the gripper state; the same command as <see cref="SetToolState"/>.
+        /// </summary>
+        public void SetGripper(double state) => SetToolState(state);
+
         public void SetOverride(double ovr)
         {
-            string cmd = "CMD Override " + ovr.ToString("F1");
+            string cmd = "CMD Override " + ovr.ToString("F1", CultureInfo.InvariantCulture);
             SendCommand(cmd);
         }
 
@@ -182,7 +128,7 @@ namespace RobotControl.Hardware
 
         public void SetVirtualBox(bool isActive, Vector3 min, Vector3 max)
         {
-            var cmd = string.Format("CONFIG SetVBox {0} {1} {2} {3} {4} {5} {6}", isActive, min.x, max.x, min.y, max.y, min.z, max.z);
+            var cmd = string.Format(CultureInfo.InvariantCulture, "CONFIG SetVBox {0} {1} {2} {3} {4} {5} {6}", isActive, min.x, max.x, min.y, max.y, min.z, max.z);
             SendCommand(cmd);
         }
 
@@ -465,12 +411,6 @@ namespace RobotControl.Hardware
             }
 
             this.SendCommand("CMD DeleteFile " + file);
-        }
-
-        public enum FileTransferMode
-        {
-            Text = 0,
-            Binary = 1
         }
 
         public void UploadFile(string sourceFile, string targetFile,

@@ -1,8 +1,6 @@
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
 using RobotControl.PkgHardware;
-using RobotControl.Programs.PLCConfigurationModule;
-using RobotControl.PTP;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,20 +10,12 @@ using System.Threading.Tasks;
 //-- log4 net
 using log4net;
 using System.Threading;
-using RobotControl.Backend;
-using RobotControl.Settings;
 using System.Globalization;
-using SimpleMapi.NET;
-using RobotControl.ScanVolume;
 using System.Windows;
-using RobotControl.DataTypes.Messages;
 using RobotControl.Apps;
-using RobotControl.WiFiInterface;
-using RobotControl.Updates;
 using System.Windows.Documents;
-using CoreProcessController;
+using static RobotControl.Hardware.CoreProcessController;
 using RobotControl.Programs;
-using RobotControl.Cloud;
 using RobotControl.SensorDefinitions;
 
 namespace RobotControl.Hardware
@@ -67,8 +57,6 @@ namespace RobotControl.Hardware
         private readonly Mutex m_SensorMutex = new Mutex();
 
         private string deviceID = "";
-
-        public delegate void VirtualBoxChangeHandler(Vector3 vBMin, Vector3 vBMax);
 
         public VirtualBoxChangeHandler VirtualBoxChanged;
 
@@ -176,11 +164,8 @@ namespace RobotControl.Hardware
         public event ChangedHandler MissionCompleted;
         public event ChangedHandler SLAMParametersReceived;
         public event BoolChangedHandler IsActiveChanged;
-        public delegate void IntermediateGoalsReceived(List<Vector3> goals, List<double> Probability);
         public event IntermediateGoalsReceived IntermediateGoals;
-        public delegate void PoseChangedHandler(Matrix44 Pose);
         public event PoseChangedHandler OnMapPoseChange;
-        public delegate void LogCYVIRELHandler(string info, bool isError);
         public event LogCYVIRELHandler LogCYVIREL;
 
         private readonly RemoteCoreFileLogger m_remoteCoreFileLogger = new RemoteCoreFileLogger();
@@ -213,6 +198,16 @@ namespace RobotControl.Hardware
 
         public readonly VariablesManager Variables = new VariablesManager();
 
+        /// <summary>
+        /// Names of the number variables the controller currently reports (as kept in <see cref="Variables"/>).
+        /// </summary>
+        public IEnumerable<string> ActiveNumberVariables => Variables.NumberVariableNames;
+
+        /// <summary>
+        /// Names of the position variables the controller currently reports (as kept in <see cref="Variables"/>).
+        /// </summary>
+        public IEnumerable<string> ActivePositionVariables => Variables.PositionVariableNames;
+
         private readonly Mutex m_VariableNamesMutex = new Mutex();
         private readonly ReaderWriterLockSlim m_VariableNamesLock = new ReaderWriterLockSlim();
         private string[] m_VariableNames;
@@ -233,8 +228,6 @@ namespace RobotControl.Hardware
 
         private SortedList<string, UserFrame> m_UserFrames = new SortedList<string, UserFrame>();
         private readonly ReaderWriterLockSlim m_ProtectUserFrames = new ReaderWriterLockSlim();
-
-        public delegate void ActiveFrameChangedHandler(string activeFrame);
 
         private string m_ActiveUserFrame = BaseFrame;
         public event ActiveFrameChangedHandler ActiveFrameChanged;
@@ -626,7 +619,7 @@ namespace RobotControl.Hardware
                     c = 'P';
                     break;
                 default:
-                    log.ErrorFormat("CYVIREL: Can not reference axis {1}, invalid type '{1}'", nr, type);
+                    log.ErrorFormat("CYVIREL: Can not reference axis {0}, invalid type '{1}'", nr, type);
                     return;
             }
 
@@ -711,93 +704,6 @@ namespace RobotControl.Hardware
             }
 
             log.Info("CYVIREL write loop stopped");
-        }
-
-        public void RequestInitialStatus()
-        {
-            Task.Factory.StartNew(async ()=>
-            {
-                CheckForExternalControllerMsg msg = new CheckForExternalControllerMsg();
-                await SendMessage(msg);
-                RequestGetSerialNumber();
-                m_pathGenConfiguration.UpdateValuesFromRobotControl();
-
-                BrakeConfig.Request();
-                m_pathGenConfiguration.Request();
-                OperationStats.Request();
-                SlamConfig.Request();
-
-                await RequestReferencingConfiguration();
-
-                await RequestVariableNames();
-
-                if (ProtocolVersion >= 7)
-                {
-                    var axesMsg = new GetAxesPrecisionMsg();
-                    await SendMessage(axesMsg);
-
-                    var softLimitsMsg = new GetSoftLimitsEnabledMsg();
-                    await SendMessage(softLimitsMsg);
-
-                    await GetMaxAccelerationAndJerk();
-
-                    await GetSafetyMessage();
-                    await GetAxesState();
-                    await GetRotationDirection();
-                }
-
-                if (ProtocolVersion >= 8)
-                {
-                    await GetProgramDefaultState();
-                }
-
-                if (ProtocolVersion >= 9)
-                {
-                    await GetPlcTriggers();
-                }
-
-                if (ProtocolVersion >= 11)
-                {
-                    await GetLogicProgramReplayMode();
-                    await GetMissionReplayMode();
-                    await GetMotionProgramReplayMode();
-                    await GetClickPointsPotprint();
-                    await GetSensors();
-                }
-                if(ProtocolVersion >= 12)
-                {
-                    await GetVelocitySetting();
-
-                    //Request PLCInterfaceConfig
-                    await GetRequestPLCInterfaceConfig();
-                    await GetZeroTorqueRequest();
-                    //-- Allowed only if system is not operational
-                    if (RobotMaster.Instance.OpMode != RobotMaster.OpMode.Operational)
-                    {
-                        await GetZeroTorquePermissionRequest();
-                    }
-
-
-                    await RequestActiveUserFrame();
-                }
-
-                if (ProtocolVersion >= 13)
-                {
-                    OperationStats.StatisticsUpdated -= m_cloudStatistics.SetData;
-                    OperationStats.StatisticsUpdated += m_cloudStatistics.SetData;
-
-                    CloudDevice.StatusUpdated += () => { m_cloudStatistics.UpdateCloudSettings(); };
-                }
-                if (ProtocolVersion >= 14)
-                {
-                    await GetProjectInfo();
-                }
-                if (ProtocolVersion >= 15)
-                {
-                    await CheckIfWiFiConfigIsSupported();
-                    await CheckIfEthernetConfigIsSupported();
-                }
-            });
         }
 
         private void SendHello()

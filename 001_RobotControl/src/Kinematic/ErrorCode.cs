@@ -17,4 +17,26 @@ namespace RobotControl.Kinematic
         Overcurrent = 0x40,
         DriverError = 0x80,
     }
+
+    /// <summary>
+    /// Robot axis error bits under the names the user interface uses; the shared bits are those of <see cref="ErrorCode"/>.
+    /// </summary>
+    public static class RobotKinematicInfo
+    {
+        [System.Flags]
+        public enum RobotAxisErrorCode
+        {
+            EmergencyStop_OverTemperature = ErrorCode.Overtemp,
+            EmergencyStop_LowVoltage = ErrorCode.EStop,
+            MainsNotExisting = ErrorCode.MotorNotEnabled,
+            CommunicationError = ErrorCode.ComWatchdog,
+            PositionLag = ErrorCode.PositionLag,
+            EncoderError = ErrorCode.Encoder,
+            OverCurrent = ErrorCode.Overcurrent,
+            DriverGeneric = ErrorCode.DriverError,
+            BusDead = 0x100,
+            ModuleDead = 0x200,
+            NotReady = 0x1000,
+        }
+    }
 }

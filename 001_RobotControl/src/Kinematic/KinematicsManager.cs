@@ -1,7 +1,7 @@
 using log4net;
 using RobotControl.DataTypes;
 using RobotControl.Hardware;
-using RobotControl.Hardware.CoreProcessController;
+using static RobotControl.Hardware.CoreProcessController;
 using RobotControl.Kinematic.Tools;
 using RobotControl.Scene;
 using System;
@@ -39,8 +39,9 @@ namespace RobotControl.Kinematic
 
 		public event RobotChangedHandler OverrideChanged;
 		public event RobotChangedHandler MotionTypeChanged;
-		public event LorviRel.ConnectionChangeHandler ConnectionChanged;
+		public event Hardware.LorviRel.ConnectionChangeHandler ConnectionChanged;
 		public event RobotChangedHandler MotorsEnabledChanged;
+		public event RobotChangedHandler MotionEnabledChanged { add => MotorsEnabledChanged += value; remove => MotorsEnabledChanged -= value; }
 		public event RobotChangedHandler ErrorMessageChanged;
 		public event RobotChangedHandler ActiveMissionInfoChanged;
 		public event RobotChangedHandler MissionCompleted;
@@ -53,6 +54,7 @@ namespace RobotControl.Kinematic
 		public event ChangedHandler LogicProgramReplayModeChanged;
 		public event ChangedHandler MissionReplayModeChanged;
 		public event ChangedHandler MotionProgramRunStateChanged;
+		public event ChangedHandler RunStateChanged { add => MotionProgramRunStateChanged += value; remove => MotionProgramRunStateChanged -= value; }
 		public event ChangedHandler LogicProgramRunStateChanged;
 		public event ChangedHandler MissionRunStateChanged;
 		public event RobotChangedHandler JointErrorsChanged;
@@ -71,9 +73,9 @@ namespace RobotControl.Kinematic
 		public event RobotChangedHandler AxisConfigChanged;
 		public event ChangedHandler RobotListChanged;
 		public event ChangedHandler SLAMParametersReceived;
-		public event PoseChangedHandler MapPoseChanged;
+		public event Hardware.LorviRel.PoseChangedHandler MapPoseChanged;
 		public event ChangedHandler IntermediateGoalsReceived;
-		public event LorviRel.VirtualBoxChangeHandler VirtualBoxChanged;
+		public event Hardware.LorviRel.VirtualBoxChangeHandler VirtualBoxChanged;
 		public event LogCYVIRELHandler LogCYVIREL;
 		public event VariablesManager.VariableListChange NumberVariableRemoved;
 		public event VariablesManager.VariableListChange PositionVariableRemoved;
@@ -81,6 +83,10 @@ namespace RobotControl.Kinematic
 		public event VariablesManager.PositionVariableChange PositionVariableAdded;
 		public event VariablesManager.NumberVariableChange NumberVariableChanged;
 		public event VariablesManager.PositionVariableChange PositionVariableChanged;
+		/// <summary>Raised with every number variable added, changed or removed.</summary>
+		public event ChangedHandler NumberVariablesChanged;
+		/// <summary>Raised with every position variable added, changed or removed.</summary>
+		public event ChangedHandler PositionVariablesChanged;
 
 		#endregion
 
@@ -156,8 +162,9 @@ namespace RobotControl.Kinematic
 		/// </summary>
 		public void RemoveRobot()
 		{
-			this.Robot?.Dispose();
+			RobotMaster old = this.Robot;
 			this.Robot = null;
+			old?.Dispose();
 		}
 
 		#endregion
@@ -294,31 +301,37 @@ namespace RobotControl.Kinematic
 		private void Rm_NumberVariableRemoved(string variableName)
 		{
 			NumberVariableRemoved?.Invoke(variableName);
+			NumberVariablesChanged?.Invoke();
 		}
 
 		private void Rm_NumberVariableChanged(string variableName, double newValue)
 		{
 			NumberVariableChanged?.Invoke(variableName, newValue);
+			NumberVariablesChanged?.Invoke();
 		}
 
 		private void Rm_NumberVariableAdded(string variableName, double newValue)
 		{
 			NumberVariableAdded?.Invoke(variableName, newValue);
+			NumberVariablesChanged?.Invoke();
 		}
 
 		private void Rm_PositionVariableRemoved(string variableName)
 		{
 			PositionVariableRemoved?.Invoke(variableName);
+			PositionVariablesChanged?.Invoke();
 		}
 
 		private void Rm_PositionVariableChanged(string variableName, PositionVariable newValue)
 		{
 			PositionVariableChanged?.Invoke(variableName, newValue);
+			PositionVariablesChanged?.Invoke();
 		}
 
 		private void Rm_PositionVariableAdded(string variableName, PositionVariable newValue)
 		{
 			PositionVariableAdded?.Invoke(variableName, newValue);
+			PositionVariablesChanged?.Invoke();
 		}
 
 		private void Robot_MotionProgramRunStateChanged()
@@ -513,7 +526,7 @@ namespace RobotControl.Kinematic
 						Tool toolChange = null;
 						if (IsInsideDirectory(toolConfigDir, toolFileLocal))
 						{
-							if (!rm.CYVIREL.DownloadFileFast(newToolFile, toolFileLocal, TimeSpan.FromSeconds(10)))
+							if (!rm.CYVIREL.DownloadFileFast(newToolFile, toolFileLocal, TimeSpan.FromSeconds(10), false))
 							{
 								log.WarnFormat("Could not download tool configuration file \"{0}\"", newToolFile);
 							}
@@ -535,7 +548,7 @@ namespace RobotControl.Kinematic
 									log.WarnFormat("Tool visualization file \"{0}\" is outside of the tool configuration folder", visFile);
 									continue;
 								}
-								if (!rm.CYVIREL.DownloadFileFast("Tools/" + visFileLocalName, visFileLocal, TimeSpan.FromSeconds(10), overwrite: true))
+								if (!rm.CYVIREL.DownloadFileFast("Tools/" + visFileLocalName, visFileLocal, TimeSpan.FromSeconds(10), warnIfExists: false))
 								{
 									if (!visFileLocalName.EndsWith("Coll.obj")) // Collision files are optional, so do not warn in that case
 										log.WarnFormat("Could not download tool visualization file \"{0}\"", visFile);
@@ -552,11 +565,12 @@ namespace RobotControl.Kinematic
 					}
 					else
 					{
+						if (rm != null) rm.Tool = null;
 						sceneRobot.RemoveToolElement();
 					}
 					SceneManager.Instance.ScheduleRedraw();
 					rm?.UpdateIONameOverlays();
-					if (string.IsNullOrEmpty(newToolId))
+					if (string.IsNullOrEmpty(newToolId) || newToolId == "none")
 					{
 						log.Info("Tool removed");
 					}

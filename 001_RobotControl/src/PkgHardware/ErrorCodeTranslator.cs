@@ -1,6 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
-using RobotControl.Kinematic.RobotMaster;
+using static RobotControl.Kinematic.RobotMaster;
 
 namespace RobotControl.PkgHardware
 {

@@ -27,7 +27,11 @@ namespace RobotControl.Programs
     {
         NotRunning,
         Running,
-        Paused
+        Paused,
+        // Other names used for "no program running"
+        Stopped = NotRunning,
+        Idle = NotRunning,
+        Disabled = NotRunning
     }
 
 

@@ -5,6 +5,8 @@ using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Net.NetworkInformation;
+using System.Globalization;
+using System.Threading.Tasks;
 
 using Renci.SshNet;
 using log4net;
@@ -21,8 +23,68 @@ namespace RobotControl.Hardware {
     private static readonly Regex ShellExecuteRegexExpect = new Regex(@"\n.*[$#]", RegexOptions.Compiled | RegexOptions.Singleline);
     private static readonly Regex ShellExecuteRegexCommandOutput = new Regex(@"[^\n]*\n(.*)\n[^\n]*[$#]", RegexOptions.Compiled | RegexOptions.Singleline);
 
-    private ConnectionInfo SshConnectionInfo = null;
+    /// <summary>Address whose board IdentifyBoard last looked for; GetBoardType identifies again when IpAddress differs.</summary>
+    private string identifiedAddress = null;
+
+    /// <summary>Login of the identified board; null until IdentifyBoard succeeds and after ResetConnectionInfo.</summary>
+    public ConnectionInfo SshConnectionInfo { get; private set; } = null;
+
+    /// <summary>The board user and its password, offered as defaults for an SSH login.</summary>
+    public static string UserDefault => users[1];
+    public static string PasswordDefault => passwords[1];
+
+    /// <summary>The controller folder on the board: the updater's install folder, and the login directory as fallback (both end with "/").</summary>
+    public string LinuxControlDirConfig => HomeDir + "RobotControl/";
+    public string LinuxControlDirAuto => HomeDir;
+
+    /// <summary>BoardType under its other name: None is a board that could not be reached (BoardType.NotConnected).</summary>
+    public static class RemoteBoardType {
+      public const BoardType None = BoardType.NotConnected;
+    }
+
+    /// <summary>WiFi mode as iwconfig reports it (the live state of the interface).</summary>
+    public enum WiFiModeIwconfig { Disabled, Master, Managed, Unknown }
+
+    /// <summary>WiFi mode configured on the board; NotAvailable when the board offers no WiFi configuration.</summary>
+    public enum WiFiMode { AccessPoint, Disabled, Infrastructure, NotAvailable, Unknown }
+
+    /// <summary>NetworkManager connection profile that holds the WiFi configuration made here, and its interface.</summary>
+    private const string WiFiConnection = "RobotControl-WiFi";
+    private const string WiFiInterface = "wlan0";
+    private const string EthernetInterface = "eth0";
+
     public RemoteServices() {
+    }
+
+    public RemoteServices(string address) {
+      IpAddress = address;
+    }
+
+    /// <summary>
+    /// Services for the board at address (the default address when null) with the board already identified.
+    /// </summary>
+    public static RemoteServices GetRemoteServicesWithBoard(string address) {
+      RemoteServices services = address == null ? new RemoteServices() : new RemoteServices(address);
+      services.IdentifyBoard();
+      return services;
+    }
+
+    /// <summary>
+    /// The board type at IpAddress; identifies the board first when that has not been done for this address.
+    /// </summary>
+    public BoardType GetBoardType() {
+      if(identifiedAddress != IpAddress)
+        IdentifyBoard();
+      return BoardType;
+    }
+
+    /// <summary>
+    /// Forgets the login, so that the next GetBoardType identifies the board again.
+    /// </summary>
+    public void ResetConnectionInfo() {
+      SshConnectionInfo = null;
+      identifiedAddress = null;
+      BoardType = BoardType.NotConnected;
     }
     public string HomeDir {
       get {
@@ -69,7 +131,7 @@ namespace RobotControl.Hardware {
       return ret;
     }
 
-    public bool ExecuteCommand(string command, bool flagSilent, bool sudo, out string output, TimeSpan timeout) {
+    public bool ExecuteCommand(string command, bool flagSilent, bool sudo, out string output, TimeSpan timeout, uint outCharWidth = 80) {
       output = "";
       bool isRaspberry = BoardType == BoardType.Raspberry;
       sudo &= isRaspberry;
@@ -80,7 +142,7 @@ namespace RobotControl.Hardware {
             if(!flagSilent) {
               log.InfoFormat("Executing command: {0}", command);
             }
-            ShellStream stream = client.CreateShellStream("terminal", 80, 24, 800, 600, 1024);
+            ShellStream stream = client.CreateShellStream("terminal", outCharWidth, 24, 800, 600, 1024);
             stream.Expect(new Regex(@"rob?ot@"));
             if(sudo)
               ShellSwithToRoot(LinuxPwd, stream);
@@ -209,7 +271,7 @@ namespace RobotControl.Hardware {
       return false;
     }
 
-    public bool UploadFileToRemoteServer(string source, string target, bool flagSilent, bool sudo, bool allowOverwrite = true) {
+    public bool UploadFileToRemoteServer(string source, string target, bool flagSilent = false, bool sudo = false, bool allowOverwrite = true) {
       if(!File.Exists(source)) {
         string s = "Cannot upload file, file not found not found: " + source;
         throw new Exception(s);
@@ -270,7 +332,8 @@ namespace RobotControl.Hardware {
               throw new Exception("Could not find home directory");
 
             if(client.Exists(source)) {
-              target = Path.Combine(target, Path.GetFileName(source));
+              if(Directory.Exists(target))
+                target = Path.Combine(target, Path.GetFileName(source));
               using(FileStream fs = new FileStream(target, FileMode.Create)) {
                 client.DownloadFile(source, fs);
               }
@@ -292,6 +355,13 @@ namespace RobotControl.Hardware {
       return retVal;
     }
 
+    /// <summary>
+    /// Downloads the remote file source to the local file target (into the folder target when that is an existing folder).
+    /// </summary>
+    public bool DownloadFileFromRemoteServer(string source, string target, bool flagSilent = false, bool bCheckSource = true) {
+      return DownloadFileFromeRemoteServer(source, target, flagSilent, bCheckSource);
+    }
+
     public bool OpenFileInEditor(string target, bool flagSilent) {
       try {
         System.Diagnostics.Process.Start(target);
@@ -309,6 +379,8 @@ namespace RobotControl.Hardware {
     public bool IdentifyBoard() {
       log.Info("Trying to identify board");
       BoardType = BoardType.NotConnected;
+      SshConnectionInfo = null;
+      identifiedAddress = IpAddress;
       for(int idx = 0; idx < users.Length; ++idx) {
         ConnectionInfo connInfo = new PasswordConnectionInfo(IpAddress, users[idx], passwords[idx]);
         BoardType board = IdentifyBoard(connInfo);
@@ -702,6 +774,262 @@ namespace RobotControl.Hardware {
       } catch(Exception e) {
         log.ErrorFormat("Could not Update udev rules: {0}", e.Message);
       }
+    }
+
+    /// <summary>
+    /// Logs the IPv4 addresses of the board's interfaces, in the background.
+    /// </summary>
+    public Task LogRemoteIPAddressesAsync() {
+      return Task.Run(() => {
+        string output;
+        if(ExecuteCommand("ip -o -4 addr show | awk '{print $2, $4}'", true, false, out output, TimeSpan.FromSeconds(5), 320))
+          log.InfoFormat("IP addresses of the robot control at {0}: {1}", IpAddress, output.Replace("\r", "").Replace("\n", ", "));
+        else
+          log.ErrorFormat("Could not read the IP addresses of the robot control at {0}", IpAddress);
+      });
+    }
+
+    /// <summary>
+    /// Writes the board's file system buffers to its storage.
+    /// </summary>
+    public bool SyncFilesystem() {
+      string output;
+      return ExecuteCommand("sync", true, false, out output, TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>
+    /// Powers the board off; the command returns before the shutdown starts.
+    /// </summary>
+    public bool Shutdown() {
+      log.InfoFormat("Shutting down the robot control at {0}", IpAddress);
+      string output;
+      return ExecuteCommand("nohup sh -c 'sleep 1; shutdown -h now' >/dev/null 2>&1 &", false, true, out output, TimeSpan.FromSeconds(2));
+    }
+
+    /// <summary>
+    /// Restarts the board; the command returns before the reboot starts.
+    /// </summary>
+    public bool Reboot() {
+      log.InfoFormat("Rebooting the robot control at {0}", IpAddress);
+      string output;
+      return ExecuteCommand("nohup sh -c 'sleep 1; reboot' >/dev/null 2>&1 &", false, true, out output, TimeSpan.FromSeconds(2));
+    }
+
+    /// <summary>
+    /// Stops the robot control software and starts the installed binary (LinuxControlDirConfig + "RobotControl") again, detached from the session.
+    /// </summary>
+    public bool RestartRobotControl() {
+      log.InfoFormat("Restarting the robot control software at {0}", IpAddress);
+      string command = String.Format("killall -w RobotControl TinyCtrl; cd {0} && setsid nohup ./RobotControl >/dev/null 2>&1 < /dev/null &", ShellQuote(LinuxControlDirConfig));
+      string output;
+      return ExecuteCommand(command, false, true, out output, TimeSpan.FromSeconds(15), 320);
+    }
+
+    /// <summary>
+    /// The IPv4 address of the board's ethernet adapter with its prefix length ("192.168.3.11/24"); "" if it has none.
+    /// </summary>
+    public string GetEthernetAdapterInfo() {
+      string ipAddress, macAddress;
+      GetEthernetAdapterInfo(out ipAddress, out macAddress);
+      return ipAddress;
+    }
+
+    /// <summary>
+    /// The IPv4 address with prefix length and the MAC address of the board's ethernet adapter; "" for what is not found.
+    /// </summary>
+    public bool GetEthernetAdapterInfo(out string ipAddress, out string macAddress) {
+      ipAddress = "";
+      macAddress = "";
+      string output;
+      if(!ExecuteCommand("ip -o -4 addr show dev " + EthernetInterface + "; ip -o link show dev " + EthernetInterface, true, false, out output, TimeSpan.FromSeconds(5), 320)) {
+        log.Error("Could not read the ethernet adapter of the robot control");
+        return false;
+      }
+      Match ip = Regex.Match(output, @"inet (\S+)");
+      Match mac = Regex.Match(output, @"link/ether (\S+)");
+      if(ip.Success)
+        ipAddress = ip.Groups[1].Value;
+      if(mac.Success)
+        macAddress = mac.Groups[1].Value;
+      return ip.Success;
+    }
+
+    /// <summary>
+    /// The live state of the WiFi interface as iwconfig reports it; enabled is true for a running access point or a client associated with one.
+    /// </summary>
+    public bool iwconfig(out WiFiModeIwconfig mode, out bool enabled, out double linkQuality, out double bitrate) {
+      string ssid;
+      return iwconfigCYVIREL(out mode, out enabled, out linkQuality, out bitrate, out ssid);
+    }
+
+    /// <summary>
+    /// The live WiFi state with the same values the controller reports as WiFiStatus: mode, enabled (connected),
+    /// link quality (0..1), bit rate (bit/s) and SSID.
+    /// </summary>
+    public bool iwconfigCYVIREL(out WiFiModeIwconfig mode, out bool enabled, out double linkQuality, out double bitrate, out string ssid) {
+      mode = WiFiModeIwconfig.Unknown;
+      enabled = false;
+      linkQuality = 0.0;
+      bitrate = 0.0;
+      ssid = "";
+      string output;
+      if(!ExecuteCommand("iwconfig " + WiFiInterface, true, true, out output, TimeSpan.FromSeconds(5), 320) || !output.Contains("IEEE 802.11")) {
+        log.ErrorFormat("Could not read the WiFi state of the robot control: {0}", output);
+        return false;
+      }
+
+      Match m = Regex.Match(output, @"Mode:(\S+)");
+      string modeText = m.Success ? m.Groups[1].Value : "";
+      if(output.Contains("Tx-Power=off"))
+        mode = WiFiModeIwconfig.Disabled;
+      else if(modeText == "Master")
+        mode = WiFiModeIwconfig.Master;
+      else if(modeText == "Managed")
+        mode = WiFiModeIwconfig.Managed;
+
+      m = Regex.Match(output, "ESSID:\"(.*)\"");
+      if(m.Success)
+        ssid = m.Groups[1].Value;
+      enabled = mode == WiFiModeIwconfig.Master || (mode == WiFiModeIwconfig.Managed && !output.Contains("Not-Associated"));
+
+      m = Regex.Match(output, @"Link Quality[=:](\d+)/(\d+)");
+      if(m.Success && Int32.Parse(m.Groups[2].Value) > 0)
+        linkQuality = Double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) / Double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+      m = Regex.Match(output, @"Bit Rate[=:]([\d.]+) ?([kMG]?)b/s");
+      if(m.Success) {
+        bitrate = Double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+        switch(m.Groups[2].Value) {
+          case "k": bitrate *= 1e3; break;
+          case "M": bitrate *= 1e6; break;
+          case "G": bitrate *= 1e9; break;
+        }
+      }
+      return true;
+    }
+
+    /// <summary>
+    /// The WiFi configuration made here (NetworkManager profile RobotControl-WiFi): its mode, SSID, static address (without prefix)
+    /// and router; no profile is Disabled. blocked: the radio is blocked (rfkill); moduleNotLoaded: the board has no WiFi
+    /// interface (driver not loaded). NotAvailable with errorMsg when the board cannot be asked or has no NetworkManager.
+    /// </summary>
+    public WiFiMode DetectWiFiMode(out string ssid, out string staticIPAddress, out string staticRouterIP, out bool blocked, out bool moduleNotLoaded, out string errorMsg) {
+      ssid = "";
+      staticIPAddress = "";
+      staticRouterIP = "";
+      blocked = false;
+      moduleNotLoaded = false;
+      errorMsg = "";
+
+      string output;
+      if(!ExecuteCommand("command -v nmcli", true, false, out output, TimeSpan.FromSeconds(5))) {
+        errorMsg = "Could not connect to the robot control via SSH";
+        return WiFiMode.NotAvailable;
+      }
+      if(!output.Contains("nmcli")) {
+        errorMsg = "NetworkManager (nmcli) is not installed on the robot control";
+        return WiFiMode.NotAvailable;
+      }
+
+      ExecuteCommand("ls /sys/class/net", true, false, out output, TimeSpan.FromSeconds(5), 320);
+      moduleNotLoaded = !Regex.IsMatch(output, @"\b" + WiFiInterface + @"\b");
+      ExecuteCommand("rfkill list wifi", true, true, out output, TimeSpan.FromSeconds(5), 320);
+      blocked = output.Contains("blocked: yes");
+
+      ExecuteCommand("nmcli -t -m multiline -f 802-11-wireless.mode,802-11-wireless.ssid,ipv4.addresses,ipv4.gateway connection show " + WiFiConnection,
+        true, true, out output, TimeSpan.FromSeconds(5), 320);
+      Dictionary<string, string> values = new Dictionary<string, string>();
+      foreach(string line in output.Split('\n')) {
+        int idx = line.IndexOf(':');
+        if(idx > 0)
+          values[line.Substring(0, idx).Trim()] = line.Substring(idx + 1).Trim().Replace("\\:", ":").Replace("\\\\", "\\");
+      }
+      string wifiMode;
+      if(!values.TryGetValue("802-11-wireless.mode", out wifiMode))
+        return WiFiMode.Disabled;
+
+      string value;
+      if(values.TryGetValue("802-11-wireless.ssid", out value))
+        ssid = value;
+      if(values.TryGetValue("ipv4.addresses", out value))
+        staticIPAddress = value.Split(',')[0].Split('/')[0].Trim();
+      if(values.TryGetValue("ipv4.gateway", out value) && value != "--")
+        staticRouterIP = value;
+
+      switch(wifiMode) {
+        case "ap":
+          return WiFiMode.AccessPoint;
+        case "infrastructure":
+          return WiFiMode.Infrastructure;
+        default:
+          return WiFiMode.Unknown;
+      }
+    }
+
+    /// <summary>
+    /// Removes the WiFi configuration made here (the RobotControl-WiFi profile).
+    /// </summary>
+    public bool ConfigureWiFiDisable(bool flagSilent = false) {
+      if(!flagSilent)
+        log.Info("Disabling WiFi on the robot control");
+      string output;
+      return ExecuteCommand("nmcli connection delete " + WiFiConnection, true, true, out output, TimeSpan.FromSeconds(15), 1024);
+    }
+
+    /// <summary>
+    /// Configures WiFi as access point ssid with WPA2 password and the board's address ipAddress (/24 unless a prefix is given),
+    /// handing out addresses to clients.
+    /// </summary>
+    public bool ConfigureWiFiAccessPoint(string ssid, string password, string ipAddress, bool flagSilent = false) {
+      if(!flagSilent)
+        log.InfoFormat("Configuring WiFi access point '{0}' with address {1} on the robot control", ssid, ipAddress);
+      string settings = "802-11-wireless.mode ap 802-11-wireless.band bg ipv4.method shared ipv4.addresses " + ShellQuote(WithPrefix(ipAddress));
+      return ConfigureWiFi(ssid, password, settings);
+    }
+
+    /// <summary>
+    /// Configures WiFi as client of network ssid; with ipAddress a static address (/24 unless a prefix is given) and, if given,
+    /// the router routerIpAddress, otherwise an address by DHCP.
+    /// </summary>
+    public bool ConfigureWiFiInfrastructure(string ssid, string password, string ipAddress, string routerIpAddress, bool flagSilent = false) {
+      if(!flagSilent)
+        log.InfoFormat("Configuring WiFi client of '{0}' with address '{1}' and router '{2}' on the robot control", ssid, ipAddress, routerIpAddress);
+      string settings = "802-11-wireless.mode infrastructure ";
+      if(string.IsNullOrEmpty(ipAddress))
+        settings += "ipv4.method auto";
+      else
+        settings += "ipv4.method manual ipv4.addresses " + ShellQuote(WithPrefix(ipAddress));
+      if(!string.IsNullOrEmpty(ipAddress) && !string.IsNullOrEmpty(routerIpAddress))
+        settings += " ipv4.gateway " + ShellQuote(routerIpAddress);
+      return ConfigureWiFi(ssid, password, settings);
+    }
+
+    /// <summary>
+    /// Lifts a software block of the WiFi radio.
+    /// </summary>
+    public bool UnblockWiFi(bool flagSilent = false) {
+      if(!flagSilent)
+        log.Info("Unblocking WiFi on the robot control");
+      string output;
+      return ExecuteCommand("rfkill unblock wifi", true, true, out output, TimeSpan.FromSeconds(5));
+    }
+
+    private static string WithPrefix(string ipAddress) {
+      return ipAddress.Contains("/") ? ipAddress : ipAddress + "/24";
+    }
+
+    /// <summary>
+    /// Replaces the WiFi profile by one for ssid with WPA2 password and the given mode and address settings; the command is
+    /// not logged, as it holds the password.
+    /// </summary>
+    private bool ConfigureWiFi(string ssid, string password, string settings) {
+      string command = String.Format("nmcli connection delete {0} >/dev/null 2>&1; nmcli connection add type wifi ifname {1} con-name {0} autoconnect yes ssid {2} {3} wifi-sec.key-mgmt wpa-psk wifi-sec.psk {4}",
+        WiFiConnection, WiFiInterface, ShellQuote(ssid), settings, ShellQuote(password));
+      string output;
+      if(!ExecuteCommand(command, true, true, out output, TimeSpan.FromSeconds(15), 1024) || output.Contains("Error")) {
+        log.ErrorFormat("Could not configure WiFi on the robot control: {0}", output);
+        return false;
+      }
+      return true;
     }
   }
 }

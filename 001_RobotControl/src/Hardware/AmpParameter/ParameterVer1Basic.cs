@@ -241,6 +241,7 @@ namespace RobotControl.Hardware.AmpParameter
         {
             par = new AmpParameterSet[0];
             int nrOfSets = 0;
+            int readSets = 0;
             string correctType = "RailStepperV02";
 
             XmlTextReader reader = new XmlTextReader(filename);
@@ -270,7 +271,9 @@ namespace RobotControl.Hardware.AmpParameter
                     {
                         // Elements whose names do not match the Joint pattern return null there
                         // and have no effect.
-                        ReadJointFromXml(reader);
+                        AmpParameterSet set = ReadJointFromXml(reader);
+                        if (set != null && readSets < par.Length)
+                            par[readSets++] = set;
                     }
                 }
             }

@@ -8,7 +8,6 @@
  * matching subclass's FromCYVIREL.
  */
 using System;
-using RobotControl.Common;
 using System.Drawing;
 using RobotControl.DataTypes;
 using log4net;

@@ -38,7 +38,6 @@ namespace RobotControl.Kinematic.Error
         private static string jointVelMaxUIString;
         private static string jointVelMaxLongUIString;
 
-        private static string rolloverUIString;
         private static string rolloverJointNumUIString;
 
         private static string endSwitchMinUIString;
@@ -353,8 +352,7 @@ namespace RobotControl.Kinematic.Error
 
         public static string GetRolloverUIString(int jointNum, double maxValue, string unit)
         {
-            if (rolloverUIString == null) rolloverUIString = App.LoadString("RobotMasterKinErrRolloverJoint", maxValue.ToString("0.#"), unit);
-            return string.Format(rolloverUIString, jointNum + 1);
+            return string.Format(App.LoadString("RobotMasterKinErrRolloverJoint", maxValue.ToString("0.#"), unit), jointNum + 1);
         }
 
         public static string GetEndSwitchMinUIString(int jointNum)

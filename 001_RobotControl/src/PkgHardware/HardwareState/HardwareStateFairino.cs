@@ -42,6 +42,10 @@ namespace RobotControl.PkgHardware.HardwareState
             STATUS_CNT,
         }
         public ulong State { get; set; }
+
+        /// <summary>Flag of a status bit in <see cref="State"/>.</summary>
+        private static ulong Mask(StatusBits bit) => 1UL << (int)bit;
+
         public HardwareStateFairino(ulong state)
         {
             this.State = state;
@@ -54,7 +58,7 @@ namespace RobotControl.PkgHardware.HardwareState
                 switch (s)
                 {
                     case "connecting":
-                        this.State |= (ulong)StatusBits.IS_CONNECTING;
+                        this.State |= Mask(StatusBits.IS_CONNECTING);
                         break;
                     // ("SNE") All Axes Servo Not Enabled
                     // ("RNE") Robot Not Enabled
@@ -64,42 +68,42 @@ namespace RobotControl.PkgHardware.HardwareState
                     // ("JOINTLIMIT") Joint Limit
 
                     case "rne":
-                        this.State |= (ulong)StatusBits.IS_NOT_ENABLED;
+                        this.State |= Mask(StatusBits.IS_NOT_ENABLED);
                         break;
                     case "sne":
-                        this.State |= (ulong)StatusBits.IS_NOT_ENABLED;
+                        this.State |= Mask(StatusBits.IS_NOT_ENABLED);
                         break;
                     case "dragged":
-                        this.State |= (ulong)StatusBits.IS_NOT_ENABLED;
+                        this.State |= Mask(StatusBits.IS_DRAGGED);
                         break;
                     case "estop":
-                        this.State |= (ulong)StatusBits.IS_NOT_ENABLED;
+                        this.State |= Mask(StatusBits.IS_ESTOP);
                         break;
                     case "restart":
-                        this.State |= (ulong)StatusBits.IS_NOT_ENABLED;
+                        this.State |= Mask(StatusBits.IS_RESTART_REQD);
                         break;
                     case "jointlimit":
-                        this.State |= (ulong)StatusBits.IS_NOT_ENABLED;
+                        this.State |= Mask(StatusBits.IS_JOINT_LIMIT);
                         break;
                     case "singularity":
-                        this.State |= (ulong)StatusBits.IS_NOT_ENABLED;
+                        this.State |= Mask(StatusBits.IS_IN_SINGULARITY);
                         break;
 
                     default:
                         // alarm with error code
                         if (s.StartsWith("frerr"))
                         {
-                            this.State |= (ulong)StatusBits.IS_ERROR_CODE;
+                            this.State |= Mask(StatusBits.IS_ERROR_CODE);
                         }
                         // ext axis error
                         else if (s.StartsWith("exterr"))
                         {
-                            this.State |= (ulong)StatusBits.IS_EXTENSION_AXIS_ERROR_CODE;
+                            this.State |= Mask(StatusBits.IS_EXTENSION_AXIS_ERROR_CODE);
                         }
                         // servo error
                         else if (s.StartsWith("servoerr"))
                         {
-                            this.State |= (ulong)StatusBits.IS_SERVO_AXIS_ERROR_CODE;
+                            this.State |= Mask(StatusBits.IS_SERVO_AXIS_ERROR_CODE);
                         }
                         break;
                 }
@@ -119,32 +123,32 @@ namespace RobotControl.PkgHardware.HardwareState
         }
         public bool IsEnabled()
         {
-            return (State & ((ulong)StatusBits.IS_NOT_ENABLED | (ulong)StatusBits.IS_NOT_SERVO_MOTION_ENABLED)) == 0;
+            return (State & (Mask(StatusBits.IS_NOT_ENABLED) | Mask(StatusBits.IS_NOT_SERVO_MOTION_ENABLED))) == 0;
         }
 
         public bool IsServoMotionEnabled()
         {
-            return (State & ((ulong)StatusBits.IS_NOT_ENABLED | (ulong)StatusBits.IS_NOT_SERVO_MOTION_ENABLED)) == 0;
+            return (State & (Mask(StatusBits.IS_NOT_ENABLED) | Mask(StatusBits.IS_NOT_SERVO_MOTION_ENABLED))) == 0;
         }
 
         public bool IsError()
         {
-            return (State & ~((ulong)StatusBits.IS_NOT_CONNECTED | (ulong)StatusBits.IS_ERROR_CODE |
-            (ulong)StatusBits.IS_EXTENSION_AXIS_ERROR_CODE | (ulong)StatusBits.IS_SERVO_AXIS_ERROR_CODE |
-            (ulong)StatusBits.IS_COMMAND_POINT_ERROR_OTHER | (ulong)StatusBits.IS_DRIVE_FAULT_OTHER |
-            (ulong)StatusBits.IS_SOFT_LIMIT_EXCEEDED_OTHER | (ulong)StatusBits.IS_COLLISION_FAULT_OTHER |
-            (ulong)StatusBits.IS_ACTION_SLAVE_COUNT_ERROR_OTHER | (ulong)StatusBits.IS_SLAVE_ERROR_OTHER |
-            (ulong)StatusBits.IS_IO_ERROR_OTHER | (ulong)StatusBits.IS_GRIPPER_ERROR_OTHER |
-            (ulong)StatusBits.IS_FILE_ERROR_OTHER | (ulong)StatusBits.IS_SINGULAR_POSE_OTHER |
-            (ulong)StatusBits.IS_DRIVE_COMMUNICATION_ERROR_OTHER | (ulong)StatusBits.IS_EXTERNAL_AXIS_SOFT_LIMIT_OTHER |
-            (ulong)StatusBits.IS_PARAMETER_SETTING_ERROR_OTHER | (ulong)StatusBits.IS_UNKNOWN_MAIN_CODE)) != 0;
+            return (State & ~(Mask(StatusBits.IS_NOT_CONNECTED) | Mask(StatusBits.IS_ERROR_CODE) |
+            Mask(StatusBits.IS_EXTENSION_AXIS_ERROR_CODE) | Mask(StatusBits.IS_SERVO_AXIS_ERROR_CODE) |
+            Mask(StatusBits.IS_COMMAND_POINT_ERROR_OTHER) | Mask(StatusBits.IS_DRIVE_FAULT_OTHER) |
+            Mask(StatusBits.IS_SOFT_LIMIT_EXCEEDED_OTHER) | Mask(StatusBits.IS_COLLISION_FAULT_OTHER) |
+            Mask(StatusBits.IS_ACTION_SLAVE_COUNT_ERROR_OTHER) | Mask(StatusBits.IS_SLAVE_ERROR_OTHER) |
+            Mask(StatusBits.IS_IO_ERROR_OTHER) | Mask(StatusBits.IS_GRIPPER_ERROR_OTHER) |
+            Mask(StatusBits.IS_FILE_ERROR_OTHER) | Mask(StatusBits.IS_SINGULAR_POSE_OTHER) |
+            Mask(StatusBits.IS_DRIVE_COMMUNICATION_ERROR_OTHER) | Mask(StatusBits.IS_EXTERNAL_AXIS_SOFT_LIMIT_OTHER) |
+            Mask(StatusBits.IS_PARAMETER_SETTING_ERROR_OTHER) | Mask(StatusBits.IS_UNKNOWN_MAIN_CODE))) != 0;
         }
         public bool IsWarning()
         {
-            return (State & ((ulong)StatusBits.IS_NOT_ENABLED | (ulong)StatusBits.IS_NOT_SERVO_MOTION_ENABLED |
-            (ulong)StatusBits.IS_ESTOP |
-            (ulong)StatusBits.IS_RESTART_REQD | (ulong)StatusBits.IS_JOINT_LIMIT |
-            (ulong)StatusBits.IS_IN_SINGULARITY | (ulong)StatusBits.IS_HOMING_NEEDED)) != 0;
+            return (State & (Mask(StatusBits.IS_NOT_ENABLED) | Mask(StatusBits.IS_NOT_SERVO_MOTION_ENABLED) |
+            Mask(StatusBits.IS_ESTOP) |
+            Mask(StatusBits.IS_RESTART_REQD) | Mask(StatusBits.IS_JOINT_LIMIT) |
+            Mask(StatusBits.IS_IN_SINGULARITY) | Mask(StatusBits.IS_HOMING_NEEDED))) != 0;
         }
         public bool IsModuleDead()
         {
@@ -152,19 +156,19 @@ namespace RobotControl.PkgHardware.HardwareState
         }
         public bool IsBusDead()
         {
-            return (State & (ulong)StatusBits.IS_NOT_CONNECTED) != 0;
+            return (State & Mask(StatusBits.IS_NOT_CONNECTED)) != 0;
         }
         public bool IsConnected()
         {
-            return (State & (ulong)StatusBits.IS_NOT_CONNECTED) == 0;
+            return (State & Mask(StatusBits.IS_NOT_CONNECTED)) == 0;
         }
         public bool IsDragged()
         {
-            return (State & (ulong)StatusBits.IS_DRAGGED) != 0;
+            return (State & Mask(StatusBits.IS_DRAGGED)) != 0;
         }
         public bool IsReferenced()
         {
-            return (State & ((ulong)StatusBits.IS_NOT_CONNECTED | (ulong)StatusBits.IS_HOMING_NEEDED)) == 0;
+            return (State & (Mask(StatusBits.IS_NOT_CONNECTED) | Mask(StatusBits.IS_HOMING_NEEDED))) == 0;
         }
     }
 
