@@ -1,0 +1,45 @@
+using System.Net.Sockets;
+using System.Text;
+using RobotControl.Hardware;
+using Xunit;
+
+namespace RobotControl.Tests;
+
+/// <summary>The local core that a simulation starts (CoreProcessController), here the robot controller stand-in.</summary>
+public class LocalCoreTests
+{
+    [Fact]
+    public void LocalCore_StartsServesAndStops()
+    {
+        string exe = Directory.GetFiles(Path.Combine(UpdaterTests.Root, "001_RobotControl/bin"), "RobotControllerStandIn.exe", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        string data = Directory.CreateTempSubdirectory("core").FullName;
+        var output = new List<CoreProcessController.LogEntry>();
+        var core = new CoreProcessController();
+        core.OutputAvailable += entries => { lock (output) output.AddRange(entries); };
+
+        Assert.True(core.Start(exe, 39301, data));
+        try
+        {
+            using var client = new TcpClient();
+            for (int i = 0; !client.Connected && i < 100; i++)
+            {
+                try { client.Connect("127.0.0.1", 39301); } catch (SocketException) { Thread.Sleep(100); }
+            }
+            var stream = client.GetStream();
+            byte[] hello = Encoding.ASCII.GetBytes("CRISTART 1 INFO Hello \"RobotControl\" 11.0.0 2026-01-01T00:00:00 CRIEND");
+            stream.Write(hello, 0, hello.Length);
+            stream.ReadTimeout = 5000;
+            var buffer = new byte[4096];
+            string received = Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
+            Assert.Contains("CRISTART", received);
+            Assert.True(core.IsRunning);
+        }
+        finally
+        {
+            core.Stop();
+        }
+        Assert.False(core.IsRunning);
+        lock (output) Assert.NotEmpty(output);
+    }
+}
