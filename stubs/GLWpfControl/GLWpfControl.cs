@@ -20,6 +20,12 @@ namespace OpenTK.Wpf
     {
         public bool RenderContinuously { get; set; } = true;
 
+        /// <summary>Raised for each frame to draw; never raised here, as there is no OpenGL context.</summary>
+        public event Action<TimeSpan> Render;
+
+        /// <summary>The framebuffer a frame is drawn into (0: none here).</summary>
+        public int Framebuffer { get; }
+
         /// <summary>Takes the render mode from the settings; no OpenGL context is made.</summary>
         public void Start(GLWpfControlSettings settings)
         {

@@ -248,30 +248,40 @@ namespace CollisionDetection
 			// position of linear axis
 			SetPositionLinearAxis(p);
 
-            if (flagTwoAxisTable)
-            {
-                // The table joints come after the six arm joints and the external axes in p.axis.
-                // With nrOfExternalAxis of 3, they are axis[9] and axis[10].
-                double twA = (p.axis[6 + nrOfExternalAxis]);
-                double twB = (p.axis[6 + nrOfExternalAxis + 1]);
-                // The table chain starts from the fixed offset without
-                // AddLinearAxisPositionOffset, so it does not move with the linear axes.
-                tmat = new Matrix44(OffsetTrans, OffsetOri);
-
-                tmat = transMat[twoAxisTableFirstIdx] * tmat;
-                ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx]).SetPosition(tmat);
-
-                // The first table joint tilts about Y, and the second turns about Z on top of that
-                // tilt.
-                transMat[twoAxisTableFirstIdx+1].SetRotationDeg(Axis.Y, twA);
-                tmat = transMat[twoAxisTableFirstIdx+1] * tmat;
-                ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx+1]).SetPosition(tmat);
-
-                transMat[twoAxisTableFirstIdx+2].SetRotationDeg(Axis.Z, twB);
-                tmat = transMat[twoAxisTableFirstIdx+2] * tmat;
-                ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx+2]).SetPosition(tmat);
-
-            }
+            SetPositionTwoAxisTable(p);
 		}
+
+        /// <summary>
+        /// Poses the table, when one was added, from the two axis values after the robot and
+        /// external axes.
+        /// </summary>
+        protected void SetPositionTwoAxisTable(RobotState p)
+        {
+            if (!flagTwoAxisTable)
+            {
+                return;
+            }
+
+            // The table joints come after the six arm joints and the external axes in p.axis.
+            // With nrOfExternalAxis of 3, they are axis[9] and axis[10].
+            double twA = (p.axis[6 + nrOfExternalAxis]);
+            double twB = (p.axis[6 + nrOfExternalAxis + 1]);
+            // The table chain starts from the fixed offset without
+            // AddLinearAxisPositionOffset, so it does not move with the linear axes.
+            Matrix44 tmat = new Matrix44(OffsetTrans, OffsetOri);
+
+            tmat = transMat[twoAxisTableFirstIdx] * tmat;
+            ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx]).SetPosition(tmat);
+
+            // The first table joint tilts about Y, and the second turns about Z on top of that
+            // tilt.
+            transMat[twoAxisTableFirstIdx+1].SetRotationDeg(Axis.Y, twA);
+            tmat = transMat[twoAxisTableFirstIdx+1] * tmat;
+            ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx+1]).SetPosition(tmat);
+
+            transMat[twoAxisTableFirstIdx+2].SetRotationDeg(Axis.Z, twB);
+            tmat = transMat[twoAxisTableFirstIdx+2] * tmat;
+            ((CollisionPrimitiveMesh)primitives[twoAxisTableFirstIdx+2]).SetPosition(tmat);
+        }
 	}
 }

@@ -7,6 +7,9 @@ using System.Collections.Generic;
 
 public abstract class HardwareProtocol
 {
+    /// <summary>The tool on the flange: its interface protocol and its state as the controller reports it.</summary>
+    public ToolOffset ToolLink { get; } = new ToolOffset();
+
     #region Events
     public event FileWrittenHandler? ParameterFileWritten = null;
     public event FileErrorHandler? ParameterFileError = null;

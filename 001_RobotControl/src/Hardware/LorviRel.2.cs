@@ -128,20 +128,13 @@ namespace RobotControl.Hardware
                         Vector3 cpoint = new Vector3(x, y, z);
                         pclPoints.Add(cpoint);
                     }
+                    SensorMaster.Instance.UpdatePointcloud(pclPoints);
                 }
                 else if(split[3] == "Voltage")
                 {
                     float vol = float.Parse(split[4], CultureInfo.InvariantCulture);
                     SensorMaster.Instance.UpdateVoltage(vol);
                 }
-            }
-            else if (split[3] == "POINTCLOUD")
-            {
-                SensorMaster.Instance.UpdatePointcloud(pclPoints);
-            }
-            else if (split[3] == "CONTOUR")
-            {
-                SensorMaster.Instance.UpdateContour(pclPoints);
             }
         }
 

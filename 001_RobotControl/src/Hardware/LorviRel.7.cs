@@ -105,6 +105,7 @@ namespace RobotControl.Hardware
                 if (double.TryParse(multiMessageSplit[3], NumberStyles.Any, CultureInfo.InvariantCulture, out double value))
                 {
                     ToolState = value;
+                    ToolLink.CurrentState = value;
                 }
             }
         }

@@ -367,6 +367,7 @@ namespace RobotControl.Kinematic
                     m_tool.StateChanged -= OnToolStateChanged;
                 }
                 m_tool = value;
+                CYVIREL.ToolLink.Protocol = m_tool == null ? "none" : m_tool is ToolOneChannelDigital || m_tool is ToolTwoChannelDigital ? "digital" : "bus";
                 if (m_tool != null)
                 {
                     m_tool.StateChanged += OnToolStateChanged;
@@ -618,6 +619,7 @@ namespace RobotControl.Kinematic
             state.CartVelocity = CYVIREL.CartVelocity;
             state.IsValid = IsConnected && CYVIREL.HasReceivedStatus;
             m_robotState = state;
+            Blackboard.Instance.SetPose(RobotName, RobotType.Replace('/', '\\'), state); // the scene reads the pose from here
 
             Tool?.UpdateState(state, CYVIREL.ToolAxes);
 

@@ -1,7 +1,7 @@
 /*
  * Keeps a checkbox in step with the robot's audio mute state. When the control loads, it copies
- * the connected robot's mute state into the box, and checking or unchecking it sends MuteAudio(1)
- * or MuteAudio(0).
+ * the connected robot's mute state into the box, and checking or unchecking it sends MuteAudio(true)
+ * or MuteAudio(false).
  */
 using RobotControl.Kinematic;
 using System.Windows;
@@ -23,7 +23,7 @@ namespace RobotControl.PkgUserInterface
             if (robot != null && robot.IsConnected) // robot connected
             {
                 // If this sets IsChecked to true, the Checked handler also fires and sends
-                // MuteAudio(1) once more.
+                // MuteAudio(true) once more.
                 MuteAudioCheckbox.IsChecked = robot.CYVIREL.IsMuted;
             }
         }
@@ -31,12 +31,12 @@ namespace RobotControl.PkgUserInterface
         private void MuteChecked(object sender, RoutedEventArgs e)
         {
             // When there is no robot, the null-conditional sends nothing.
-            KinematicsManager.Instance.Robot?.CYVIREL.MuteAudio(1);
+            KinematicsManager.Instance.Robot?.CYVIREL.MuteAudio(true);
         }
 
         private void MuteUnchecked(object sender, RoutedEventArgs e)
         {
-            KinematicsManager.Instance.Robot?.CYVIREL.MuteAudio(0);
+            KinematicsManager.Instance.Robot?.CYVIREL.MuteAudio(false);
         }
     }
 }

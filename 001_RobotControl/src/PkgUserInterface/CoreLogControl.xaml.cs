@@ -16,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using RobotControl.Hardware;
 using RobotControl.Kinematic;
-using RobotControl.PkgLogger;
 
 namespace RobotControl.PkgUserInterface
 {
@@ -108,7 +107,7 @@ namespace RobotControl.PkgUserInterface
 				return;
 			}
 
-			if (loggingEvent.Level == CoreProcessController.LogEntry.Severity.Debug)
+			if (loggingEvent.Level == CoreProcessController.LogEntry.Severity.DEBUG)
 			{
 				// do not add message if we do not wan's to display debug information
 				return;

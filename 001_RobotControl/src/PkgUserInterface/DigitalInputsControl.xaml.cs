@@ -282,6 +282,8 @@ namespace RobotControl.PkgUserInterface
       }
     }
 
+    private void UpdateConfiguration(bool isConnected) => UpdateConfiguration();
+
     /// <summary>
     /// Entry point for events and Loaded: runs the rebuild directly on the UI thread; from any
     /// other thread it queues the rebuild with BeginInvoke and returns before it has run.
@@ -579,6 +581,8 @@ namespace RobotControl.PkgUserInterface
         }
       }
     }
+
+    private void UpdateConfiguration(bool isConnected) => UpdateConfiguration();
 
     private void UpdateConfiguration()
     {

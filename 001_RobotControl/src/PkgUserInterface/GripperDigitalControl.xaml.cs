@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using RobotControl.Kinematic;
 using RobotControl.DataTypes;
 using RobotControl.Hardware;
+using RobotControl.Programs;
 
 namespace RobotControl.PkgUserInterface
 {
@@ -65,6 +66,9 @@ namespace RobotControl.PkgUserInterface
             this.CloseFullButton.IsEnabled = false;
             this.OpenFullButton.IsEnabled  = false;
         }
+
+
+        private void UpdateState(Kinematic.Tools.Tool source) => UpdateState();
 
 
         private void UpdateState()

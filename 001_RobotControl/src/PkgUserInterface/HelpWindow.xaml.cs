@@ -12,7 +12,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using Renci.SshNet;
-using SimpleMapi.NET;
 using log4net;
 
 namespace RobotControl.PkgUserInterface

@@ -161,7 +161,7 @@ namespace RobotControl.PkgUserInterface
         /// Connecting, disconnecting or switching simulation changes which groups apply and whether
         /// values are grey, so all config passes are rerun.
         /// </summary>
-        private void OnConnectionChanged()
+        private void OnConnectionChanged(bool isConnected)
         {
             // Simulation, Connection
             UpdateConfig();

@@ -79,6 +79,8 @@ namespace RobotControl.PkgUserInterface
         }
 
 
+        private void UpdateConfiguration(bool isConnected) => UpdateConfiguration();
+
         private void UpdateConfiguration()
         {
             if (!this.Dispatcher.CheckAccess())

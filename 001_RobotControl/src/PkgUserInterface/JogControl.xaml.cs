@@ -9,7 +9,6 @@ using RobotControl.DataTypes;
 using RobotControl.Kinematic;
 using RobotControl.Scene;
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -17,9 +16,6 @@ namespace RobotControl.PkgUserInterface
 {
     public partial class JogControl : UserControl
     {
-        [DllImport("user32.dll", EntryPoint = "SomeFunction")]
-        public static extern int SomeFunction();
-
         public JogControl()
         {
             InitializeComponent();

@@ -13,7 +13,6 @@ using RobotControl.DataTypes;
 using RobotControl.Hardware;
 using RobotControl.Kinematic;
 using RobotControl.PkgUserInterface.Message;
-using RobotControl.PkgUserInterface.Support;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -245,7 +244,7 @@ namespace RobotControl.PkgUserInterface
                 }
                 catch(Exception ex)
                 {
-                    MessageDialog.ShowError(App.LoadString("LicenseCouldNotLoadInfo", ex.Message), timeout:true);
+                    MessageDialog.ShowError(App.LoadString("LicenseCouldNotLoadInfo", ex.Message));
                     log.ErrorFormat("Could not load license info from robot control: {0}", ex.Message);
                     license = null;
                 }
@@ -408,22 +407,22 @@ namespace RobotControl.PkgUserInterface
                     {
                         if (LicenseManager.Instance.License.IsFeatureEnabled(LicenseManager.LicenseData.Feature.ValidNotExceeded))
                         {
-                            MessageDialog.ShowInfo( App.LoadString("LicenseInstallSuccess"), App.LoadString("LicenseInstallTitle"), timeout: true);
+                            MessageDialog.ShowInfo( App.LoadString("LicenseInstallSuccess"), App.LoadString("LicenseInstallTitle"));
                         }
                         else
                         {
-                            MessageDialog.ShowInfo(App.LoadString("LicenseInstallExceeded"), App.LoadString("LicenseInstallTitle"), timeout: true);
+                            MessageDialog.ShowInfo(App.LoadString("LicenseInstallExceeded"), App.LoadString("LicenseInstallTitle"));
                         }
                     }
                     else
                     {
-                        MessageDialog.ShowInfo(App.LoadString("LicenseInstallInvalid"), App.LoadString("LicenseInstallTitle"), timeout: true);
+                        MessageDialog.ShowInfo(App.LoadString("LicenseInstallInvalid"), App.LoadString("LicenseInstallTitle"));
                     }
                 }
                 catch(Exception ex)
                 {
                     log.ErrorFormat("Failed to install license for UI: {0}", ex.Message);
-                    MessageDialog.ShowError(App.LoadString("LicenseInstallFailure", ex.Message), App.LoadString("LicenseInstallTitle"),timeout:true);
+                    MessageDialog.ShowError(App.LoadString("LicenseInstallFailure", ex.Message), App.LoadString("LicenseInstallTitle"));
                 }
             }
         }
@@ -451,12 +450,12 @@ namespace RobotControl.PkgUserInterface
                         // remote fields on this page refresh the next time the control becomes
                         // visible.
                         lorviRel.rServices.SyncFilesystem();
-                        MessageDialog.ShowInfo(App.LoadString("LicenseUploadSuccess"), App.LoadString("LicenseInstallTitle"), timeout: true);
+                        MessageDialog.ShowInfo(App.LoadString("LicenseUploadSuccess"), App.LoadString("LicenseInstallTitle"));
                     }
                     else
                     {
                         log.ErrorFormat("Failed to install license to robot control");
-                        MessageDialog.ShowError(App.LoadString("LicenseUploadFailure"), App.LoadString("LicenseInstallTitle"), timeout: true);
+                        MessageDialog.ShowError(App.LoadString("LicenseUploadFailure"), App.LoadString("LicenseInstallTitle"));
                     }
                 }
             }

@@ -800,7 +800,7 @@ namespace RobotControl.PkgUserInterface
                         string projectLocalFile = targetDir + @"\" + projectName;
                         // The remote path is relative to the controller's data folder
                         // ("Projects/..."), unlike the SSH route, which builds full paths.
-                        Task<bool> projectDlTask = robot.CYVIREL.DownloadFileAsync("Projects/" + projectFile, projectLocalFile, TimeSpan.FromSeconds(10.0));
+                        Task<bool> projectDlTask = robot.CYVIREL.DownloadFileAsync("Projects/" + projectFile, projectLocalFile, TimeSpan.FromSeconds(10.0), false);
                         projectDlTask?.Wait();
                         if (projectDlTask.Result)
                         {
@@ -837,7 +837,7 @@ namespace RobotControl.PkgUserInterface
                         try
                         {
                             robot.CYVIREL.DownloadFileAsync("Robots/" + robotType + "/" + robotFileName, targetDir + "/" + robotFileName,
-                                TimeSpan.FromSeconds(2.0))?.Wait();
+                                TimeSpan.FromSeconds(2.0), false)?.Wait();
                         }
                         catch (Exception e)
                         {
@@ -848,7 +848,7 @@ namespace RobotControl.PkgUserInterface
                         try
                         {
                             robot.CYVIREL.DownloadFileAsync("Robots/" + robotType + "/CANopenParameter.xml", targetDir + "/CANopenParameter.xml",
-                                TimeSpan.FromSeconds(2.0))?.Wait();
+                                TimeSpan.FromSeconds(2.0), false)?.Wait();
                         }
                         catch (Exception e)
                         {
@@ -862,7 +862,7 @@ namespace RobotControl.PkgUserInterface
                         try
                         {
                             robot.CYVIREL.DownloadFileAsync("Tools/" + toolConfigFile, targetDir + "/" + toolConfigFile,
-                                TimeSpan.FromSeconds(2.0))?.Wait();
+                                TimeSpan.FromSeconds(2.0), false)?.Wait();
                         }
                         catch (Exception e)
                         {

@@ -18,16 +18,12 @@ using System.Windows.Input;
 using log4net;
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
-using RobotControl.Messages;
 using RobotControl.PkgUserInterface.Apps;
 using RobotControl.PkgUserInterface.Apps.Elements.Ribbon;
 using RobotControl.PkgUserInterface.Configuration;
-using RobotControl.PkgUserInterface.Core.Component;
-using RobotControl.PkgUserInterface.Core.Component.Notification;
 using RobotControl.PkgUserInterface.HoverArea;
 using RobotControl.PkgUserInterface.MainView.Ribbon;
 using RobotControl.PkgUserInterface.RobotStatusBar;
-using RobotControl.PkgUserInterface.ToolControl.RobotCommandControl;
 using RobotControl.PkgUserInterfaceNavigation;
 using RobotControl.Scene;
 
@@ -69,6 +65,10 @@ namespace RobotControl.PkgUserInterface
 			HoverArea_IsClosedChanged(m_HoverArea.IsClosed);
 
 			SetHoverAreaHorizontalAlignment(Blackboard.Instance.StartUpConfiguration.MoveAreaHorizontalAlignment);
+
+			// The start screen covers the main screen until the user connects or picks a
+			// simulation, as long as the start-up settings ask for it.
+			SetStartScreenOpen(Blackboard.Instance.StartUpConfiguration.ShowStartScreen);
 		}
 
 		public SceneControl RobotScene => ContentRobotScene;
@@ -344,6 +344,74 @@ namespace RobotControl.PkgUserInterface
 			}
 			// Checking this tab raises its Checked handler, which runs UpdateSelectedTab.
 			showMenu.IsChecked = true;
+		}
+
+		/// <summary>
+		/// Backstage views in the order of the backstage's tab buttons; the tab index of
+		/// SetBackstageOpen counts in this order (0 = connect, 1 = simulation).
+		/// </summary>
+		private static readonly MainView.Backstage.View[] BackstageTabViews =
+		{
+			MainView.Backstage.View.ConnectRemote,
+			MainView.Backstage.View.ProjectSelection,
+			MainView.Backstage.View.Configuration,
+			MainView.Backstage.View.AccessRemoteConfiguration,
+			MainView.Backstage.View.FirmwareParameterConfiguration,
+			MainView.Backstage.View.Referencing,
+			MainView.Backstage.View.ShutdownAndRestart,
+			MainView.Backstage.View.License,
+			MainView.Backstage.View.About
+		};
+
+		/// <summary>
+		/// Opens the backstage on the given tab (-1 keeps its current view) or closes it again;
+		/// closing does nothing while the backstage is not open. May be called from any thread.
+		/// </summary>
+		public void SetBackstageOpen(bool open, int tab = -1)
+		{
+			if (!Dispatcher.CheckAccess())
+			{
+				Dispatcher.BeginInvoke(new Action<bool, int>(SetBackstageOpen), open, tab);
+				return;
+			}
+
+			if (!open)
+			{
+				if (ButtonFile.IsChecked == true)
+				{
+					CloseBackstage();
+				}
+				return;
+			}
+			ShowBackstage(tab >= 0 && tab < BackstageTabViews.Length ? BackstageTabViews[tab] : MainView.Backstage.View.Any);
+		}
+
+		/// <summary>
+		/// Shows or hides the start screen that covers the whole main screen. May be called from
+		/// any thread.
+		/// </summary>
+		public void SetStartScreenOpen(bool open)
+		{
+			if (!Dispatcher.CheckAccess())
+			{
+				Dispatcher.BeginInvoke(new Action<bool>(SetStartScreenOpen), open);
+				return;
+			}
+			StartScreen.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
+		}
+
+		/// <summary>
+		/// The project configuration shown in the backstage.
+		/// </summary>
+		public ConfigurationControl ConfigProjectControl => ContentBackstage.ContentConfiguration;
+
+		/// <summary>
+		/// Selects the project configuration in the backstage without opening it; SetBackstageOpen
+		/// opens it.
+		/// </summary>
+		public void ShowProjecConfiguration()
+		{
+			ContentBackstage.ShowView(MainView.Backstage.View.Configuration);
 		}
 
 		private void Logo_Click(object sender, RoutedEventArgs e)

@@ -20,7 +20,6 @@ using log4net;
 
 using RobotControl.DataTypes;
 using RobotControl.Hardware;
-using RobotControl.PkgLogic;
 
 namespace RobotControl.PkgUserInterface
 {

@@ -181,7 +181,6 @@ namespace RobotControl.PkgUserInterface {
                     };
 
                     positionVarControl.ClickedOn += VariableSelected;
-                    positionVarControl.RegisterEventHandlers();
 
                     positionVarControl.Variable = variableName;
                     positionVarControl.Margin = new Thickness(0f, 2f, 0f, 2f);
@@ -246,7 +245,6 @@ namespace RobotControl.PkgUserInterface {
                         DoNotUpdate = true
                     };
 
-                    numberVarControl.RegisterEventHandlers();
                     numberVarControl.ClickedOn += VariableSelected;
 
                     numberVarControl.Variable = variableName;
@@ -280,7 +278,7 @@ namespace RobotControl.PkgUserInterface {
         }
 
         /// <summary>
-        /// Tears down one number control: its own handlers are unregistered and this panel's
+        /// Tears down one number control: this panel's
         /// ClickedOn and OnChange are unsubscribed before it leaves the dictionary and the panel,
         /// so a removed control can no longer change selection or the pending-change flag. Unknown
         /// names are a no-op.
@@ -289,7 +287,6 @@ namespace RobotControl.PkgUserInterface {
             // remove number variable
             if (m_NumberVariables.ContainsKey(variableName)) {
                 var variableControl = m_NumberVariables[variableName];
-                variableControl.UnregisterEventHandlers();
                 variableControl.ClickedOn -= VariableSelected;
                 variableControl.OnChange -= VariableChanged;
                 m_NumberVariables.Remove(variableName);
@@ -306,7 +303,6 @@ namespace RobotControl.PkgUserInterface {
             // remove position variable
             if (m_PositionVariables.ContainsKey(variableName)) {
                 var variableControl = m_PositionVariables[variableName];
-                variableControl.UnregisterEventHandlers();
                 variableControl.ClickedOn -= VariableSelected;
                 variableControl.OnChange -= VariableChanged;
                 m_PositionVariables.Remove(variableName);
@@ -329,7 +325,7 @@ namespace RobotControl.PkgUserInterface {
             if (robot != null) {
                 var posVars = robot.CYVIREL.ActivePositionVariables;
                 var numVars = robot.CYVIREL.ActiveNumberVariables;
-                r = posVars.Any(s => m_variableNameFilter.IsUserVar(s)) || numVars.Any(s => m_variableNameFilter.IsUserVar(s));
+                r = posVars.Any(s => VariableNameFilter.IsUserVar(s)) || numVars.Any(s => VariableNameFilter.IsUserVar(s));
             }
 
             // DataContext is the view model created in the XAML; its UserVarsDefined is bound to
@@ -368,18 +364,12 @@ namespace RobotControl.PkgUserInterface {
                 bAddPosVariable.Visibility = Visibility.Visible;
             }
 
-            // Panel and dictionary are cleared together, each control's own handlers unregistered,
-            // so the paired state starts empty.
+            // Panel and dictionary are cleared together, so the paired state starts empty; the
+            // removed controls drop their robot subscriptions when they unload.
             PositionVariableList.Children.Clear();
-            foreach (var variableControl in m_PositionVariables.Values) {
-                variableControl.UnregisterEventHandlers();
-            }
             m_PositionVariables.Clear();
 
             NumberVariableList.Children.Clear();
-            foreach (var variableControl in m_NumberVariables.Values) {
-                variableControl.UnregisterEventHandlers();
-            }
             m_NumberVariables.Clear();
 
             // Create controls for all position and number variables
@@ -400,7 +390,6 @@ namespace RobotControl.PkgUserInterface {
                         DoNotUpdate = true
                     };
 
-                    positionVarControl.RegisterEventHandlers();
                     positionVarControl.ClickedOn += VariableSelected;
 
                     positionVarControl.Variable = activePositionName;
@@ -422,7 +411,6 @@ namespace RobotControl.PkgUserInterface {
                         DoNotUpdate = true
                     };
 
-                    numberVarControl.RegisterEventHandlers();
 
                     numberVarControl.ClickedOn += VariableSelected; ;
 
@@ -581,8 +569,8 @@ namespace RobotControl.PkgUserInterface {
                 // is highlighted only when the filter says it is editable; a non-editable one
                 // stays as it was while SelectedVariable still holds its name. Every other control
                 // is unselected.
-                if (variableControl.VarName == programAndVariablesControlVM.SelectedVariable) {
-                    if (m_variableNameFilter.CheckEditable(varName)) {
+                if (variableControl.Variable == programAndVariablesControlVM.SelectedVariable) {
+                    if (VariableNameFilter.CheckEditable(varName)) {
                         variableControl.Select();
                     }
                 } else {
@@ -591,8 +579,8 @@ namespace RobotControl.PkgUserInterface {
             }
 
             foreach (var variableControl in m_PositionVariables.Values) {
-                if (variableControl.VarName == programAndVariablesControlVM.SelectedVariable) {
-                    if (m_variableNameFilter.CheckEditable(varName)) {
+                if (variableControl.Variable == programAndVariablesControlVM.SelectedVariable) {
+                    if (VariableNameFilter.CheckEditable(varName)) {
                         variableControl.Select();
                     }
                 } else {
@@ -725,7 +713,7 @@ namespace RobotControl.PkgUserInterface {
                     PositionVariableControl_ViewModel positionViewModel = ((PositionVariableControl_ViewModel)m_PositionVariables[viewModel.SelectedVariable].DataContext);
 
                     origName = string.IsNullOrEmpty(positionViewModel.OldName) ? positionViewModel.VariableName : positionViewModel.OldName;
-                    robot.CYVIREL.ChangePositionVariable(origName, positionViewModel.Position);
+                    robot.CYVIREL.ChangePositionVariable(origName, positionViewModel.VariableValues.GetValues());
                     newName = string.IsNullOrEmpty(positionViewModel.OldName) ? "" : positionViewModel.VariableName;
 
                     m_PositionVariables[viewModel.SelectedVariable].Unselect();

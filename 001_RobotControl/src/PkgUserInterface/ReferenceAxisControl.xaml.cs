@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
-using RobotControl.Hardware.LorviRel;
+using static RobotControl.Hardware.LorviRel;
 
 namespace RobotControl.PkgUserInterface
 {
@@ -43,7 +43,7 @@ namespace RobotControl.PkgUserInterface
 			UpdateVisibility();
 		}
 
-		private void OnConnectionChanged()
+		private void OnConnectionChanged(bool isConnected)
 		{
 			UpdateState(new ReferencingState());
 		}

@@ -9,8 +9,7 @@
  */
 using log4net;
 using Multimedia;
-using RobotControl.Hardware.LorviRel;
-using RobotControl.Hardware.ROS;
+using static RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
 using System;
 using System.Diagnostics;
@@ -98,7 +97,7 @@ namespace RobotControl.PkgUserInterface
             // These events come from the KinematicsManager singleton and can fire whichever page
             // is shown. All four handlers end in UpdateButtons, which dispatches to the UI thread
             // when needed.
-            KinematicsManager.Instance.ConnectionChanged += new RobotChangedHandler(OnConnectionChanged);
+            KinematicsManager.Instance.ConnectionChanged += new ConnectionChangeHandler(OnConnectionChanged);
             KinematicsManager.Instance.MotionEnabledChanged += new RobotChangedHandler(OnMotionEnabledChanged);
             KinematicsManager.Instance.ErrorMessageChanged += new RobotChangedHandler(OnErrorMessageChanged);
         }
@@ -153,7 +152,7 @@ namespace RobotControl.PkgUserInterface
         /// <summary>
         /// Listener method for the connection changed event.
         /// </summary>
-        private void OnConnectionChanged()
+        private void OnConnectionChanged(bool isConnected)
         {
             // Close the file menu
             MainWindow.Instance.MainCtrl.SetBackstageOpen(false, -1);
@@ -827,7 +826,7 @@ namespace RobotControl.PkgUserInterface
         {
             // The referencing tab is selected and the configuration view shown before the
             // backstage opens, so it opens already on the referencing tab.
-            MainWindow.Instance.MainCtrl.ConfigProjectControl.ShowReferencingTab();
+            MainWindow.Instance.MainCtrl.ConfigProjectControl.ShowSection(Configuration.ConfigurationControl.Section.Referencing);
             MainWindow.Instance.MainCtrl.ShowProjecConfiguration();
             MainWindow.Instance.MainCtrl.SetBackstageOpen(true, -1);
         }

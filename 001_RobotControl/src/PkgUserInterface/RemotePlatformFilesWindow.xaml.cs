@@ -123,7 +123,7 @@ namespace RobotControl.PkgUserInterface
 			{
 				try
 				{
-					string[] plfis = await robot.CYVIREL.ListFilesAsync(directory, TimeSpan.FromSeconds(5));
+					IReadOnlyList<string> plfis = await robot.CYVIREL.ListFilesAsync(directory, TimeSpan.FromSeconds(5));
 					foreach (string plfi in plfis)
 					{
 						platformFiles.Add(plfi);
@@ -435,7 +435,7 @@ namespace RobotControl.PkgUserInterface
 					{
 						Directory.CreateDirectory(directory);
 					}
-					robot.CYVIREL.DownloadFileAsync(file, filename, TimeSpan.FromSeconds(2), overwrite: false, retries: 1).Wait();
+					robot.CYVIREL.DownloadFileAsync(file, filename, TimeSpan.FromSeconds(2), warnIfExists: true).Wait();
 				}
 			}
 		}

@@ -325,7 +325,7 @@ namespace RobotControl.PkgUserInterface
 			if (MessageDialog.ShowQuestion(
 					text,
 					App.LoadString("RemoteProgramsMessageBoxTitle"),
-					allowCancel: true,
+					isModal: true,
 					MessageDialog.Buttons.YesNo
 				).Result == MessageDialog.ButtonResult.Yes)
 			{
@@ -374,7 +374,7 @@ namespace RobotControl.PkgUserInterface
 				download = (MessageDialog.ShowQuestion(
 					App.LoadString("RemoteProgramsDownload", selection.Count),
 					App.LoadString("RemoteProgramsMessageBoxTitle"),
-					allowCancel: true,
+					isModal: true,
 					MessageDialog.Buttons.YesNo
 				).Result == MessageDialog.ButtonResult.Yes);
 			}

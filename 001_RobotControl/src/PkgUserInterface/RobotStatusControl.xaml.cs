@@ -98,7 +98,7 @@ namespace RobotControl.PkgUserInterface
             UpdateRobot();
         }
 
-        private void Instance_ConnectionChanged()
+        private void Instance_ConnectionChanged(bool isConnected)
         {
             UpdateHardwareStatus();
             UpdateSupplyVoltage();
@@ -420,12 +420,12 @@ namespace RobotControl.PkgUserInterface
             RefreshTimer.Stop();
         }
 
-        private void Instance_KinematicStatusChanged()
+        private void Instance_KinematicStatusChanged(Kinematic.KinematicState state)
         {
             UpdateKinematicState();
         }
 
-        private void Instance_VirtualBoxStatusChanged()
+        private void Instance_VirtualBoxStatusChanged(Kinematic.KinematicState state)
         {
             UpdateVirtualBoxState();
         }

@@ -1,7 +1,6 @@
 using log4net;
-using RobotControl.CoreDataTypes;
 using RobotControl.DataTypes;
-using RobotControl.Hardware.CoreProcessController;
+using static RobotControl.Hardware.CoreProcessController;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -70,7 +70,7 @@ namespace RobotControl.PkgUserInterface
 			RobotMaster robot = KinematicsManager.Instance.Robot;
 			if (robot?.IsConnected == true)
 			{
-				OperationStats operationStats = robot?.CYVIREL.OperationStats;
+				LorviRel.OperationStatistics operationStats = robot?.CYVIREL.OperationStats;
 				if (operationStats != null)
 				{
 					tTotalProgramStarts.Text = PositiveOrNA(operationStats.ProgramStartsTotal);
@@ -119,7 +119,7 @@ namespace RobotControl.PkgUserInterface
 			RobotMaster robot = KinematicsManager.Instance.Robot;
 			if (robot?.IsConnected == true)
 			{
-				OperationStats operationStats = robot?.CYVIREL.OperationStats;
+				LorviRel.OperationStatistics operationStats = robot?.CYVIREL.OperationStats;
 				if (operationStats != null)
 				{
 					tUptimeComplete.Text = UnitsProvider.Instance.DurationFormatterShort(operationStats.UpTimeComplete, UnitsProvider.TimePrecision.Minutes);

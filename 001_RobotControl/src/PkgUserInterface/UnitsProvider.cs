@@ -11,7 +11,7 @@ using System;
 using System.Linq;
 
 using RobotControl.Kinematic;
-using RobotControl.Kinematic.KinematicInfo;
+using static RobotControl.Kinematic.KinematicInfo;
 
 namespace RobotControl.PkgUserInterface
 {

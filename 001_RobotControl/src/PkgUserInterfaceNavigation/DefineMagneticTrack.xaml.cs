@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using RobotControl.DataTypes;
 using RobotControl.PkgUserInterfaceNavigation.Mission;
+using Line = System.Windows.Shapes.Line;
 
 namespace RobotControl.PkgUserInterfaceNavigation
 {

@@ -27,6 +27,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using DrawingPoint = System.Drawing.Point;
+using Line = System.Windows.Shapes.Line;
 using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using ToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
 
@@ -69,9 +70,8 @@ namespace RobotControl.PkgUserInterfaceNavigation
         double mapCenterX;
         double mapCenterY;
         /// <summary>
-        /// Size in metres of the area that DrawBackground covers with the grid. InitializeTransform
-        /// sets these only when the canvas is relatively wider than the map extent; otherwise they
-        /// keep their earlier values, which are zero after Init.
+        /// Size in metres of the area that DrawBackground covers with the grid: the visible area of
+        /// the canvas, set by InitializeTransform (zero after Init).
         /// </summary>
         double backgroundWidth;
         double backgroundHeight;
@@ -459,7 +459,7 @@ namespace RobotControl.PkgUserInterfaceNavigation
                 }
 
                 // draw current mission
-                if ( robot.CYVIREL.MissionRunState == RunState.Stopped )
+                if ( robot.CYVIREL.MissionRunState == RunState.NotRunning )
                 {
                     // While stopped, the seed follows the robot every tick, so the drawn mission
                     // starts at the robot. The paused branch below shifts the seed by drift
@@ -531,13 +531,18 @@ namespace RobotControl.PkgUserInterfaceNavigation
             double wScale = (m_Canvas.ActualWidth / m_Canvas.ActualHeight);
             double mapRatio = (mapWidth / mapHeight);
 
-            // When the canvas is relatively wider than the map extent, the grid area widens to
-            // fill it. A 1400 by 700 canvas with a 10 by 7 view gives wScale 2 against a ratio of
-            // about 1.43, so the background becomes 14 by 7 metres.
+            // The grid area is the visible area. A 1400 by 700 canvas with a 10 by 7 view gives
+            // wScale 2 against a ratio of about 1.43, so the background becomes 14 by 7 metres; a
+            // 1000 by 1000 canvas gives 10 by 10 metres.
             if (wScale > mapRatio)
             {
                 backgroundHeight = mapHeight;
                 backgroundWidth = mapHeight * wScale;
+            }
+            else
+            {
+                backgroundWidth = mapWidth;
+                backgroundHeight = mapWidth / wScale;
             }
 
             // Transformation to Expand with factor zoomCanvasWidth
@@ -565,8 +570,6 @@ namespace RobotControl.PkgUserInterfaceNavigation
                 Rectangle background = new Rectangle();
                 background.Width = backgroundWidth;
                 background.Height = backgroundHeight;
-                background.Width = 100;
-                background.Height = 100;
                 background.Fill = new SolidColorBrush( (Color)Application.Current.FindResource( "Branding_HighlightColor" ) );
                 background.Opacity = 0.4;
                 Canvas.SetLeft(background, -mapCenterX - backgroundWidth / 2);
@@ -978,7 +981,7 @@ namespace RobotControl.PkgUserInterfaceNavigation
                 // While stopped, a selected mission tab overrides the robot's mission. If the
                 // selected tab is not a mission and nothing has been chosen yet, the first mission
                 // tab in the editor is used.
-                if ( robot.CYVIREL.MissionRunState == RunState.Stopped )
+                if ( robot.CYVIREL.MissionRunState == RunState.NotRunning )
                 {
                     ProgramTabItem tab = ProgramEditorSingleton.Instance.ProgramEditor.MyTabControl.SelectedItem as ProgramTabItem;
                     if ( tab != null && tab.IsMissionTab )

@@ -30,6 +30,11 @@ public partial class CommandCtrlHolder
 
     private string? MyValueBeforeEdit;
 
+    /// <summary>
+    /// Set while TouchUpCommand runs: the edits the control reports meanwhile are recorded as one.
+    /// </summary>
+    private bool MyIsTouchingUpFlag;
+
     public static readonly RoutedUICommand ToggleExpansion = new RoutedUICommand("ToggleExpansion", "ToggleExpansion", typeof(CommandCtrlHolder));
     public static readonly RoutedUICommand ToggleSelection = new RoutedUICommand("ToggleSelection", "ToggleSelection", typeof(CommandCtrlHolder));
 
@@ -174,13 +179,13 @@ public partial class CommandCtrlHolder
                    ((MyContent.GenericCommand is not FakeCommandElse) && (MyContent.GenericCommand is not FakeCommandEndIf) &&
                     (MyContent.GenericCommand is not FakeCommandEndLoop) && (MyContent.GenericCommand is not FakeCommandStart) &&
                     (MyContent.GenericCommand is not FakeCommandMatrixEnd) && (MyContent.GenericCommand is not FakeCommandDefaultCase) &&
-                    (MyContent.GenericCommand is not FakeCommandEndSwitchCase));
+                    (MyContent.GenericCommand is not FakeCommandEndSwitchCase) && (MyContent.GenericCommand is not FakeCommandCase));
         }
     }
 
     private void MyContent_EndEdit()
     {
-        if ((MyContent != null) && (MyContent.GenericCommand != null))
+        if ((MyContent != null) && (MyContent.GenericCommand != null) && !MyIsTouchingUpFlag)
         {
             using (var writer = new StringWriter())
             {
@@ -196,7 +201,7 @@ public partial class CommandCtrlHolder
 
     private void MyContent_BeginEdit()
     {
-        if ((MyContent != null) && (MyContent.GenericCommand != null))
+        if ((MyContent != null) && (MyContent.GenericCommand != null) && !MyIsTouchingUpFlag)
         {
             using (var writer = new StringWriter())
             {
@@ -245,6 +250,25 @@ public partial class CommandCtrlHolder
                     MyContent.GenericCommand.cmdNr = (int)Number;
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// Touches up the contained command (CommandCtrl.TouchUpCommand) and reports the whole change
+    /// as one value change, also when the control changes the command before it signals an edit.
+    /// </summary>
+    public void TouchUpCommand()
+    {
+        MyContent_BeginEdit();
+        MyIsTouchingUpFlag = true;
+        try
+        {
+            ContainedCtrl.TouchUpCommand();
+        }
+        finally
+        {
+            MyIsTouchingUpFlag = false;
+            MyContent_EndEdit();
         }
     }
 
@@ -724,7 +748,7 @@ public partial class CommandCtrlHolder
 
     private void Menu_TouchUp_Click(object sender, RoutedEventArgs e)
     {
-        ContainedCtrl.TouchUpCommand();
+        TouchUpCommand();
     }
 
     private void Menu_Copy_Click(object sender, RoutedEventArgs e)

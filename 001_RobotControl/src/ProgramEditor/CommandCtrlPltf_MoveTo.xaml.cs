@@ -21,11 +21,8 @@ using Xceed.Wpf.Toolkit;
 
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
-using RobotControl.Maps;
 using RobotControl.PkgUserInterfaceNavigation;
 using RobotControl.Programs;
-using RobotControl.Settings;
-using RobotControl.Utilities;
 using Line = System.Windows.Shapes.Line;
 using Brushes = System.Windows.Media.Brushes;
 using System.Windows.Media;
@@ -377,7 +374,7 @@ namespace RobotControl.ProgramEditor
                         canvas.Children.Add(line);
                         // The waypoint becomes the start of the next segment.
                         currentPose = new Pose(Command.IntermediatePoses[i]);
-                        MapGraphics.DrawCircle(canvas, currentPose, (i < Command.ActiveSubgoal ? System.Windows.Media.Brushes.Gray : color), radiusPos * 0.7f, radiusHead * 1.1f);
+                        MapGraphics.DrawCircle(canvas, currentPose, (i < Command.ActiveSubgoal ? System.Windows.Media.Brushes.Gray : color), radiusPos * 0.7f, radiusHead * 1.1f, false);
                     }
                 } else if ((pose.Position - MyCommand.TargetPose.Position).Magnitude() >= 0.1) {
                     // Without waypoints to show, a dashed line joins start and target, but only

@@ -12,7 +12,6 @@ using System.Windows.Shapes;
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
 using RobotControl.Programs;
-using Line = RobotControl.Maps.Line;
 using Brushes = System.Windows.Media.Brushes;
 
 namespace RobotControl.ProgramEditor

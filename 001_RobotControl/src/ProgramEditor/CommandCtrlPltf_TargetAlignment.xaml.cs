@@ -9,12 +9,8 @@
 using RobotControl.Apps;
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
-using RobotControl.PkgPowerManagement;
-using RobotControl.PkgSafety;
-using RobotControl.PkgSickScanner;
 using RobotControl.Programs;
 using RobotControl.Sensors;
-using RobotControl.Utilities;
 using System;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;

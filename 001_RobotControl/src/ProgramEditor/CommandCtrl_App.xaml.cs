@@ -18,8 +18,6 @@ using RobotControl.Apps;
 using RobotControl.Kinematic;
 using RobotControl.PkgProgramEditor.AppCommand;
 using RobotControl.Programs;
-using RobotControl.Utilities;
-using RobotSimulator.Utilities;
 
 namespace RobotControl.ProgramEditor
 {

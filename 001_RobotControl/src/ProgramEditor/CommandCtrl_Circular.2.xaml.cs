@@ -364,10 +364,10 @@ namespace RobotControl.ProgramEditor
             // Ignored while another update is running, and when no robot is present.
             if (Command != null && !IsUpdating && robot != null)
             {
+                SignalBeginEdit();
                 // Stops TbPosition_ValueChanged from firing on the box writes below; Command is
                 // already written field by field.
                 IsUpdating = true;
-                SignalBeginEdit();
                 DataTypes.RobotState rs = robot.RobotState;
                 DataTypes.Matrix44 mat = rs.mat;
                 IReadOnlyDictionary<string, DataTypes.UserFrame> userFrames = robot.CYVIREL.GetUserFrames();
@@ -404,9 +404,9 @@ namespace RobotControl.ProgramEditor
                 // Updates the frame box to match; CopyDestinationToCommand will then find no
                 // difference.
                 MyFrame.Text = Command.frameOfReference;
+                IsUpdating = false;
                 SignalCaptionChanged();
                 SignalEndEdit();
-                IsUpdating = false;
             }
         }
 
@@ -419,8 +419,8 @@ namespace RobotControl.ProgramEditor
             RobotMaster robot = KinematicsManager.Instance.Robot;
             if (Command != null && !IsUpdating && robot != null)
             {
-                IsUpdating = true;
                 SignalBeginEdit();
+                IsUpdating = true;
                 DataTypes.RobotState rs = robot.RobotState;
                 DataTypes.Matrix44 mat = rs.mat;
                 IReadOnlyDictionary<string, DataTypes.UserFrame> userFrames = robot.CYVIREL.GetUserFrames();
@@ -462,9 +462,9 @@ namespace RobotControl.ProgramEditor
                     Command.frameOfReference = LorviRel.BaseFrame;
                 }
                 MyFrame.Text = Command.frameOfReference;
+                IsUpdating = false;
                 SignalCaptionChanged();
                 SignalEndEdit();
-                IsUpdating = false;
             }
         }
 
@@ -477,8 +477,8 @@ namespace RobotControl.ProgramEditor
             RobotMaster robot = KinematicsManager.Instance.Robot;
             if (Command != null && !IsUpdating && robot != null)
             {
-                IsUpdating = true;
                 SignalBeginEdit();
+                IsUpdating = true;
                 DataTypes.RobotState rs = robot.RobotState;
                 DataTypes.Matrix44 mat = rs.mat;
                 IReadOnlyDictionary<string, DataTypes.UserFrame> userFrames = robot.CYVIREL.GetUserFrames();
@@ -513,9 +513,9 @@ namespace RobotControl.ProgramEditor
                 tbE1.Value = Command.ExtTarget[0];
                 tbE2.Value = Command.ExtTarget[1];
                 tbE3.Value = Command.ExtTarget[2];
+                IsUpdating = false;
                 SignalCaptionChanged();
                 SignalEndEdit();
-                IsUpdating = false;
             }
         }
 

@@ -17,7 +17,6 @@ using log4net;
 
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
-using RobotControl.Kinematic.Solver;
 using RobotControl.PkgUserInterface;
 using RobotControl.Programs;
 

@@ -14,7 +14,6 @@ using System.ComponentModel;
 using System.Windows.Controls;
 using RobotControl.Programs;
 using RobotControl.Kinematic;
-using static RobotControl.Functions;
 using System.ComponentModel.Design;
 using System.Windows;
 using System.Linq.Expressions;
@@ -22,7 +21,6 @@ using RobotControl.DataTypes;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
 using log4net.Plugin;
-using RobotControl.Controllers;
 using Renci.SshNet.Common;
 
 namespace RobotControl.ProgramEditor

@@ -9,7 +9,6 @@
  * the panel shows defaults and stays disabled.
  */
 using log4net;
-using LogUtilities;
 using Microsoft.Win32;
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;

@@ -10,11 +10,8 @@
  */
 using log4net;
 using RobotControl.DataTypes;
-using RobotControl.Hardware.LorviRel;
-using RobotControl.Hardware.JMCClient;
-using RobotControl.Hardware.NetClient;
+using static RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
-using RobotControl.PkgSettings;
 using RobotControl.PkgUserInterface;
 using RobotControl.PkgUserInterface.Message;
 using RobotControl.Programs;
@@ -1069,8 +1066,11 @@ namespace RobotControl.ProgramEditor
     {
       if (MyCommand != null)
       {
+        SignalBeginEdit();
         // An indeterminate (null) check state is stored as not persistent.
         MyCommand.isPersistent = MyPersistenceCheckbox.IsChecked.GetValueOrDefault();
+        SignalCaptionChanged();
+        SignalEndEdit();
       }
     }
     #endregion

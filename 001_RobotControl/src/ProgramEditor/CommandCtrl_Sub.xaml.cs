@@ -6,26 +6,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using log4net.Plugin;
-using RobotControl.Controllers;
 using RobotControl.DataTypes;
 using RobotControl.Programs;
-using RobotControl.Forms;
-using RobotControl.Images;
-using RobotControl.Tools;
 using RobotControl.Kinematic;
-using RobotControl.PackageControl;
-using RobotControl.Devices;
-using RobotControl.Plugins;
 using System.ComponentModel.Design;
-using RobotControl.Geo2d;
-using static RobotControl.Functions;
 using System.Windows.Media.Media3D;
-using RobotControl.Charting;
-using Forms.Tools;
 using System.CodeDom;
 using System.Linq.Expressions;
-using RobotControl.Serial;
-using RobotControlTypes;
 using System.Security.RightsManagement;
 
 namespace RobotControl.ProgramEditor

@@ -137,6 +137,7 @@ namespace RobotControl.ProgramEditor
         {
             if(MyCommand != null)
             {
+                SignalBeginEdit();
                 // An empty or zero-or-negative count is forced to 1. That assignment raises
                 // ValueChanged again, which re-enters this handler with the value 1.
                 if (!MyNumberOfCases.Value.HasValue || MyNumberOfCases.Value < 1)
@@ -166,7 +167,6 @@ namespace RobotControl.ProgramEditor
                     // equal and nothing is added.
                     MyCommand.SetNumberOfCaseElements(MyCommand.NumberOfCases);
                 }
-                SignalBeginEdit();
                 SignalCaptionChanged();
                 SignalEndEdit();
             }
@@ -186,14 +186,13 @@ namespace RobotControl.ProgramEditor
         /// <summary>
         /// Reflects a case count changed on the command side into the spinner. That assignment
         /// raises MyCaseNumberChanged, which finds the counts equal, so it adds no case but still
-        /// calls SetNumberOfCaseElements.
+        /// calls SetNumberOfCaseElements. It records no edit of its own, so the snapshot taken by
+        /// the edit that changed the count stays in place.
         /// </summary>
         private void changeNumberOfCasesHandler(object sender, MyCaseNumberChanged e)
         {
-                SignalBeginEdit();
                 MyNumberOfCases.Value = MyCommand.NumberOfCases;
                 SignalCaptionChanged();
-                SignalEndEdit();
         }
 
         #region MyCaseVariable

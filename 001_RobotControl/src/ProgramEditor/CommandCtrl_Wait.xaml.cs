@@ -10,8 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using RobotControl.Programs;
-using RobotControl.Tools;
-using static RobotControl.Functions;
 using RobotControl.Kinematic;
 using RobotControl.DataTypes;
 using System.Runtime.CompilerServices;

@@ -412,12 +412,12 @@ namespace RobotControl.ProgramEditor
                 using (FileStream stream = File.OpenRead(fileName))
                 {
                     // LoadFromStream shows its own dialogs and returns false on cancel or error;
-                    // FileName below is still set in that case, since only an exception escaping
-                    // here skips it.
+                    // only a completed load takes the new file name.
                     retVal = LoadFromStream(stream, fileName, ref programLoadContext);
                     stream.Close();
                 }
-                FileName = fileName;
+                if (retVal)
+                    FileName = fileName;
             }
             catch (Exception e)
             {

@@ -9,7 +9,6 @@
  */
 using log4net;
 using RobotControl.DataTypes;
-using RobotControl.UICommand;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -288,13 +287,12 @@ namespace RobotControl.ProgramEditor
                 if (ProgramControl.SaveToFile(fileName))
                 {
                     RequestToolStripUpdate?.Invoke(App.LoadString("ProgramTabSaved", fileName));
+                    ProgramControl.IsModified = false;
                 }
                 else
                 {
                     RequestToolStripUpdate?.Invoke(App.LoadString("ProgramTabErrorSaving", fileName));
                 }
-
-                ProgramControl.IsModified = false;
 
                 UpdateFileName();
             }

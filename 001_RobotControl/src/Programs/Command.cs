@@ -72,7 +72,7 @@ namespace RobotControl.Programs {
                 case "PointSequence":
                     return new CommandPointSequence(reader, false);
                 case "Wait":
-                    return new CommandWait(reader, false);
+                    return reader.GetAttribute("Platform") != null ? new CommandPltfWait(reader, false) : new CommandWait(reader, false);
                 case "Comment":
                     return new CommandComment(reader, false);
                 case "Camera":
@@ -127,6 +127,8 @@ namespace RobotControl.Programs {
                     return new CommandPltfTargetAlignment(reader, false);
                 case "Lateral":
                     return new CommandPltfLateral(reader, false);
+                case "ConfigureMapping":
+                    return new CommandPltfConfigureMapping(reader, false);
                 default:
                     throw new NotImplementedException(reader.Name);
             }

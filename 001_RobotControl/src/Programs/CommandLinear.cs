@@ -15,7 +15,6 @@ using System.Collections.Generic;
 using RobotControl.Kinematic;
 using RobotControl.DataTypes;
 using RobotControl.Hardware;
-using RobotControl.GParser;
 
 
 namespace RobotControl.Programs

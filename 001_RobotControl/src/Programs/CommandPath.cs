@@ -177,9 +177,7 @@ namespace RobotControl.Programs
                     OffsetBetaString = reader.GetAttribute("OffsetBeta");
                     OffsetGammaString = reader.GetAttribute("OffsetGamma");
                 }
-                // Smoothing is parsed as an integer, so a value with a decimal point such as "1.5"
-                // makes the parse throw and the whole read fail.
-                Smoothing = int.Parse(reader.GetAttribute("Smoothing"), CultureInfo.InvariantCulture);
+                Smoothing = double.Parse(reader.GetAttribute("Smoothing"), CultureInfo.InvariantCulture);
                 Scaling = double.Parse(reader.GetAttribute("Scaling"), CultureInfo.InvariantCulture);
 
                 DeltaZ = double.Parse(reader.GetAttribute("DeltaZ"), CultureInfo.InvariantCulture);

@@ -1,9 +1,8 @@
 /*
  * Holds a mapping-configuration program step: a map file name, an initial pose offset and a freeze
  * flag, all exposed as properties for editing. Serialization writes all three to a
- * ConfigureMapping XML element with invariant-culture numbers. Reading takes only the command
- * number and the description from the element, so the other fields keep whatever values the object
- * already had. Display goes through ToString and the base Draw.
+ * ConfigureMapping XML element with invariant-culture numbers, and ReadXML reads them back.
+ * Display goes through ToString and the base Draw.
  */
 using RobotControl.DataTypes;
 using System;
@@ -67,19 +66,27 @@ namespace RobotControl.Programs
         }
         public CommandPltfConfigureMapping(XmlTextReader reader, bool silent)
         {
+            ReadXML(reader, silent);
         }
 
         #region XML Write Section
         public override void ReadXML(XmlTextReader reader, bool silent)
         {
-            // valid is cleared first, and nothing in this method sets it again.
             valid = false;
             try
             {
-                // A missing Nr attribute makes int.Parse throw; the catch turns any failure into a
+                // A missing or bad attribute makes Parse throw; the catch turns any failure into a
                 // logged error and a new Exception that names the command.
                 cmdNr = int.Parse(reader.GetAttribute("Nr"), CultureInfo.InvariantCulture);
+                m_Filename = reader.GetAttribute("Filename") ?? "";
+                Pose initialPoseOffset = new Pose();
+                initialPoseOffset.x = double.Parse(reader.GetAttribute("InitX"), CultureInfo.InvariantCulture);
+                initialPoseOffset.y = double.Parse(reader.GetAttribute("InitY"), CultureInfo.InvariantCulture);
+                initialPoseOffset.HeadingDeg = double.Parse(reader.GetAttribute("InitHeading"), CultureInfo.InvariantCulture);
+                m_initialPoseOffset = initialPoseOffset;
+                m_bFreeze = bool.Parse(reader.GetAttribute("FreezeMapping"));
                 Description = reader.GetAttribute("Descr");
+                valid = true;
             }
             catch
             {

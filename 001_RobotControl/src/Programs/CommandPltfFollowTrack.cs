@@ -80,6 +80,7 @@ namespace RobotControl.Programs
 
 
                 Description = reader.GetAttribute("Descr");
+                valid = true;
 
             }
             catch(Exception ex)

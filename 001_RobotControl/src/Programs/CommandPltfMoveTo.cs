@@ -112,6 +112,7 @@ namespace RobotControl.Programs
 
                 // Descr is optional; a missing one is turned into an empty string below.
                 Description = reader.GetAttribute("Descr");
+                valid = true;
             }
             catch
             {

@@ -243,6 +243,7 @@ namespace RobotControl.Programs
                     m_MarkerPoseKnown = true;
                 }
                 Description = reader.GetAttribute("Descr");
+                valid = true;
             }
             catch
             {

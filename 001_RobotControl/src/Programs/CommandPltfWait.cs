@@ -1,8 +1,9 @@
 /*
  * Represents a timed pause of the platform for a number of seconds. ReadXML takes the number,
  * seconds and description from a Wait element and marks the command valid. WriteToXml writes them
- * back with the constant type Time. Every constructor sets the platform command type, and the
- * reader constructor parses the element immediately.
+ * back with the constant type Time and the attribute Platform, by which Command.FromXML tells it
+ * apart from a logic wait. Every constructor sets the platform command type, and the reader
+ * constructor parses the element immediately.
  */
 using System;
 using System.Collections.Generic;
@@ -95,6 +96,7 @@ namespace RobotControl.Programs
                 writer.WriteStartElement("Wait");
                 writer.WriteAttributeString("Nr", cmdNr.ToString(CultureInfo.InvariantCulture));
                 writer.WriteAttributeString("Type", "Time");
+                writer.WriteAttributeString("Platform", "true");
                 // Seconds uses the default float format rather than two decimals, so 1.5 is
                 // written as "1.5".
                 writer.WriteAttributeString("Seconds", mTime.ToString(CultureInfo.InvariantCulture));

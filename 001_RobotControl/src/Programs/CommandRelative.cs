@@ -258,7 +258,7 @@ namespace RobotControl.Programs
                     // With no robot loaded the cap is infinite; otherwise e.g. vel 500 against a
                     // maximum of 250 gives 250. The maximum is cast to float, so it is compared at
                     // float precision.
-                    double maxCartVel = KinematicsManager.Instance.Robot?.KinematicInfo.VelocityMaxCart ?? double.PositiveInfinity;
+                    double maxCartVel = KinematicsManager.Instance.Robot?.KinematicInfo?.VelocityMaxCart ?? double.PositiveInfinity;
                     velMms = Math.Min(velMms, (float)maxCartVel);
                     
                     Description = reader.GetAttribute("Descr");

@@ -98,6 +98,7 @@ namespace RobotControl.Programs
                 // bool.Parse ignores case, so both the "True" written by bool.ToString and a
                 // hand-written "true" are accepted.
                 m_IsAsync = bool.Parse(reader.GetAttribute("IsAsync") ?? "false");
+                valid = true;
             }
             catch
             {

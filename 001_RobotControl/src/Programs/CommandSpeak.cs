@@ -132,6 +132,7 @@ namespace RobotControl.Programs
                 // kept as it is and written back unchanged.
                 m_WaveForm = (WaveForm)UInt32.Parse(reader.GetAttribute("WaveForm") ?? "1", CultureInfo.InvariantCulture);
                 m_IsAsync = bool.Parse(reader.GetAttribute("IsAsync") ?? "false");
+                valid = true;
             }
             catch
             {

@@ -31,10 +31,10 @@ namespace RobotControl.Programs
         
         public string varName = "testVar";
         /// <summary>
-        /// ReadXML stores the type lowercased, and WriteToXml and GetStringInitialValue only
-        /// recognise "position" and "number"; with this default "Pos" WriteToXml returns false.
+        /// "position" or "number"; ReadXML stores the type lowercased, and WriteToXml and
+        /// GetStringInitialValue recognise only these two.
         /// </summary>
-        public string varType = "Pos";
+        public string varType = "position";
         public bool isPersistent;
         /// <summary>
         /// When true, the pose and joint values are neither read nor written, and the value is

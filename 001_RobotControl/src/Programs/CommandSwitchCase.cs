@@ -92,11 +92,8 @@ namespace RobotControl.Programs
                 cmdNr = int.Parse(reader.GetAttribute("Nr"), CultureInfo.InvariantCulture);
 
                 mySwitchCaseVariable = reader.GetAttribute("Variable");
-                // The range limits are parsed as integers even though the fields are doubles.
-                // WriteToXml writes whole numbers such as 2.0 as "2", which reads back, but a
-                // stored "2.5" fails here and raises the exception below.
-                ValueMin = int.Parse(reader.GetAttribute("ValueMin"), CultureInfo.InvariantCulture);
-                ValueMax = int.Parse(reader.GetAttribute("ValueMax"), CultureInfo.InvariantCulture);
+                ValueMin = double.Parse(reader.GetAttribute("ValueMin"), CultureInfo.InvariantCulture);
+                ValueMax = double.Parse(reader.GetAttribute("ValueMax"), CultureInfo.InvariantCulture);
                 Description = reader.GetAttribute("Descr");
                 // NumberOfCases is required; a missing attribute throws like the others and aborts
                 // the read.

@@ -1,4 +1,3 @@
-using RobotControl.Commands;
 using RobotControl.Kinematic;
 using System;
 using System.Globalization;

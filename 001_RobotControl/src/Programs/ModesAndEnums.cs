@@ -15,6 +15,16 @@ namespace RobotControl.Programs
 
 
 
+    /// <summary>
+    /// What a point sequence waits for at each point; the values are the editor's combo box indices.
+    /// </summary>
+    public enum commandWaitTypes : int
+    {
+        cmdTypeWaitInputSig = 0,
+        cmdTypeWaitGsigSig = 1,
+        cmdTypeWaitTime = 2
+    }
+
     public enum ReplayMode
     {
         Single,

@@ -1,6 +1,5 @@
 using RobotControl.DataTypes;
 using System;
-using RobotControl.Common;
 
 namespace RobotControl.Scene
 {

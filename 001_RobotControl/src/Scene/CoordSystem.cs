@@ -1,8 +1,8 @@
 /*
  * Draws a pickable 3D coordinate-frame handle and turns mouse drags into distances along the
  * picked axis. SetPosition stores a pose and places three oriented boxes and six collision meshes
- * there. UpdateGraphics draws the handle at that pose with OpenTK's fixed-function OpenGL calls:
- * ring or arrow meshes, or coloured quad boxes in simple mode. TestForSelection casts a mouse
+ * there. UpdateGraphics draws the handle at that pose: ring or arrow meshes through the scene's
+ * shaders, or coloured quad boxes with fixed-function calls in simple mode. TestForSelection casts a mouse
  * segment against the boxes or meshes, returns the hit axis (0 for none) and stores a drag line
  * for it. Move then compares two successive mouse rays against that line. The needed order is
  * LoadCAD (run by the constructors), then SetPosition, then TestForSelection, then Move for each
@@ -17,6 +17,7 @@ using RobotControl.DataTypes;
 using RobotControl.Visualization;
 
 using CollisionDetection;
+using Line = RobotControl.DataTypes.Line;
 
 
 namespace RobotControl.Scene
@@ -145,7 +146,7 @@ namespace RobotControl.Scene
         {
             // Meshes are read from the Cell subfolder of the shared data directory; the trailing
             // backslash lets file names be appended directly.
-            string visDir = System.IO.Path.Combine(Blackboard.Instance.DataDirectory, "Cell") + "\\";
+            string visDir = System.IO.Path.Combine(PathSingleton.Instance.DataDirectory, "Cell") + "\\";
 
             try
             {
@@ -337,20 +338,25 @@ namespace RobotControl.Scene
 
             if (!flagSimple)
             {
-                // Both arguments of Draw get the same zero-filled array.
-                float[] dummy = new float[3];
+                // The meshes are drawn through the scene's transformation buffer at the pose the
+                // matrix stack has here: moved to (x, z, y), then turned about Y, -Z and X.
+                OpenTK.Matrix4 pose = OpenTK.Matrix4.CreateRotationX(OpenTK.MathHelper.DegreesToRadians((float)o.z))
+                    * OpenTK.Matrix4.CreateRotationZ(OpenTK.MathHelper.DegreesToRadians(-(float)o.y))
+                    * OpenTK.Matrix4.CreateRotationY(OpenTK.MathHelper.DegreesToRadians((float)o.x))
+                    * OpenTK.Matrix4.CreateTranslation((float)x, (float)z, (float)y);
+                Visualization.Material.TransformationBuffer trafoBuffer = SceneManager.Instance.TransformationBuffer;
 
                 if (flagRotation)
                 {
-                    cadRotation[0].Draw(dummy, dummy, VizMode.Smooth);
-                    cadRotation[1].Draw(dummy, dummy, VizMode.Smooth);
-                    cadRotation[2].Draw(dummy, dummy, VizMode.Smooth);
+                    cadRotation[0].Draw(trafoBuffer, pose, VizMode.Smooth);
+                    cadRotation[1].Draw(trafoBuffer, pose, VizMode.Smooth);
+                    cadRotation[2].Draw(trafoBuffer, pose, VizMode.Smooth);
                 }
                 else
                 {
-                    cadTranslation[0].Draw(dummy, dummy, VizMode.Smooth);
-                    cadTranslation[1].Draw(dummy, dummy, VizMode.Smooth);
-                    cadTranslation[2].Draw(dummy, dummy, VizMode.Smooth);
+                    cadTranslation[0].Draw(trafoBuffer, pose, VizMode.Smooth);
+                    cadTranslation[1].Draw(trafoBuffer, pose, VizMode.Smooth);
+                    cadTranslation[2].Draw(trafoBuffer, pose, VizMode.Smooth);
                 }
             }
             else

@@ -9,7 +9,6 @@ using RobotControl.DataTypes;
 using CollisionDetection;
 using RobotControl;
 using RobotControl.Visualization;
-using RobotControl.Data;
 
 namespace RobotControl.Scene
 {

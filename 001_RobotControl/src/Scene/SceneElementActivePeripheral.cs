@@ -1,6 +1,6 @@
 using RobotControl.Visualization;
 using System.IO;
-using RobotControl.CollisionDetection;
+using CollisionDetection;
 using RobotControl.DataTypes;
 
 namespace RobotControl.Scene
@@ -60,7 +60,7 @@ namespace RobotControl.Scene
       {
         foreach(var poly in visData.StaticModel.Patches[currMesh].polys)
         {
-          collData.primitives[currMesh].trisOriginal.Add(TriangleFromPolygon(poly));
+          ((CollisionPrimitiveMesh)collData.primitives[currMesh]).trisOriginal.Add(TriangleFromPolygon(poly));
         }
       }
     }

@@ -1,6 +1,6 @@
 using RobotControl.Visualization;
 using System.IO;
-using RobotControl.CollisionDetection;
+using CollisionDetection;
 using RobotControl.DataTypes;
 
 namespace RobotControl.Scene
@@ -54,11 +54,12 @@ namespace RobotControl.Scene
 
       for (int currMesh = 0; currMesh < numberMeshes; currMesh++)
       {
+        CollisionPrimitiveMesh mesh = (CollisionPrimitiveMesh)collData.primitives[currMesh];
         foreach (var poly in visData.Model.Patches[currMesh].polys)
         {
-          collData.primitives[currMesh].trisOriginal.Add(TriangleFromPolygon(poly));
+          mesh.trisOriginal.Add(TriangleFromPolygon(poly));
         }
-        collData.primitives[currMesh].InitBoundingBox();
+        mesh.InitBoundingBox();
       }
     }
 

@@ -5,7 +5,6 @@ using OpenTK.Graphics.OpenGL;
 using RobotControl.DataTypes;
 using RobotControl.Hardware;
 using RobotControl.Kinematic;
-using RobotControl.Logging;
 using RobotControl.PkgUserInterface;
 using RobotControl.Scene;
 using RobotControl.Visualization.Material;
@@ -86,11 +85,10 @@ namespace RobotControl.Visualization
                     {
                         m_trailPointsLock.ExitWriteLock();
                     }
-
-                    LengthChanged?.Invoke(TrailLengthPercent);
                 }
 
                 m_maxPointCnt = value;
+                LengthChanged?.Invoke(TrailLengthPercent);
             }
         }
 

@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Xml;
 using log4net;
 using OpenTK;
 using RobotControl.DataTypes;
@@ -42,6 +43,34 @@ namespace RobotControl.Visualization
             position.C = 0;
             position.B = 180;
             position.A = 180;  //Roboter kopfüber an der Schiene montiert!
+        }
+
+        /// <summary>
+        /// Reads lz0 and lx0 from the Kinematic element of the file path, then the rail and
+        /// carriage meshes beside it; the axes must be added (AddLinearAxis) before.
+        /// </summary>
+        public override void Init(string path)
+        {
+            base.Init(path);
+            try
+            {
+                using (var reader = new XmlTextReader(path))
+                {
+                    while (reader.Read())
+                    {
+                        if (reader.NodeType == XmlNodeType.Element && reader.Name == "Kinematic")
+                        {
+                            lz0 = ReadFloatAttribute(reader, "lz0");
+                            lx0 = ReadFloatAttribute(reader, "lx0");
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                log.ErrorFormat("VisualizationLinearAxis: Could not read configuration file: {0}", e.Message);
+            }
+            LoadCAD(path.Substring(0, path.LastIndexOfAny(new[] { '\\', '/' }) + 1)).Wait();
         }
 
         /// <summary>

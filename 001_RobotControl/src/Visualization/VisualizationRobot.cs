@@ -513,8 +513,8 @@ namespace RobotControl.Visualization
                 // which needs the joint angles in this style (1st Axis = [0]...)
                 double manufacturerAxisDirection = 1;
                 // Handle index 1 reads entry 0, A1Dir: handles count from 1 while manufacturer
-                // directions count from 0.
-                if ((axisIdx - 1) < m_manufacturerAxisDirections.Length)
+                // directions count from 0; handle 0 has no entry and keeps the direction 1.
+                if (axisIdx >= 1 && (axisIdx - 1) < m_manufacturerAxisDirections.Length)
                 {
                     // Clamping keeps a config value inside [-1, 1]; for example 2 becomes 1, -3
                     // becomes -1, and 0.5 stays 0.5 and halves the delta.

@@ -10,7 +10,6 @@
 using log4net;
 using OpenTK;
 using RobotControl.DataTypes;
-using RobotControl.Visualization.Coordinates;
 using RobotControl.Visualization.Interaction;
 using RobotControl.Visualization.Material;
 using System;
@@ -124,6 +123,7 @@ namespace RobotControl.Visualization
 
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", e.Message);
             }
+            position = new RobotState(rs);
 
             // Strips the file name but keeps the trailing backslash: 'cfg\arm3.xml' splits into
             // 'cfg' and 'arm3.xml', l is 8, and cadPath is 'cfg\'. A path without a backslash

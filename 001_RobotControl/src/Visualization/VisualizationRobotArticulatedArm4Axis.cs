@@ -10,7 +10,6 @@
 using log4net;
 using OpenTK;
 using RobotControl.DataTypes;
-using RobotControl.Visualization.Coordinates;
 using RobotControl.Visualization.Interaction;
 using RobotControl.Visualization.Material;
 using System;
@@ -159,6 +158,7 @@ namespace RobotControl.Visualization
 
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", e.Message);
             }
+            position = new RobotState(rs);
 
             // Removes the last backslash-separated segment: 'robots\arm4.xml' gives l = 8 and
             // cadPath 'robots\', where the meshes are then looked up.

@@ -10,7 +10,6 @@
 using log4net;
 using OpenTK;
 using RobotControl.DataTypes;
-using RobotControl.Visualization.Coordinates;
 using RobotControl.Visualization.Interaction;
 using RobotControl.Visualization.Material;
 using System;
@@ -150,6 +149,7 @@ namespace RobotControl.Visualization
 
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", e.Message);
             }
+            position = new RobotState(rs);
 
             // Drops the configuration file name and keeps the folder with its trailing backslash:
             // 'robots\arm5.xml' yields 'robots\'.

@@ -19,7 +19,6 @@ using RobotControl.DataTypes;
 using RobotControl.Scene;
 using RobotControl.Visualization.Interaction;
 using RobotControl.Visualization.Material;
-using RobotControl.Visualization.Material.Shader;
 
 namespace RobotControl.Visualization
 {

@@ -18,6 +18,7 @@ using RobotControl.DataTypes;
 using System.Threading.Tasks;
 using System.Globalization;
 using RobotControl.Visualization.Interaction;
+using RobotControl.Visualization.Material;
 using Vector3 = RobotControl.DataTypes.Vector3;
 
 namespace RobotControl.Visualization

@@ -240,7 +240,7 @@ namespace RobotControl.Visualization
         public override void SetConfig(RobotState pos)
         {
             base.SetConfig(pos);
-            if (Tool?.Tool is Tool tool)
+            if (Tool?.Tool is Kinematic.Tools.Tool tool)
             {
                 position.mat = tool.GetTransformationInverse() * position.mat;
             }
@@ -331,7 +331,7 @@ namespace RobotControl.Visualization
             m_cadFlange.Draw(trafoBuffer, trafoFlange, SceneManager.Instance.VizualizationMode);
 
             trafoFlange = Matrix4.CreateRotationZ(MathHelper.DegreesToRadians(180)) * trafoFlange;
-            trafoFlange = Matrix4.CreateRotationY(MathHelper.DegreesToRadians(position.axis[3])) * trafoFlange;
+            trafoFlange = Matrix4.CreateRotationY(MathHelper.DegreesToRadians((float)position.axis[3])) * trafoFlange;
 
             DrawTool(trafoBuffer, trafoFlange);
 

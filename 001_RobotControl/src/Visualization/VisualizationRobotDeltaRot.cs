@@ -365,7 +365,7 @@ namespace RobotControl.Visualization
             Matrix44 pos = position.mat;
             // With a tool set, the pose is right-multiplied by the tool transformation, so
             // robotOffset below is the translation of that combined pose.
-            Tool tool = Tool?.Tool;
+            Kinematic.Tools.Tool tool = Tool?.Tool;
             if (tool != null)
             {
                 pos *= tool.GetTransformation();

@@ -41,6 +41,31 @@ namespace RobotControl.Visualization
 			position.A = 180;
         }
 
+        ////////////////// Read lz0/lx0 from the Kinematic element, then the CAD files beside the file //////////////////////////////////////
+        public override void Init(String path)
+        {
+            base.Init(path);
+            try
+            {
+                using (var reader = new System.Xml.XmlTextReader(path))
+                {
+                    while (reader.Read())
+                    {
+                        if (reader.NodeType == System.Xml.XmlNodeType.Element && reader.Name == "Kinematic")
+                        {
+                            lz0 = ReadFloatAttribute(reader, "lz0");
+                            lx0 = ReadFloatAttribute(reader, "lx0");
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                log.ErrorFormat("Could not read linear axis configuration: {0}", ex.Message);
+            }
+            LoadCAD(path.Substring(0, path.LastIndexOfAny(new[] { '\\', '/' }) + 1));
+        }
+
         ////////////////// Load graphical representation of robot from CAD files //////////////////////////////////////
         private void LoadCAD(String path)
         {

@@ -12,7 +12,6 @@ using RobotControl.DataTypes;
 using RobotControl.Scene;
 using RobotControl.Visualization.Interaction;
 using RobotControl.Visualization.Material;
-using RobotControl.Visualization.Material.Shader;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -16,7 +16,6 @@ using log4net;
 using Microsoft.Win32;
 using OpenTK.Graphics.ES10;
 using RobotControl.Hardware;
-using RobotControl.PkgUserInterface.Backstage.Options;
 using RobotControl.Scene;
 using Application = System.Windows.Application;
 using Color = System.Windows.Media.Color;

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using RobotControl.Hardware.Camera;
 using RobotControl.PkgUserInterface;
-using RobotControl.PkgSettings;
 
 namespace RobotControl.PkgUserInterface.Configuration
 {
@@ -84,8 +83,7 @@ namespace RobotControl.PkgUserInterface.Configuration
         {
             if (!initialized)
             {
-                // Throws if the DataContext is not this view model type, and fails on the next
-                // line if it is null.
+                // The view model is the DataContext that the XAML declares.
                 CameraIFMO2DListEntryControl_ViewModel viewModel = (CameraIFMO2DListEntryControl_ViewModel)DataContext;
                 viewModel.IgnoredCamera = Camera;
                 TbName.Text = m_originalName = Camera.Name;

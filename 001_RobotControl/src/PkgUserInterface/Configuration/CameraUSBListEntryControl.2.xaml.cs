@@ -126,7 +126,7 @@ namespace RobotControl.PkgUserInterface.Configuration
             {
                 Camera.Name = this.TbName.Text.Replace(" ", "");
                 Camera.Description = this.TbDescription.Text;
-                Camera.Active = true;
+                Camera.Active = this.CbEnabled.IsChecked.GetValueOrDefault();
                 Camera.ImageEnabled = true;
                 // An empty device number is written to the camera as 0.
                 Camera.DeviceNum = this.TbDeviceNum.Value.GetValueOrDefault(0);

@@ -5,9 +5,7 @@
 using RobotControl.Hardware.Camera;
 using RobotControl.PkgLanguage;
 using RobotControl.PkgUserInterface.Configuration;
-using RobotControl.PkgUserInterface.Controls.FolderSelection;
 using RobotControl.ProgramEditor.Validation;
-using RobotControl.Robot;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -16,10 +16,10 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 
 using RobotControl.Hardware.Camera;
-using RobotControl.Hardware.LorviRel;
+using static RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
 using RobotControl.ProgramEditor.Validation;
-using RobotControl.PkgUserInterface.MainView.Backstage;
+using static RobotControl.PkgUserInterface.MainView.Backstage;
 
 namespace RobotControl.PkgUserInterface.Configuration
 {

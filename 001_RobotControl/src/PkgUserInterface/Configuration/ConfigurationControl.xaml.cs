@@ -9,7 +9,7 @@
  */
 using log4net;
 using RobotControl.DataTypes;
-using RobotControl.Hardware.LorviRel;
+using static RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
 using RobotControl.PkgUserInterface.Configuration.Interfaces.Apps;
 using RobotControl.PkgUserInterface.Configuration.Interfaces.Gamepad;

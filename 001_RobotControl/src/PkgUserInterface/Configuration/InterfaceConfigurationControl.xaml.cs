@@ -37,7 +37,7 @@ namespace RobotControl.PkgUserInterface.Configuration
             }
         }
 
-        private void Instance_ConnectionChanged()
+        private void Instance_ConnectionChanged(bool isConnected)
         {
             if (this.IsVisible)
             {
@@ -69,14 +69,14 @@ namespace RobotControl.PkgUserInterface.Configuration
                     }
                 }
 
-                TabApps.Init();
-                TabCameras.Init();
-                TabCloud.Init();
-                TabGamepad.Init();
-                TabModbus.Init();
-                TabNetwork.Init();
-                TabPLC.Init();
-                TabSensor.Init();
+                TabApps.InitAsync();
+                TabCameras.InitAsync();
+                TabCloud.InitAsync();
+                TabGamepad.InitAsync();
+                TabModbus.InitAsync();
+                TabNetwork.InitAsync();
+                TabPLC.InitAsync();
+                TabSensor.InitAsync();
             }
             catch (Exception e)
             {
@@ -92,13 +92,15 @@ namespace RobotControl.PkgUserInterface.Configuration
         {
             try
             {
-                TabCameras.Apply();
-                TabCloud.Apply();
-                TabGamepad.Apply();
-                TabModbus.Apply();
-                TabNetwork.Apply();
-                TabPLC.Apply();
-                TabSensor.Apply();
+                bool restartCore = false;
+                bool restartGUI = false;
+                TabCameras.Apply(ref restartCore, ref restartGUI);
+                TabCloud.Apply(ref restartCore, ref restartGUI);
+                TabGamepad.Apply(ref restartCore, ref restartGUI);
+                TabModbus.Apply(ref restartCore, ref restartGUI);
+                TabNetwork.Apply(ref restartCore, ref restartGUI);
+                TabPLC.Apply(ref restartCore, ref restartGUI);
+                TabSensor.Apply(ref restartCore, ref restartGUI);
 
                 // The backstage closes and the status message appears only after every tab has
                 // applied without throwing.

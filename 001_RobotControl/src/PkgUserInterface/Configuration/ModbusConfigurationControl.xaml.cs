@@ -1,4 +1,4 @@
-using RobotControl.Hardware.LorviRel;
+using static RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
 using System;
 using System.Threading.Tasks;

@@ -9,11 +9,9 @@
  */
 using log4net;
 using Renci.SshNet;
-using RobotControl.Hardware.RemoteServices;
+using static RobotControl.Hardware.RemoteServices;
 using RobotControl.Kinematic;
 using RobotControl.PkgUserInterface.Configuration;
-using RobotControl.PkgUserInterface.Fluent;
-using RobotControl.ProgramEditor.PackageContact;
 using System;
 using System.Globalization;
 using System.Threading.Tasks;
@@ -419,14 +417,14 @@ namespace RobotControl.PkgUserInterface.Configuration {
         }
 
         /// <summary>
-        /// Each helper runs a binding's IPNetworkEqual rule on a given string outside the binding
-        /// and returns IsValid.
+        /// Each helper runs one of the binding's rules (the IP format or the IPNetworkEqual rule) on
+        /// a given string outside the binding and returns IsValid.
         /// </summary>
         private bool ValidateIPAddressAP(string ipAddress) {
-            return validationRuleNetAddressAP.Validate(ipAddress, CultureInfo.InvariantCulture).IsValid;
+            return ruleIPAddressAP.Validate(ipAddress, CultureInfo.InvariantCulture).IsValid;
         }
         private bool ValidateIPAddressInfra(string ipAddress) {
-            return validationRuleNetAddressInfra.Validate(ipAddress, CultureInfo.InvariantCulture).IsValid;
+            return ruleIPAddressInfra.Validate(ipAddress, CultureInfo.InvariantCulture).IsValid;
         }
         private bool ValidateIPNetworkAP(string ipAddress) {
             return validationRuleNetAddressAP.Validate(ipAddress, CultureInfo.InvariantCulture).IsValid;

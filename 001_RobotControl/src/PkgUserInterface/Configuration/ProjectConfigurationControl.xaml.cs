@@ -33,7 +33,7 @@ namespace RobotControl.PkgUserInterface.Configuration
             }
         }
 
-        private void Instance_ConnectionChanged()
+        private void Instance_ConnectionChanged(bool isConnected)
         {
             // Posted asynchronously so control properties are set only on the UI thread, whatever
             // thread raised the event.
@@ -64,13 +64,13 @@ namespace RobotControl.PkgUserInterface.Configuration
 
         public void Init()
         {
-            ExtAxesControl.Init();
-            ioConfigControl.Init();
-            programConfigControl.Init();
-            ReferencingCfgControl.Init();
-            toolConfigControl.Init();
-            virtualBoxConfigControl.Init();
-            generalConfigControl.Init();
+            ExtAxesControl.InitAsync();
+            ioConfigControl.InitAsync();
+            programConfigControl.InitAsync();
+            ReferencingCfgControl.InitAsync();
+            toolConfigControl.InitAsync();
+            virtualBoxConfigControl.InitAsync();
+            generalConfigControl.InitAsync();
         }
 
         public void Apply(object sender, RoutedEventArgs e)
@@ -83,13 +83,15 @@ namespace RobotControl.PkgUserInterface.Configuration
 
             // There is no try block here: an exception from one tab skips the later tabs, the
             // backstage close and the status message, and passes to the caller.
-            ExtAxesControl.Apply();
-            ioConfigControl.Apply();
-            programConfigControl.Apply();
-            ReferencingCfgControl.Apply();
-            toolConfigControl.Apply();
-            virtualBoxConfigControl.Apply();
-            generalConfigControl.Apply();
+            bool restartCore = false;
+            bool restartGUI = false;
+            ExtAxesControl.Apply(ref restartCore, ref restartGUI);
+            ioConfigControl.Apply(ref restartCore, ref restartGUI);
+            programConfigControl.Apply(ref restartCore, ref restartGUI);
+            ReferencingCfgControl.Apply(ref restartCore, ref restartGUI);
+            toolConfigControl.Apply(ref restartCore, ref restartGUI);
+            virtualBoxConfigControl.Apply(ref restartCore, ref restartGUI);
+            generalConfigControl.Apply(ref restartCore, ref restartGUI);
 
             MainWindow.Instance.MainCtrl.SetBackstageOpen(false);
             MainWindow.SetInformationStatus(App.LoadString("ProjectConfigurationControl_ConfigUpdated"));

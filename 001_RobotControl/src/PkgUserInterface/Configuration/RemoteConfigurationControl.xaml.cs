@@ -79,7 +79,7 @@ namespace RobotControl.PkgUserInterface.Configuration
         /// clears the tool selection on the UI thread. Dispatcher.Invoke is synchronous, so the
         /// handler returns only after the UI has been updated.
         /// </summary>
-        void OnCyvirelConnectionChanged()
+        void OnCyvirelConnectionChanged(bool isConnected)
         {
             QueryRemoteProjectFileName();
 

@@ -38,7 +38,7 @@ namespace RobotControl.PkgUserInterface.Configuration
             }
         }
 
-        private void Instance_ConnectionChanged()
+        private void Instance_ConnectionChanged(bool isConnected)
         {
             // Posted asynchronously so IsEnabled is set only on the UI thread; a missing robot
             // counts as disconnected.
@@ -71,9 +71,9 @@ namespace RobotControl.PkgUserInterface.Configuration
         /// </summary>
         public void Init()
         {
-            brakeConfig.Init();
-            gantryConfig.Init();
-            pathGenConfig.Init();
+            brakeConfig.InitAsync();
+            gantryConfig.InitAsync();
+            pathGenConfig.InitAsync();
         }
 
         /// <summary>
@@ -91,9 +91,11 @@ namespace RobotControl.PkgUserInterface.Configuration
         /// </summary>
         private void Apply()
         {
-            brakeConfig.Apply();
-            gantryConfig.Apply();
-            pathGenConfig.Apply();
+            bool restartCore = false;
+            bool restartGUI = false;
+            brakeConfig.Apply(ref restartCore, ref restartGUI);
+            gantryConfig.Apply(ref restartCore, ref restartGUI);
+            pathGenConfig.Apply(ref restartCore, ref restartGUI);
 
             MainWindow.Instance.MainCtrl.SetBackstageOpen(false);
             MainWindow.SetInformationStatus(App.LoadString("ProjectConfigurationControl_ConfigUpdated"));

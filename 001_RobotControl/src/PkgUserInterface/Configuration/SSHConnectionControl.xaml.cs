@@ -289,15 +289,15 @@ namespace RobotControl.PkgUserInterface.Configuration
                 // Check if past check was already successful
                 Hardware.RemoteServices myrServices = Kinematic.KinematicsManager.Instance.Robot?.CYVIREL?.rServices;
                 // This local shadows the property of the same name and holds the result until it
-                // is copied into the property at the end. Unknown and Undefined board types both
+                // is copied into the property at the end. Unknown and NotConnected board types both
                 // count as not reachable.
-                bool ConnectionAvailable = myrServices != null && myrServices.BoardType != Hardware.BoardType.Unknown && myrServices.BoardType != Hardware.BoardType.Undefined;
+                bool ConnectionAvailable = myrServices != null && myrServices.BoardType != Hardware.BoardType.Unknown && myrServices.BoardType != Hardware.BoardType.NotConnected;
 
                 // If not, try to find the Robot on the network
                 if (!ConnectionAvailable)
                 {
                     // This call (re)initializes RemoteServices
-                    ConnectionAvailable = RemoteServices.BoardType != Hardware.BoardType.Unknown && RemoteServices.BoardType != Hardware.BoardType.Undefined;
+                    ConnectionAvailable = RemoteServices.BoardType != Hardware.BoardType.Unknown && RemoteServices.BoardType != Hardware.BoardType.NotConnected;
                 }
 
                 // Connecting is cleared first, then the result is set, then TriedConnecting; each
@@ -309,8 +309,10 @@ namespace RobotControl.PkgUserInterface.Configuration
             catch (Exception e)
             {
                 // Only the exception message is logged and nothing is rethrown, so the returned
-                // Task still completes normally.
+                // Task still completes normally; the attempt counts as failed.
                 log.ErrorFormat("Exception while checking SSH connection: {0}", e.Message);
+                Connecting = false;
+                TriedConnecting = true;
             }
         }
 

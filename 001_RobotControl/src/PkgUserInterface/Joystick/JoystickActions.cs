@@ -1,10 +1,6 @@
-using RobotControl.Communication;
 using RobotControl.Hardware;
 using RobotControl.Kinematic;
 using RobotControl.ProgramEditor;
-using RobotControl.Views;
-using RobotControl.Views.MainView;
-using RobotControl.Views.Mission;
 using System;
 using System.Linq;
 using System.Xml;

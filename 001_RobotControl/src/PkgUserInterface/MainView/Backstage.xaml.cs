@@ -18,24 +18,18 @@ using System.Windows;
 using System.Windows.Controls;
 using ControlzEx.Theming;
 using RobotControl.DataTypes;
-using RobotControl.Hardware.CoreProcessController;
-using RobotControl.Hardware.LorviRel;
-using RobotControl.Hardware.RemoteFileAccess;
+using static RobotControl.Hardware.CoreProcessController;
+using static RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
 using RobotControl.PkgUserInterface.Message;
-using RobotControl.PkgUserInterface.ProjectOpener.ViewModel;
 using RobotControl.Scene;
 using log4net.Config;
 using System.Reflection;
-using RobotControl.PkgCalibration;
 using Microsoft.Win32.SafeHandles;
 using System.Runtime.InteropServices;
-using RobotControl.PkgUserInterface.MainView.Ccw.Ribbon;
 using Xceed.Wpf.Toolkit;
 using ControlzEx;
-using RobotControl.PkgUserInterface.MainView.ViewModel;
 using System.Linq;
-using RobotControl.PkgUserInterface.SaveConfigurtionView.ViewModel;
 
 
 #pragma warning disable CA1031 // Do not catch general exception types
@@ -407,12 +401,12 @@ namespace RobotControl.PkgUserInterface.MainView
                 var cameraPosition = scene.Camera.Position;
 
                 robot.CYVIREL.SetViewportCamera(
-                    x: cameraPosition.x,
-                    y: cameraPosition.y,
-                    z: cameraPosition.z,
-                    pitch: -scene.Camera.OrientationX,
-                    roll: scene.Camera.OrientationZ,
-                    pivotDist: scene.Camera.PivotDistance);
+                    xPos: cameraPosition.x,
+                    yPos: cameraPosition.y,
+                    zPos: cameraPosition.z,
+                    yRot: -scene.Camera.OrientationX,
+                    zRot: scene.Camera.OrientationZ,
+                    pivotDistance: scene.Camera.PivotDistance);
             }
         }
 
@@ -533,13 +527,13 @@ namespace RobotControl.PkgUserInterface.MainView
                 log.InfoFormat("Saving local project: {0} to {1}", sourceProjectNameNoNUCPath, projectConfigTarget);
                 // Each download has a ten-second timeout; the robot file is again skipped when
                 // copyRobotConfig is false.
-                robot.CYVIREL.DownloadFileFast(sourceProjectNameNoNUCPath, projectConfigTarget, TimeSpan.FromSeconds(10));
+                robot.CYVIREL.DownloadFileFast(sourceProjectNameNoNUCPath, projectConfigTarget, TimeSpan.FromSeconds(10), false);
 
                 if (copyRobotConfig)
                 {
                     // Save robot type config to the robot config file
                     log.InfoFormat("Saving local robot config: {0} to {1}", sourceRobotTypeFile, targetRobotConfig);
-                    robot.CYVIREL.DownloadFileFast(sourceRobotTypeFile, targetRobotConfig, TimeSpan.FromSeconds(10));
+                    robot.CYVIREL.DownloadFileFast(sourceRobotTypeFile, targetRobotConfig, TimeSpan.FromSeconds(10), false);
                 }
 
                 // Update temp config folder and tool config folder

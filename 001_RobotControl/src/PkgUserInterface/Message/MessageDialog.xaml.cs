@@ -231,7 +231,7 @@ namespace RobotControl.PkgUserInterface.Message
 		public static MessageDialog ShowInfo(string message, string title = null, bool isModal = true, Buttons buttons = Buttons.OK, bool preventDuplicates = true)
 		{
 			if (!MainWindow.Instance.Dispatcher.CheckAccess())
-				return MainWindow.Instance.Dispatcher.Invoke(() => ShowInfo(message, title, isModal, buttons));
+				return MainWindow.Instance.Dispatcher.Invoke(() => ShowInfo(message, title, isModal, buttons, preventDuplicates));
 
 			if (title == null)
 				title = TitleInfoDefault;
@@ -267,7 +267,7 @@ namespace RobotControl.PkgUserInterface.Message
 		public static MessageDialog ShowWarning(string message, string title = null, bool isModal = true, Buttons buttons = Buttons.OK, bool preventDuplicates = true)
 		{
 			if (!MainWindow.Instance.Dispatcher.CheckAccess())
-				return MainWindow.Instance.Dispatcher.Invoke(() => ShowWarning(message, title, isModal, buttons));
+				return MainWindow.Instance.Dispatcher.Invoke(() => ShowWarning(message, title, isModal, buttons, preventDuplicates));
 
 			if (title == null)
 				title = TitleWarningDefault;
@@ -304,7 +304,7 @@ namespace RobotControl.PkgUserInterface.Message
 			Buttons buttons = Buttons.OK, bool preventDuplicates = true)
 		{
 			if (!MainWindow.Instance.Dispatcher.CheckAccess())
-				return MainWindow.Instance.Dispatcher.Invoke(() => ShowError(message, title, isModal, buttons));
+				return MainWindow.Instance.Dispatcher.Invoke(() => ShowError(message, title, isModal, buttons, preventDuplicates));
 
 			if (title == null)
 				title = TitleErrorDefault;
@@ -340,7 +340,7 @@ namespace RobotControl.PkgUserInterface.Message
 		public static MessageDialog ShowQuestion(string message, string title = null, bool isModal = true, Buttons buttons = Buttons.YesNo, bool preventDuplicates = false)
 		{
 			if (!MainWindow.Instance.Dispatcher.CheckAccess())
-				return MainWindow.Instance.Dispatcher.Invoke(() => ShowQuestion(message, title, isModal, buttons, false));
+				return MainWindow.Instance.Dispatcher.Invoke(() => ShowQuestion(message, title, isModal, buttons, preventDuplicates));
 
 			if (title == null)
 				title = TitleQuestionDefault;

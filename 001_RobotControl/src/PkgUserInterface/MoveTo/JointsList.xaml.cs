@@ -1,5 +1,4 @@
 using RobotControl.Kinematic;
-using RobotControl.Utility;
 using Xceed.Wpf.Toolkit;
 using System;
 using System.Windows;

@@ -16,7 +16,7 @@ using System.Windows.Controls;
 using log4net;
 using Multimedia;
 
-using RobotControl.Hardware.LorviRel;
+using static RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
 using RobotControl.PkgUserInterface.Configuration;
 using RobotControl.PkgUserInterface.Message;

@@ -3,9 +3,7 @@ namespace RobotControl.PkgUserInterface.RobotStatus
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Navigation;
-    using RobotControl.General;
     using RobotControl.Kinematic;
-    using RobotControl.PkgCommandExecution;
     
     /// <summary>
     /// Interaction logic for AllModulesStatusControl.xaml

@@ -4,13 +4,9 @@
  * through the setters.
  */
 using System.ComponentModel;
-using MyEventArgsLibrary;
-using MyPageHandlerLibrary;
 using log4net;
 using System.Windows;
 using System.Windows.Controls;
-using Common.RobotStatus;
-using Common;
 
 namespace RobotControl.PkgUserInterface.RobotStatus
 {

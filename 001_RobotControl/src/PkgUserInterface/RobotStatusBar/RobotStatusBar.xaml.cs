@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using RobotControl.DataTypes;
-using RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
 
 namespace RobotControl.PkgUserInterface.RobotStatusBar

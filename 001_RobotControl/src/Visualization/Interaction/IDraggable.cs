@@ -5,7 +5,7 @@ using OpenTK;
 
 namespace RobotControl.Visualization.Interaction
 {
-    public interface IDraggable
+    public interface IDraggable : IRenderable
     {
         void UpdateTransformation(Matrix4 modelToWorld);
 

@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using RobotControl.Scene.SceneManager;
+using static RobotControl.Scene.SceneManager;
 
 namespace RobotControl.Visualization.Material
 {

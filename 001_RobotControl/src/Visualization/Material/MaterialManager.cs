@@ -137,6 +137,7 @@ namespace RobotControl.Visualization.Material
                 // unchanged keep their existing instance, and changed ones are swapped in with the
                 // old instance queued for Unload.
                 var curries = m_materials[libraryName];
+                curries.IsOld = false;
                 foreach (var material in lib.GetAll())
                 {
                     var newmat = new ShaderMaterial(material);
@@ -190,7 +191,7 @@ namespace RobotControl.Visualization.Material
         /// </summary>
         public void SetMaterialsOld()
         {
-            m_materialsLock.EnterReadLock();
+            m_materialsLock.EnterWriteLock();
             try
             {
                 foreach (var lib in m_materials.Values)
@@ -200,7 +201,7 @@ namespace RobotControl.Visualization.Material
             }
             finally
             {
-                m_materialsLock.ExitReadLock();
+                m_materialsLock.ExitWriteLock();
             }
         }
     }

@@ -624,7 +624,7 @@ namespace RobotControl.Visualization.Material
                     vecData[i * 3 + 2] = vectors[i].Z;
                 }
 
-                GL.Uniform3(loc, vecData.Length, vecData);
+                GL.Uniform3(loc, vectors.Length, vecData);
 
                 return true;
             }

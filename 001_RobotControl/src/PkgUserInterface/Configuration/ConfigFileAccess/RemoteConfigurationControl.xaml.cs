@@ -10,7 +10,6 @@ using RobotControl.Hardware;
 using RobotControl.Hardware.AmpParameter;
 using RobotControl.Kinematic;
 using RobotControl.PkgUserInterface.Message;
-using RobotControl.PkgUserInterface.Operation;
 
 using System;
 using System.Reflection;

@@ -14,7 +14,6 @@ using RobotControl.Hardware;
 using RobotControl.Kinematic;
 using RobotControl.Kinematic.Tools;
 using RobotControl.PkgUserInterface.Message;
-using RobotControl.PkgUserInterface.Operation;
 
 using System;
 using System.Collections.Generic;
@@ -204,7 +203,7 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 				log.Error("Could not get available tools, SSH connection is not set");
 				return availableTools;
 			}
-			if (remoteServices.GetBoardType() == RemoteServices.BoardType.NotConnected)
+			if (remoteServices.GetBoardType() == BoardType.NotConnected)
 			{
 				log.Error("Could not get available tools, SSH is not connected");
 				return availableTools;
@@ -334,7 +333,7 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 				log.Error("Could not download tool, SSH connection control is not set");
 				throw new Exception(App.LoadString("ToolConfigCtrl_SSHNotAvailable"));
 			}
-			if (remoteServices.GetBoardType() == RemoteServices.BoardType.NotConnected)
+			if (remoteServices.GetBoardType() == BoardType.NotConnected)
 			{
 				log.Error("Could not download tool configuration file: SSH could not connect");
 				throw new Exception(App.LoadString("ToolConfigCtrl_SSHNotConnected"));
@@ -365,7 +364,7 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 					log.ErrorFormat("Skipping 3D file '{0}': path is outside of '{1}'", file, localDir);
 					continue;
 				}
-				var sourceUri3D = "Tools/" + file;
+				var sourceUri3D = "Data/Tools/" + file;
 				remoteServices.DownloadFileFromRemoteServer(sourceUri3D, dstFile3D, true, true);
 			}
 		}
@@ -480,7 +479,7 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 				log.Error("Could not delete tool, SSH connection control is not set");
 				throw new Exception(App.LoadString("ToolConfigCtrl_SSHNotAvailable"));
 			}
-			if (remoteServices.GetBoardType() == RemoteServices.BoardType.NotConnected)
+			if (remoteServices.GetBoardType() == BoardType.NotConnected)
 			{
 				log.Error("Could not delete tool: SSH could not connect");
 				throw new Exception(App.LoadString("ToolConfigCtrl_SSHNotConnected"));
@@ -645,7 +644,7 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 				// sees no error.
 				return;
 			}
-			if (remoteServices.GetBoardType() == RemoteServices.BoardType.NotConnected)
+			if (remoteServices.GetBoardType() == BoardType.NotConnected)
 			{
 				log.Error("Could not add tool: SSH could not connect");
 				throw new Exception(App.LoadString("ToolConfigCtrl_SSHNotConnected"));
@@ -667,7 +666,7 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 			foreach (var file in tool3DFiles)
 			{
 				var local = System.IO.Path.Combine(PathSingleton.Instance.ToolsBaseDir, file);
-				var dest = "Tools/" + file;
+				var dest = "Data/Tools/" + file;
 				if (System.IO.File.Exists(local))
 				{
 					remoteServices.UploadFileToRemoteServer(local, dest, false);

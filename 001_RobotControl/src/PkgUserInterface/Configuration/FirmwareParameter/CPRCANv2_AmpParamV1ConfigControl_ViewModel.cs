@@ -13,7 +13,7 @@
 using System.ComponentModel;
 using System.Windows;
 using RobotControl.Hardware.AmpParameter;
-using RobotControl.Hardware.HardwareProtocol;
+using static RobotControl.Hardware.HardwareProtocol;
 
 namespace RobotControl.PkgUserInterface.Configuration.FirmwareParameter {
    /// <summary>

@@ -8,7 +8,7 @@
  * The header and the +/- buttons toggle the content area.
  */
 using RobotControl.Hardware.AmpParameter;
-using RobotControl.Hardware.HardwareProtocol;
+using static RobotControl.Hardware.HardwareProtocol;
 using System;
 using System.Collections.Generic;
 using System.Windows;

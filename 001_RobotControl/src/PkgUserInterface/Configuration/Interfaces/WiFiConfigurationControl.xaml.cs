@@ -126,7 +126,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces
             m_statusUpdateTimer.AutoReset = false;
             this.IsVisibleChanged += OnIsVisibleChanged;
             KinematicsManager.Instance.ConnectionChanged += OnCYVIRELConnectionChanged;
-            ((WiFiConfigurationControl_ViewModel)this.DataContext).PropertyChanged += OnModelPropertyChanged;
+            ((NetworkConfiguration_ViewModel)this.DataContext).PropertyChanged += OnModelPropertyChanged;
             InvokeReset();
         }
 
@@ -139,7 +139,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces
         {
             if(e.PropertyName == "IPAddressInfra")
             {
-                var model = (WiFiConfigurationControl_ViewModel)this.DataContext;
+                var model = (NetworkConfiguration_ViewModel)this.DataContext;
                 this.validationRuleRouterNetAddressInfra.NetworkAddress = model.IPAddressInfra;
                 model.UpdateRouterIPAddressInfra();
             }
@@ -549,7 +549,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces
                     break;
             }
 
-            var model = (WiFiConfigurationControl_ViewModel)this.DataContext;
+            var model = (NetworkConfiguration_ViewModel)this.DataContext;
             model.UpdateIPAddressAP();
             model.UpdateIPAddressInfra();
             model.UpdateRouterIPAddressInfra();
@@ -562,13 +562,13 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces
         /// </summary>
         private bool ValidateIPAddressAP(string ipAddress)
         {
-            var res = validationRuleNetAddressAP.Validate(ipAddress, CultureInfo.InvariantCulture);
+            var res = ruleIPAddressAP.Validate(ipAddress, CultureInfo.InvariantCulture);
             return res.IsValid;
         }
 
         private bool ValidateIPAddressInfra(string ipAddress)
         {
-            var res = validationRuleNetAddressInfra.Validate(ipAddress, CultureInfo.InvariantCulture);
+            var res = ruleIPAddressInfra.Validate(ipAddress, CultureInfo.InvariantCulture);
             return res.IsValid;
         }
 
@@ -761,7 +761,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces
                         return;
                     }
 
-                    var model = (WiFiConfigurationControl_ViewModel)this.DataContext;                                        
+                    var model = (NetworkConfiguration_ViewModel)this.DataContext;                                        
                     // The controller's connection address serves as the wired address for the
                     // router check.
                     string ethernetIpAddress = remoteServices.IpAddress;

@@ -1,6 +1,5 @@
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
-using RobotControl_GUI.pkgUserInterface.Configuration.Project;
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -87,7 +86,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project {
             for(int i = 0; i < m_dioConfig.Count; i++) {
                 int index = FirstIOIndex + i;
                 string doutName = robot?.GetDigitalOutputName(index) ?? "DOut";
-                string dinName = robot?.GetDigitalInputName(index) ?? "DOut";
+                string dinName = robot?.GetDigitalInputName(index) ?? "DIn";
                 DOutTargetState resetState = DOutTargetState.NO_CHANGE;
                 DOutTargetState errorState = DOutTargetState.NO_CHANGE;
                 if(resetStates != null && index < resetStates.Length) {

@@ -187,7 +187,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
 				return;
 
 			List<string> names = new List<string>();
-			m_dataLock.EnterReadLock();
+			m_dataLock.EnterWriteLock();
 			try
 			{
 				for (int i = 0; i < RobotControl.Kinematic.RobotMaster.DigitalInputCountMax; ++i)
@@ -195,14 +195,15 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
 					names.Add(m_data.Where(x => x.Number == i + 1).Select(x => x.Name).FirstOrDefault());
 				}
 
-				for (int i = 0; i < m_data.Count && i < m_originalData.Count; ++i)
+				m_originalData.Clear();
+				foreach (var entry in m_data)
 				{
-					m_originalData[i] = new DigitalInputConfig(m_data[i]);
+					m_originalData.Add(new DigitalInputConfig(entry));
 				}
 			}
 			finally
 			{
-				m_dataLock.ExitReadLock();
+				m_dataLock.ExitWriteLock();
 			}
 
 			string[] namesConverted = names.ToArray();

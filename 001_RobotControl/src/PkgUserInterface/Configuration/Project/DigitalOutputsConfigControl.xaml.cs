@@ -280,10 +280,10 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                     }
                 }
                 
-                // The baseline is refreshed under the same lock that guards the rows, and only
-                // positions present in both lists are copied.
-                for (int i = 0; i < m_data.Count && i < m_originalData.Count; i++)
-                    m_originalData[i] = new DigitalOutputConfig(m_data[i]);
+                // The baseline is rebuilt from every row under the same lock that guards the rows.
+                m_originalData.Clear();
+                foreach (var entry in m_data)
+                    m_originalData.Add(new DigitalOutputConfig(entry));
             }
             finally
             {

@@ -16,10 +16,7 @@ using System.Windows.Controls;
 using Fluent;
 using log4net;
 using RobotControl.Kinematic;
-using RobotControl.PkgUserInterface.Configuration.Robot.DeviceConfiguration;
-using RobotControl.PkgUserInterface.DialogFilters;
 using RobotControl.PkgUserInterface.Message;
-using RobotControl.Utilities;
 
 namespace RobotControl.PkgUserInterface.Configuration.Project
 {
@@ -110,7 +107,8 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                                       }
                                   });
 
-                Task.WhenAll(new Task[] { DigitalOutputsConfig.InitAsync(), DigitalInputsConfig.InitAsync(), GlobalSignalsConfig.InitAsync() });
+                // Waits for the sub-pages, so the caller's wait covers them and their faults reach it.
+                Task.WhenAll(new Task[] { DigitalOutputsConfig.InitAsync(), DigitalInputsConfig.InitAsync(), GlobalSignalsConfig.InitAsync() }).GetAwaiter().GetResult();
 
             });
         }

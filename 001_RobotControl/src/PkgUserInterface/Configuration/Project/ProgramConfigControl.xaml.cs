@@ -15,13 +15,12 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using RobotControl.DataTypes;
-using RobotControl.Hardware.LorviRel;
+using static RobotControl.Hardware.LorviRel;
 using log4net;
 using RobotControl.Kinematic;
 using RobotControl.Programs;
 using System.Reflection;
 using RobotControl.PkgUserInterface.Message;
-using RobotControl.Misc;
 
 namespace RobotControl.PkgUserInterface.Configuration.Project
 {
@@ -182,9 +181,9 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                                 RunState defRunState = programDefaultStateTask.Result;
                                 m_originalRunState = defRunState;
                                 // Every run state except NotRunning checks Pause, while
-                                // IsProgramConfigChanged and Apply map Pause back to Idle. A state
-                                // other than Idle or NotRunning therefore reads as changed at
-                                // once.
+                                // IsProgramConfigChanged and Apply map Pause back to Paused. A
+                                // state other than Paused or NotRunning therefore reads as changed
+                                // at once.
                                 rbDefStatePause.IsChecked = defRunState != RunState.NotRunning;
                                 rbDefStateStop.IsChecked = defRunState == RunState.NotRunning;
 
@@ -269,7 +268,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                 // Mirrors the mapping used in Apply, so a value saved by Apply compares equal
                 // afterwards.
                 ReplayMode replayMode = rbReplayModeRepeat.IsChecked == true ? ReplayMode.Repeat : ReplayMode.Single;
-                RunState runState = rbDefStatePause.IsChecked == true ? RunState.Idle : RunState.NotRunning;
+                RunState runState = rbDefStatePause.IsChecked == true ? RunState.Paused : RunState.NotRunning;
 
                 // Exact comparison is enough because the baseline is copied from the same
                 // properties it is compared with.
@@ -329,9 +328,8 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                                     {
                                         robot.UploadProgramWithSubPrograms(programFile, out string uploadedProgram);
                                         // The name returned by the upload is loaded, not the local
-                                        // path, and active: true makes it the current motion
-                                        // program.
-                                        robot.CYVIREL.LoadProgram(uploadedProgram, active: true);
+                                        // path; a refused name is also shown in a dialog.
+                                        robot.CYVIREL.LoadProgram(uploadedProgram, showErrorDialog: true);
                                     }
                                     catch (Exception ex)
                                     {
@@ -392,7 +390,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                         //-------------------------------------------------------
                         // Set default state after power on
                         //-------------------------------------------------------
-                        robot.CYVIREL.SetProgramDefaultState(rbDefStatePause.IsChecked == true ? RunState.Idle : RunState.NotRunning);
+                        robot.CYVIREL.SetProgramDefaultState(rbDefStatePause.IsChecked == true ? RunState.Paused : RunState.NotRunning);
                     }
                     else
                     {
@@ -408,7 +406,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                     m_originalLogicProgramFile = viewModel.ProgramLogicFile;
                     m_originalVelocityOverride = viewModel.VelocityOverride;
                     m_originalReplayMode = rbReplayModeRepeat.IsChecked == true ? ReplayMode.Repeat : ReplayMode.Single;
-                    m_originalRunState = rbDefStatePause.IsChecked == true ? RunState.Idle : RunState.NotRunning;
+                    m_originalRunState = rbDefStatePause.IsChecked == true ? RunState.Paused : RunState.NotRunning;
                 }
                 catch (Exception ex)
                 {

@@ -14,7 +14,7 @@ using log4net;
 using Microsoft.Win32;
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
-using RobotControl.Hardware.LorviRel;
+using static RobotControl.Hardware.LorviRel;
 using System.Reflection;
 
 namespace RobotControl.PkgUserInterface.Configuration.Project
@@ -177,12 +177,12 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                         {
                             // Failures are logged, not rethrown, so the returned task always
                             // completes normally.
-                            string msg = App.LoadString("GeneralConfigCtrl_InitFailed", ae.InnerException.Message);
+                            string msg = App.LoadString("ReferencingConfigCtrl_InitFailed", ae.InnerException.Message);
                             log.Error(msg);
                         }
                         catch (Exception ex)
                         {
-                            string msg = App.LoadString("GeneralConfigCtrl_InitFailed", ex.Message);
+                            string msg = App.LoadString("ReferencingConfigCtrl_InitFailed", ex.Message);
                             log.Error(msg);
                         }
                     }

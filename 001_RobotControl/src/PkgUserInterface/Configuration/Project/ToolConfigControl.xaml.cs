@@ -50,8 +50,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
 		}
 
 		/// <summary>
-		/// Tool name last read from or applied to the controller; empty means no tool, but after
-		/// Apply with index 0 it holds the placeholder text instead.
+		/// Tool name last read from or applied to the controller; empty means no tool.
 		/// </summary>
 		private String m_currentTool = "";
 
@@ -318,9 +317,9 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
 				}
 
 				// Runs also when no robot is connected, so the stored tool follows the selection
-				// either way.
+				// either way; the placeholder at index 0 is stored as no tool.
 				var index = cbToolType.SelectedItem as String;
-				if (index != null)
+				if (index != null && cbToolType.SelectedIndex != 0)
 					m_currentTool = index;
 				else
 					m_currentTool = "";

@@ -7,7 +7,7 @@
  * count from one and use a checkbox for off.
  */
 using log4net;
-using RobotControl.Hardware.LorviRel;
+using static RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
 using System;
 using System.Reflection;

@@ -342,13 +342,13 @@ namespace RobotControl.PkgUserInterface.Configuration.Robot {
 
                 }
                 catch (Exception ex) {
-                    // The failure is logged and shown in a dialog that closes on its own.
+                    // The failure is logged and shown in a dialog that does not block the page.
                     // IsConfigInitialized keeps the false set at the start, so the page stays
                     // disabled.
                     var errMsg = App.LoadString("GantryConfigCtrl_InitFailed", ex.Message);
                     log.Error(errMsg);
                     // show message
-                    MessageDialog.ShowError(errMsg, closeOnTimer: true);
+                    MessageDialog.ShowError(errMsg, isModal: false);
                 }
                             })
             ).Task;
@@ -626,12 +626,12 @@ namespace RobotControl.PkgUserInterface.Configuration.Robot {
                 m_modelCopy = new GantryConfigurationControl_ViewModel((GantryConfigurationControl_ViewModel) this.DataContext);
             }
             catch (Exception ex) {
-                // The error is logged and shown briefly. The baseline keeps its old value, so the
+                // The error is logged and shown non-modally. The baseline keeps its old value, so the
                 // page still reports a change and the next Apply repeats the whole sequence.
                 var errMsg = App.LoadString("GantryConfigCtrl_ApplyFailed", ex.Message);
                 log.Error(errMsg);
                 // show message
-                MessageDialog.ShowError(errMsg, closeOnTimer: true);
+                MessageDialog.ShowError(errMsg, isModal: false);
             }
         }
 

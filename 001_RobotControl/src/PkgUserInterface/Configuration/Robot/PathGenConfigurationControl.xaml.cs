@@ -6,7 +6,6 @@
  */
 using log4net;
 using RobotControl.Kinematic;
-using RobotControl.Properties;
 using System;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -82,9 +81,8 @@ namespace RobotControl.PkgUserInterface.Configuration.Robot {
                         // read in data from robot 
                         Task<PathGenerationConfiguration> getPGConfTask = robot.CYVIREL.GetPathGenConfigAsync(TimeSpan.FromSeconds(2));
                         // Blocks this pool thread until the reply arrives or the two-second
-                        // timeout given to the request ends it.
-                        getPGConfTask.Wait();
-                        PathGenerationConfiguration pgConfig = getPGConfTask.Result;
+                        // timeout given to the request ends it; a fault is rethrown unwrapped.
+                        PathGenerationConfiguration pgConfig = getPGConfTask.GetAwaiter().GetResult();
                         
                         // The box and the baseline get the same value, so IsChanged is false
                         // straight after loading.
@@ -112,6 +110,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Robot {
                     });
 
                     var errMsg = App.LoadString("PathGenConfigCtrl_InitFailed", ex.Message);
+                    log.Error(errMsg);
                 }
                 catch (Exception ex) {
                     this.Dispatcher.Invoke(() => {

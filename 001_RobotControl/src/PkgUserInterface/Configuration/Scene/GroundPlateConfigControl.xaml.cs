@@ -151,7 +151,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Scene
 
             Visualization.Grid groundPlate = SceneManager.Instance.GroundPlate;
             groundPlate.PositionZ = vm.Z;
-            groundPlate.SetPosition(vm.XMin, vm.XMax, vm.YMin, vm.YMax, snapToOneMeterGrid: true);
+            groundPlate.SetPosition(vm.XMin, vm.XMax, vm.YMin, vm.YMax, updateLineInterval: true);
 
             SceneManager.Instance.ScheduleRedraw();
         }
@@ -189,7 +189,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Scene
             // Restores the plate from the backups taken in Init. If Init has never run, every
             // backup field is still 0.
             vm.Z = groundPlate.PositionZ = m_backupZ;
-            groundPlate.SetPosition(m_backupXMin, m_backupXMax, m_backupYMin, m_backupYMax, snapToOneMeterGrid: true);
+            groundPlate.SetPosition(m_backupXMin, m_backupXMax, m_backupYMin, m_backupYMax, updateLineInterval: true);
             vm.PropertyChanged += OnPropertyChanged;
 
             SceneManager.Instance.ScheduleRedraw();

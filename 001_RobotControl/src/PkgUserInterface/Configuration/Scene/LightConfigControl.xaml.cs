@@ -14,6 +14,157 @@ using System.Windows.Controls;
 namespace RobotControl.PkgUserInterface.Configuration.Scene
 {
     /// <summary>
+    /// Holds one point light's position, color and brightness for two-way binding. Each setter
+    /// raises PropertyChanged only when the value differs. A new editor starts as a white light of
+    /// brightness 10 at the origin, the same values as LightConfigControl.Reset.
+    /// </summary>
+    public class LightConfigControl_ViewModel : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+
+        private float m_posX;
+
+        public float PosX
+        {
+            get
+            {
+                return m_posX;
+            }
+            set
+            {
+                if (m_posX != value)
+                {
+                    m_posX = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PosX)));
+                }
+            }
+        }
+
+
+        private float m_posY;
+
+        public float PosY
+        {
+            get
+            {
+                return m_posY;
+            }
+            set
+            {
+                if (m_posY != value)
+                {
+                    m_posY = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PosY)));
+                }
+            }
+        }
+
+
+        private float m_posZ;
+
+        public float PosZ
+        {
+            get
+            {
+                return m_posZ;
+            }
+            set
+            {
+                if (m_posZ != value)
+                {
+                    m_posZ = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PosZ)));
+                }
+            }
+        }
+
+
+        private float m_colR = 1f;
+
+        public float ColR
+        {
+            get
+            {
+                return m_colR;
+            }
+            set
+            {
+                if (m_colR != value)
+                {
+                    m_colR = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ColR)));
+                }
+            }
+        }
+
+
+        private float m_colG = 1f;
+
+        public float ColG
+        {
+            get
+            {
+                return m_colG;
+            }
+            set
+            {
+                if (m_colG != value)
+                {
+                    m_colG = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ColG)));
+                }
+            }
+        }
+
+
+        private float m_colB = 1f;
+
+        public float ColB
+        {
+            get
+            {
+                return m_colB;
+            }
+            set
+            {
+                if (m_colB != value)
+                {
+                    m_colB = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ColB)));
+                }
+            }
+        }
+
+
+        private float m_brightness = 10f;
+
+        public float Brightness
+        {
+            get
+            {
+                return m_brightness;
+            }
+            set
+            {
+                if (m_brightness != value)
+                {
+                    m_brightness = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Brightness)));
+                }
+            }
+        }
+
+
+        /// <summary>
+        /// A new scene light built from the current values.
+        /// </summary>
+        public SceneManager.Light Light => new SceneManager.Light(new DataTypes.Vector3(PosX, PosY, PosZ),
+                                                                  new DataTypes.Vector3(ColR, ColG, ColB),
+                                                                  Brightness);
+    }
+
+    /// <summary>
     ///   Interaction logic for LightConfigControl.xaml
     /// </summary>
     public partial class LightConfigControl : UserControl

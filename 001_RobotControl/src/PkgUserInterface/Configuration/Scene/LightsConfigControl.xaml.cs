@@ -193,6 +193,8 @@ namespace RobotControl.PkgUserInterface.Configuration.Scene
             vm.AmbientLightBrightness = m_configBackup.AmbientLightBrightness;
             vm.ShowLightPos = m_configBackup.ShowLightPos;
             vm.PropertyChanged += OnPropertyChanged;
+            // The handler was detached above, so the restored values are written to the scene here.
+            OnPropertyChanged(vm, null);
 
             // The editors are rebuilt first, with their events muted by Set. The scene then
             // receives the whole backed-up list at once.

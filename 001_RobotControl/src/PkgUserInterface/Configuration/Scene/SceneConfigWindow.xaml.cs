@@ -32,6 +32,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Scene
 
     private void OnClosed(object sender, EventArgs e)
     {
+      KinematicsManager.Instance.RobotListChanged -= OnRobotChanged;
       if (!m_isSaved)
         cfgCtrl.Cancel();
     }

@@ -6,9 +6,7 @@
  * The strings are formatted fresh on every read using UnitsProvider's joint format, and
  * ForceUpdateAxisValues lets callers make bindings re-read them when only the format has changed.
  */
-using RobotControl.Communication;
 using RobotControl.Kinematic;
-using RobotControl.Manipulator_Entities;
 using RobotControl.Scene;
 using System.ComponentModel;
 using System.Windows;

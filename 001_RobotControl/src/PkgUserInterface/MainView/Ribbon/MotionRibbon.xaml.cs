@@ -17,7 +17,7 @@ using System.Windows.Documents;
 using System.Windows.Shapes;
 using System.Threading;
 using RobotControl.DataTypes;
-using RobotControl.Hardware.LorviRel;
+using static RobotControl.Hardware.LorviRel;
 using RobotControl.Kinematic;
 using RobotControl.Programs;
 using RobotControl.ProgramEditor;
@@ -478,8 +478,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
         }
 
         /// <summary>
-        /// Also wired to the zero-torque toggle's Click in the XAML, so clicking that toggle
-        /// switches the motors off when they are on. Failures are logged only.
+        /// Switches the motors off when they are on. Failures are logged only.
         /// </summary>
         private void ButtonDisable_Click(object sender, RoutedEventArgs e)
         {
@@ -556,7 +555,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
                     }
                     // Zero torque is switched on only if the operator confirms the warning with
                     // OK, and the toggle then stays checked.
-                    if (MessageDialog.ShowWarning(App.LoadString("MainControl_ZeroTorqueJointWarning", sAffectedAxes), closeVisible: true, buttons: MessageDialog.Buttons.OKCancel).Result == MessageDialog.ButtonResult.OK)
+                    if (MessageDialog.ShowWarning(App.LoadString("MainControl_ZeroTorqueJointWarning", sAffectedAxes), isModal: true, buttons: MessageDialog.Buttons.OKCancel).Result == MessageDialog.ButtonResult.OK)
                     {
                         robot.CYVIREL.SendZeroTorqueMode(true);
                         return;
@@ -622,7 +621,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
                     // Upload or load failures are logged and also shown to the operator together
                     // with the exception text.
                     log.ErrorFormat("Failed to load robot program '{0}': {1}", filePath, ex.Message);
-                    MessageDialog.ShowError(App.LoadString("MainControl_CouldNotUploadProg") + "\r\n\r\n" + ex.Message, App.LoadString("MainControl_ProgramUploadTitle"), closeVisible: true);
+                    MessageDialog.ShowError(App.LoadString("MainControl_CouldNotUploadProg") + "\r\n\r\n" + ex.Message, App.LoadString("MainControl_ProgramUploadTitle"), isModal: true);
                 }
             }
         }
@@ -633,7 +632,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
         /// </summary>
         private void ButtonUnloadProgram_Click(object sender, RoutedEventArgs e)
         {
-            MessageDialog dialog = MessageDialog.ShowQuestion(App.LoadString("MainControl_ClearButtonConfirm"), App.LoadString("MainControl_ClearButtonConfirmTitle"), closeVisible: true, MessageDialog.Buttons.YesNo);
+            MessageDialog dialog = MessageDialog.ShowQuestion(App.LoadString("MainControl_ClearButtonConfirm"), App.LoadString("MainControl_ClearButtonConfirmTitle"), isModal: true, MessageDialog.Buttons.YesNo);
             if (dialog.Result == MessageDialog.ButtonResult.Yes)
             {
                 var robot = KinematicsManager.Instance.Robot;
@@ -664,7 +663,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
             catch (System.Exception ex)
             {
                 log.Warn(ex.Message);
-                MessageDialog.ShowError(ex.Message, App.LoadString("RemoteProgramsMessageBoxTitle"), closeVisible: true);
+                MessageDialog.ShowError(ex.Message, App.LoadString("RemoteProgramsMessageBoxTitle"), isModal: true);
             }
         }
 

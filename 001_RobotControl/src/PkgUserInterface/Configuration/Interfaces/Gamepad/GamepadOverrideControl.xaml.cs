@@ -22,14 +22,14 @@ public partial class GamepadOverrideControl : UserControl, IGamepadConfig
 
     public void SetConfig(OverrideAction action)
     {
-        if (action.Change == OverrideAction.ChangeMode.Increase)
+        if (action.Change == OverrideAction.ChangeMode.Higher)
             rbIncrease.IsChecked = true;
         else
             rbDecrease.IsChecked = true;
     }
     public JoystickAction GetConfig()
     {
-        return new OverrideAction(rbIncrease.IsChecked ?? false ? OverrideAction.ChangeMode.Increase : OverrideAction.ChangeMode.Decrease);
+        return new OverrideAction(rbIncrease.IsChecked ?? false ? OverrideAction.ChangeMode.Higher : OverrideAction.ChangeMode.Lower);
     }
 
     private void bRemove_Click(object sender, RoutedEventArgs e)

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using RobotControl.PkgUserInterface.Apps.Elements.Ribbon;
 using RobotControl.PkgUserInterface.Apps.Elements.Events;
-using RobotControl.PkgUserInterface.Apps.Elements.Events.Actions;
 
 namespace RobotControl.PkgUserInterface.MainView.Ribbon.Components
 {

@@ -12,7 +12,6 @@ using RobotControl.DataTypes;
 using RobotControl.Kinematic;
 using RobotControl.PkgUserInterfaceNavigation;
 using RobotControl.Programs;
-using RobotControl.RosNode;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -163,7 +162,7 @@ namespace RobotControl.ProgramEditor
             d.RotateZRad(pose.HeadingRad);
             d *= Command.Distance;
             Pose newPose = new Pose(pose.Position + d, pose.HeadingRad);
-            Line MyLine = new Line();
+            System.Windows.Shapes.Line MyLine = new System.Windows.Shapes.Line();
             MyLine.StrokeThickness = lineThickness;
             MyLine.Stroke = posecolor;
             MyLine.X1 = (double)pose.x;
