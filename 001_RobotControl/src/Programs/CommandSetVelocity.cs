@@ -59,6 +59,7 @@ namespace RobotControl.Programs
 				accelerationPercent = float.Parse(strAcc, System.Globalization.CultureInfo.InvariantCulture);
 
 				Description = reader.GetAttribute("Descr");
+				abortCondition = reader.GetAttribute("AbortCondition") ?? "false";
 
 				if (!silent)
 					log.InfoFormat("line {0} - Local: {1} SetVel: {2} to {3} - {4}", reader.LineNumber, joint, velSetPoint, accelerationPercent, Description);
@@ -91,6 +92,7 @@ namespace RobotControl.Programs
 				// way, so Vel and Acc load back unchanged.
 				writer.WriteAttributeString("Vel", velSetPoint.ToString(System.Globalization.CultureInfo.InvariantCulture));
 				writer.WriteAttributeString("Acc", accelerationPercent.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				writer.WriteAttributeString("AbortCondition", abortCondition);
 				writer.WriteAttributeString("Descr", Description);
 				writer.WriteEndElement();
 				return true;

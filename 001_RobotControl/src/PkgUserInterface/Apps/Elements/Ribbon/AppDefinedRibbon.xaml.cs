@@ -321,16 +321,17 @@ namespace RobotControl.PkgUserInterface.Apps.Elements.Ribbon {
 		private void bAbout_Click (object sender, System.Windows.RoutedEventArgs e)
 			=> AboutDialogRequested?.Invoke ();
 
+		// Set while SetSplitScreen sets IsChecked, so the controller's own change is not requested back.
+		private bool m_settingSplitScreen;
+
 		private void tbSplitScreen_Checked(object sender, System.Windows.RoutedEventArgs e) {
-			// The request is raised only when Monitor.TryEnter on tbSplitScreen succeeds, the same
-			// object that SetSplitScreen locks while it sets IsChecked.
-			if (Monitor.TryEnter (tbSplitScreen)) {
+			if (!m_settingSplitScreen) {
 				this.OnSplitScreenRequested?.Invoke (true);
 			}
 		}
 
 		private void tbSplitScreen_Unchecked(object sender, System.Windows.RoutedEventArgs e) {
-			if (Monitor.TryEnter (tbSplitScreen)) {
+			if (!m_settingSplitScreen) {
 				this.OnSplitScreenRequested?.Invoke (false);
 			}
 		}
@@ -340,8 +341,11 @@ namespace RobotControl.PkgUserInterface.Apps.Elements.Ribbon {
 			// BeginInvoke calls above. When the value changes, setting IsChecked raises the
 			// Checked or Unchecked handler on the UI thread.
 			this.Dispatcher.Invoke (new System.Action (() => {
-				lock (this.tbSplitScreen) {
+				m_settingSplitScreen = true;
+				try {
 					this.tbSplitScreen.IsChecked = splitScreen;
+				} finally {
+					m_settingSplitScreen = false;
 				}
 			}));
 		}

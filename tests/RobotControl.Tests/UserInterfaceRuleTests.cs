@@ -1,0 +1,186 @@
+using RobotControl.Apps;
+using RobotControl.Hardware;
+using RobotControl.PkgUserInterface;
+using RobotControl.PkgUserInterface.FooterArea;
+using Xunit;
+using Feature = RobotControl.PkgUserInterface.LicenseManager.LicenseData.Feature;
+using LicenseType = RobotControl.PkgUserInterface.LicenseManager.LicenseData.LicenseType;
+using UIHint = RobotControl.Apps.App.AppFunction.Parameter.UIHintType;
+
+namespace RobotControl.Tests;
+
+/// <summary>
+/// The rules of the main window and its screens that load no WPF type: the variable-name filter of
+/// the footer, the natural sort order, the app description XML and the license rules.
+/// </summary>
+public class UserInterfaceRuleTests
+{
+    [Theory]
+    [InlineData("", false, false, false, false, true)]             // an empty name is always shown
+    [InlineData("#override", false, true, true, true, false)]      // system variables
+    [InlineData("#override", true, false, false, false, true)]
+    [InlineData("#userframe-b", true, true, false, true, false)]   // user frames hidden apart from system variables
+    [InlineData("#USERFRAME-A", true, true, true, true, true)]
+    [InlineData("MB_Num_W12", true, false, true, true, false)]     // Modbus names in any case
+    [InlineData("mb_pos_r1", true, true, true, false, true)]       // a Modbus variable is no user variable
+    [InlineData("mb_pos_r123", true, false, true, true, true)]     // three digits: no Modbus name
+    [InlineData("counter", true, true, true, false, false)]
+    [InlineData("counter", false, false, false, true, true)]
+    public void VariableFilter_HidesOnlyTheSwitchedOffKind(string name, bool system, bool modbus, bool userFrame, bool user, bool shown)
+    {
+        var filter = new VariableNameFilter
+        {
+            ShowSystemVariables = system, ShowModbusVariables = modbus,
+            ShowUserFrameVariables = userFrame, ShowUserDefinedVariables = user,
+        };
+        Assert.Equal(shown, filter.CheckName(name));
+    }
+
+    [Theory]
+    [InlineData("counter", true)]
+    [InlineData("userframe-a", true)]
+    [InlineData("mb_num_x1", true)]
+    [InlineData("#override", false)]
+    [InlineData("#userframe-c", false)]
+    [InlineData("mb_num_r7", false)]
+    public void OnlyUserVariables_AreEditable(string name, bool editable)
+    {
+        Assert.Equal(editable, VariableNameFilter.CheckEditable(name));
+    }
+
+    [Theory]
+    [InlineData("P2", "P10", false, -1)]
+    [InlineData("a10", "a010", false, -1)]          // equal value: fewer leading zeros first
+    [InlineData("0", "00", false, -1)]
+    [InlineData("a010", "b1", false, -1)]
+    [InlineData("P99999999999999999999", "P100000000000000000000", false, -1)]  // beyond long
+    [InlineData("Pos", "Pos1", false, -1)]          // a prefix first
+    [InlineData("B", "a", false, -1)]               // ordinal by default ...
+    [InlineData("a", "B", true, -1)]                // ... letters only with ignoreCase
+    [InlineData("pos7", "POS7", true, 0)]
+    [InlineData(null, "", false, -1)]
+    public void NaturalOrder_ComparesNumbersByValue(string? x, string? y, bool ignoreCase, int sign)
+    {
+        var comparer = new AlphanumericComparer(ignoreCase);
+        Assert.Equal(sign, Math.Sign(comparer.Compare(x!, y!)));
+        Assert.Equal(-sign, Math.Sign(comparer.Compare(y!, x!)));
+    }
+
+    [Fact]
+    public void AppDescription_IsRead()
+    {
+        var app = new App("gripper", """
+            <APP Label="Gripper" VENDOR="ACME" version="1.2.0">
+              <!-- functions a program can call -->
+              <function name="grip" label="Grip part">
+                <parameter name="force" label="Force" uihint="number" value="20" />
+                <other name="ignored" />
+                <Parameter NAME="mode" UIHint="DROPDOWN" />
+              </function>
+              <function label="no name" />
+              <Function name="release" />
+              <info name="not a function" />
+            </APP>
+            """);
+
+        Assert.Equal(("Gripper", "ACME", "1.2.0"), (app.Label, app.Vendor, app.Version));
+        Assert.Equal(new[] { "grip", "release" }, app.AppFunctions.Keys.OrderBy(k => k));
+        var grip = app.AppFunctions["grip"];
+        Assert.Equal("Grip part", grip.Label);
+        Assert.Equal(new[] { ("force", "Force", "20", UIHint.Number), ("mode", "mode", "", UIHint.Dropdown) },
+            grip.Parameters.Select(p => (p.Name, p.Label, p.Value, p.UIHint)));
+        Assert.Equal(("release", 0), (app.AppFunctions["release"].Label, app.AppFunctions["release"].Parameters.Count));
+    }
+
+    [Theory]
+    [InlineData("", UIHint.Text)]
+    [InlineData("uihint=\"CheckBox\"", UIHint.Checkbox)]
+    [InlineData("uihint=\"slider\"", UIHint.Text)]
+    public void AppParameterEditor_DefaultsToText(string hint, UIHint expected)
+    {
+        var app = new App("id", $"<app><function name=\"f\"><parameter name=\"p\" {hint}/></function></app>");
+        Assert.Equal("id", app.Label);
+        Assert.Equal(expected, app.AppFunctions["f"].Parameters.Single().UIHint);
+    }
+
+    [Fact]
+    public void AppManager_RegistersReplacesAndRemovesApps()
+    {
+        var manager = AppManager.Instance;
+        manager.Register("t-app", "<app label=\"First\" />");
+        manager.Register("t-app", "<app label=\"Second\" />");
+        Assert.Equal("Second", manager.Get("t-app").Label);
+
+        manager.Register("t-app", "<app label=\"broken\"");       // unreadable: the registered app stays
+        manager.Register("t-bad", "not xml");
+        Assert.Equal("Second", manager.Get("t-app").Label);
+        Assert.Null(manager.Get("t-bad"));
+
+        manager.Unregister("t-unknown");
+        manager.Unregister("t-app");
+        Assert.Null(manager.Get("t-app"));
+        manager.Register("t-a", "<app/>");
+        manager.Register("t-b", "<app/>");
+        manager.UnregisterAll();
+        Assert.Empty(manager.Apps);
+    }
+
+    [Theory]
+    [InlineData("not xml")]
+    [InlineData("<ui />")]
+    [InlineData("<ui><main><text name=\"state\" /></main></ui>")]   // no ribbon
+    public void AppUICalls_WithoutUI_TouchNoWindow(string uiInit)
+    {
+        // Creating or changing a UI goes to the main window, which does not exist here, so any call
+        // that reached it would throw.
+        var app = new App("t-ui", "<app />");
+        app.RegisterUI(uiInit);
+        app.SetUIBoolean("b", true);
+        app.SetUIComboOptions("c", new List<string> { "x" }, null);
+        app.SetUINumber("n", 1.5);
+        app.SetUIText("t", "text");
+        app.SetUIVisible("v", false);
+        app.IsSplitScreen = true;
+        app.UnregisterMainUI();
+        app.UnregisterRibbonAndMainUI();
+        Assert.True(app.IsSplitScreen);
+    }
+
+    [Theory]
+    [InlineData(false, 0, 0, LicenseType.StandardLicense, false)]  // refused
+    [InlineData(false, 3600, 0, LicenseType.DemoLicense, false)]   // refused, even with evaluation time
+    [InlineData(true, 0, 0, LicenseType.StandardLicense, true)]
+    [InlineData(true, 3600, 0, LicenseType.DemoLicense, true)]     // seconds left
+    [InlineData(true, 60, -3600, LicenseType.DemoLicense, false)]  // evaluation time used up
+    public void LicenseAnswer_PassesOnlyWhenValidAndNotExceeded(bool valid, int remainingSeconds, int answeredSecondsAgo, LicenseType type, bool enabled)
+    {
+        var answer = new LorviRel.LicenseData
+        {
+            valid = valid, remainingTestDuration = remainingSeconds, lastUpdated = DateTime.Now.AddSeconds(answeredSecondsAgo),
+        };
+        var license = new LicenseManager.LicenseData(answer, "V14-11-0");
+        Assert.Equal(type, license.Type);
+        Assert.Equal(enabled, license.IsFeatureEnabled(Feature.ValidNotExceeded));
+        Assert.False(license.IsFeatureEnabled((Feature)1));              // a feature it does not know
+    }
+
+    [Fact]
+    public void NoAnswer_MeansNoLicense()
+    {
+        // No robot is connected here, so the request cannot be answered.
+        LicenseManager.Instance.UpdateLicense();
+        var license = LicenseManager.Instance.License;
+        Assert.False(license.Valid);
+        Assert.False(license.IsFeatureEnabled(Feature.ValidNotExceeded));
+        Assert.Equal(TimeSpan.Zero, LicenseManager.Instance.GetRemainingTestDuration());
+        Assert.False(new LicenseManager.LicenseData().IsFeatureEnabled(Feature.ValidNotExceeded));
+    }
+
+    [Fact]
+    public void LicensedFeatures_AreListedInOrder()
+    {
+        var answer = new LorviRel.LicenseData { valid = true, features = new HashSet<string> { "slam", "Apps", "modbus" } };
+        Assert.Equal("Apps, modbus, slam", new LicenseManager.LicenseData(answer, null).GetFeaturesUI());
+        Assert.Equal("", new LicenseManager.LicenseData(new LorviRel.LicenseData(), null).GetFeaturesUI());
+    }
+}
