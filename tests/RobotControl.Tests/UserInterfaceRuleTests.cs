@@ -1,4 +1,5 @@
 using RobotControl.Apps;
+using RobotApp = RobotControl.Apps.App;
 using RobotControl.Hardware;
 using RobotControl.PkgUserInterface;
 using RobotControl.PkgUserInterface.FooterArea;
@@ -15,6 +16,7 @@ namespace RobotControl.Tests;
 /// </summary>
 public class UserInterfaceRuleTests
 {
+    // Theory data holds no enum of the product assembly: such cases are silently not discovered here.
     [Theory]
     [InlineData("", false, false, false, false, true)]             // an empty name is always shown
     [InlineData("#override", false, true, true, true, false)]      // system variables
@@ -69,7 +71,7 @@ public class UserInterfaceRuleTests
     [Fact]
     public void AppDescription_IsRead()
     {
-        var app = new App("gripper", """
+        var app = new RobotApp("gripper", """
             <APP Label="Gripper" VENDOR="ACME" version="1.2.0">
               <!-- functions a program can call -->
               <function name="grip" label="Grip part">
@@ -93,14 +95,14 @@ public class UserInterfaceRuleTests
     }
 
     [Theory]
-    [InlineData("", UIHint.Text)]
-    [InlineData("uihint=\"CheckBox\"", UIHint.Checkbox)]
-    [InlineData("uihint=\"slider\"", UIHint.Text)]
-    public void AppParameterEditor_DefaultsToText(string hint, UIHint expected)
+    [InlineData("", "Text")]
+    [InlineData("uihint=\"CheckBox\"", "Checkbox")]
+    [InlineData("uihint=\"slider\"", "Text")]
+    public void AppParameterEditor_DefaultsToText(string hint, string expected)
     {
-        var app = new App("id", $"<app><function name=\"f\"><parameter name=\"p\" {hint}/></function></app>");
+        var app = new RobotApp("id", $"<app><function name=\"f\"><parameter name=\"p\" {hint}/></function></app>");
         Assert.Equal("id", app.Label);
-        Assert.Equal(expected, app.AppFunctions["f"].Parameters.Single().UIHint);
+        Assert.Equal(expected, app.AppFunctions["f"].Parameters.Single().UIHint.ToString());
     }
 
     [Fact]
@@ -133,7 +135,7 @@ public class UserInterfaceRuleTests
     {
         // Creating or changing a UI goes to the main window, which does not exist here, so any call
         // that reached it would throw.
-        var app = new App("t-ui", "<app />");
+        var app = new RobotApp("t-ui", "<app />");
         app.RegisterUI(uiInit);
         app.SetUIBoolean("b", true);
         app.SetUIComboOptions("c", new List<string> { "x" }, null);
@@ -147,19 +149,19 @@ public class UserInterfaceRuleTests
     }
 
     [Theory]
-    [InlineData(false, 0, 0, LicenseType.StandardLicense, false)]  // refused
-    [InlineData(false, 3600, 0, LicenseType.DemoLicense, false)]   // refused, even with evaluation time
-    [InlineData(true, 0, 0, LicenseType.StandardLicense, true)]
-    [InlineData(true, 3600, 0, LicenseType.DemoLicense, true)]     // seconds left
-    [InlineData(true, 60, -3600, LicenseType.DemoLicense, false)]  // evaluation time used up
-    public void LicenseAnswer_PassesOnlyWhenValidAndNotExceeded(bool valid, int remainingSeconds, int answeredSecondsAgo, LicenseType type, bool enabled)
+    [InlineData(false, 0, 0, false, false)]      // refused
+    [InlineData(false, 3600, 0, true, false)]    // refused, even with evaluation time
+    [InlineData(true, 0, 0, false, true)]        // standard
+    [InlineData(true, 3600, 0, true, true)]      // demo, seconds left
+    [InlineData(true, 60, -3600, true, false)]   // demo, evaluation time used up
+    public void LicenseAnswer_PassesOnlyWhenValidAndNotExceeded(bool valid, int remainingSeconds, int answeredAtSeconds, bool demo, bool enabled)
     {
         var answer = new LorviRel.LicenseData
         {
-            valid = valid, remainingTestDuration = remainingSeconds, lastUpdated = DateTime.Now.AddSeconds(answeredSecondsAgo),
+            valid = valid, remainingTestDuration = remainingSeconds, lastUpdated = DateTime.Now.AddSeconds(answeredAtSeconds),
         };
         var license = new LicenseManager.LicenseData(answer, "V14-11-0");
-        Assert.Equal(type, license.Type);
+        Assert.Equal(demo ? LicenseType.DemoLicense : LicenseType.StandardLicense, license.Type);
         Assert.Equal(enabled, license.IsFeatureEnabled(Feature.ValidNotExceeded));
         Assert.False(license.IsFeatureEnabled((Feature)1));              // a feature it does not know
     }
