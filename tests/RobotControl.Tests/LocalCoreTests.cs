@@ -34,6 +34,8 @@ public class LocalCoreTests
             string received = Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
             Assert.Contains("CRISTART", received);
             Assert.True(core.IsRunning);
+            for (int i = 0; i < 50 && output.Count == 0; i++)
+                Thread.Sleep(100);
         }
         finally
         {

@@ -46,7 +46,7 @@ namespace CollisionDetection
             int i = TestPrimitives(start, end, ref isp);
             if (i < 0) return i;
             intsectp = isp;
-            return i;
+            return i + 1; // counted from 1 like the other collision objects; SceneElement takes 0 as no hit
         }
 
         public void TestMouseOver(DataTypes.Vector3 start, DataTypes.Vector3 end)
