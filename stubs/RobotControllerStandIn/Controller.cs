@@ -162,6 +162,10 @@ namespace RobotControllerStandIn
                     if (sub == "Status" || sub == "SetMute") Send("AUDIO IsMuted " + (m_muted ? "1" : "0"));
                     if (sub == "Status" || sub == "ListWaves") Send(Join("AUDIO Waves", FileNames(Path.Combine(DataDir, "Audio")).Where(n => n.EndsWith(".wav"))));
                     break;
+                case "APP":     // no apps run on the stand-in: an empty list (LorviRel.3.cs ParseAppList)
+                    if (sub == "List") Send("APP List");
+                    else Program.Log("Not handled: APP {0}", sub);
+                    break;
                 case "KINEMATIC":
                     Send("KINEMATIC Translate Error the robot controller stand-in has no kinematic model", counter);
                     break;
