@@ -50,9 +50,8 @@ namespace RobotControl.Programs
         public int OnlyArea;
 
         /// <summary>
-        /// Smoothing, StartDist, EndDist, AutomElementOrder and UsePointElements are set only by
-        /// the full constructor. ReadXML and WriteToXml do not handle them, so a command loaded
-        /// from XML keeps their field defaults.
+        /// Smoothing, StartDist, EndDist, AutomElementOrder and UsePointElements are written and read
+        /// like those of CommandPath; a file written without them keeps the field defaults.
         /// </summary>
         public double Smoothing;
         public double StartDist;
@@ -194,6 +193,11 @@ namespace RobotControl.Programs
                 OnlyArea = int.Parse(reader.GetAttribute("OnlyArea"));
                 Scaling = double.Parse(reader.GetAttribute("Scaling"), CultureInfo.InvariantCulture);
                 DeltaZ = double.Parse(reader.GetAttribute("DeltaZ"), CultureInfo.InvariantCulture);
+                AutomElementOrder = int.Parse(reader.GetAttribute("AutomElementOrder") ?? AutomElementOrder.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                UsePointElements = int.Parse(reader.GetAttribute("UsePointElements") ?? UsePointElements.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                Smoothing = double.Parse(reader.GetAttribute("Smoothing") ?? Smoothing.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                StartDist = double.Parse(reader.GetAttribute("StartDist") ?? StartDist.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                EndDist = double.Parse(reader.GetAttribute("EndDist") ?? EndDist.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
 
                 string outChannel = reader.GetAttribute("OutputChannel");
                 // The prefix chooses the output type and the remaining digits the channel: "DOut7"
@@ -325,6 +329,11 @@ namespace RobotControl.Programs
                 writer.WriteAttributeString("Descr", Description);
                 writer.WriteAttributeString("DeltaZ", DeltaZ.ToString("0.#", CultureInfo.InvariantCulture));
                 writer.WriteAttributeString("OnlyArea", OnlyArea.ToString("0.#", CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("AutomElementOrder", AutomElementOrder.ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("UsePointElements", UsePointElements.ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("Smoothing", Smoothing.ToString("0.#", CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("StartDist", StartDist.ToString("0.#", CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("EndDist", EndDist.ToString("0.#", CultureInfo.InvariantCulture));
 
                 writer.WriteEndElement(); //end command
             }
