@@ -746,7 +746,7 @@ namespace RobotControl.Hardware
 
 		private void RequestProgramDefaultState() => SendCommand("CONFIG GetProgramDefaultState");
 
-		public void SetProgramDefaultState(RunState defaultState) => SendCommand("CONFIG SetProgramDefaultState " + (defaultState == RunState.Paused ? "0" : "1"));
+		public void SetProgramDefaultState(RunState defaultState) => SendCommand("CONFIG SetProgramDefaultState " + (defaultState == RunState.NotRunning ? "0" : "1"));
 
 		public Task<RunState> GetProgramDefaultStateAsync(TimeSpan timeout)
 		{
