@@ -366,9 +366,7 @@ namespace CollisionDetection
             {
                 if (m_bVariableJoints)
                 {
-                    // The loop breaks at the first segment, in slot order, that beats mindist.
-                    // Because mindist is still at its maximum here, a hit at 80 on slot 2 is
-                    // returned even if slot 4 would hit at 30.
+                    // Every segment is tested, so the nearest hit of the joint is kept.
                     for (int i = 0; i < 9; i++)
                     {
                         dist = m_VariableJoint0[i].TestIntersectionWithSegment(start, end, ref intp);
@@ -377,7 +375,6 @@ namespace CollisionDetection
                             idx = 1;
                             mindist = dist;
                             intsectp = intp;
-                            break;
                         }
                     }
                 }
@@ -395,15 +392,13 @@ namespace CollisionDetection
                 {
                     for (int i = 0; i < 3; i++)
                     {
-                        // The same early break applies to the A1 segments, but now against the
-                        // best distance found on A0.
+                        // The A1 segments are tested against the best distance found on A0.
                         dist = m_VariableJoint1[i].TestIntersectionWithSegment(start, end, ref intp);
                         if (dist >= 0 && dist < mindist)
                         {
                             idx = 2;
                             mindist = dist;
                             intsectp = intp;
-                            break;
                         }
                     }
                 }
@@ -436,7 +431,6 @@ namespace CollisionDetection
                             idx = 4;
                             mindist = dist;
                             intsectp = intp;
-                            break;
                         }
                     }
                 }

@@ -322,7 +322,6 @@ namespace CollisionDetection
                                 intersected = 1;
                                 minDist = dist;
                                 intsectp = intpoint;
-                                break;
                             }
                         }
                     }
@@ -365,7 +364,6 @@ namespace CollisionDetection
                                 intersected = 3;
                                 minDist = dist;
                                 intsectp = intpoint;
-                                break;
                             }
                         }
                     }

@@ -340,7 +340,6 @@ namespace CollisionDetection
                                 intersected = 1;
                                 minDist = dist;
                                 intsectp = intpoint;
-                                break;
                             }
                         }
                     }
@@ -371,7 +370,6 @@ namespace CollisionDetection
                                 intersected = 2;
                                 minDist = dist;
                                 intsectp = intpoint;
-                                break;
                             }
                         }
                     }

@@ -309,7 +309,6 @@ namespace CollisionDetection
                             minindex = 1;
                             mindist = tempdist;
                             intsectp = tempintsectp;
-                            break;
                         }
                     }
                 }
@@ -333,7 +332,6 @@ namespace CollisionDetection
                             minindex = 2;
                             mindist = tempdist;
                             intsectp = tempintsectp;
-                            break;
                         }
                     }
                 }
@@ -366,7 +364,6 @@ namespace CollisionDetection
                             minindex = 4;
                             mindist = tempdist;
                             intsectp = tempintsectp;
-                            break;
                         }
                     }
                 }
