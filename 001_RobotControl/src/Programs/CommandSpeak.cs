@@ -2,7 +2,7 @@
  * Holds a logic command that speaks a text with tone settings (volume, pan, speed, declination,
  * frequency and waveform) plus an async flag, and converts it to and from a Speak element. The
  * text constructor sets the same numeric defaults that ReadXML uses for missing attributes: volume
- * 1.0, pan 0.0, speed 10.0, declination 0.5, frequency 1330 and not async. An element that carries
+ * 1.0, pan 0.0, speed 10.0, declination 0.5, frequency 1330, waveform SIN (2) and not async. An element that carries
  * only Nr therefore loads with the same settings as a new command built from a text. In XML the
  * waveform is stored as its unsigned number and cast back to WaveForm when read. WriteXML writes
  * one line, then recurses along Successor and returns the number of commands written.
@@ -130,7 +130,7 @@ namespace RobotControl.Programs
                 m_Frequency = UInt32.Parse(reader.GetAttribute("Frequency") ?? "1330", CultureInfo.InvariantCulture);
                 // The enum cast does not check the number, so an undefined value such as 99 is
                 // kept as it is and written back unchanged.
-                m_WaveForm = (WaveForm)UInt32.Parse(reader.GetAttribute("WaveForm") ?? "1", CultureInfo.InvariantCulture);
+                m_WaveForm = (WaveForm)UInt32.Parse(reader.GetAttribute("WaveForm") ?? "2", CultureInfo.InvariantCulture);
                 m_IsAsync = bool.Parse(reader.GetAttribute("IsAsync") ?? "false");
                 valid = true;
             }
