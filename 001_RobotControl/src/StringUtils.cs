@@ -96,7 +96,7 @@ namespace RobotControl {
       }
 
       if (!onlyInPairs && currentStart <= str.Length) {
-        result.Add(str.Substring(currentStart));
+        result.Add(UnescapeBackslash(str.Substring(currentStart)));
       }
       return result.ToArray();
     }
