@@ -490,6 +490,7 @@ namespace RobotControl.Hardware
                         {
                             DInNames[i] = (i < inputNames.Length) ? inputNames[i] : "";
                         }
+                        RobotControl.Kinematic.KinematicsManager.Instance.Robot?.UpdateIONameOverlays();
                     }
                     break;
 
@@ -501,6 +502,7 @@ namespace RobotControl.Hardware
                         {
                             DOutNames[i] = (i < outputNames.Length) ? outputNames[i] : "";
                         }
+                        RobotControl.Kinematic.KinematicsManager.Instance.Robot?.UpdateIONameOverlays();
                     }
                     break;
 
@@ -512,6 +514,7 @@ namespace RobotControl.Hardware
                         {
                             GSigNames[i] = (i < gsigNames.Length) ? gsigNames[i] : "";
                         }
+                        RobotControl.Kinematic.KinematicsManager.Instance.Robot?.UpdateIONameOverlays();
                     }
                     break;
 
