@@ -238,20 +238,21 @@ namespace CollisionDetection
 			((CollisionPrimitiveMesh)primitives[0]).SetPosition(tmat);
 
             // Each call replaces a carriage matrix's translation with the current carriage point.
-            // Carriages 2 and 3 then have their product turned 120 and 240 degrees about Z to
-            // match their rails.
+            // Carriages 2 and 3 are first turned 120 and 240 degrees about Z to match their rails,
+            // so the base orientation still applies to them.
             transMat[1].SetColumnVector(3, linAxisCurrent[0]);
             tmata = transMat[1] * tmatl;
             ((CollisionPrimitiveMesh)primitives[1]).SetPosition(tmata);
 
+            Matrix44 rail = new Matrix44();
             transMat[2].SetColumnVector(3, linAxisCurrent[1]);
-            tmata = transMat[2] * tmatl;
-            tmata.SetRotationDeg(Axis.Z, 120.0);
+            rail.SetRotationDeg(Axis.Z, 120.0);
+            tmata = rail * transMat[2] * tmatl;
             ((CollisionPrimitiveMesh)primitives[2]).SetPosition(tmata);
 
             transMat[3].SetColumnVector(3, linAxisCurrent[2]);
-            tmata = transMat[3] * tmatl;
-            tmata.SetRotationDeg(Axis.Z, 240.0);
+            rail.SetRotationDeg(Axis.Z, 240.0);
+            tmata = rail * transMat[3] * tmatl;
             ((CollisionPrimitiveMesh)primitives[3]).SetPosition(tmata);
 
             // The rail meshes are placed last, from the same state.
