@@ -215,6 +215,7 @@ namespace RobotControl
                 startUp.LatestProjectVelocitySetting = velocitySetting;
                 startUp.TimerPrecision = timerPrecision;
                 startUp.Write();
+                Scene.ProjectManager.Instance.SetLoadedProject(file, velocitySetting);
                 return true;
             }
             finally
