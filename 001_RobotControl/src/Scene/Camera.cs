@@ -33,7 +33,7 @@ namespace RobotControl.Scene
         public delegate void ViewChangedHandler();
         public event ViewChangedHandler ViewChanged;
 
-        public static readonly Vector3 PositionDefault = new Vector3(1500.0f, 1500.0f, 1000.0f);
+        public static readonly Vector3 PositionDefault = new Vector3(1500.0f, -1500.0f, 1000.0f);
         public static readonly double OrientationXDefault = 25.0;
         public static readonly double OrientationZDefault = -45.0;
         public static readonly double ScaleZoomDefault = 2.0;
