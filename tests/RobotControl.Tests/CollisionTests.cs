@@ -53,6 +53,22 @@ public class CollisionTests
         Assert.Equal(100f, triangles.SelectMany(t => t.Verts).Max(v => v.Pos.z));
     }
 
+    [Fact]
+    public void Mesh_TakesItsMaterialsFromTheLibraryBesideIt()
+    {
+        string dir = Directory.CreateTempSubdirectory("mesh").FullName;
+        File.WriteAllLines(Path.Combine(dir, "parts.mtl"), new[] { "newmtl red", "Kd 1 0 0", "Pr 0.2" });
+        File.WriteAllLines(Path.Combine(dir, "part.obj"), new[] { "mtllib parts.mtl", "v 0 0 0", "v 1 0 0", "v 0 1 0",
+            "usemtl red", "f 1 2 3", "usemtl missing", "f 1 3 2" });
+        var reader = new CADReaderOBJ();
+        Assert.True(reader.ReadFile(Path.Combine(dir, "part.obj")));
+        var materials = RobotControl.Visualization.Material.MaterialManager.Instance;
+        Assert.Equal(2, reader.Patches.Count);
+        Assert.Same(materials.GetMaterial(Path.Combine(dir, "parts.mtl"), "red", false), reader.Patches[0].material);
+        Assert.False(reader.Patches[0].material.Equals(materials.FallbackMaterial));
+        Assert.Same(materials.FallbackMaterial, reader.Patches[1].material);
+    }
+
     private static CollisionObjectStatic StaticObject(string file, Vector3 offset)
     {
         var obj = new CollisionObjectStatic(file, "StaticObject");

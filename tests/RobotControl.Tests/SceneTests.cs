@@ -156,6 +156,16 @@ public class SceneTests
     }
 
     [Fact]
+    public void Camera_InitialView_ShowsTheOrigin()
+    {
+        // the view SceneManager draws before anyone resets the camera
+        OpenTK.Vector3 s = ToScreen(Frame(new Camera()), new Vector3());
+        Assert.InRange(s.X, 200, 600);
+        Assert.InRange(s.Y, 150, 450);
+        Assert.InRange(s.Z, 0f, 1f);
+    }
+
+    [Fact]
     public void Camera_BeforeTheFirstFrame_UnprojectsNothing()
     {
         Assert.False(new Camera().ProjectionInfo.FromScreenSpace(10, 10, 0.5, out _, out _, out _));
@@ -194,5 +204,31 @@ public class SceneTests
         Assert.Equal(-1, Pick(robot, projection, new Vector3(550, 50, 300), out ip, out Vector3 start)); // joint 1 unturned
         AssertNear(start, ip, 0.01);
         Assert.Equal(-1, Pick(robot, projection, new Vector3(550, 50, 600), out _, out _));
+    }
+
+    [Fact]
+    public void Robot_TakesItsTrailFromItsDescriptionFile()
+    {
+        var robot = Robot("<Kinematic Type=\"ArticulatedArm6Axis\" lz0=\"250\" lx1=\"0\" lz1=\"0\" lx2=\"350\" lx3=\"0\" lz3=\"0\" lx4=\"300\" lx6=\"60\" /><Trail Active=\"true\" PointDist=\"5\" LineWidth=\"wide\" DataSource=\"Velocity\" Signal2Type=\"GSig\" Signal2Number=\"7\" />");
+        TrailSettings settings = ((VisualizationRobot)robot.Vis).ToolTrail.TrailSettings;
+        Assert.True(settings.IsActive);
+        Assert.Equal(5f, settings.PointDist);
+        Assert.Equal(new TrailSettings().LineWidth, settings.LineWidth); // not a number: kept
+        Assert.Equal(TrailSettings.Source.Velocity, settings.DataSource);
+        Assert.Equal(TrailSettings.DIOType.GSig, settings.TrailSignals[1].Type);
+        Assert.Equal(7, settings.TrailSignals[1].Number);
+    }
+
+    [Fact]
+    public void Trail_ReportsItsNewLength()
+    {
+        // SceneManager passes this event on to the view ribbon's slider
+        var trail = new Trail();
+        var reported = new List<double>();
+        trail.LengthChanged += reported.Add;
+        trail.TrailLengthPercent = 50;
+        trail.TrailLengthPercent = 20;
+        trail.TrailLengthPercent = 20;
+        Assert.Equal(new[] { 50.0, 20.0 }, reported);
     }
 }
