@@ -231,4 +231,18 @@ public class SceneTests
         trail.TrailLengthPercent = 20;
         Assert.Equal(new[] { 50.0, 20.0 }, reported);
     }
+
+    [Theory]
+    [InlineData("Linear", nameof(Visualization.Tool.VisualizationToolLinear))]
+    [InlineData("RotationalTwoFinger", nameof(Visualization.Tool.VisualizationToolRotationalTwoFinger))]
+    [InlineData("Suction", nameof(Visualization.Tool.VisualizationToolStatic))]
+    public void Robot_ShowsTheToolOfItsKinematicType(string motion, string vis)
+    {
+        // as KinematicsManager does when the controller reports a new tool
+        string file = Path.Combine(Directory.CreateTempSubdirectory("tool").FullName, "Tool.xml");
+        File.WriteAllText(file, $"<Tool><INTERFACE Protocol=\"None\" /><KINEMATIC Motion=\"{motion}\" /></Tool>");
+        var robot = Robot("<Kinematic Type=\"ArticulatedArm6Axis\" />");
+        robot.AttachToolElement(Kinematic.Tools.ToolFactory.Load(file));
+        Assert.Equal(vis, ((VisualizationRobot)robot.Vis).Tool.GetType().Name);
+    }
 }
