@@ -107,6 +107,7 @@ namespace RobotControl.ProgramEditor
 
             // Destination: fill combo box list
             RobotMaster robot = KinematicsManager.Instance.Robot;
+            MyFrame.Items.Clear();
             // Frame names are offered only while the robot is connected: its user frames, then the
             // base and tool frames.
             if (robot != null)

@@ -49,11 +49,13 @@ namespace RobotControl.ProgramEditor
                 MyWaitCheckBox.IsChecked = !MyCommand.IsAsync;
                 MyVolumeSlider.Value = MyCommand.Volume * 100;
                 MyBalanceSlider.Value = MyCommand.Pan * 100;
+                MyDescription.Text = MyCommand.Description;
 
                 RobotMaster Master = KinematicsManager.Instance.Robot;
 
                 if (Master?.CYVIREL.IsConnected == true)
                 {
+                    MyNameCombo.Items.Clear();
                     foreach(var iter in Master.CYVIREL.AudioWaves)
                     {
                         ComboBoxItem item = new ComboBoxItem();

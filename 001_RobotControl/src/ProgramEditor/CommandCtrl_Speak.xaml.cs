@@ -106,6 +106,7 @@ namespace RobotControl.ProgramEditor
                 MyWaitCheckBox.IsChecked = !MyCommand.IsAsync;
                 MyVolumeSlider.Value = MyCommand.Volume * 100;
                 MyBalanceSlider.Value = MyCommand.Pan * 100;
+                MyDescription.Text = MyCommand.Description;
             }
             IsUpdating = false;
         }
