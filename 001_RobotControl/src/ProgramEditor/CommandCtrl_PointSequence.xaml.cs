@@ -375,11 +375,11 @@ namespace RobotControl.ProgramEditor
             string folder = Path.GetDirectoryName(m_programCtrl.FileName);
             if (!string.IsNullOrEmpty(folder))
             {
-                parentDir = new Uri(folder);
+                parentDir = new Uri(folder + "\\");
             }
             else
             {
-                parentDir = new Uri(PathSingleton.Instance.ProgramsBaseDir);
+                parentDir = new Uri(PathSingleton.Instance.ProgramsBaseDir + "\\");
             }
 
             FileDialog dlg = sender as FileDialog;

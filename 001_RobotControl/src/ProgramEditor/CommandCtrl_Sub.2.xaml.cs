@@ -178,9 +178,9 @@ namespace RobotControl.ProgramEditor
 			string ProgramDir = Path.GetDirectoryName(m_programCtrl.FileName);
 			// The base folder is used when the program has no directory yet.
 			if (!string.IsNullOrEmpty(ProgramDir))
-				BaseUri = new Uri(ProgramDir);
+				BaseUri = new Uri(ProgramDir + "\\");
 			else // Если это только что созданный шаблон, до сохранения
-				BaseUri = new Uri(PathSingleton.Instance.ProgramsBaseDir);
+				BaseUri = new Uri(PathSingleton.Instance.ProgramsBaseDir + "\\");
 
 			FileDialog dialog = sender as FileDialog;
 			if (BaseUri.IsBaseOf(new Uri(dialog.FileName)))
