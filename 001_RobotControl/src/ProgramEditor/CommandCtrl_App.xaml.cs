@@ -323,12 +323,12 @@ namespace RobotControl.ProgramEditor
 
             // The function placeholder appears only while the originally stored app is selected,
             // and only if that app is not loaded or no longer offers the function; it sorts under
-            // the app placeholder's label text.
+            // its own label text.
             if (OriginalApp != null && OriginalApp.Key == selectedApp && OriginalFunction != null)
             {
                 if (!AppManager.Instance.Apps.ContainsKey(OriginalApp.Key) || !AppManager.Instance.Apps[OriginalApp.Key].AppFunctions.ContainsKey(OriginalFunction.Key))
                 {
-                    appFunctionsSorted.Add(OriginalApp.Label, OriginalFunction);
+                    appFunctionsSorted.Add(OriginalFunction.Label, OriginalFunction);
 
                 }
             }
