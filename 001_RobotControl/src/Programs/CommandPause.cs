@@ -46,7 +46,7 @@ namespace RobotControl.Programs
 			}
 			catch
 			{
-				string str = "Could not read Stop command correctly (line ";
+				string str = "Could not read Pause command correctly (line ";
 				str += (reader.LineNumber - 4);
 				str += ")";
 				log.ErrorFormat(str);
