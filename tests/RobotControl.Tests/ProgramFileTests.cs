@@ -70,6 +70,38 @@ public class ProgramFileTests
     }
 
     [Fact]
+    public void Speak_WithoutWaveForm_LoadsWithTheWaveFormOfANewOne()
+    {
+        var speak = Assert.IsType<CommandSpeak>(Read("<Program><Speak Nr=\"1\" Text=\"hi\" Descr=\"\"/></Program>").Single());
+        Assert.Equal(new CommandSpeak("hi").WaveForm, speak.WaveForm);
+    }
+
+    [Fact]
+    public void Program_IsUploadedWithItsSubprogramsAndPathFiles_UnderTheirNamesBelowThePrograms()
+    {
+        // as RobotMaster.UploadProgramWithSubPrograms names them for the controller
+        string folder = "Upload" + Guid.NewGuid().ToString("N");
+        string dir = Directory.CreateDirectory(Path.Combine(PathSingleton.Instance.ProgramsBaseDir, folder)).FullName;
+        try
+        {
+            string main = Path.Combine(dir, "main.xml");
+            File.WriteAllText(main, "<Program><Header/><Sub File=\"sub/inner.xml\"/><Path File=\"weld.xml\"/><Sub/><PointSequence File=\"weld.xml\"/></Program>");
+            ProgramHelper.GetAllSubprograms(main, out HashSet<string> subPrograms, out HashSet<string> pathFiles);
+            Assert.Single(subPrograms);
+            Assert.Single(pathFiles);
+            subPrograms.UnionWith(pathFiles);
+
+            Assert.Equal(folder + "/main.xml", ProgramHelper.TranslateToRemoteProgramFileName(dir, main));
+            Assert.Equal(new[] { folder + "/sub/inner.xml", folder + "/weld.xml" },
+                ProgramHelper.TranslateToRemoteProgramFileNames(dir, subPrograms).Values.Order());
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void MalformedProgramFile_IsReported()
     {
         Assert.ThrowsAny<Exception>(() => Read("<Program><Linear Nr=\"1\" X=\"abc\"/></Program>"));
