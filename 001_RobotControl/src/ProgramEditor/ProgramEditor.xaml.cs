@@ -861,6 +861,76 @@ namespace RobotControl.ProgramEditor
             });
         }
 
+        private void InsertJointToCart_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandJointToCart(new RobotState(), Blackboard.Instance.DefaultVelPercent, LorviRel.BaseFrame));
+        }
+
+        private void InsertCircular_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandCircular(new RobotState(), Blackboard.Instance.DefaultVelMms, LorviRel.BaseFrame));
+        }
+
+        private void InsertPath_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandPath(Blackboard.Instance.DefaultVelMms));
+        }
+
+        private void InsertPointSequence_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandPointSequence(Blackboard.Instance.DefaultVelMms, Blackboard.Instance.DefaultAcceleration));
+        }
+
+        private void InsertStore_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandStoreData("position", ""));
+        }
+
+        private void InsertCopyUserFrame_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandCopyUserFrame("", ""));
+        }
+
+        private void InsertSpeak_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandSpeak(""));
+        }
+
+        private void InsertSound_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandSound());
+        }
+
+        private void InsertCamera_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandCamera());
+        }
+
+        private void InsertCameraTrigger_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandCameraTrigger());
+        }
+
+        private void InsertApp_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandApp());
+        }
+
+        private void InsertMatrix_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandMatrix(), new FakeCommandMatrixEnd());
+        }
+
+        private void InsertMatrixDefinition_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandMatrixDefinition());
+        }
+
+        private void InsertMatrixQuery_Click(object sender, RoutedEventArgs e)
+        {
+            InsertCommands(new CommandMatrixQuery());
+        }
+
         private void InsertOutput_Click(object sender, RoutedEventArgs e)
         {
             InsertCommands(new CommandDIO { channel = Blackboard.Instance.DefaultDIONum });
