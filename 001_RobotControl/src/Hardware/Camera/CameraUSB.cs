@@ -75,6 +75,7 @@ namespace RobotControl.Hardware.Camera
 
                 camera.Active = bool.Parse(splitMsg[7]);
                 camera.DeviceNum = int.Parse(splitMsg[8]);
+                camera.ImageEnabled = bool.Parse(splitMsg[9]);
 
                 return camera;
             }
