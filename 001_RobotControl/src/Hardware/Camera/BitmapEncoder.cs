@@ -169,7 +169,7 @@ namespace RobotControl.Hardware.Camera
                                                 dstArray[i * 4] = srcArray[i];
                                                 dstArray[i * 4 + 1] = srcArray[i];
                                                 dstArray[i * 4 + 2] = srcArray[i];
-                                                dstArray[i * 4 + 3] = srcArray[i];
+                                                dstArray[i * 4 + 3] = 255;
                                             }
                                             System.Runtime.InteropServices.Marshal.Copy(dstArray, 0, data.Scan0 + (data.Stride * y), srcStride * 4);
                                         }
@@ -206,7 +206,7 @@ namespace RobotControl.Hardware.Camera
                                             dstArray[i * 4] = srcArray[i];
                                             dstArray[i * 4 + 1] = srcArray[i];
                                             dstArray[i * 4 + 2] = srcArray[i];
-                                            dstArray[i * 4 + 3] = srcArray[i];
+                                            dstArray[i * 4 + 3] = 255;
                                         }
                                         System.Runtime.InteropServices.Marshal.Copy(dstArray, 0, data.Scan0 + (data.Stride * y), srcStride * 4);
                                     }
