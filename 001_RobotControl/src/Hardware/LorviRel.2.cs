@@ -705,8 +705,9 @@ namespace RobotControl.Hardware
                     {
                         IsConnected = true;
                         SendCommand("CMD GetVersion");
-                        // Pull the controller configuration off the read thread
-                        Task.Factory.StartNew(RequestConfigurationServices);
+                        // Pull the controller configuration off the read thread (for the robot's own client, not a connect probe)
+                        if (KinematicsManager.Instance.Robot?.CYVIREL == this)
+                            Task.Factory.StartNew(RequestConfigurationServices);
                     }
                     int i_start = msg_rest.IndexOf(TOKEN_CRISTART);
                     int i_end = msg_rest.IndexOf(TOKEN_CRIEND) + TOKEN_CRIEND.Length;
