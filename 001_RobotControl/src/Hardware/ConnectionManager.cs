@@ -211,6 +211,7 @@ namespace RobotControl
                 log.ErrorFormat("Robot \"{0}\" could not connect to the robot controller at {1}:{2}", robotName, address, port);
                 return false;
             }
+            GetDeviceId(cyvirel);
             log.InfoFormat("Connected robot \"{0}\" ({1}) to the robot controller at {2}:{3}", robotName, robotType, address, port);
             return true;
         }
