@@ -179,11 +179,10 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
 
                                 // Read Default state
                                 RunState defRunState = programDefaultStateTask.Result;
-                                m_originalRunState = defRunState;
-                                // Every run state except NotRunning checks Pause, while
-                                // IsProgramConfigChanged and Apply map Pause back to Paused. A
-                                // state other than Paused or NotRunning therefore reads as changed
-                                // at once.
+                                // Every run state except NotRunning checks Pause, and the
+                                // baseline takes the same mapping as IsProgramConfigChanged and
+                                // Apply (Pause is Paused), so the loaded state reads as unchanged.
+                                m_originalRunState = defRunState != RunState.NotRunning ? RunState.Paused : RunState.NotRunning;
                                 rbDefStatePause.IsChecked = defRunState != RunState.NotRunning;
                                 rbDefStateStop.IsChecked = defRunState == RunState.NotRunning;
 
