@@ -1,6 +1,7 @@
 using System.Text;
 using System.Xml;
 using RobotControl.DataTypes;
+using RobotControl.Kinematic.Tools;
 using RobotControl.PkgUserInterface.Joystick;
 using Xunit;
 using FilterMode = RobotControl.DataTypes.StartUpConfiguration.FirmwareParameterFilterMode;
@@ -9,10 +10,40 @@ namespace RobotControl.Tests;
 
 /// <summary>
 /// The configuration screens' rules that load no WPF type: the gamepad layout as the gamepad page
-/// sends it, the change check of the PLC page and the firmware-parameter filter kept in the start-up file.
+/// sends it, the change check of the PLC page, the 3D files that go with a tool file and the
+/// firmware-parameter filter kept in the start-up file.
 /// </summary>
 public class ConfigurationTests
 {
+    [Fact]
+    public void ToolFile_NamesThe3DFilesTransferredWithIt()
+    {
+        // The shipped example tool: no 3D model, its tool centre point 100 mm along z.
+        var example = ToolFactory.Load(Path.Combine(AppContext.BaseDirectory, "Data", "Tools", "ExampleTool.xml"));
+        Assert.IsType<ToolStatic>(example);
+        Assert.Empty(example.GetKinematic().Get3DFiles());
+        Assert.Equal(100, example.GetTransformation().GetTranslation().z);
+
+        // Two models: each comes with its collision model, the standard one also with its material.
+        string file = Path.Combine(Path.GetTempPath(), $"Tool-{Guid.NewGuid():N}.xml");
+        try
+        {
+            File.WriteAllText(file, """
+                <Tool><INTERFACE Protocol="none" /><KINEMATIC Motion="Digital" />
+                <CAD FileStandard="Grip/open.obj" FileActive="Grip/closed.obj" /></Tool>
+                """);
+            Assert.Equal(new[] { "Grip/closed.obj", "Grip/closedColl.obj", "Grip/open.mtl", "Grip/open.obj", "Grip/openColl.obj" },
+                ToolFactory.Load(file)!.GetKinematic().Get3DFiles().OrderBy(f => f, StringComparer.Ordinal));
+
+            File.WriteAllText(file, "<Tool><INTERFACE Protocol=\"vacuum\" /></Tool>");   // a protocol it does not know
+            Assert.Null(ToolFactory.Load(file));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
     [Fact]
     public void GamepadLayout_IsSentAsAxesAndButtonsWithReadableActions()
     {
