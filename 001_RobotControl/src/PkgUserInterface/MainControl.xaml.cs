@@ -56,6 +56,9 @@ namespace RobotControl.PkgUserInterface
 			Blackboard.Instance.ExpertModeChanged += UpdateExpertMode;
 			UpdateExpertMode();
 
+			// Its thread reports kinematic errors to the status tile and sounds the error sound.
+			Blackboard.Instance.KinErrorHandler.Start();
+
 			ProjectManager.Instance.ProjectLoaded += OnProjectLoaded;
 			// Called once directly so the platform button matches the current robot even if a
 			// project was loaded before this subscription.
