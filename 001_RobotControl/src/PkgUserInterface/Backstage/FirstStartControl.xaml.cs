@@ -51,11 +51,13 @@ namespace RobotControl.PkgUserInterface.Backstage
                 if (ConnectionSingleton.Instance.ConnectionManager.Connect(robotAddress, true, true, null, 3920))
                 {
                     StartUpLog.Instance.Write(GetType().Name, "Project file created, updating startup XML file");
+                    // Set where MainControl reads it: a later save of these settings would write the old flag back.
+                    RobotControl.DataTypes.Blackboard.Instance.StartUpConfiguration.ShowStartScreen = false;
+                    RobotControl.DataTypes.Blackboard.Instance.StartUpConfiguration.Write();
                     StartUpReader.Instance.UpdateProjectFile(
                         ProjectManager.Instance.LastestProjectFile,
                         ProjectManager.Instance.LatestVelocitySetting
                         , CoreProcessController.TimerPrecision.Auto);
-                    StartUpReader.UpdateShowStartScreen(false);
                     
                     return true;
                 }
