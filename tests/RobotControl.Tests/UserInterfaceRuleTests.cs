@@ -1,7 +1,11 @@
 using RobotControl.Apps;
 using RobotApp = RobotControl.Apps.App;
+using System.Collections.Concurrent;
+using System.Globalization;
 using RobotControl.Hardware;
+using RobotControl.Kinematic;
 using RobotControl.PkgUserInterface;
+using RobotControl.PkgUserInterface.Apps.Elements.Events;
 using RobotControl.PkgUserInterface.FooterArea;
 using Xunit;
 using Feature = RobotControl.PkgUserInterface.LicenseManager.LicenseData.Feature;
@@ -12,7 +16,8 @@ namespace RobotControl.Tests;
 
 /// <summary>
 /// The rules of the main window and its screens that load no WPF type: the variable-name filter of
-/// the footer, the natural sort order, the app description XML and the license rules.
+/// the footer, the natural sort order, the app description XML, the app UI events sent to the
+/// controller, the license rules and the kinematic error state of the status bar.
 /// </summary>
 public class UserInterfaceRuleTests
 {
@@ -184,5 +189,53 @@ public class UserInterfaceRuleTests
         var answer = new LorviRel.LicenseData { valid = true, features = new HashSet<string> { "slam", "Apps", "modbus" } };
         Assert.Equal("Apps, modbus, slam", new LicenseManager.LicenseData(answer, null).GetFeaturesUI());
         Assert.Equal("", new LicenseManager.LicenseData(new LorviRel.LicenseData(), null).GetFeaturesUI());
+    }
+
+    [Fact]
+    public void AppUIEvents_KeepTheControllerMessageOnOneLineAndInvariant()
+    {
+        // The body of "APP <id> UIEvent <body>" (LorviRel.OnAppUIEvent), also on a PC with decimal commas.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("speed number 1.5", new NumberChangedEvent("speed", 1.5).ToCYVIRELString());
+            Assert.EndsWith(" 0.25 0.5", new ClickEventWithCoordinate("map", 0.25, 0.5).ToCYVIRELString());
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Equal("note text \"say &quot;hi&quot; &amp; go\\nnow \\\\ end\"",
+            new TextChangedEvent("note", "say \"hi\" & go\nnow \\ end").ToCYVIRELString());
+        Assert.Throws<ArgumentNullException>(() => new ClickEvent(""));
+    }
+
+    [Fact]
+    public void KinematicError_IsShownAtLeastASecond_ThenCleared()
+    {
+        // The status tile follows KinematicStatusChanged, which the handler's own thread raises.
+        // (A state other than motion-not-allowed or brake-active would also sound the PC's error
+        // sound, which does not exist on this runtime.)
+        var handler = new KinematicErrorHandler();
+        var seen = new BlockingCollection<(KinematicState, string, bool)>();
+        handler.KinematicStatusChanged += state => seen.Add((state, handler.KinematicErrorMessage, handler.HasKinematicError));
+        handler.Start();
+        try
+        {
+            Thread.Sleep(300);                  // the thread takes the state at its start as known
+            var set = DateTime.Now;
+            handler.SetKinematicState("Motion not allowed", KinematicState.ErrMotionNotAllowed);
+
+            Assert.True(seen.TryTake(out var shown, 2000));
+            Assert.Equal((KinematicState.ErrMotionNotAllowed, "Motion not allowed", true), shown);
+            Assert.True(seen.TryTake(out var cleared, 3000));
+            Assert.True(DateTime.Now - set >= TimeSpan.FromSeconds(1));
+            Assert.Equal((KinematicState.Normal, "OK", false), cleared);
+        }
+        finally
+        {
+            handler.Stop();
+        }
     }
 }
