@@ -4,13 +4,20 @@
  * is used. The gamepad configuration page edits the layout, the dead zone (DefaultBias, in 1/256 of
  * the full deflection) and the debug flag, and sends them to the robot control as XML (ToXml).
  * Connect looks for a gamepad through the Multimedia library; IsConnectedChanged tells the ribbon.
+ * While connected, the gamepad is read every 20 ms on the UI thread: each axis beyond its dead zone
+ * and each button drives its actions, and the sum of the jog actions is sent as the jog vector,
+ * read in the robot's jog mode (joints, Cartesian X Y Z A B C, or platform X, Y, rotation).
  */
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using System.Reflection;
 using System.Xml;
 using log4net;
+using System.Windows.Threading;
 using RobotControl.DataTypes;
+using RobotControl.Kinematic;
 using RobotControl.PkgUserInterface.Message;
 
 namespace RobotControl.PkgUserInterface.Joystick
@@ -45,6 +52,8 @@ namespace RobotControl.PkgUserInterface.Joystick
 
         private readonly object m_lock = new object();
         private bool m_isConnected;
+        private DispatcherTimer m_pollTimer;
+        private AxisDelta m_lastDelta = new AxisDelta();
 
         public event ChangedHandler IsConnectedChanged;
 
@@ -109,6 +118,78 @@ namespace RobotControl.PkgUserInterface.Joystick
 
             log.InfoFormat("Gamepad connected ({0} found).", count);
             SetConnected(true);
+            m_pollTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(20) };
+            m_pollTimer.Tick += (sender, e) => Poll();
+            m_pollTimer.Start();
+        }
+
+        /// <summary>
+        /// Reads the gamepad once, drives the actions of its axes and buttons and sends a changed
+        /// jog vector; a gamepad that can no longer be read is disconnected.
+        /// </summary>
+        private void Poll()
+        {
+            if (!global::Multimedia.Joystick.JoystickDevices.TryGetState(0, out double[] axes, out ICollection<int> buttons))
+            {
+                Disconnect(true);
+                return;
+            }
+
+            bool alternative = DigitalButtons.Values.SelectMany(actions => actions).OfType<AlternativeJointsAction>().Any(action => action.UseAlternative);
+            // Keys that share one entry (the right stick) drive it with the larger deflection.
+            foreach (IGrouping<AnalogAxisInfo, int> axis in AnalogAxes.GroupBy(entry => entry.Value, entry => entry.Key))
+            {
+                double value = axis.Where(key => key < axes.Length).Select(key => axes[key]).OrderByDescending(Math.Abs).FirstOrDefault();
+                double bias = (axis.Key.Bias < 0 ? DefaultBias : axis.Key.Bias) / 256.0;
+                foreach (JoystickAction action in axis.Key.Actions)
+                {
+                    if (Math.Abs(value) > bias && (!(action is JogAction jog) || jog.IsAlternativeAssignment == alternative))
+                        action.Pressed(value);
+                    else
+                        action.Released();
+                }
+            }
+            foreach (KeyValuePair<int, List<JoystickAction>> button in DigitalButtons)
+            {
+                foreach (JoystickAction action in button.Value)
+                {
+                    if (buttons.Contains(button.Key) && (!(action is JogAction jog) || jog.IsAlternativeAssignment == alternative))
+                        action.Pressed();
+                    else
+                        action.Released();
+                }
+            }
+
+            AxisDelta delta = AnalogAxes.Values.SelectMany(axis => axis.Actions).Concat(DigitalButtons.Values.SelectMany(actions => actions))
+                .OfType<JogAction>().Distinct().Aggregate(new AxisDelta(), (sum, jog) => sum + jog.AxisDeltaValues);
+            delta.Limit();
+            RobotMaster robot = KinematicsManager.Instance.Robot;
+            if (delta.Equals(m_lastDelta) || robot?.IsConnected != true)
+            {
+                return;
+            }
+            m_lastDelta = delta;
+            double[] jogValues = new double[9];
+            switch (robot.JogMode)
+            {
+                case MotionType.Joint:
+                    Array.Copy(delta.Joints, jogValues, jogValues.Length);
+                    break;
+                case MotionType.Platform:
+                    jogValues[0] = delta.PlatformX;
+                    jogValues[1] = delta.PlatformY;
+                    jogValues[2] = delta.PlatformOri;
+                    break;
+                default:
+                    jogValues[0] = delta.CartTrans.x;
+                    jogValues[1] = delta.CartTrans.y;
+                    jogValues[2] = delta.CartTrans.z;
+                    jogValues[3] = delta.CartOri.x;
+                    jogValues[4] = delta.CartOri.y;
+                    jogValues[5] = delta.CartOri.z;
+                    break;
+            }
+            robot.CYVIREL.SetJogValues(jogValues);
         }
 
         /// <summary>
@@ -128,6 +209,13 @@ namespace RobotControl.PkgUserInterface.Joystick
             foreach (List<JoystickAction> actions in DigitalButtons.Values)
             {
                 actions.ForEach(action => action.Released());
+            }
+            m_pollTimer?.Stop();
+            m_pollTimer = null;
+            if (!m_lastDelta.Equals(new AxisDelta()))
+            {
+                m_lastDelta = new AxisDelta();
+                KinematicsManager.Instance.Robot?.CYVIREL.SetJogValues(new double[9]);
             }
             log.Info("Gamepad disconnected.");
             SetConnected(false);
