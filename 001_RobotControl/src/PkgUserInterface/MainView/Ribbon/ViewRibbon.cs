@@ -87,6 +87,8 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
             this.ButtonTrailInfoMenu.IsEnabled = isEnabled;
             this.ButtonTrailSettings.IsEnabled = isEnabled;
             this.SliderTrailLength.IsEnabled = isEnabled;
+            // Shows whether the robot's trail is on (its description file may switch it on).
+            this.ButtonShowTrail.IsChecked = SceneManager.Instance.ShowToolTrail;
         }
 
         private void OnToolTrailLengthChanged(double lengthPercent)
