@@ -58,6 +58,7 @@ namespace RobotControl.PkgUserInterface.Backstage
                         ProjectManager.Instance.LastestProjectFile,
                         ProjectManager.Instance.LatestVelocitySetting
                         , CoreProcessController.TimerPrecision.Auto);
+                    StartUpReader.UpdateShowStartScreen(false);
                     
                     return true;
                 }
