@@ -4,11 +4,9 @@
  * model from the robot's state (see Jogging.UpdateCartesian). Holding a button moves the TCP along
  * or about that base frame axis; hiding the panel stops it.
  */
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
 
 namespace RobotControl.PkgUserInterface.HoverArea.Jog
 {
@@ -17,31 +15,11 @@ namespace RobotControl.PkgUserInterface.HoverArea.Jog
     /// </summary>
     public partial class JogCartesianControl : UserControl
     {
-        /// <summary>
-        /// Runs only while the panel is visible.
-        /// </summary>
-        private readonly DispatcherTimer m_refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-
         public JogCartesianControl()
         {
             InitializeComponent();
 
-            m_refreshTimer.Tick += (sender, e) => UpdateValues();
-            IsVisibleChanged += OnIsVisibleChanged;
-        }
-
-        private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
-        {
-            if (IsVisible)
-            {
-                UpdateValues();
-                m_refreshTimer.Start();
-            }
-            else
-            {
-                m_refreshTimer.Stop();
-                Jogging.Release();
-            }
+            Jogging.RefreshWhileVisible(this, UpdateValues);
         }
 
         private void UpdateValues()

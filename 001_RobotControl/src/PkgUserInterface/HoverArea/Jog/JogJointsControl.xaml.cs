@@ -8,7 +8,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
 using RobotControl.Kinematic;
 
 namespace RobotControl.PkgUserInterface.HoverArea.Jog
@@ -19,11 +18,6 @@ namespace RobotControl.PkgUserInterface.HoverArea.Jog
     public partial class JogJointsControl : UserControl
     {
         /// <summary>
-        /// Runs only while the panel is visible.
-        /// </summary>
-        private readonly DispatcherTimer m_refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-
-        /// <summary>
         /// Robot of the last refresh; another robot can have other joint units, so its values are
         /// formatted anew.
         /// </summary>
@@ -33,22 +27,7 @@ namespace RobotControl.PkgUserInterface.HoverArea.Jog
         {
             InitializeComponent();
 
-            m_refreshTimer.Tick += (sender, e) => UpdateValues();
-            IsVisibleChanged += OnIsVisibleChanged;
-        }
-
-        private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
-        {
-            if (IsVisible)
-            {
-                UpdateValues();
-                m_refreshTimer.Start();
-            }
-            else
-            {
-                m_refreshTimer.Stop();
-                Jogging.Release();
-            }
+            Jogging.RefreshWhileVisible(this, UpdateValues);
         }
 
         private void UpdateValues()

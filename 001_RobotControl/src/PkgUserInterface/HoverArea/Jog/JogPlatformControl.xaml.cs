@@ -8,7 +8,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
 
@@ -19,31 +18,11 @@ namespace RobotControl.PkgUserInterface.HoverArea.Jog
     /// </summary>
     public partial class JogPlatformControl : UserControl
     {
-        /// <summary>
-        /// Runs only while the panel is visible.
-        /// </summary>
-        private readonly DispatcherTimer m_refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-
         public JogPlatformControl()
         {
             InitializeComponent();
 
-            m_refreshTimer.Tick += (sender, e) => UpdateValues();
-            IsVisibleChanged += OnIsVisibleChanged;
-        }
-
-        private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
-        {
-            if (IsVisible)
-            {
-                UpdateValues();
-                m_refreshTimer.Start();
-            }
-            else
-            {
-                m_refreshTimer.Stop();
-                Jogging.Release();
-            }
+            Jogging.RefreshWhileVisible(this, UpdateValues);
         }
 
         private void UpdateValues()

@@ -7,7 +7,9 @@
  * the two Cartesian panels from the robot's state; the tool panel hides the values, as a pose in
  * the tool frame is always zero.
  */
+using System;
 using System.Windows;
+using System.Windows.Threading;
 using RobotControl.DataTypes;
 using RobotControl.Kinematic;
 
@@ -28,6 +30,29 @@ namespace RobotControl.PkgUserInterface.HoverArea.Jog
         /// others (the scene, a gamepad) alone.
         /// </summary>
         private static bool s_isJogging;
+
+        /// <summary>
+        /// Calls update when the panel is shown and every 100 ms while it is visible; hiding the
+        /// panel stops a running jog.
+        /// </summary>
+        public static void RefreshWhileVisible(UIElement panel, Action update)
+        {
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+            timer.Tick += (sender, e) => update();
+            panel.IsVisibleChanged += (sender, e) =>
+            {
+                if (panel.IsVisible)
+                {
+                    update();
+                    timer.Start();
+                }
+                else
+                {
+                    timer.Stop();
+                    Release();
+                }
+            };
+        }
 
         /// <summary>
         /// Starts jogging for the button sender; its Tag names the slot (1-based) and the
