@@ -15,7 +15,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Xml;
 
 namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 {
@@ -148,7 +147,7 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 				MessageDialog.ShowError(App.LoadString("RemoteConfigCtrl_CouldNotUploadProject") + ": " + App.LoadString("RemoteConfigCtrl_FileNotExist", localFile));
 				return;
 			}
-			if (!HasXmlRoot(localFile, "ProjectFile"))
+			if (!ToolConfigurationFileAccessControl.ValidateXmlRoot(localFile, "ProjectFile"))
 			{
 				MessageDialog.ShowError(App.LoadString("RemoteConfigCtrl_CouldNotUploadProject") + ": " + App.LoadString("RemoteConfigCtrl_WrongFileType", localFile));
 				return;
@@ -168,25 +167,6 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 					MessageDialog.ShowError(App.LoadString("RemoteConfigCtrl_CouldNotUploadProject") + ": " + ex.Message);
 				}
 			});
-		}
-
-		/// <summary>
-		/// True when the file is XML whose root element is named rootTag; external entities are not
-		/// resolved.
-		/// </summary>
-		private static bool HasXmlRoot(string fileName, string rootTag)
-		{
-			try
-			{
-				XmlDocument doc = new XmlDocument();
-				doc.XmlResolver = null;
-				doc.LoadXml(File.ReadAllText(fileName));
-				return doc.DocumentElement?.Name == rootTag;
-			}
-			catch
-			{
-				return false;
-			}
 		}
 	}
 }

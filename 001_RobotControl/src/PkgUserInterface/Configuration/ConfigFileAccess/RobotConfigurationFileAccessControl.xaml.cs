@@ -16,7 +16,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Xml;
 
 namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 {
@@ -124,7 +123,7 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 				MessageDialog.ShowError(App.LoadString("RemoteConfigCtrl_CouldNotUploadRobot") + ": " + App.LoadString("RemoteConfigCtrl_FileNotExist", localFile));
 				return;
 			}
-			if (!HasXmlRoot(localFile, "Robot"))
+			if (!ToolConfigurationFileAccessControl.ValidateXmlRoot(localFile, "Robot"))
 			{
 				MessageDialog.ShowError(App.LoadString("RemoteConfigCtrl_CouldNotUploadRobot") + ": " + App.LoadString("RemoteConfigCtrl_WrongFileType", localFile));
 				return;
@@ -143,25 +142,6 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 					MessageDialog.ShowError(App.LoadString("RemoteConfigCtrl_CouldNotUploadRobot") + ": " + ex.Message);
 				}
 			});
-		}
-
-		/// <summary>
-		/// True when the file is XML whose root element is named rootTag; external entities are not
-		/// resolved.
-		/// </summary>
-		private static bool HasXmlRoot(string fileName, string rootTag)
-		{
-			try
-			{
-				XmlDocument doc = new XmlDocument();
-				doc.XmlResolver = null;
-				doc.LoadXml(File.ReadAllText(fileName));
-				return doc.DocumentElement?.Name == rootTag;
-			}
-			catch
-			{
-				return false;
-			}
 		}
 	}
 }

@@ -690,7 +690,7 @@ namespace RobotControl.PkgUserInterface.Configuration.ConfigFileAccess
 		/// <param name="filename">The filename.</param>
 		/// <param name="rootTag">The root tag.</param>
 		/// <returns>bool.</returns>
-		private bool ValidateXmlRoot(string filename, string rootTag)
+		internal static bool ValidateXmlRoot(string filename, string rootTag)
 		{
 			try
 			{
