@@ -208,21 +208,7 @@ namespace CollisionDetection
             nrOfExternalAxis++;
             flagLinearAxis[j] = true;
             flagExtAxisIndependent[j] = axis.MotionMode == ExternalAxis.MotionModeType.Independent;
-            switch (axis.MotionMode)
-            {
-                case ExternalAxis.MotionModeType.LinearX:
-                    linearAxisDirection[j] = new Vector3(1, 0, 0);
-                    break;
-                case ExternalAxis.MotionModeType.LinearY:
-                    linearAxisDirection[j] = new Vector3(0, 1, 0);
-                    break;
-                case ExternalAxis.MotionModeType.LinearZ:
-                    linearAxisDirection[j] = new Vector3(0, 0, 1);
-                    break;
-                default:
-                    linearAxisDirection[j] = new Vector3();
-                    break;
-            }
+            linearAxisDirection[j] = axis.LinearDirection;
 
             int slot = externalAxisFirstIdx + 2 * j;
             if (flagExtAxisIndependent[j] || m_configDirectory.Length == 0 || slot + 1 >= primitives.Count)

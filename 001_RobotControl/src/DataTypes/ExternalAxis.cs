@@ -73,6 +73,13 @@ namespace RobotControl.DataTypes
         public ControllerType Controller { get; set; } = ControllerType.CAN;
 
         /// <summary>
+        /// Direction of the robot base frame along which a LinearX/Y/Z axis carries the robot; zero
+        /// for an independent axis.
+        /// </summary>
+        public Vector3 LinearDirection => new Vector3(MotionMode == MotionModeType.LinearX ? 1 : 0,
+            MotionMode == MotionModeType.LinearY ? 1 : 0, MotionMode == MotionModeType.LinearZ ? 1 : 0);
+
+        /// <summary>
         /// Parses the motion mode word of the controller message (case-insensitive); unknown words
         /// give Independent.
         /// </summary>

@@ -215,21 +215,7 @@ namespace RobotControl.Visualization
             nrOfExternalAxis++;
             flagLinearAxis[j] = true;
             flagExtAxisIndependent[j] = axis.MotionMode == ExternalAxis.MotionModeType.Independent;
-            switch (axis.MotionMode)
-            {
-                case ExternalAxis.MotionModeType.LinearX:
-                    m_linearAxisDirection[j] = new Vector3(1, 0, 0);
-                    break;
-                case ExternalAxis.MotionModeType.LinearY:
-                    m_linearAxisDirection[j] = new Vector3(0, 1, 0);
-                    break;
-                case ExternalAxis.MotionModeType.LinearZ:
-                    m_linearAxisDirection[j] = new Vector3(0, 0, 1);
-                    break;
-                default:
-                    m_linearAxisDirection[j] = new Vector3();
-                    break;
-            }
+            m_linearAxisDirection[j] = axis.LinearDirection;
             positionLinearAxis[j] = new Vector3();
         }
 
