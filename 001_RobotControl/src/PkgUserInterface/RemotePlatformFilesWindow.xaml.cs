@@ -381,7 +381,7 @@ namespace RobotControl.PkgUserInterface
 
 		//**************************************************************************************
 
-		private void DownloadPlatformFiles()
+		private async void DownloadPlatformFiles()
 		{
 			// Connected?
 			RobotMaster robot = KinematicsManager.Instance.Robot;
@@ -418,7 +418,7 @@ namespace RobotControl.PkgUserInterface
 
 			if (result != false)
 			{
-				foreach (object obj in items)
+				foreach (object obj in new ArrayList(items))
 				{
 					// Platform file name as source
 					string file = ((TextBlock)obj).Text;
@@ -435,7 +435,7 @@ namespace RobotControl.PkgUserInterface
 					{
 						Directory.CreateDirectory(directory);
 					}
-					robot.CYVIREL.DownloadFileAsync(file, filename, TimeSpan.FromSeconds(2), warnIfExists: true).Wait();
+					await robot.CYVIREL.DownloadFileAsync(file, filename, TimeSpan.FromSeconds(2), warnIfExists: true);
 				}
 			}
 		}

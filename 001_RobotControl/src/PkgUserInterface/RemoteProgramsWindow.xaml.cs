@@ -344,7 +344,7 @@ namespace RobotControl.PkgUserInterface
 			}
 		}
 
-		private void DownloadPrograms()
+		private async void DownloadPrograms()
 		{
 			RobotMaster robot = KinematicsManager.Instance.Robot;
 			if (robot?.IsConnected != true)
@@ -380,7 +380,7 @@ namespace RobotControl.PkgUserInterface
 			}
 			if (download)
 			{
-				foreach (TextBlock selectedItem in selection)
+				foreach (TextBlock selectedItem in new System.Collections.ArrayList(selection))
 				{
 					string fileName = selectedItem.Text;
 					if (m_currentDirectory.Length != 0)
@@ -395,9 +395,8 @@ namespace RobotControl.PkgUserInterface
 					{
 						Directory.CreateDirectory(localFileName);
 					}
-					// Each download is waited on in turn, so the UI thread stays blocked until
-					// every selected file has been fetched.
-					robot.CYVIREL.DownloadProgramWithSubprogramsAsync(fileName, true).Wait();
+					// Awaited, not waited on: the client asks on the UI thread before overwriting a changed local copy.
+					await robot.CYVIREL.DownloadProgramWithSubprogramsAsync(fileName, true);
 				}
 			}
 		}
