@@ -86,7 +86,7 @@ namespace RobotControl.PkgUserInterface
                 var boardType = remoteServices.GetBoardType();
                 // A known board type is taken to mean SSH works, so SSH is preferred even when a
                 // CYVIREL connection to the same address exists.
-                if (boardType != BoardType.Unknown)
+                if (boardType != BoardType.Unknown && boardType != BoardType.NotConnected)
                 {
                     m_RemoteAvailable = true;
                     m_RemoteViaCYVIREL = false;
