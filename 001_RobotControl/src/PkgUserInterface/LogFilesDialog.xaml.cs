@@ -51,6 +51,7 @@ namespace RobotControl.PkgUserInterface
         /// </summary>
         private readonly Mode mode;
         private bool m_CollectGUI;
+        private bool m_CollectSim;
         private bool m_CollectEmbCtrl;
         private bool m_CollectGUIRemoteLogs;
         /// <summary>
@@ -184,13 +185,14 @@ namespace RobotControl.PkgUserInterface
         {
             // An unset (null) checkbox counts as not selected.
             m_CollectGUI = cbPCLogs.IsChecked.GetValueOrDefault(false);
+            m_CollectSim = cbSimLogs.IsChecked.GetValueOrDefault(false);
             m_CollectEmbCtrl = cbEmbCtrlLogs.IsChecked.GetValueOrDefault(false);
             m_CollectGUIRemoteLogs = cbRemoteLogs.IsChecked.GetValueOrDefault(false);
             
             string logFileName = null;
             // If nothing is ticked, no archive is made; in mail mode the mail is still sent, just
             // without an attachment, because logFileName stays null.
-            if (m_CollectGUI || m_CollectEmbCtrl || m_CollectGUIRemoteLogs)
+            if (m_CollectGUI || m_CollectSim || m_CollectEmbCtrl || m_CollectGUIRemoteLogs)
             {
                 // Generate default filename
                 string logFilesArchive = "logFiles_" + DateTime.Now.ToString("u").Replace(' ', '_').Replace(':', '.') + ".zip";
@@ -322,7 +324,7 @@ namespace RobotControl.PkgUserInterface
         /// </summary>
         private void CollectLogFiles(string logFilesArchive)
         {
-            if (!(m_CollectGUI || m_CollectEmbCtrl || m_CollectGUIRemoteLogs))
+            if (!(m_CollectGUI || m_CollectSim || m_CollectEmbCtrl || m_CollectGUIRemoteLogs))
             {
                 return;
             }
@@ -381,14 +383,16 @@ namespace RobotControl.PkgUserInterface
                 }
             }
 
-            // The PC box also brings in the local simulation core's files, in a separate
-            // "Simulation" folder.
             if (m_CollectGUI)
             {
                 // Copy logfiles from PC platform
                 string localDirectory = Path.Combine(tempDirectory, App.LoadString("SWNameShort"));
                 CollectLogFilesLocal(localDirectory, PathSingleton.Instance.UserDataDirectory, ProjectFile, robotTypeFile, toolConfigFile);
-                
+            }
+
+            // The local simulation core's files go into a separate "Simulation" folder.
+            if (m_CollectSim)
+            {
                 // Copy local simulation files
                 string simulationDir = Path.Combine(tempDirectory, "Simulation");
                 Directory.CreateDirectory(simulationDir);
