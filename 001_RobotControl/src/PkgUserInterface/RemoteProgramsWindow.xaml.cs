@@ -354,7 +354,7 @@ namespace RobotControl.PkgUserInterface
 
 			// only download files, no folders
 			var selection = ListPrograms.SelectedItems;
-			foreach (var item in selection)
+			foreach (var item in new System.Collections.ArrayList(selection))
 			{
 				if ((item as TextBlock).Text.EndsWith("/"))
 				{
