@@ -4,8 +4,9 @@
  * and blocks while four meshes load from the folder of that file. PrepareKinematic then turns
  * those values into start, end and direction vectors and a tool offset for each leg. The leg data
  * lives in parallel three-element arrays indexed by leg, and each entry is rotated about Z by 120°
- * times its index. FlipMeshes, Load and Unload forward to the base class and then to the four
- * meshes.
+ * times its index. Draw places the base, the three arms and the flange with the tool along the
+ * chain of CollisionObjectRobotSCARARRLR. FlipMeshes, Load and Unload forward to the base class
+ * and then to the four meshes.
  */
 using log4net;
 using OpenTK;
@@ -51,6 +52,14 @@ namespace RobotControl.Visualization
         private float toolRadius = 30f;
 
         private float toolHeight = 20f;
+
+        /// <summary>
+        /// Pivot of each arm, lx1 out and lz0 up from the base, read and defaulted as
+        /// CollisionObjectRobotSCARARRLR reads them.
+        /// </summary>
+        private float lz0 = 130f;
+
+        private float lx1;
 
         
         /// <summary>
@@ -129,6 +138,8 @@ namespace RobotControl.Visualization
                                 // An exception from any of these reads stops parsing. Values
                                 // assigned before it are kept, and the remaining fields keep their
                                 // defaults.
+                                lz0 = ReadFloatAttribute(reader, "lz0");
+                                lx1 = ReadFloatAttribute(reader, "lx1");
                                 mountZ = ReadFloatAttribute(reader, "mountZ");
                                 distZ1 = ReadFloatAttribute(reader, "distZ1");
                                 distZ2 = ReadFloatAttribute(reader, "distZ2");
@@ -287,6 +298,44 @@ namespace RobotControl.Visualization
         public override void Draw(TransformationBuffer trafoBuffer, Matrix4 modelToWorld)
         {
             base.Draw(trafoBuffer, modelToWorld);
+            Matrix4 trans = modelToWorld;
+
+            // Same mapping as the other robots: robot (x, y, z) becomes (x, z, −y), with Y
+            // vertical.
+            for (int i = 0; i < nrOfExternalAxis; ++i)
+            {
+                if (flagLinearAxis[i] && !flagExtAxisIndependent[i])
+                {
+                    trans = Matrix4.CreateTranslation(positionLinearAxis[i].x, positionLinearAxis[i].z, -positionLinearAxis[i].y) * trans;
+                }
+            }
+
+            m_cadBase.Draw(trafoBuffer, trans, this.Visualization(0));
+
+            // The chain of CollisionObjectRobotSCARARRLR.SetPosition: each arm (Joint1.obj) is
+            // turned 0°, −120° or +120° about the vertical, moved lx1 out and lz0 up, and tilted
+            // by 90° − its axis about robot y (render −z).
+            float[] armTurns = { 0f, -120f, 120f };
+            for (int i = 0; i < 3; ++i)
+            {
+                Matrix4 trafoArm = Matrix4.CreateRotationY(MathHelper.DegreesToRadians(armTurns[i])) * trans;
+                trafoArm = Matrix4.CreateTranslation(lx1, lz0, 0.0f) * trafoArm;
+                trafoArm = Matrix4.CreateRotationZ(MathHelper.DegreesToRadians((float)position.axis[i] - 90f)) * trafoArm;
+                m_cadJoint1.Draw(trafoBuffer, trafoArm, this.Visualization(i + 1));
+                m_draggableAxes[i + 1].UpdateTransformation(trafoArm);
+            }
+
+            // The flange (Joint3.obj) sits at the tool point of the pose; the tool hangs from it,
+            // turned 180° to point down and about its axis by axis 3.
+            Vector3 tcp = position.mat.GetColumnVector(3);
+            Matrix4 trafoFlange = Matrix4.CreateTranslation(tcp.x, tcp.z, -tcp.y) * modelToWorld;
+            m_cadJoint3.Draw(trafoBuffer, trafoFlange, this.Visualization(4));
+            trafoFlange = Matrix4.CreateRotationZ(MathHelper.DegreesToRadians(180f)) * trafoFlange;
+            trafoFlange = Matrix4.CreateRotationY(MathHelper.DegreesToRadians((float)position.axis[3])) * trafoFlange;
+            m_draggableAxes[4].UpdateTransformation(trafoFlange);
+
+            DrawTool(trafoBuffer, trafoFlange);
+            DrawSensor(trafoBuffer, trans);
         }
         #endregion
 

@@ -1,8 +1,9 @@
 /*
- * Holds the configuration of a cable-driven robot and loads its two meshes, while drawing only
- * what the base class draws. Init reads trail settings, manufacturer joint settings and the x, y
- * and z coordinates of eight winch points and eight center points from the XML file. It then
- * applies a default state and blocks until Joint0.obj and Joint1.obj next to that file are read.
+ * Holds the configuration of a cable-driven robot and draws its two meshes where its collision
+ * twin places them, with the tool at the tool point. Init reads trail settings, manufacturer
+ * joint settings and the x, y and z coordinates of eight winch points and eight center points
+ * from the XML file. It then applies a default state and blocks until Joint0.obj and Joint1.obj
+ * next to that file are read.
  * The draggable axis list is empty, so nothing can be jogged. Load and Unload forward to the base
  * class and then to both meshes.
  */
@@ -253,13 +254,36 @@ namespace RobotControl.Visualization
             }
         }
 
-        private void UpdateGraphicsCAD(float[] color, float[] colorOutlines)
+        /// <summary>
+        /// As CollisionObjectRobotWireRobot places them: the frame (Joint0.obj) stands still, the
+        /// center (Joint1.obj) is carried by the coupled linear axes, robot (x, y, z) becoming
+        /// (x, z, −y).
+        /// </summary>
+        private void UpdateGraphicsCAD(TransformationBuffer trafoBuffer, Matrix4 modelToWorld)
         {
+            m_cadJoint1.Draw(trafoBuffer, modelToWorld, Visualization(0));
+
+            Matrix4 trafo = modelToWorld;
+            for (int i = 0; i < nrOfExternalAxis; ++i)
+            {
+                if (flagLinearAxis[i] && !flagExtAxisIndependent[i])
+                {
+                    trafo = Matrix4.CreateTranslation(positionLinearAxis[i].x, positionLinearAxis[i].z, -positionLinearAxis[i].y) * trafo;
+                }
+            }
+            m_cadJoint2.Draw(trafoBuffer, trafo, Visualization(1));
         }
 
         public override void Draw(TransformationBuffer trafoBuffer, Matrix4 modelToWorld)
         {
             base.Draw(trafoBuffer, modelToWorld);
+            UpdateGraphicsCAD(trafoBuffer, modelToWorld);
+
+            // The tool hangs from the tool point of the pose, turned 180° to point down.
+            DataTypes.Vector3 tcp = position.mat.GetColumnVector(3);
+            Matrix4 trafoFlange = Matrix4.CreateTranslation(tcp.x, tcp.z, -tcp.y) * modelToWorld;
+            DrawTool(trafoBuffer, Matrix4.CreateRotationZ(MathHelper.DegreesToRadians(180f)) * trafoFlange);
+            DrawSensor(trafoBuffer, modelToWorld);
         }
 
         public override void Load()
