@@ -12,8 +12,8 @@ namespace RobotControl.Tests;
 public class SceneTestsCollection { }
 
 /// <summary>
-/// The 3D scene without a window: the robot element built from its description file, the camera's
-/// projection and unprojection, and picking a scene element with the ray under the mouse.
+/// The 3D scene without a window: the robot element built from its description file, its external axes
+/// and its self-collision, the camera's projection and unprojection, and picking a scene element with the ray under the mouse.
 /// </summary>
 [Collection(nameof(SceneTests))] // alone: it changes the working directory
 public class SceneTests
@@ -204,6 +204,39 @@ public class SceneTests
         Assert.Equal(-1, Pick(robot, projection, new Vector3(550, 50, 300), out ip, out Vector3 start)); // joint 1 unturned
         AssertNear(start, ip, 0.01);
         Assert.Equal(-1, Pick(robot, projection, new Vector3(550, 50, 600), out _, out _));
+    }
+
+    [Fact]
+    public void ExternalAxes_HandedToTheRobot_CarryIt()
+    {
+        // as SceneManager hands on the controller's external axes (CONFIG ExternalAxis): one along y, one moving on its own
+        var robot = Robot("<Kinematic Type=\"ArticulatedArm6Axis\" lz0=\"250\" lx1=\"0\" lz1=\"0\" lx2=\"350\" lx3=\"0\" lz3=\"0\" lx4=\"300\" lx6=\"60\" />", null, "Joint0.obj");
+        new List<ExternalAxis> { new() { MotionMode = ExternalAxis.MotionModeType.LinearY }, new() { MotionMode = ExternalAxis.MotionModeType.Independent } }
+            .ForEach(robot.AddLinearAxis);
+        var state = new RobotState { IsValid = true };
+        state.axis[6] = 400;
+        state.axis[7] = 1000;
+        Blackboard.Instance.SetPose("Robot", robot.Type, state);
+        int Hit(double y)
+        {
+            var ip = new Vector3();
+            float dist = float.MaxValue;
+            return robot.TestForSelection(new Vector3(50, y, 1000), new Vector3(50, y, -1000), ref ip, ref dist);
+        }
+        Assert.Equal(0, Hit(450)); // the base, carried to y 400..500
+        Assert.Equal(-1, Hit(50));
+    }
+
+    [Theory]
+    [InlineData(0, true)]       // folded: links 2 and 5 in one place
+    [InlineData(500, false)]    // stretched
+    public void Robot_CollidingWithItself_IsFlagged(int lx2, bool collides)
+    {
+        var robot = Robot($"<Kinematic Type=\"ArticulatedArm6Axis\" lz0=\"0\" lx1=\"0\" lz1=\"0\" lx2=\"{lx2}\" lx3=\"0\" lz3=\"0\" lx4=\"0\" lx6=\"0\" />", null, "Joint2.obj", "Joint5.obj");
+        Blackboard.Instance.SetPose("Robot", robot.Type, new RobotState { IsValid = true });
+        // as SceneManager.DrawScene tests each element: with its number against the whole list, itself included
+        robot.CollisionTest(0, new List<SceneElement> { robot });
+        Assert.Equal(collides, robot.Coll.primitives.Any(p => p.flagCollisionOccured));
     }
 
     [Fact]

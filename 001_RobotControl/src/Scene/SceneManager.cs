@@ -151,6 +151,11 @@ namespace RobotControl.Scene
         private VisualizationRobot m_dragRobot;
         private int m_dragAxis = -1;
 
+        /// <summary>
+        /// The robot element that was handed the external axes; AddLinearAxis only adds.
+        /// </summary>
+        private SceneElementRobot m_linearAxesElement;
+
         #endregion
 
         private SceneManager()
@@ -182,6 +187,7 @@ namespace RobotControl.Scene
             SetDefaultLights();
 
             KinematicsManager.Instance.RobotListChanged += OnRobotChanged;
+            KinematicsManager.Instance.AxisConfigChanged += OnAxisConfigChanged;
             OnRobotChanged();
         }
 
@@ -463,6 +469,33 @@ namespace RobotControl.Scene
         {
             m_trailLengthPercent = lengthPercent;
             ToolTrailLengthChanged?.Invoke(lengthPercent);
+        }
+
+        /// <summary>
+        /// When the controller reports its axes (at connect), asks it for its external axes (CONFIG
+        /// ExternalAxis) and hands them on to the robot element, once per element.
+        /// </summary>
+        private void OnAxisConfigChanged()
+        {
+            SceneElementRobot element = GetRobotSceneElement();
+            RobotMaster robot = KinematicsManager.Instance.Robot;
+            if (element == null || robot == null || element == m_linearAxesElement)
+            {
+                return;
+            }
+            m_linearAxesElement = element;
+            robot.CYVIREL.GetExternalAxesConfigAsync(TimeSpan.FromSeconds(2)).ContinueWith(task =>
+            {
+                if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
+                {
+                    task.Result.ForEach(element.AddLinearAxis);
+                    ScheduleRedraw();
+                }
+                else
+                {
+                    log.ErrorFormat("Could not get the external axes of the robot: {0}", task.Exception?.InnerException?.Message);
+                }
+            });
         }
 
         /// <summary>
@@ -822,20 +855,26 @@ namespace RobotControl.Scene
 
             GroundPlate.Draw(TransformationBuffer, Matrix4.Identity);
 
-            // Every element is tested against all the others; the results show in the flags of
-            // their collision shapes.
-            if (elements.Count > 1)
+            // Every element is tested against the whole list, itself included (a robot leaves out
+            // the links that touch by design); the results show in the flags of their collision shapes.
+            for (int i = 0; i < elements.Count; i++)
             {
-                for (int i = 0; i < elements.Count; i++)
-                {
-                    List<SceneElement> others = elements.Where((e, j) => j != i).ToList();
-                    elements[i].CollisionTest(i, others);
-                }
+                elements[i].CollisionTest(i, elements);
             }
 
             foreach (SceneElement element in elements)
             {
-                element.Draw(TransformationBuffer, Matrix4.Identity);
+                // The robot is drawn at its offset, built as VisualizationStaticObject.Draw builds
+                // its own; the other elements place themselves.
+                Matrix4 modelToWorld = Matrix4.Identity;
+                if (element is SceneElementRobot robotElement)
+                {
+                    modelToWorld = Matrix4.CreateTranslation(robotElement.OffsetTrans.x, robotElement.OffsetTrans.z, -robotElement.OffsetTrans.y);
+                    modelToWorld = Matrix4.CreateRotationX((float)MathHelper.DegreesToRadians(robotElement.OffsetOri.z)) * modelToWorld;
+                    modelToWorld = Matrix4.CreateRotationZ((float)MathHelper.DegreesToRadians(-robotElement.OffsetOri.y)) * modelToWorld;
+                    modelToWorld = Matrix4.CreateRotationY((float)MathHelper.DegreesToRadians(robotElement.OffsetOri.x)) * modelToWorld;
+                }
+                element.Draw(TransformationBuffer, modelToWorld);
             }
 
             m_virtualBox.Draw(TransformationBuffer, Matrix4.Identity);
