@@ -158,15 +158,15 @@ namespace RobotControl.PkgUserInterface
                 // values.
                 vis.ToolTrail.TrailSettings.GetTrailSignal(0, ref type, ref signal);
                 m_TypeCombo1.SelectedIndex = IndexFromDIOType(type);
-                MyChannelNumericUpDown1.Value = signal;
+                MyChannelNumericUpDown1.Value = signal + 1;
 
                 vis.ToolTrail.TrailSettings.GetTrailSignal(1, ref type, ref signal);
                 m_TypeCombo2.SelectedIndex = IndexFromDIOType(type);
-                MyChannelNumericUpDown2.Value = signal;
+                MyChannelNumericUpDown2.Value = signal + 1;
 
                 vis.ToolTrail.TrailSettings.GetTrailSignal(2, ref type, ref signal);
                 m_TypeCombo3.SelectedIndex = IndexFromDIOType(type);
-                MyChannelNumericUpDown3.Value = signal;
+                MyChannelNumericUpDown3.Value = signal + 1;
 
                 MaxVelocityUpDown.Value = vis.ToolTrail.TrailSettings.VelocityMax;
 
@@ -233,8 +233,9 @@ namespace RobotControl.PkgUserInterface
                     settings.SetTrailSignalType(2, DIOTypeFromString(type3));
                 }
 
-                // The stored channel is one less than the shown value, e.g. 3 becomes 2. An empty
-                // box gives -1, which is then stored as -2.
+                // Channels are shown from 1 as in the IO views (Init adds 1), so the stored channel
+                // is one less than the shown value, e.g. 3 becomes 2. An empty box gives -1, which
+                // is then stored as -2.
                 int chn = (int)(MyChannelNumericUpDown1.Value ?? -1);
                 chn--;
                 settings.SetTrailSignalNumber(0, chn);
