@@ -56,6 +56,10 @@ namespace CollisionDetection
 
         public override int TestCollision(CollisionObject co)
         {
+            if (co == this)
+            {
+                return 0;
+            }
             for (int i = 0; i < primitives.Count; i++)
             {
                 for (int j = co.primitives.Count, k = 0; k < j; k++)

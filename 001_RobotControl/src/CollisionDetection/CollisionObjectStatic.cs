@@ -28,6 +28,10 @@ namespace CollisionDetection
 
         public override int TestCollision(CollisionObject co)
         {
+            if (co == this)
+            {
+                return 0;
+            }
             int nrProm = co.primitives.Count;
             for (int i = 0; i < nrProm; i++)
             {

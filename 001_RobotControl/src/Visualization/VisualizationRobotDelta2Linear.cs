@@ -362,18 +362,17 @@ namespace RobotControl.Visualization
             Vector3 tcpPosition = mat.GetColumnVector(3);
 
             //calculate trafo over all static joints
-            Matrix4 baseToWorldStatic = Matrix4.CreateTranslation(0, mountZ + OffsetTrans.z, 0) * baseTrafo;
+            Matrix4 baseToWorldStatic = Matrix4.CreateTranslation(0, mountZ, 0) * baseTrafo;
 
             //draw static joints
             m_cadBase.Draw(trafoBuffer, baseToWorldStatic, SceneManager.Instance.VizualizationMode);
 
             // Left
             Vector3 posL = linAxisStart[0] + position.axis[0] * linAxisDirection[0];
-            // Robot (x, y, z) becomes OpenGL (x, z, -y), and OffsetTrans.z lifts the carriage by
-            // the same amount as the base. With the initial dimensions, the left rail starts at
+            // Robot (x, y, z) becomes OpenGL (x, z, -y); the robot offset comes with baseTrafo. With the initial dimensions, the left rail starts at
             // (-100, 0, 560) with direction about (-0.707, 0, 0.707), so axis[0] = 100 puts posL
             // at about (-170.7, 0, 630.7).
-            Matrix4 trafo2 = Matrix4.CreateTranslation(posL.x, posL.z + OffsetTrans.z, -posL.y) * baseTrafo;
+            Matrix4 trafo2 = Matrix4.CreateTranslation(posL.x, posL.z, -posL.y) * baseTrafo;
             m_cadCarriageLeft2.Draw(trafoBuffer, trafo2,
                 (this.Visualization(1))); //axisa color = blue,  y -> z, z -> -y für openGL      
             // The draggable follows the carriage frame; the null-conditional call tolerates an
@@ -382,7 +381,7 @@ namespace RobotControl.Visualization
 
             //Right
             Vector3 posR = linAxisStart[1] + position.axis[1] * linAxisDirection[1];
-            Matrix4 trafo3 = Matrix4.CreateTranslation(posR.x, posR.z + OffsetTrans.z, -posR.y) * baseTrafo;
+            Matrix4 trafo3 = Matrix4.CreateTranslation(posR.x, posR.z, -posR.y) * baseTrafo;
             m_cadCarriageRight3.Draw(trafoBuffer, trafo3,
                 (this.Visualization(2))); //axisa color = blue,  y -> z, z -> -y für openGL          
             m_draggableAxes[2]?.UpdateTransformation(trafo3);
@@ -416,9 +415,6 @@ namespace RobotControl.Visualization
                 for (int i = 0; i < 3; i++)
                 {
                     Vector3 rtcpj = tcpJoints[i];
-                    // The carriage end of each rod gets the same OffsetTrans.z lift as the
-                    // carriage meshes.
-                    rtcpj.z += OffsetTrans.z;
                     Vector3 rec_tcpj = tcpRel + tcpOffsets[i];
 
                     DrawRod(trafoBuffer, baseTrafo, rtcpj.ToOpenGL().ToOpenTK(), (rec_tcpj).ToOpenGL().ToOpenTK());

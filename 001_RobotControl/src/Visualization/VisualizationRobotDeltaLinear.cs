@@ -340,7 +340,6 @@ namespace RobotControl.Visualization
 
             // Rods run from each carriage, ±distJoint/2 across the rail, to the platform point
             // tcpOffsets out from robotOffset with the same split, so paired rods stay parallel.
-            // Only the carriage ends add OffsetTrans.
             if (HasRodsModel)
             {
                 for (int jointIdx = 0; jointIdx < 3; ++jointIdx)
@@ -351,10 +350,10 @@ namespace RobotControl.Visualization
                     Vector3 tcpPosTop = robotOffset + tcpOffsets[jointIdx] + jointOffsets[jointIdx];
                     Vector3 tcpPosBottom = robotOffset + tcpOffsets[jointIdx] - jointOffsets[jointIdx];
 
-                    DrawRod(trafoBuffer, trafo, jointIdx, (armPosTop + OffsetTrans).ToOpenGL().ToOpenTK(),
+                    DrawRod(trafoBuffer, trafo, jointIdx, armPosTop.ToOpenGL().ToOpenTK(),
                         tcpPosTop.ToOpenGL().ToOpenTK());
 
-                    DrawRod(trafoBuffer, trafo, jointIdx, (armPosBottom + OffsetTrans).ToOpenGL().ToOpenTK(),
+                    DrawRod(trafoBuffer, trafo, jointIdx, armPosBottom.ToOpenGL().ToOpenTK(),
                         tcpPosBottom.ToOpenGL().ToOpenTK());
                 }
             }
