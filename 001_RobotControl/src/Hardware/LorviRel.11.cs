@@ -595,9 +595,9 @@ namespace RobotControl.Hardware
         #region SOFTWARE UPDATES
 
         /// <summary>
-        /// Returns true after the upload attempt completes, and false when not connected or when
-        /// any step throws. backupFile carries the path returned by the backup download, or "ERROR"
-        /// if none was made.
+        /// Returns true when every set was written, and false when not connected, when a set was
+        /// not written (version 2 sets are refused) or when any step throws. backupFile carries
+        /// the path returned by the backup download, or "ERROR" if none was made.
         /// </summary>
         public bool SetFirmwareParameters(AmpParameterSet[] par, out string backupFile)
         {
@@ -614,6 +614,7 @@ namespace RobotControl.Hardware
                 return false;
             }
 
+            bool written;
             try
             {
                 MainWindow.Instance.PushCursorWait();
@@ -663,7 +664,8 @@ namespace RobotControl.Hardware
 
                     // The parameter sets are written to the joints only after the backup and the
                     // connection test have passed.
-                    if (ParameterInterface.WriteToJoints(this, par, false))
+                    written = ParameterInterface.WriteToJoints(this, par, false);
+                    if (written)
                     {
                         log.Info("Firmware parameters upload finished");
                         rServices.WriteUpdateLog("Firmware parameter update finished successfully");
@@ -697,7 +699,7 @@ namespace RobotControl.Hardware
                 return false;
             }
 
-            return true;
+            return written;
         }
 
         #endregion
