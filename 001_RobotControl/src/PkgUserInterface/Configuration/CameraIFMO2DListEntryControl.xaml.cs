@@ -88,7 +88,7 @@ namespace RobotControl.PkgUserInterface.Configuration
                 viewModel.IgnoredCamera = Camera;
                 TbName.Text = m_originalName = Camera.Name;
                 UpdateHeader();
-                CbImageEnabled.IsChecked = m_originalIsImageEnabled = Camera.ImageEnabled;
+                CbImageEnabled.IsChecked = m_originalIsImageEnabled = Camera.Active;
                 TbIPAddress.Text = m_originalIPAddress = Camera.IpAddress;
                 TbPort.Value = m_originalPort = Camera.Port;
                 TbDescription.Text = m_originalDescription = Camera.Description;
@@ -229,10 +229,11 @@ namespace RobotControl.PkgUserInterface.Configuration
                 // Spaces are stripped, the same as in the header.
                 Camera.Name = TbName.Text.Replace(" ", "");
                 Camera.Description = TbDescription.Text;
-                Camera.ImageEnabled = CbImageEnabled.IsChecked.GetValueOrDefault(false);
+                Camera.Active = CbImageEnabled.IsChecked.GetValueOrDefault(false);
+                Camera.ImageEnabled = true;
                 Camera.IpAddress = TbIPAddress.Text;
                 // When a field is empty, GetValueOrDefault keeps the camera's current value; only
-                // ImageEnabled falls back to false.
+                // Active falls back to false.
                 Camera.Port = TbPort.Value.GetValueOrDefault(Camera.Port);
                 // This must be set before the SimulatedPosition.z branch below, which reads it.
                 Camera.SourceCoordinateType = (rbImageCoordinates.IsChecked.GetValueOrDefault()) ?
