@@ -13,6 +13,7 @@ using RobotControl.ProgramEditor.Validation;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -96,6 +97,9 @@ using System.Windows.Controls;
                         if (camera != null)
                         {
                             CameraListEntryControl entry = MakeCameraListEntry(camera);
+                            // A camera of a type without a list entry is left alone: not listed.
+                            if (entry == null)
+                                continue;
                             CameraListEmbCtrl.Children.Add(entry);
                             entry.ButtonRemoveCameraClicked += OnButtonRemoveCameraEmbCtrlClicked;
                         }
@@ -196,10 +200,10 @@ using System.Windows.Controls;
                     RobotMaster robot = KinematicsManager.Instance.Robot;
                     if (robot?.IsConnected == true)
                     {
-                        // Starts from every registered camera and strikes out those still listed,
-                        // so what remains was removed in the panel. Example: the manager holds A,
-                        // B, C and the panel lists A, C, so removedCameras ends as B.
-                        List<CameraInterface> removedCameras = new List<CameraInterface>(CameraManager.Instance.CameraList);
+                        // Starts from every registered camera of a listed type and strikes out those
+                        // still listed, so what remains was removed in the panel. Example: the
+                        // manager holds A, B, C and the panel lists A, C, so removedCameras ends as B.
+                        List<CameraInterface> removedCameras = new List<CameraInterface>(CameraManager.Instance.CameraList.Where(c => c is CameraIFMO2D || c is CameraUSB));
                         foreach (UserControl entryControl in CameraListEmbCtrl.Children)
                         {
                             if (entryControl != null)
@@ -245,13 +249,15 @@ using System.Windows.Controls;
             string baseName = "MyCamera";
             string name;
             int index = 0;
-            // Tries MyCamera, MyCamera1, MyCamera2 and so on until CameraManager reports the name
-            // unused. Example: if MyCamera and MyCamera1 exist, the loop stops at MyCamera2.
+            // Tries MyCamera, MyCamera1, MyCamera2 and so on until neither CameraManager nor an
+            // entry on the page has the name. Example: if MyCamera and MyCamera1 exist, the loop
+            // stops at MyCamera2.
             do
             {
                 name = baseName + (index > 0 ? index.ToString() : "");
                 index++;
-            } while (CameraManager.Instance.CheckNameExists(name));
+            } while (CameraManager.Instance.CheckNameExists(name)
+                     || CameraListEmbCtrl.Children.OfType<CameraListEntryControl>().Any(entry => entry.GetCamera().Name == name));
 
             CameraListEntryControl control = MakeCameraListEntry(CbAddCameraTypeEmbCtrl.SelectedItem.ToString(), name);
 
