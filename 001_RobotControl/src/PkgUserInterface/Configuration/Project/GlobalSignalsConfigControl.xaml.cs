@@ -310,6 +310,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
         {
           m_dataLock.ExitReadLock();
         }
+        robot.SetGlobalSignalNames(names);
         robot.CYVIREL.SetGlobalSignalNames(names);
         robot.CYVIREL.SetGlobalSignalVisibility(visible.ToArray());
       }
