@@ -96,6 +96,9 @@ namespace RobotControl.PkgUserInterface
             KinematicsManager.Instance.JointErrorsChanged += OnErrorsChanged;
             KinematicsManager.Instance.RobotListChanged += OnRobotListChanged;
             KinematicsManager.Instance.AxisConfigChanged += OnAxisConfigChanged;
+            // a robot connected or changed while unloaded: bring the view up to date
+            UpdateAxisConfig();
+            OnRobotListChanged();
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)

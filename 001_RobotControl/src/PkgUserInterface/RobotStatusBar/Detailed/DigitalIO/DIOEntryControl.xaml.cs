@@ -79,6 +79,7 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Detailed.DigitalIO
             KinematicsManager.Instance.RobotListChanged += OnRobotListChanged;
             KinematicsManager.Instance.DigitalIOConfigChanged += OnDigitalIOConfigChanged;
             KinematicsManager.Instance.CYVIRELIsActiveChanged += OnCYVIRELIsActiveChanged;
+            OnRobotListChanged(); // the robot may have changed while unloaded
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e) {

@@ -40,6 +40,7 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Detailed.DigitalIO
             KinematicsManager.Instance.RobotListChanged += OnRobotListChanged;
             KinematicsManager.Instance.DigitalIOConfigChanged += OnDigitalIOConfigChanged;
             KinematicsManager.Instance.DIOVisibilityChanged += OnDIOVisibilityChanged;
+            OnRobotListChanged(); // the robot may have changed while unloaded
         }
         private void OnUnloaded(object sender, RoutedEventArgs e) {
             KinematicsManager.Instance.RobotListChanged -= OnRobotListChanged;
