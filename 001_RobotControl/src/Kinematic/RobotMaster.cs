@@ -599,7 +599,8 @@ namespace RobotControl.Kinematic
 
         /// <summary>
         /// Takes the client's current values into a new RobotState (the platform pose of the
-        /// localisation is kept), updates the tool and raises the events of changed values.
+        /// localisation is kept), updates the tool, hands a kinematic error to the error handler and
+        /// raises the events of changed values.
         /// </summary>
         private void Update()
         {
@@ -622,6 +623,11 @@ namespace RobotControl.Kinematic
             Blackboard.Instance.SetPose(RobotName, RobotType.Replace('/', '\\'), state); // the scene reads the pose from here
 
             Tool?.UpdateState(state, CYVIREL.ToolAxes);
+            KinematicState kinState = CYVIREL.GetKinState();
+            if (kinState != KinematicState.Normal)
+            {
+                Blackboard.Instance.KinErrorHandler.SetKinematicState(kinState); // kept while it lasts; the handler clears it a second later
+            }
 
             float ovr = CYVIREL.VelocityOverride;
             if (!ovr.Equals(m_lastOverride))
