@@ -273,9 +273,10 @@ namespace RobotControl.PkgUserInterface.MainView
 
         /// <summary>
         /// Handles a chosen simulation project: it shortens the file name, shows the robot view,
-        /// starts the simulation connection and turns off the start screen setting once.
+        /// starts the simulation connection and turns off the start screen setting once; a failed
+        /// connection is shown when it has ended.
         /// </summary>
-        private void SimulationProjectSelected(string filename, VelocitySetting velocitySetting, bool connectToHardware, TimerPrecision timerPrecision)
+        private async void SimulationProjectSelected(string filename, VelocitySetting velocitySetting, bool connectToHardware, TimerPrecision timerPrecision)
         {
             log.InfoFormat("User selected simulation \"{0}\" with velocity setting {1}, connect to hardware {2}, timer precision {3}", filename, velocitySetting, connectToHardware, timerPrecision);
 
@@ -289,10 +290,10 @@ namespace RobotControl.PkgUserInterface.MainView
             }
 
             // The robot view is requested before the connection starts; the returned task of
-            // ConnectSimulationAsync is not awaited.
+            // ConnectSimulationAsync is awaited only after the start screen setting.
             this.ShowRobotViewRequest?.Invoke();
 
-            ConnectionSingleton.Instance.ConnectSimulationAsync(timerPrecision, filename, velocitySetting, connectToHardware);
+            Task<bool> connected = ConnectionSingleton.Instance.ConnectSimulationAsync(timerPrecision, filename, velocitySetting, connectToHardware);
 
             if (Blackboard.Instance.StartUpConfiguration.ShowStartScreen)
             {
@@ -301,6 +302,11 @@ namespace RobotControl.PkgUserInterface.MainView
                 // Write persists the changed start-up setting, so it only happens when the flag
                 // was still set.
                 Blackboard.Instance.StartUpConfiguration.Write();
+            }
+
+            if (!await connected)
+            {
+                MessageDialog.ShowError(App.LoadString("ConnMan_ConnErr_AttemptFailed"), App.LoadString("ConnMan_DialogTitle"));
             }
         }
 

@@ -397,18 +397,26 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
             }
         }
 
-        private void ButtonConnect_Click(object sender, RoutedEventArgs e)
+        private async void ButtonConnect_Click(object sender, RoutedEventArgs e)
         {
-            ConnectionSingleton.Instance.ReconnectAsync();
+            ShowConnectionFailure(await ConnectionSingleton.Instance.ReconnectAsync());
         }
 
         /// <summary>
         /// The Disconnect action is carried out by switching the connection over to the simulation,
         /// using the timer precision from the startup configuration.
         /// </summary>
-        private void ButtonDisconnect_Click(object sender, RoutedEventArgs e)
+        private async void ButtonDisconnect_Click(object sender, RoutedEventArgs e)
         {
-            ConnectionSingleton.Instance.ConnectSimulationAsync(timerPrecision: Blackboard.Instance.StartUpConfiguration.TimerPrecision);
+            ShowConnectionFailure(await ConnectionSingleton.Instance.ConnectSimulationAsync(timerPrecision: Blackboard.Instance.StartUpConfiguration.TimerPrecision));
+        }
+
+        private static void ShowConnectionFailure(bool connected)
+        {
+            if (!connected)
+            {
+                MessageDialog.ShowError(App.LoadString("ConnMan_ConnErr_AttemptFailed"), App.LoadString("ConnMan_DialogTitle"));
+            }
         }
 
         /// <summary>
