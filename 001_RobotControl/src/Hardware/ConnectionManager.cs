@@ -4,8 +4,9 @@
  * robot configuration (from the local core's data folder, or from a remote controller into the
  * device's temporary folder), loads the robot through KinematicsManager.LoadRobot and then
  * connects the robot's own client. Connect does this for a remote controller, stopping a local
- * core first, and records the address in the connection history (PreviousConnections.xml in the
- * user data directory, most recent first).
+ * core first, records the controller's project as loaded (its file name in the device folder) and
+ * the address in the connection history (PreviousConnections.xml in the user data directory, most
+ * recent first).
  * Configurations of a robot are kept per device under Data\Projects\MyRobots\<device ID>\
  * (Robots\<type>, Tools, Audio). A project saved there refers to them by absolute paths;
  * UpdateTemporaryPaths points a project's "Robots/…" and "Tools/…" references there, and
@@ -152,6 +153,7 @@ namespace RobotControl
             string robotType;
             string deviceFolder;
             string robotFile;
+            string projectFile = null;
             VelocitySetting velocity;
 
             using (LorviRel probe = new LorviRel(new RemoteServices()))
@@ -190,6 +192,14 @@ namespace RobotControl
                     {
                         log.WarnFormat("Could not download the robot configuration \"{0}\": {1}", remoteFile, ex.Message);
                     }
+                    try
+                    {
+                        projectFile = Path.Combine(GetDeviceDir(deviceFolder), Path.GetFileName(probe.GetProjectFileAsync(DeviceIdTimeout).Result));
+                    }
+                    catch (Exception ex)
+                    {
+                        log.WarnFormat("Robot controller reported no project file: {0}", ex.InnerException?.Message ?? ex.Message);
+                    }
                 }
                 // Without it LoadRobot looks in the robots folder.
                 if (!File.Exists(robotFile))
@@ -212,6 +222,10 @@ namespace RobotControl
                 return false;
             }
             GetDeviceId(cyvirel);
+            if (!isLocalCore)
+            {
+                ProjectManager.Instance.SetLoadedProject(projectFile, velocity); // null: none reported
+            }
             log.InfoFormat("Connected robot \"{0}\" ({1}) to the robot controller at {2}:{3}", robotName, robotType, address, port);
             return true;
         }
