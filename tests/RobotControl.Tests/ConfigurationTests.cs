@@ -10,8 +10,8 @@ namespace RobotControl.Tests;
 
 /// <summary>
 /// The configuration screens' rules that load no WPF type: the gamepad layout as the gamepad page
-/// sends it, the change check of the PLC page, the 3D files that go with a tool file and the
-/// firmware-parameter filter kept in the start-up file.
+/// sends it, the change check of the PLC page, the 3D files that go with a tool file, the
+/// firmware-parameter filter kept in the start-up file and the last connection read from it.
 /// </summary>
 public class ConfigurationTests
 {
@@ -112,6 +112,27 @@ public class ConfigurationTests
             Assert.NotNull(doc.SelectSingleNode("RobotControlModule/Graphics"));   // settings of others are kept
             File.WriteAllText(file, File.ReadAllText(file).Replace("FirmwareParameterFilter=\"All\"", "FirmwareParameterFilter=\"Expert\""));
             Assert.Equal(FilterMode.Basic, new StartUpConfiguration(file).FirmwareParameterFilter);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Theory]
+    [InlineData("simulation", true)]
+    [InlineData("hardware", false)]
+    public void LastConnection_IsReadAtStart_SoConnectCanRepeatIt(string type, bool simulation)
+    {
+        string file = Path.Combine(Path.GetTempPath(), $"StartUp-{Guid.NewGuid():N}.xml");
+        try
+        {
+            // As StartUpReader.UpdateProjectFile writes it; the Blackboard reads the file once at start.
+            File.WriteAllText(file, $"<RobotControlModule><StartUp Project=\"Example.prj\" LastConnectionType=\"{type}\" /></RobotControlModule>");
+            _ = new StartUpConfiguration(file);
+            var connection = ConnectionSingleton.Instance;   // the Motion ribbon's Connect asks it
+            Assert.Equal((ConnectionSingleton.LastConnection.Core, simulation, true),
+                (connection.LastConnectionType, connection.LastLocalWasSimulation, connection.IsReconnectAvailable()));
         }
         finally
         {

@@ -172,6 +172,19 @@ namespace RobotControl.DataTypes
                     LatestProjectVelocitySetting = VelocitySettingHelper.FromInt(velocitySetting);
                 }
                 TimerPrecision = TimerPrecisionHelper.FromString(startUp.GetAttribute("TimerPrecision"));
+                // The last connection, for the Motion ribbon's Connect (as StartUpReader.UpdateProjectFile writes it).
+                switch (startUp.GetAttribute("LastConnectionType").ToLower())
+                {
+                    case "simulation":
+                        ConnectionSingleton.Instance.SetLastConnectionLocalSim(m_latestProjectFile, LatestProjectVelocitySetting);
+                        break;
+                    case "hardware":
+                        ConnectionSingleton.Instance.SetLastConnectionLocalHardware(m_latestProjectFile, LatestProjectVelocitySetting);
+                        break;
+                    case "remote":
+                        ConnectionSingleton.Instance.SetLastConnectionRemote();
+                        break;
+                }
             }
 
             XmlElement userInterface = doc.SelectSingleNode("RobotControlModule/UserInterface") as XmlElement;

@@ -4,7 +4,8 @@
  * ConnectionManager.ConnectRobot; ConnectionManager.Connect connects a remote controller. Only one
  * attempt runs at a time: each raises IsConnectingChanged(true) and PreConnect first and
  * IsConnectingChanged(false) at the end. The last connection (local core with its project, or
- * remote) is kept for ReconnectAsync and, through StartUpReader, in StartUp.xml.
+ * remote) is kept for ReconnectAsync and, through StartUpReader, in StartUp.xml, which
+ * StartUpConfiguration reads back at start.
  */
 using log4net;
 using RobotControl.DataTypes;
