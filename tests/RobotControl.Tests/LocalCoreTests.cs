@@ -1,11 +1,12 @@
 using System.Net.Sockets;
 using System.Text;
+using System.Xml.Linq;
 using RobotControl.Hardware;
 using Xunit;
 
 namespace RobotControl.Tests;
 
-/// <summary>The local core that a simulation starts (CoreProcessController), here the robot controller stand-in.</summary>
+/// <summary>The local core that a simulation starts (CoreProcessController, CoreManager), here the robot controller stand-in.</summary>
 public class LocalCoreTests
 {
     [Fact]
@@ -43,5 +44,25 @@ public class LocalCoreTests
         }
         Assert.False(core.IsRunning);
         lock (output) Assert.NotEmpty(output);
+    }
+
+    [Fact]
+    public void Simulation_OfTheShippedExampleProject_GivesTheCoreItsRobot()
+    {
+        // As ConnectionSingleton.ConnectSimulation starts the local core (setting LocalCorePath), on a port of its own.
+        var cores = new CoreManager();
+        Assert.True(cores.StartCore(Path.Combine(AppContext.BaseDirectory, "Data", "Projects", "Example.prj"), 39302));
+        try
+        {
+            string data = ConnectionSingleton.DataDirCoreAbsolute;
+            var project = XDocument.Load(Path.Combine(data, "Projects", "EmbeddedCtrl.prj")).Root!;
+            string type = project.Element("Robot")!.Attribute("Type")!.Value;
+            Assert.Equal(("ProjectFile", "Example6Axis"), (project.Name.LocalName, type));
+            Assert.True(File.Exists(Path.Combine(data, "Robots", type, type + ".xml")));   // where ConnectRobot loads the robot from
+        }
+        finally
+        {
+            cores.StopCore();
+        }
     }
 }
