@@ -67,9 +67,10 @@ namespace CollisionDetection
 				return;
 			}
 
+			XmlTextReader xtr = null;
 			try
 			{
-				XmlTextReader xtr = new XmlTextReader(fn);
+				xtr = new XmlTextReader(fn);
 				xtr.XmlResolver = null;
 		
 				xtr.MoveToContent();
@@ -124,6 +125,11 @@ namespace CollisionDetection
 			{
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", exc.Message);
 			}
+			finally
+			{
+				if (xtr != null)
+					xtr.Close();
+			}
 			base.Init(fn);
 		}
 
@@ -156,6 +162,9 @@ namespace CollisionDetection
 			transMat[3].SetRotationDeg(Axis.Y,p.axis[3]);
             tmat = transMat[3] * tmat;
             ((CollisionPrimitiveMesh)primitives[4]).SetPosition(tmat);
+
+            tmat = transMat[4] * tmat;
+            ((CollisionPrimitiveMesh)primitives[5]).SetPosition(tmat);
 
             // position of linear axis
             SetPositionLinearAxis(p);
