@@ -52,9 +52,10 @@ namespace CollisionDetection
         /// <param name="fn">path to ini file</param>
         public override void Init(string fn)//read kinematics and link dimensions from robot ini
         {
+            XmlTextReader textReader = null;
             try
             {
-                XmlTextReader textReader = new XmlTextReader(fn);
+                textReader = new XmlTextReader(fn);
 
                 // the file exists, read the values
                 textReader.MoveToContent();
@@ -100,6 +101,7 @@ namespace CollisionDetection
             }
             catch (Exception e)
             {
+                if (textReader != null) textReader.Close();
                 log.Error(App.LoadString("RobotCollisionObject_NoIniFile", "CollisionObjectRobotDelta"));
                 log.ErrorFormat(e.Message);
             }
