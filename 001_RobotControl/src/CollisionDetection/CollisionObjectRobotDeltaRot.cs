@@ -74,10 +74,11 @@ namespace CollisionDetection
 				return;
             }
 
+			System.Xml.XmlTextReader reader = null;
 			try
 			{
 
-				System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(fn);
+				reader = new System.Xml.XmlTextReader(fn);
 				reader.XmlResolver = null;
 				reader.MoveToContent();
 
@@ -128,6 +129,8 @@ namespace CollisionDetection
 			catch (Exception ex)
 			{
 				log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", ex.Message);
+				if (reader != null)
+					reader.Close();
 
 			}
 
