@@ -61,9 +61,10 @@ namespace CollisionDetection
 				return;
 			}
 
+			XmlTextReader xtr = null;
 			try
 			{
-				XmlTextReader xtr = new XmlTextReader(fn);
+				xtr = new XmlTextReader(fn);
 				xtr.XmlResolver = null;
 		
 				xtr.MoveToContent();
@@ -111,6 +112,11 @@ namespace CollisionDetection
 			catch (Exception exc)
 			{
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", exc.Message);
+			}
+			finally
+			{
+				if (xtr != null)
+					xtr.Close();
 			}
 			base.Init(fn);
 		}
