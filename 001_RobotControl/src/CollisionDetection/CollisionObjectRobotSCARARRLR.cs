@@ -68,9 +68,10 @@ namespace CollisionDetection
                 return;
             }
 
+            XmlTextReader textReader = null;
             try
             {
-                XmlTextReader textReader = new XmlTextReader(fn);
+                textReader = new XmlTextReader(fn);
                 textReader.MoveToContent();
                 while (textReader.Read())
                 {
@@ -121,6 +122,7 @@ namespace CollisionDetection
             {
                 // Values parsed before the exception stay in place, and base.Init still runs.
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", e.Message);
+                if (textReader != null) textReader.Close();
             }
 
             // call the base class
