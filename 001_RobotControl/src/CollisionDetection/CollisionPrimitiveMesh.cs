@@ -38,6 +38,7 @@ public class CollisionPrimitiveMesh : CollisionPrimitive {
     /// through the pose.
     /// </summary>
     private Vector3 bbOffset = new Vector3();
+    private bool poseStale = true;
 
     public CollisionPrimitiveMesh() {
         type = CollPrimitiveTypes.mesh;
@@ -199,6 +200,7 @@ public class CollisionPrimitiveMesh : CollisionPrimitive {
         bbOffset.x = bbox.c.x;
         bbOffset.y = bbox.c.y;
         bbOffset.z = bbox.c.z;
+        poseStale = true;
     }
 
     public override int TestCollisionWithMesh(CollisionPrimitiveMesh cpm) {
@@ -298,12 +300,13 @@ public class CollisionPrimitiveMesh : CollisionPrimitive {
     public override void SetPosition(Matrix44 m) {
 
         // Skipping an unchanged pose avoids re-transforming every vertex and queuing a redraw.
-        if (m.Equals(position)) {
+        if (!poseStale && m.Equals(position)) {
             return;
         }
 
         lock (this) {
             position = new Matrix44(m);
+            poseStale = false;
             int numTris = tris.Count;
             for (int i = 0; i < numTris; i++) {
                 // Always recomputed from trisOriginal, so repeated poses never accumulate
