@@ -30,7 +30,13 @@ namespace RobotControl.DataTypes
                 return this.Major.CompareTo(other.Major);
             if (this.Minor != other.Minor)
                 return this.Minor.CompareTo(other.Minor);
-            return this.Patch.CompareTo(other.Patch);
+            if (this.Patch != other.Patch)
+                return this.Patch.CompareTo(other.Patch);
+            bool thisPre = !string.IsNullOrEmpty(this.PreRelease);
+            bool otherPre = !string.IsNullOrEmpty(other.PreRelease);
+            if (thisPre != otherPre)
+                return thisPre ? -1 : 1;
+            return thisPre ? string.CompareOrdinal(this.PreRelease, other.PreRelease) : 0;
         }
         public bool Equals(SemanticVersion other)
         {
