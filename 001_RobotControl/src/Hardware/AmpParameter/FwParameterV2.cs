@@ -36,6 +36,8 @@ namespace RobotControl.Hardware.AmpParameter
             this.Value = fwp.Value;
             this.Unit = fwp.Unit;
             this.FlagChanged = fwp.FlagChanged;
+            this.FlagMissing = fwp.FlagMissing;
+            this.FlagOptional = fwp.FlagOptional;
         }
 
         public FwParameterV2(XmlTextReader reader)
@@ -71,9 +73,9 @@ namespace RobotControl.Hardware.AmpParameter
         {
             var index = "Index=\"" + Index.ToString() + "\"";
             var subIndex = "SubIndex=\"" + SubIndex.ToString() + "\"";
-            var name = "Name=\"" + Name + "\"";
+            var name = "Name=\"" + System.Security.SecurityElement.Escape(Name) + "\"";
             var value = "Value=\"" + Value.ToString() + "\"";
-            var unit = "Unit=\"" + Unit + "\"";
+            var unit = "Unit=\"" + System.Security.SecurityElement.Escape(Unit) + "\"";
             var missing = "";
             if (FlagMissing)
             {
