@@ -116,7 +116,7 @@ namespace RobotControl.Hardware.Camera
 
         /// <summary>
         /// These are public flags shared with the messaging code. Within this class only the Image
-        /// setter writes CYVIRELNewImageAvailable, and only when an existing bitmap is replaced or
+        /// setter writes CYVIRELNewImageAvailable, and only when a bitmap is set, replaced or
         /// cleared.
         /// </summary>
         public DateTime CYVIRELLastSent = DateTime.Now;
@@ -277,12 +277,12 @@ namespace RobotControl.Hardware.Camera
                 ImageAccess.WaitOne();
                 Bitmap old = _image;
                 _image = value;
-                if (_image != null) { this.InvokeImageAvailable(); }
+                if (_image != null) { CYVIRELNewImageAvailable = true; this.InvokeImageAvailable(); }
                 if (old != null)
                 {
                     if (_image == null) { this.InvokeImageUnavailable(); }
                     old.Dispose();
-                    // When the very first image is set, old is null, so this flag is not raised.
+                    // This also raises the flag when an existing bitmap is cleared.
                     CYVIRELNewImageAvailable = true;
                 }
                 ImageAccess.ReleaseMutex();
