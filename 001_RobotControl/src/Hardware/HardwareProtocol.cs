@@ -500,17 +500,20 @@ public abstract class HardwareProtocol
             int hardwareID = (int)data[5];
             ModuleIdentifier ret = new ModuleIdentifier();
 
-            if (FoundModules.ContainsKey(canId) == false)
+            lock (FoundModules)
             {
-                ret.canId = canId;
-                ret.HardwareIdentification = hardwareID;
-                ret.FirmwareVersion = fwVersion;
-                ret.FirmwareVersion.Item3 = -1;
-                FoundModules[canId] = ret;
-            }
-            else
-            {
-                ret = FoundModules[canId];
+                if (FoundModules.ContainsKey(canId) == false)
+                {
+                    ret.canId = canId;
+                    ret.HardwareIdentification = hardwareID;
+                    ret.FirmwareVersion = fwVersion;
+                    ret.FirmwareVersion.Item3 = -1;
+                    FoundModules[canId] = ret;
+                }
+                else
+                {
+                    ret = FoundModules[canId];
+                }
             }
             log.InfoFormat($"Startup message from Module at ID 0x{ret.canId.ToString("X2")}: HW:{ret.HardwareIdentification},  FW:{ret.FirmwareVersionString}");
 
@@ -534,7 +537,9 @@ public abstract class HardwareProtocol
             return false;
         }
 
-        if (FoundModules.ContainsKey(moduleCanId) == false)
+        bool known;
+        lock (FoundModules) known = FoundModules.ContainsKey(moduleCanId);
+        if (known == false)
         {
             CanMessageReceived += OnCanWriteMessageReceived; // check the recieved data for the firmware version
             try
@@ -546,10 +551,13 @@ public abstract class HardwareProtocol
                 SendCANMessage(moduleCanId, data, 2);
                 for (int i = 0; i < 10; i++)
                 {
-                    if (FoundModules.ContainsKey(moduleCanId) == true)
+                    lock (FoundModules)
                     {
-                        ret = FoundModules[moduleCanId];
-                        return true;
+                        if (FoundModules.ContainsKey(moduleCanId) == true)
+                        {
+                            ret = FoundModules[moduleCanId];
+                            return true;
+                        }
                     }
                     WaitMS(100);
                 }
@@ -557,10 +565,13 @@ public abstract class HardwareProtocol
             finally { CanMessageReceived -= OnCanWriteMessageReceived; }
         }
 
-        if (FoundModules.ContainsKey(moduleCanId) == true)
+        lock (FoundModules)
         {
-            ret = FoundModules[moduleCanId];
-            return true;
+            if (FoundModules.ContainsKey(moduleCanId) == true)
+            {
+                ret = FoundModules[moduleCanId];
+                return true;
+            }
         }
         return false;
     }
