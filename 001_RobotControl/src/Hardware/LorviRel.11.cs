@@ -732,11 +732,13 @@ namespace RobotControl.Hardware
                     {
                         using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(base64)))
                         {
-                            Image image = Image.FromStream(stream);
-                            // Copying into a new Bitmap detaches the image from the memory stream.
-                            // GDI+ needs the source stream to stay open for an image loaded from
-                            // it, and this stream is disposed when the using block ends.
-                            app.SetUIImage(uielement, new Bitmap(image));
+                            using (Image image = Image.FromStream(stream))
+                            {
+                                // Copying into a new Bitmap detaches the image from the memory stream.
+                                // GDI+ needs the source stream to stay open for an image loaded from
+                                // it, and this stream is disposed when the using block ends.
+                                app.SetUIImage(uielement, new Bitmap(image));
+                            }
                         }
                     }
                     else
@@ -787,9 +789,9 @@ namespace RobotControl.Hardware
                         // event can reach a disposed logger.
                         LogCYVIREL -= m_remoteCoreFileLogger.OnLogMessageReceived;
                         m_remoteCoreFileLogger.Dispose();
-
-                        m_AudioData.Dispose();
                     }
+
+                    m_AudioData.Dispose();
 
                     serverStream?.Dispose();
                     // The reference is cleared after disposal, so later code sees null instead of
