@@ -340,11 +340,19 @@ namespace RobotControl.Hardware
 						break;
 					//APP <name> Unregister <CRIEND>
 					case "Unregister":                  //Unregister App
-						m_queuedTasks.AddLast(new Task(() =>
+						m_queuedTasksLock.EnterWriteLock();
+						try
 						{
-							//APP <name> Unregister <CRIEND>
-							AppManager.Instance.Unregister(appid);
-						}));
+							m_queuedTasks.AddLast(new Task(() =>
+							{
+								//APP <name> Unregister <CRIEND>
+								AppManager.Instance.Unregister(appid);
+							}));
+						}
+						finally
+						{
+							m_queuedTasksLock.ExitWriteLock();
+						}
 						break;
 					//APP <name> UIRegister <uiInit> <CRIEND>
 					case "UIRegister":                  //Register UI elements
