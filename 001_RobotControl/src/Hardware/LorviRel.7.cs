@@ -199,7 +199,7 @@ namespace RobotControl.Hardware
                 }
                 else if (lowCoreError.StartsWith("unknown error"))
                 {
-                    var pre = coreError.Substring("unknown error".Length + 1);
+                    var pre = coreError.Length > "unknown error".Length ? coreError.Substring("unknown error".Length + 1) : "";
                     coreError = App.LoadString("LorviRel_ExecErr_UnknownErr",  pre);
                 }
                 #endregion
@@ -229,7 +229,8 @@ namespace RobotControl.Hardware
                     }
                     else
                     {
-                        if (coreError == App.LoadString("LorviRel_ExecErr_JoinMax") || coreError == App.LoadString("LorviRel_ExecErr_JoinMin"))
+                        if ((coreError == App.LoadString("LorviRel_ExecErr_JoinMax") || coreError == App.LoadString("LorviRel_ExecErr_JoinMin"))
+                            && lowCoreError.Split().Length > 8)
                         {
                             // show exactly which axis & what values the limit value was on
                             var split = lowCoreError.Split();
@@ -445,6 +446,7 @@ namespace RobotControl.Hardware
                 }
                 IsConnected = false;
                 IsStopRequested = true;
+                clientSocket?.Close();
 
                 m_ReadLoopThread = null;
                 m_WriteLoopThread = null;
