@@ -393,7 +393,9 @@ namespace RobotControl.Kinematic
 			if (!ConnectionSingleton.Instance.IsCoreStartedByUs)
 			{
 				// Potentially time consuming because of the CYVIREL call
-				Task.Factory.StartNew(() => CopyConfigurationAsync(null, true));
+				Task.Run(() => CopyConfigurationAsync(null, true)).ContinueWith(
+					t => log.ErrorFormat("Could not copy configuration from Core: {0}", t.Exception?.InnerException?.Message),
+					TaskContinuationOptions.OnlyOnFaulted);
 			}
 		}
 
