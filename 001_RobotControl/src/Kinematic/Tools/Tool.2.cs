@@ -739,12 +739,14 @@ namespace RobotControl.Kinematic.Tools
 				if (String.IsNullOrEmpty(motionType))
 				{
 					log.Warn("Tool motion type is not specified");
-					// This path returns before Init, so the Static tool has no base directory or
-					// model and its Get3DFiles returns an empty set.
-					return new Static();
+					// This path initialises the Static tool directly, so a FileStandard model, if
+					// given, is still shown.
+					Static staticTool = new Static();
+					staticTool.Init(xmlBase, baseDir);
+					return staticTool;
 				}
 				//Handle lowercase and mixed variations
-				motionType = motionType.ToLower();
+				motionType = motionType.ToLowerInvariant();
 
 				ToolKinematic toolKinematic;
 
