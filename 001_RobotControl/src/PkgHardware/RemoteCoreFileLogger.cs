@@ -78,8 +78,9 @@ namespace RobotControl.PkgHardware
 			try
 			{
 				// FileMode.CreateNew throws if a file of that name already exists, so an existing
-				// log is never overwritten or appended to.
-				m_fileStream = new FileStream(m_absoluteLogFile, FileMode.CreateNew, FileAccess.Write);
+				// dated log is never overwritten or appended to. The non-day-specific file used
+				// without a robot name is appended to instead.
+				m_fileStream = new FileStream(m_absoluteLogFile, String.IsNullOrEmpty(robotName) ? FileMode.Append : FileMode.CreateNew, FileAccess.Write);
 				m_streamWriter = new StreamWriter(m_fileStream, Encoding.UTF8);
 			}
 			catch (Exception ex)
