@@ -233,6 +233,10 @@ namespace RobotControl.PkgProgramEditor.AppCommand
                     gParameters.RowDefinitions.Add(new RowDefinition());
 
                     TextBox tboxParam = CreateTextBox(param.Key, param.Value);
+                    if (tboxParam == null)
+                    {
+                        continue;
+                    }
                     TextBlock label = new TextBlock();
                     label.Text = param.Key;
                     label.Margin = new Thickness(5);
