@@ -171,9 +171,10 @@ namespace RobotControl.PkgUserInterface.Apps {
                                         _ = System.Threading.Tasks.Task.Factory.StartNew(() => {
                                             try {
                                                 using MemoryStream mStream = new(Convert.FromBase64String(imageString));
-                                                var btmImg = System.Drawing.Image.FromStream(mStream);
+                                                using var btmImg = System.Drawing.Image.FromStream(mStream);
+                                                using var bitmap = new System.Drawing.Bitmap(btmImg);
 
-                                                newImage.SetImage(new System.Drawing.Bitmap(btmImg));
+                                                newImage.SetImage(bitmap);
                                             }
                                             catch (Exception e) {
                                                 log.Error("Could not parse image from app UI definition: " + e.Message);
