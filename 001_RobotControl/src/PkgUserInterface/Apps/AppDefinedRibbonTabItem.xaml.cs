@@ -30,6 +30,7 @@ namespace RobotControl.PkgUserInterface.Apps
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly Dictionary<string, IRibbonTabItem> Elements = new Dictionary<string, IRibbonTabItem>();
         static readonly bool ShowDebugOutput = false;
+        private bool splitScreenUpdating = false;
 
         public AppDefinedRibbonTabItem(XmlNode xml)
         {
@@ -111,7 +112,10 @@ namespace RobotControl.PkgUserInterface.Apps
                                                             throw new Exception($"Unknown app ribbon dropdown child element type: {dropdownNode.Name}");
                                                     }
                                                     ribbonDropDownButton.AddElement(dropdownChild);
-                                                    Elements.Add(dropdownChild.Identifier, dropdownChild);
+                                                    if (!string.IsNullOrEmpty(dropdownChild.Identifier))
+                                                    {
+                                                        Elements.Add(dropdownChild.Identifier, dropdownChild);
+                                                    }
                                                     bool dropdownVisible = true;
                                                     if (bool.TryParse(dropdownNode.Attributes["visible"]?.Value, out bool dropdownVisibleParse))
                                                     {
@@ -204,7 +208,7 @@ namespace RobotControl.PkgUserInterface.Apps
 
         private void tbSplitScreen_Checked(object sender, RoutedEventArgs e)
         {
-            if (System.Threading.Monitor.TryEnter(tbSplitScreen))
+            if (!splitScreenUpdating)
             {
                 OnSplitScreenRequested?.Invoke(true);
             }
@@ -212,7 +216,7 @@ namespace RobotControl.PkgUserInterface.Apps
 
         private void tbSplitScreen_Unchecked(object sender, RoutedEventArgs e)
         {
-            if (System.Threading.Monitor.TryEnter(tbSplitScreen))
+            if (!splitScreenUpdating)
             {
                 OnSplitScreenRequested?.Invoke(false);
             }
@@ -224,7 +228,15 @@ namespace RobotControl.PkgUserInterface.Apps
             {
                 lock (tbSplitScreen)
                 {
-                    tbSplitScreen.IsChecked = splitScreen;
+                    splitScreenUpdating = true;
+                    try
+                    {
+                        tbSplitScreen.IsChecked = splitScreen;
+                    }
+                    finally
+                    {
+                        splitScreenUpdating = false;
+                    }
                 }
             }));
         }
