@@ -81,13 +81,14 @@ namespace RobotControl.PkgUserInterface.Apps.Elements
         imageUpdateOperation.Abort();
       }
 
-      ImageBuffer.Dispose();
-      ImageBuffer = new MemoryStream();
+      MemoryStream previousBuffer = ImageBuffer;
+      MemoryStream buffer = new MemoryStream();
       if (image != null)
       {
-        image.Save(ImageBuffer, System.Drawing.Imaging.ImageFormat.Bmp);
-        ImageBuffer.Position = 0;
+        image.Save(buffer, System.Drawing.Imaging.ImageFormat.Bmp);
+        buffer.Position = 0;
       }
+      ImageBuffer = buffer;
 
       imageUpdateOperation = UIImage.Dispatcher.BeginInvoke(new Action(() =>
       {
@@ -95,17 +96,21 @@ namespace RobotControl.PkgUserInterface.Apps.Elements
         {
           BitmapImage imageSource = new BitmapImage();
           imageSource.BeginInit();
-          imageSource.StreamSource = ImageBuffer;
+          imageSource.StreamSource = buffer;
           imageSource.CacheOption = BitmapCacheOption.Default;
           imageSource.EndInit();
           UIImage.Source = imageSource;
           UIImage.Visibility = Visibility.Visible;
-          TextNoImage.Visibility = ImageBuffer.Length > 0 ? Visibility.Collapsed : Visibility.Visible;
+          TextNoImage.Visibility = buffer.Length > 0 ? Visibility.Collapsed : Visibility.Visible;
         }
         catch
         {
           TextNoImage.Visibility = Visibility.Visible;
           UIImage.Visibility = Visibility.Collapsed;
+        }
+        finally
+        {
+          previousBuffer.Dispose();
         }
       }));
     }
