@@ -85,18 +85,19 @@ namespace RobotControl.PkgUserInterface
 			{
 				imageUpdateOperation.Abort();
 			}
-			Image.Dispose();
-			Image = new MemoryStream();
-			image.Save(Image, System.Drawing.Imaging.ImageFormat.Bmp);
-			Image.Position = 0;
+			MemoryStream stream = new MemoryStream();
+			image.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
+			stream.Position = 0;
 			imageUpdateOperation = CameraImage.Dispatcher.BeginInvoke(new Action(() =>
 			{
 				try
 				{
+					Image.Dispose();
+					Image = stream;
 					BitmapImage bitmap = new BitmapImage();
 					bitmap.BeginInit();
 					bitmap.StreamSource = Image;
-					bitmap.CacheOption = BitmapCacheOption.Default;
+					bitmap.CacheOption = BitmapCacheOption.OnLoad;
 					bitmap.EndInit();
 					CameraImage.Source = bitmap;
 					CameraImage.Visibility = Visibility.Visible;
