@@ -180,8 +180,8 @@ namespace RobotControl.PkgUserInterface.Configuration
             if (!AreDoubleEqual(m_originalUpX, UpX.Value.GetValueOrDefault(), 0.001) || !AreDoubleEqual(m_originalUpY, UpY.Value.GetValueOrDefault(), 0.001) 
                     || !AreDoubleEqual(m_originalUpZ, UpZ.Value.GetValueOrDefault(), 0.001))
                 return true;
-            // ZDistance is compared with 0.01, even though its control shows three decimals.
-            if (!AreDoubleEqual(m_originalZDistance, ZDistance.Value.GetValueOrDefault(), 0.01))
+            // ZDistance is compared with 0.001, matching its three-decimal display.
+            if (!AreDoubleEqual(m_originalZDistance, ZDistance.Value.GetValueOrDefault(), 0.001))
                 return true;
 
             return false;
