@@ -123,7 +123,13 @@ namespace RobotControl.PkgUserInterface.Configuration
                 {
                     // Blocks only the worker thread; the request is given a two-second limit.
                     Task<CloudConfiguration> getCloudConfigTask = robot.CYVIREL.GetCloudConfigAsync(TimeSpan.FromSeconds(2));
-                    getCloudConfigTask.Wait();
+                    try
+                    {
+                        getCloudConfigTask.Wait();
+                    }
+                    catch (AggregateException)
+                    {
+                    }
 
                     // Control updates must run on the UI thread; Invoke holds the worker until
                     // they finish.
@@ -144,7 +150,7 @@ namespace RobotControl.PkgUserInterface.Configuration
                         this.cbRemoteCameraEnvironment.ItemsSource = cameraNames;
                         this.cbRemoteCameraWorkarea.ItemsSource = cameraNames;
 
-                        if (getCloudConfigTask.IsCompleted)
+                        if (getCloudConfigTask.Status == TaskStatus.RanToCompletion)
                         {
                             CloudConfiguration config = getCloudConfigTask.Result;
                             this.m_currentConfiguration = config;
