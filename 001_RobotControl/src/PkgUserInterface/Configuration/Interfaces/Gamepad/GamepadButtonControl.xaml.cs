@@ -16,7 +16,12 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces.Gamepad
         private int m_buttonNumber = -1;
         private string m_buttonLabel = "";
         private Symbol m_symbol = Symbol.None;
-        public static readonly DependencyProperty ShowButtonIDProperty = DependencyProperty.Register("ShowButtonID", typeof(bool), typeof(GamepadButtonControl));
+        public static readonly DependencyProperty ShowButtonIDProperty = DependencyProperty.Register("ShowButtonID", typeof(bool), typeof(GamepadButtonControl), new PropertyMetadata(false, OnShowButtonIDChanged));
+
+        private static void OnShowButtonIDChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((GamepadButtonControl)d).UpdateButtonLabel();
+        }
 
         private bool m_isBiasOverriddenOrig = false;
         private double m_biasOrig = -1;
@@ -125,18 +130,9 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces.Gamepad
 
         public bool ShowButtonID
         {
-            get => m_showButtonID;
-            set
-            {
-                if (m_showButtonID != value)
-                {
-                    m_showButtonID = value;
-                    UpdateButtonLabel();
-                }
-            }
+            get => (bool)GetValue(ShowButtonIDProperty);
+            set => SetValue(ShowButtonIDProperty, value);
         }
-
-        private bool m_showButtonID = false;
 
         private bool IsBiasOverridden()
         {
