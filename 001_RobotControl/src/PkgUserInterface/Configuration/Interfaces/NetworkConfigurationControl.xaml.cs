@@ -50,7 +50,13 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces
 
             // Starts disabled so nothing can be edited before InitAsync has checked the robot.
             IsEnabled = false;
-            Blackboard.Instance.ExpertModeChanged += OnExpertModeChanged;
+            Loaded += (s, e) =>
+            {
+                Blackboard.Instance.ExpertModeChanged -= OnExpertModeChanged;
+                Blackboard.Instance.ExpertModeChanged += OnExpertModeChanged;
+                OnExpertModeChanged();
+            };
+            Unloaded += (s, e) => Blackboard.Instance.ExpertModeChanged -= OnExpertModeChanged;
             // Applies the current expert mode once, because the event only reports later changes.
             OnExpertModeChanged();
         }
@@ -66,10 +72,10 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces
         {
             return Task.Factory.StartNew(() =>
                                            {
-                                             _ = Task.WhenAll(
+                                             Task.WhenAll(
                                                EthernetConfig.InitAsync(),
                                                WiFiConfig.InitAsync()
-                                               );
+                                               ).GetAwaiter().GetResult();
                                              var kinematic = KinematicsManager.Instance.Robot;
                                              // Both comparisons treat null as false. With no
                                              // robot, or with a robot connected through the local
