@@ -177,7 +177,8 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces
             {
                 remoteServices.iwconfigCYVIREL(out RemoteServices.WiFiModeIwconfig detectedMode, out bool connected, out double linkQuality, out double bitrate, out string _);
                 UpdateWiFiStatusUI(m_currentWifiMode, detectedMode, connected, linkQuality, bitrate);
-                m_statusUpdateTimer.Start();
+                if (m_updateStatus)
+                    m_statusUpdateTimer.Start();
             }
             else
             {
@@ -454,6 +455,8 @@ namespace RobotControl.PkgUserInterface.Configuration.Interfaces
                 {
                     m_currentWifiMode = remoteServices.DetectWiFiMode(out string ssid, out string staticIPAddress, out string staticRouterIP, out bool blocked, out bool moduleNotLoaded,
                         out string errorMsg);
+                    m_configuredWiFiMode = ((m_currentWifiMode == RemoteServices.WiFiMode.AccessPoint) || (m_currentWifiMode == RemoteServices.WiFiMode.Infrastructure))
+                        ? m_currentWifiMode : RemoteServices.WiFiMode.Disabled;
                     UpdateWiFiConfigUI(m_currentWifiMode, ssid, staticIPAddress, staticRouterIP, blocked, moduleNotLoaded, errorMsg);
 
                     try
