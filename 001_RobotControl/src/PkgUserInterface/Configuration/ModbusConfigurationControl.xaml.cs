@@ -71,10 +71,16 @@ namespace RobotControl.PkgUserInterface.Configuration
                 if (robot?.IsConnected == true)
                 {
                     Task<ModbusConfiguration> TConfig = robot.CYVIREL.GetModbusConfigAsync(TimeSpan.FromSeconds(4));
-                    TConfig.Wait();
+                    try
+                    {
+                        TConfig.Wait();
+                    }
+                    catch (AggregateException)
+                    {
+                    }
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        if (TConfig.IsCompleted)
+                        if (TConfig.Status == TaskStatus.RanToCompletion)
                         {
                             SetConfig(TConfig.Result);
                             IsConfigInitialized = true;
