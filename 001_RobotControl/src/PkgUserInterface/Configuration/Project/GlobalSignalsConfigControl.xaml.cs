@@ -288,7 +288,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
     public void Apply(ref bool requiresRestartCore, ref bool requiresRestartGUI)
     {
       var robot = KinematicsManager.Instance.Robot;
-      if (robot?.IsConnected == true)
+      if (IsConfigInitialized && robot?.IsConnected == true)
       {
         List<string> names = new List<string>();
         List<bool> visible = new List<bool>();
