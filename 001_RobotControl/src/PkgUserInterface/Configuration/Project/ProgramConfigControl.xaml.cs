@@ -413,6 +413,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                     // reporting the unsaved edits.
                     string msg = App.LoadString("ProgramConfigCtrl_ApplyFailed", ex.Message);
                     log.Error(msg);
+                    MessageDialog.ShowError(msg, App.LoadString("ProgramConfigCtrl_UploadConfigTitle"), true, MessageDialog.Buttons.OK, true);
                 }
             }
 
