@@ -148,6 +148,13 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
 			if (!IsConfigInitialized)
 				return;
 			
+			var enabledBefore = m_virtualBoxEnabledCurrent;
+			var maxXBefore = m_virtualBoxMaxCurrent.x;
+			var maxYBefore = m_virtualBoxMaxCurrent.y;
+			var maxZBefore = m_virtualBoxMaxCurrent.z;
+			var minXBefore = m_virtualBoxMinCurrent.x;
+			var minYBefore = m_virtualBoxMinCurrent.y;
+			var minZBefore = m_virtualBoxMinCurrent.z;
 			try
 			{
 				var robot = KinematicsManager.Instance.Robot;
@@ -184,6 +191,13 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
 			{
 				string error = App.LoadString("VBoxConfigCtrl_ApplyFailed", e.Message);
 				log.Error(error);
+				m_virtualBoxEnabledCurrent = enabledBefore;
+				m_virtualBoxMaxCurrent.x = maxXBefore;
+				m_virtualBoxMaxCurrent.y = maxYBefore;
+				m_virtualBoxMaxCurrent.z = maxZBefore;
+				m_virtualBoxMinCurrent.x = minXBefore;
+				m_virtualBoxMinCurrent.y = minYBefore;
+				m_virtualBoxMinCurrent.z = minZBefore;
 			}
 		}
 
