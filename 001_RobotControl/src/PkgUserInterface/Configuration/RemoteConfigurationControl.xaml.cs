@@ -134,9 +134,10 @@ namespace RobotControl.PkgUserInterface.Configuration
                 }
                 catch (Exception e)
                 {
-                    // Any exception is only logged. m_remoteProject keeps whatever it held at that
-                    // moment, so the label below may still show an earlier name.
+                    // Any exception is logged and the cached name is reset to null, so the label
+                    // below shows the NotAvailable text.
                     log.ErrorFormat("Remote Configuration Control: Could get remote project file name: {0}", e.Message);
+                    m_remoteProject = null;
                 }
             }
             else
@@ -175,7 +176,7 @@ namespace RobotControl.PkgUserInterface.Configuration
             if ((bool)e.NewValue)
             {
                 // clear tool collection on display. update happens any time the connection availability changes.
-                m_remoteTools.Clear();
+                m_remoteTools = new List<string>();
                 // Because the list is cleared before UpdateUI, the combo box stays empty until the
                 // next SSH availability change reloads the tools.
                 UpdateUI();
@@ -802,14 +803,17 @@ namespace RobotControl.PkgUserInterface.Configuration
                             else
                             {
                                 // Shown when the session reports not connected. Exceptions
-                                // anywhere in the session, including a failed Connect, end
-                                // silently in the catch below.
+                                // anywhere in the session, including a failed Connect, are
+                                // logged and reported in the catch below.
                                 MainWindow.ShowErrorMessage(App.LoadString("RemoteConfigCtrl_CouldNotDeleteTool"), "Error");
                             }
                         }
                     }
-                    catch (Exception)
-                    { /* deletion might fail, if invalid address; doesn't matter since it doesn't exist anyway */}
+                    catch (Exception ex)
+                    {
+                        log.ErrorFormat("Could not delete tool configuration file '{0}' on robot control: {1}", toolName, ex.Message);
+                        MainWindow.ShowErrorMessage(App.LoadString("RemoteConfigCtrl_CouldNotDeleteTool"), "Error");
+                    }
                 }
             }
         }
