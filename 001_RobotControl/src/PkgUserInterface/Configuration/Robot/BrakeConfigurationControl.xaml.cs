@@ -162,12 +162,12 @@ namespace RobotControl.PkgUserInterface.Configuration.Robot
         // The remembered values are taken from the fields whether or not the write ran, so
         // IsChanged returns false afterwards.
         m_currentBrakeEnabled = cbBrakeEnabled.IsChecked == true;
-        m_currentBrakeDOut = tbBrakeDOut.Value ?? 0;
-        m_currentBrakeDelay = tbBrakeDelay.Value ?? 0;
+        tbBrakeDOut.Value = m_currentBrakeDOut = tbBrakeDOut.Value ?? 0;
+        tbBrakeDelay.Value = m_currentBrakeDelay = (uint)(tbBrakeDelay.Value ?? RobotMaster.BrakeDelayMSDefault);
 
         m_currentEMonEnabled = cbEStopMonitoring.IsChecked == true;
-        m_currentEMonDIn = tbEStopMonitoringDIn.Value ?? 0;
-        m_currentEMonDelay = tbEstopMonitoringDelay.Value ?? 0;
+        tbEStopMonitoringDIn.Value = m_currentEMonDIn = tbEStopMonitoringDIn.Value ?? 0;
+        tbEstopMonitoringDelay.Value = m_currentEMonDelay = tbEstopMonitoringDelay.Value ?? 0;
       }
       catch (Exception ex)
       {
