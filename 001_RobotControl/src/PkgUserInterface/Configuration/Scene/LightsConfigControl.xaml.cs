@@ -69,7 +69,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Scene
 
     public partial class LightsConfigControl : UserControl
     {
-        private bool m_isInited = true;
+        private bool m_isInited = false;
         /// <summary>
         /// Holds the ambient and marker values from the last backing Init, which Restore writes
         /// back.
