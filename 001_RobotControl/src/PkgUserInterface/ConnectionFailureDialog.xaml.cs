@@ -72,10 +72,12 @@ namespace RobotControl.PkgUserInterface
 
         private void Hyperlink_RequestNetworkConfig(object sender, RequestNavigateEventArgs e)
         {
-            Process Daten = new Process();
-            Daten.StartInfo.FileName = "C:\\Windows\\System32\\control.exe";
-            Daten.StartInfo.Arguments = "ncpa.cpl";
-            Daten.Start();
+            using (Process Daten = new Process())
+            {
+                Daten.StartInfo.FileName = "C:\\Windows\\System32\\control.exe";
+                Daten.StartInfo.Arguments = "ncpa.cpl";
+                Daten.Start();
+            }
         }
     }
 }
