@@ -148,6 +148,12 @@ namespace RobotControl.PkgUserInterface
     /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+      KinematicsManager.Instance.DigitalIOConfigChanged          -= UpdateConfiguration;
+      KinematicsManager.Instance.RobotListChanged                -= UpdateConfiguration;
+      KinematicsManager.Instance.ConnectionChanged               -= UpdateConfiguration;
+      KinematicsManager.Instance.DigitalIOConfigChanged          += UpdateConfiguration;
+      KinematicsManager.Instance.RobotListChanged                += UpdateConfiguration;
+      KinematicsManager.Instance.ConnectionChanged               += UpdateConfiguration;
       GroupBox.Header = m_Caption;
       UpdateConfiguration();
       RefreshTimer.Start();
@@ -159,6 +165,9 @@ namespace RobotControl.PkgUserInterface
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
       RefreshTimer.Stop();
+      KinematicsManager.Instance.DigitalIOConfigChanged          -= UpdateConfiguration;
+      KinematicsManager.Instance.RobotListChanged                -= UpdateConfiguration;
+      KinematicsManager.Instance.ConnectionChanged               -= UpdateConfiguration;
     }
 
     /// <summary>
@@ -458,6 +467,14 @@ namespace RobotControl.PkgUserInterface
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+      KinematicsManager.Instance.DigitalIOConfigChanged -= UpdateConfiguration;
+      KinematicsManager.Instance.RobotListChanged       -= UpdateConfiguration;
+      KinematicsManager.Instance.RunStateChanged        -= UpdateConfiguration;
+      KinematicsManager.Instance.ConnectionChanged      -= UpdateConfiguration;
+      KinematicsManager.Instance.DigitalIOConfigChanged += UpdateConfiguration;
+      KinematicsManager.Instance.RobotListChanged       += UpdateConfiguration;
+      KinematicsManager.Instance.RunStateChanged        += UpdateConfiguration;
+      KinematicsManager.Instance.ConnectionChanged      += UpdateConfiguration;
       GroupBox.Header = m_Caption;
       UpdateConfiguration();
       RefreshTimer.Start();
@@ -466,6 +483,10 @@ namespace RobotControl.PkgUserInterface
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
       RefreshTimer.Stop();
+      KinematicsManager.Instance.DigitalIOConfigChanged -= UpdateConfiguration;
+      KinematicsManager.Instance.RobotListChanged       -= UpdateConfiguration;
+      KinematicsManager.Instance.RunStateChanged        -= UpdateConfiguration;
+      KinematicsManager.Instance.ConnectionChanged      -= UpdateConfiguration;
     }
 
     private void InvokeUpdateConfiguration()
