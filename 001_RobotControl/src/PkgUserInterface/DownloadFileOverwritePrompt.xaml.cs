@@ -157,6 +157,8 @@ namespace RobotControl.PkgUserInterface
 			catch (Exception ex)
 			{
 				log.ErrorFormat("Could not create backup copy of file '{0}' to '{1}': {2}", targetFile, backupFile, ex.Message);
+				if (File.Exists(targetFile))
+					throw;
 			}
 		}
 	}
