@@ -900,8 +900,8 @@ namespace RobotControl.PkgUserInterface
         }
 
         /// <summary>
-        /// Config pass for the State group. With no robot it returns and leaves every state cell as
-        /// it was. When disconnected, all cells become N/A. When connected, each existing axis
+        /// Config pass for the State group. With no robot or when disconnected, all cells become
+        /// N/A. When connected, each existing axis
         /// shows its short error text, in red when its error code is nonzero.
         /// </summary>
         private void InvokeUpdateJointStatesConfig()
@@ -912,17 +912,10 @@ namespace RobotControl.PkgUserInterface
             RobotMaster RobotMaster = KinematicsManager.Instance.Robot;
 
             // update robot info etc.
-            if (RobotMaster == null)
+            if (RobotMaster == null || !RobotMaster.IsConnected)
             {
-                // Only this branch returns without writing anything, so with no robot the state
-                // cells keep their last text. Their colour is greyed by InvokeUpdatePlatformConfig
-                // only for the P cells.
-                return;
-            }
-            else if (!RobotMaster.IsConnected)
-            {
-                // When disconnected, the error codes cannot be read, so every state cell,
-                // including those of missing axes, shows N/A in grey.
+                // With no robot or when disconnected, the error codes cannot be read, so every
+                // state cell, including those of missing axes, shows N/A in grey.
                 foreach (TextBlock text in ValueJoints)
                 {
                     UpdateTextBlockNotAvailable(text);
