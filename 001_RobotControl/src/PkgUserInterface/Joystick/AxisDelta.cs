@@ -95,10 +95,10 @@ namespace RobotControl.PkgUserInterface.Joystick
             // against 0.5 differs by only 0.0005, so it still counts as equal.
             for (int i = 0; i < Joints.Length; i++)
                 if (Math.Abs(Joints[i] - other.Joints[i]) > 0.001) return false;
-            // The vector parts compare one MagnitudeQ of the difference against the same 0.001
-            // limit, instead of checking each component.
-            if ((CartTrans - other.CartTrans).MagnitudeQ() > 0.001) return false;
-            if ((CartOri - other.CartOri).MagnitudeQ() > 0.001) return false;
+            // The vector parts compare each component of the difference against the same 0.001
+            // limit.
+            if (Math.Abs(CartTrans.x - other.CartTrans.x) > 0.001 || Math.Abs(CartTrans.y - other.CartTrans.y) > 0.001 || Math.Abs(CartTrans.z - other.CartTrans.z) > 0.001) return false;
+            if (Math.Abs(CartOri.x - other.CartOri.x) > 0.001 || Math.Abs(CartOri.y - other.CartOri.y) > 0.001 || Math.Abs(CartOri.z - other.CartOri.z) > 0.001) return false;
             if (Math.Abs(PlatformX - other.PlatformX) > 0.001) return false;
             if (Math.Abs(PlatformY - other.PlatformY) > 0.001) return false;
             if (Math.Abs(PlatformOri - other.PlatformOri) > 0.001) return false;
