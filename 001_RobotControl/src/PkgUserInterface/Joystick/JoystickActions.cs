@@ -107,6 +107,7 @@ namespace RobotControl.PkgUserInterface.Joystick
                 case "x": return PlatformAxis.X;
                 case "y": return PlatformAxis.Y;
                 case "rotcw": return PlatformAxis.Rot;
+                case "rot": return PlatformAxis.Rot;
                 default: return PlatformAxis.None;
             }
         }
@@ -309,6 +310,8 @@ namespace RobotControl.PkgUserInterface.Joystick
             {
                 case "#base": return UserFrameMode.Base;
                 case "#tool": return UserFrameMode.Tool;
+                case "base": return UserFrameMode.Base;
+                case "tool": return UserFrameMode.Tool;
                 case "next": return UserFrameMode.Next;
                 case "prev": return UserFrameMode.Prev;
                 default: return UserFrameMode.Base;
@@ -789,6 +792,8 @@ namespace RobotControl.PkgUserInterface.Joystick
             {
                 case "addpos": return Change.WaypointAddPos;
                 case "addposori": return Change.WaypointAddPosOri;
+                case "waypointaddpos": return Change.WaypointAddPos;
+                case "waypointaddposori": return Change.WaypointAddPosOri;
                 case "remove": return Change.Remove;
                 case "save": return Change.Save;
                 default: return Change.WaypointAddPosOri;
