@@ -79,17 +79,21 @@ namespace RobotControl.PkgUserInterface
 		/// </summary>
 		public void Start()
 		{
-			if (!ThreadRunning)
+			lock (threadLock)
 			{
-				log.Info("Starting kinematic error handler thread");
 				StopThread = false;
-				Thread t = new Thread(ErrorHandlerThread)
+				if (!ThreadRunning)
 				{
-					Name = "KinematicErrorHandler",
-					Priority = ThreadPriority.BelowNormal,
-					IsBackground = true
-				};
-				t.Start();
+					log.Info("Starting kinematic error handler thread");
+					ThreadRunning = true;
+					Thread t = new Thread(ErrorHandlerThread)
+					{
+						Name = "KinematicErrorHandler",
+						Priority = ThreadPriority.BelowNormal,
+						IsBackground = true
+					};
+					t.Start();
+				}
 			}
 		}
 
@@ -98,10 +102,13 @@ namespace RobotControl.PkgUserInterface
 		/// </summary>
 		public void Stop()
 		{
-			if (ThreadRunning)
+			lock (threadLock)
 			{
-				log.Info("Stopping kinematic error handler thread");
-				StopThread = true;
+				if (ThreadRunning)
+				{
+					log.Info("Stopping kinematic error handler thread");
+					StopThread = true;
+				}
 			}
 		}
 
@@ -113,6 +120,8 @@ namespace RobotControl.PkgUserInterface
 		/// Whether or not the error handler thread is running
 		/// </summary>
 		private bool ThreadRunning;
+		private readonly object threadLock = new object();
+		private readonly object stateLock = new object();
 
 		/// <summary>
 		/// Error Handler thread executed while our thread should be running
@@ -122,19 +131,36 @@ namespace RobotControl.PkgUserInterface
 			ThreadRunning = true;
 			DateTime currDetailedKinChange = LastKinematicErrorChange;
 			DateTime currDetailedVirtualBoxChange = LastVirtualBoxErrorChange;
-			while (!StopThread)
+			while (true)
 			{
+				lock (threadLock)
+				{
+					if (StopThread)
+					{
+						ThreadRunning = false;
+						break;
+					}
+				}
 				DateTime Now = DateTime.Now;
 				if (currDetailedKinChange != LastKinematicErrorChange)
 				{
 					OnKinematicErrorChange();
 					currDetailedKinChange = LastKinematicErrorChange;
 				}
-				else if (HasKinematicError && (Now - LastKinematicErrorChange > KinematicErrorDisplayDuration))
+				else
 				{
-					ResetKinematicError();
-					OnKinematicErrorChange();
-					currDetailedKinChange = LastKinematicErrorChange;
+					bool kinReset = false;
+					lock (stateLock)
+					{
+						if (HasKinematicError && (Now - LastKinematicErrorChange > KinematicErrorDisplayDuration))
+						{
+							ResetKinematicError();
+							currDetailedKinChange = LastKinematicErrorChange;
+							kinReset = true;
+						}
+					}
+					if (kinReset)
+						OnKinematicErrorChange();
 				}
 
 				try
@@ -144,11 +170,20 @@ namespace RobotControl.PkgUserInterface
 						OnVirtualBoxErrorChange();
 						currDetailedVirtualBoxChange = LastVirtualBoxErrorChange;
 					}
-					else if (HasVirtualBoxError && (Now - LastVirtualBoxErrorChange > VirtualBoxErrorDisplayDuration))
+					else
 					{
-						SetVirtualBoxState(VirtualBoxErrorDefaultState);
-						OnVirtualBoxErrorChange();
-						currDetailedVirtualBoxChange = LastVirtualBoxErrorChange;
+						bool boxReset = false;
+						lock (stateLock)
+						{
+							if (HasVirtualBoxError && (Now - LastVirtualBoxErrorChange > VirtualBoxErrorDisplayDuration))
+							{
+								SetVirtualBoxState(VirtualBoxErrorDefaultState);
+								currDetailedVirtualBoxChange = LastVirtualBoxErrorChange;
+								boxReset = true;
+							}
+						}
+						if (boxReset)
+							OnVirtualBoxErrorChange();
 					}
 				}
 				catch (Exception ex)
@@ -158,7 +193,6 @@ namespace RobotControl.PkgUserInterface
 				}
 				Thread.Sleep(UpdateInterval);
 			}
-			ThreadRunning = false;
 		}
 
 		private void OnKinematicErrorChange()
@@ -258,9 +292,12 @@ namespace RobotControl.PkgUserInterface
 
 		public void SetKinematicState(string err, KinematicState state)
 		{
-			KinematicErrorMessage = err;
-			KinematicErrorState = state;
-			LastKinematicErrorChange = DateTime.Now;
+			lock (stateLock)
+			{
+				KinematicErrorMessage = err;
+				KinematicErrorState = state;
+				LastKinematicErrorChange = DateTime.Now;
+			}
 		}
 
 		public void ResetKinematicError()
@@ -270,8 +307,11 @@ namespace RobotControl.PkgUserInterface
 
 		public void SetVirtualBoxState(KinematicState state)
 		{
-			VirtualBoxErrorState = state;
-			LastVirtualBoxErrorChange = DateTime.Now;
+			lock (stateLock)
+			{
+				VirtualBoxErrorState = state;
+				LastVirtualBoxErrorChange = DateTime.Now;
+			}
 		}
 
 		public void ResetErrors()
