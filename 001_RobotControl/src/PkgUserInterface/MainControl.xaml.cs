@@ -712,6 +712,7 @@ namespace RobotControl.PkgUserInterface
 					}
 					else
 					{
+						appControl.Visibility = Visibility.Collapsed;
 						ContentGrid.Children.Add(appControl);
 						Grid.SetRow(appControl, 0);
 						Grid.SetColumn(appControl, 0);
