@@ -82,7 +82,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
             // seconds, then on the UI thread keeps the timer running only if the ribbon is still
             // visible.
             this.RequestAudioStatusAsync().Wait();
-            this.Dispatcher.Invoke(() => { m_timer.Enabled = this.IsVisible; });
+            this.Dispatcher.Invoke(() => { if (m_timer != null) m_timer.Enabled = this.IsVisible; });
         }
 
 
@@ -157,11 +157,12 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
                         var lastTimeStamp = robotMaster.CYVIREL.IsMutedLastReceived;
                         robotMaster.CYVIREL.RequestAudioStatus();
                         var now = DateTime.Now;
+                        var start = now;
                         var timeOut = TimeSpan.FromSeconds(5);
                         // Checks every 500 ms while no newer reply has arrived and the timeout has
                         // not passed; the buttons are refreshed afterwards even when no robot is
                         // connected.
-                        while (robotMaster.CYVIREL.IsMutedLastReceived <= lastTimeStamp && now - lastTimeStamp < timeOut)
+                        while (robotMaster.CYVIREL.IsMutedLastReceived <= lastTimeStamp && now - start < timeOut)
                         {
                             Thread.Sleep(TimeSpan.FromMilliseconds(500));
                             now = DateTime.Now;
@@ -188,8 +189,8 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
                 // unmute while it is muted.
                 this.ButtonMuteAudio.Visibility = robotMaster.CYVIREL.IsMuted ? Visibility.Collapsed : Visibility.Visible;
                 this.ButtonUnmuteAudio.Visibility = robotMaster.CYVIREL.IsMuted ? Visibility.Visible : Visibility.Collapsed;
-                this.ButtonMuteAudio.IsEnabled = true;
-                this.ButtonUnmuteAudio.IsEnabled = true;
+                this.ButtonMuteAudio.IsEnabled = robotMaster.CYVIREL.IsConnectionActive;
+                this.ButtonUnmuteAudio.IsEnabled = robotMaster.CYVIREL.IsConnectionActive;
             }
             else
             {
