@@ -239,6 +239,13 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
                 return;
             }
 
+            if (m_zeroTorqueLock.IsWriteLockHeld)
+            {
+                // A toggle handler on this thread holds the lock; it runs this update when it exits.
+                m_zeroTorqueUpdatePending = true;
+                return;
+            }
+
             m_zeroTorqueLock.EnterWriteLock();
             try
             {
@@ -363,6 +370,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
             finally
             {
                 m_zeroTorqueLock.ExitWriteLock();
+                RunPendingZeroTorqueUpdate();
             }
         }
 
@@ -579,6 +587,16 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
             finally
             {
                 m_zeroTorqueLock.ExitWriteLock();
+                RunPendingZeroTorqueUpdate();
+            }
+        }
+
+        private void RunPendingZeroTorqueUpdate()
+        {
+            if (m_zeroTorqueUpdatePending)
+            {
+                m_zeroTorqueUpdatePending = false;
+                UpdateZeroTorqueButton();
             }
         }
 
@@ -696,6 +714,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
         /// same thread would throw, which is why the handlers test IsWriteLockHeld first.
         /// </summary>
         private readonly ReaderWriterLockSlim m_zeroTorqueLock = new ReaderWriterLockSlim();
+        private bool m_zeroTorqueUpdatePending;
         /// <summary>
         /// Guard between OnVelocityOverrideChanged and the slider's ValueChanged handler, used the
         /// same way as the zero-torque lock.
