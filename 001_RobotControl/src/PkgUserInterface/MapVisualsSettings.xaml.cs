@@ -27,6 +27,7 @@ namespace RobotControl.PkgUserInterface
 		{
 			InitializeComponent();
 			Loaded += OnLoaded;
+			Unloaded += OnUnloaded;
 
 			SensorMaster sensorMaster = SensorMaster.Instance;
 			// Subscribed in the constructor rather than on load, so these handlers can run before
@@ -89,6 +90,7 @@ namespace RobotControl.PkgUserInterface
 				showParticleCheckbox.IsEnabled = false;
 				showMapCheckbox.IsEnabled = false;
 				showFeaturesCheckbox.IsEnabled = false;
+				freezeMapCheckbox.IsEnabled = false;
 				showSensorRaysCheckbox.IsEnabled = false;
 			}
 
@@ -109,7 +111,17 @@ namespace RobotControl.PkgUserInterface
 
 		private void OnLoaded(object sender, RoutedEventArgs e)
 		{
+			NavigationMaster.Instance.StatusChanged -= UpdateButtons;
+			NavigationMaster.Instance.StatusChanged += UpdateButtons;
+			SensorMaster.Instance.SensorChanged -= UpdateButtons;
+			SensorMaster.Instance.SensorChanged += UpdateButtons;
 			UpdateButtons();
+		}
+
+		private void OnUnloaded(object sender, RoutedEventArgs e)
+		{
+			NavigationMaster.Instance.StatusChanged -= UpdateButtons;
+			SensorMaster.Instance.SensorChanged -= UpdateButtons;
 		}
 
 		// Updates the settings if things change for the corresponding check-widget
