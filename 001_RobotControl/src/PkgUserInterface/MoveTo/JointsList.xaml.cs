@@ -15,6 +15,13 @@ namespace RobotControl.PkgUserInterface.MoveTo
         {
             InitializeComponent();
             KinematicsManager.Instance.AxisConfigChanged += UpdateAxisConfig;
+            Loaded += (s, e) =>
+            {
+                KinematicsManager.Instance.AxisConfigChanged -= UpdateAxisConfig;
+                KinematicsManager.Instance.AxisConfigChanged += UpdateAxisConfig;
+                UpdateAxisConfig();
+            };
+            Unloaded += (s, e) => KinematicsManager.Instance.AxisConfigChanged -= UpdateAxisConfig;
         }
 
         public bool LimitRange { set; get; }
