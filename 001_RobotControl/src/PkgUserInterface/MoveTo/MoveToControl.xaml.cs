@@ -330,6 +330,8 @@ namespace RobotControl.PkgUserInterface.MoveTo
       RobotMaster robot = KinematicsManager.Instance.Robot;
       if (robot?.IsConnected == true)
       {
+        try
+        {
         double[] robotJoints;
         double[] externalJoints;
         // Builds the target the same way as the absolute joint move, but the values go to
@@ -380,6 +382,11 @@ namespace RobotControl.PkgUserInterface.MoveTo
             externalJoints[2],
             velocity, 
             acceleration);
+        }
+        catch (Exception ex)
+        {
+          log.ErrorFormat("Could not move to relative joint: {0}", ex.Message);
+        }
       }
     }
 
@@ -469,6 +476,8 @@ namespace RobotControl.PkgUserInterface.MoveTo
       RobotMaster robot = KinematicsManager.Instance.Robot;
       if (robot?.IsConnected == true)
       {
+        try
+        {
         double x, y, z, w, p, r;
         double[] externalJoints;
         if (LinearRelativeMoveToVariable.IsChecked == true)
@@ -529,6 +538,11 @@ namespace RobotControl.PkgUserInterface.MoveTo
             velocity,
             userFrame,
             acceleration);
+        }
+        catch (Exception ex)
+        {
+          log.ErrorFormat("Could not move to relative cartesian position: {0}", ex.Message);
+        }
       }
     }
 
@@ -722,7 +736,7 @@ namespace RobotControl.PkgUserInterface.MoveTo
     #endregion
 
     /// <summary>
-    /// Logger named after this class, used by the catch blocks of the absolute move handlers.
+    /// Logger named after this class, used by the catch blocks of the move handlers.
     /// </summary>
     private static  readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
   }
