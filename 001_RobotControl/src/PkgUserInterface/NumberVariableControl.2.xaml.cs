@@ -82,9 +82,17 @@ namespace RobotControl.PkgUserInterface
             // Unloaded removes the subscription below; the manager singleton's event would
             // otherwise keep this control reachable.
             Unloaded += OnUnloaded;
+            Loaded += OnLoaded;
 
             // Add an event when one of the number variables is changed
             Kinematic.KinematicsManager.Instance.NumberVariableChanged += OnNumberVariableChanged;
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            Kinematic.KinematicsManager.Instance.NumberVariableChanged -= OnNumberVariableChanged;
+            Kinematic.KinematicsManager.Instance.NumberVariableChanged += OnNumberVariableChanged;
+            UpdateValues();
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
