@@ -488,6 +488,7 @@ namespace RobotControl.PkgUserInterface
                         button.Filename = filename;
                         button.Clicked += OnProjectSelected;
                         MyRecentProjects.Children.Add(button);
+                        usedProjects.Remove(Path.GetFileName(filename));
                     }
                 }
             }
