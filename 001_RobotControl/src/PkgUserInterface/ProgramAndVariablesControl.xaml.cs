@@ -383,9 +383,9 @@ namespace RobotControl.PkgUserInterface {
                 log.InfoFormat("Initialize Variable List: ActivePosVars: {0}, ActiveNumVars: {1}", posVariables.Count(), numVariables.Count());
 
                 // Sorting with the comparer the incremental inserts use lets controls simply be
-                // appended in order. This pass applies no name filter, so filtering takes effect
-                // on the next change event or checkbox toggle.
-                foreach (string activePositionName in posVariables.OrderBy(v => v, new AlphanumericComparer(true))) {
+                // appended in order. This pass applies the same name filter as the change
+                // handlers, so hidden variables stay hidden.
+                foreach (string activePositionName in posVariables.Where(name => m_variableNameFilter.CheckName(name)).OrderBy(v => v, new AlphanumericComparer(true))) {
                     var positionVarControl = new PositionVariableControl {
                         DoNotUpdate = true
                     };
@@ -406,7 +406,7 @@ namespace RobotControl.PkgUserInterface {
 
                 // Number variables are built the same way: sorted, appended, and OnChange
                 // subscribed after DoNotUpdate is cleared.
-                foreach (string activeNumberName in numVariables.OrderBy(v => v, new AlphanumericComparer(true))) {
+                foreach (string activeNumberName in numVariables.Where(name => m_variableNameFilter.CheckName(name)).OrderBy(v => v, new AlphanumericComparer(true))) {
                     var numberVarControl = new NumberVariableControl {
                         DoNotUpdate = true
                     };
