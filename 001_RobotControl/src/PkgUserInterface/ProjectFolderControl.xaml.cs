@@ -16,11 +16,24 @@ namespace RobotControl.PkgUserInterface
         {
             InitializeComponent();
             Unloaded += ProjectFolderControl_Unloaded;
+            Loaded += ProjectFolderControl_Loaded;
+        }
+
+        private bool m_WasUnloaded = false;
+
+        private void ProjectFolderControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (m_WasUnloaded)
+            {
+                m_WasUnloaded = false;
+                RefreshProjects();
+            }
         }
 
         private void ProjectFolderControl_Unloaded(object sender, RoutedEventArgs e)
         {
             ClearProjects();
+            m_WasUnloaded = true;
         }
 
         public event LoadProjectHandler ProjectSelected;
@@ -73,7 +86,7 @@ namespace RobotControl.PkgUserInterface
                 {
                     m_Folder = value;
                     string caption = m_Folder.Replace(Blackboard.Instance.DataDirectory, "");
-                    Caption.Text = caption.Substring(1);
+                    Caption.Text = caption.Length > 0 ? caption.Substring(1) : caption;
 
                     RefreshProjects();
                 }
