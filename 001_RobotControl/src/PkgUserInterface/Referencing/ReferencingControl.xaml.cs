@@ -52,6 +52,8 @@ namespace RobotControl.PkgUserInterface.Referencing
     /// and it makes Refresh fetch it again.
     /// </summary>
     private ReferencingConfiguration m_referencingConfig;
+    private readonly object m_configStoreLock = new object();
+    private int m_hideCount;
     private ReferencingState m_referencingState;
     /// <summary>
     /// Periodic with a 1000 ms period and 50 ms resolution. It runs only between show and hide.
@@ -185,7 +187,11 @@ namespace RobotControl.PkgUserInterface.Referencing
         KinematicsManager.Instance.ConnectionChanged -= OnConnectionChanged;
         KinematicsManager.Instance.MotorsEnabledChanged -= OnMotorsEnabledChanged;
         RefreshTimer.Stop();
-        ReferencingConfig = null;
+        lock (m_configStoreLock)
+        {
+          m_hideCount++;
+          ReferencingConfig = null;
+        }
       }
     }
 
@@ -228,12 +234,17 @@ namespace RobotControl.PkgUserInterface.Referencing
         // get referencing info
         if (this.ReferencingConfig == null)
         {
+          int hideCount = Volatile.Read(ref m_hideCount);
           try
           {
             var task = robot.CYVIREL.GetReferencingConfigAsync(TimeSpan.FromSeconds(5));
             task.Wait();
             if (task.IsCompleted)
-              this.ReferencingConfig = task.Result;
+              lock (m_configStoreLock)
+              {
+                if (hideCount == m_hideCount)
+                  this.ReferencingConfig = task.Result;
+              }
           }
           catch (Exception ex)
           {
