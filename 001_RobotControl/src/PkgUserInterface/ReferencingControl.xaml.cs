@@ -50,6 +50,12 @@ namespace RobotControl.PkgUserInterface
         /// </summary>
         private ReferencingConfiguration m_ReferencingConfig;
 
+        /// <summary>
+        /// Incremented whenever the cached configuration is reset, so a configuration requested
+        /// before the reset is not stored afterwards.
+        /// </summary>
+        private int m_ReferencingConfigGeneration;
+
         #endregion // States
 
         #region Construction and Initialization
@@ -125,6 +131,7 @@ namespace RobotControl.PkgUserInterface
                 RefreshTimer.Stop();
                 // Dropping the cache makes the next showing read the configuration from the robot
                 // again instead of reusing the old one.
+                System.Threading.Interlocked.Increment(ref m_ReferencingConfigGeneration);
                 m_ReferencingConfig = null;
             }
         }
@@ -165,6 +172,7 @@ namespace RobotControl.PkgUserInterface
             // The cache is cleared after the empty display update, so the Refresh below fetches
             // the configuration of the newly connected robot. Without a connected robot, the
             // display keeps the empty state until a later refresh.
+            System.Threading.Interlocked.Increment(ref m_ReferencingConfigGeneration);
             m_ReferencingConfig = null;
 
             // Update referencing state immediatly after connection change
@@ -252,7 +260,10 @@ namespace RobotControl.PkgUserInterface
                 {
                     try
                     {
-                        m_ReferencingConfig = await robot.CYVIREL.GetReferencingConfigAsync(TimeSpan.FromSeconds(2));
+                        int generation = m_ReferencingConfigGeneration;
+                        ReferencingConfiguration config = await robot.CYVIREL.GetReferencingConfigAsync(TimeSpan.FromSeconds(2));
+                        if (generation == m_ReferencingConfigGeneration && m_ReferencingConfig == null)
+                            m_ReferencingConfig = config;
                         // The buttons are evaluated again as soon as the configuration arrives.
                         UpdateButtons();
                     }
