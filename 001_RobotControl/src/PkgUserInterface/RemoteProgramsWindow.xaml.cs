@@ -77,22 +77,33 @@ namespace RobotControl.PkgUserInterface
 		/// </summary>
 		private string m_currentDirectory = "";
 
+		/// <summary>
+		/// Counts listing requests so only the newest one may fill the list.
+		/// </summary>
+		private int m_listRequest = 0;
+
 		private void UpdateProgramsList()
 		{
 			// The query is waited on inside a pool task so the UI thread is not blocked. A failed
 			// query comes back as an empty list, so the box is then cleared and shows only ".." or
 			// nothing.
+			int request = ++m_listRequest;
+			string directory = m_currentDirectory;
 			var task = System.Threading.Tasks.Task.Factory.StartNew(() =>
 			{
 				try
 				{
-					var queryTask = QueryProgramsListAsync(m_currentDirectory);
+					var queryTask = QueryProgramsListAsync(directory);
 					queryTask.Wait();
 					List<string> programs = queryTask.Result;
 
 					// switch back to UI thread
 					this.Dispatcher.InvokeAsync(() =>
 					{
+						if (request != m_listRequest)
+						{
+							return;
+						}
 						ListPrograms.Items.Clear();
 						// Below the top level a ".." entry is prepended so the user can climb back
 						// up.
