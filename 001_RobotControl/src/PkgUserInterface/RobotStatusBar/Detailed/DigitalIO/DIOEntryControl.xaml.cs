@@ -37,6 +37,7 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Detailed.DigitalIO
                 if (m_id != value) {
                     m_id = value;
                     UpdateID();
+                    UpdateName();
                 }
             }
         }
