@@ -100,7 +100,7 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Tiles
                     HardwareStatus.Visibility = Visibility.Visible;
 
                     SetColorBar(Severity.Warning); // yellow referencing
-                    m_wasReferencing = false;
+                    m_wasReferencing = true;
                 }
                 else if (m_wasReferencing && (Kinematic.KinematicsManager.Instance.Robot.ErrorShort == "MNE_LAG"))
                 {
