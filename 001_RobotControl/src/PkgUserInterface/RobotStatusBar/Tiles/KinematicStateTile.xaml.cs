@@ -70,9 +70,9 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Tiles
             KinematicsManager.Instance.ConnectionChanged += this.OnConnectionChanged;
             Blackboard.Instance.KinErrorHandler.KinematicStatusChanged += this.OnKinematicStateChanged;
             // Draws an initial state without waiting for an event: with no connected robot it
-            // shows "Not connected"; with a connected robot it shows the Normal layout and the
-            // success bar until a state change arrives.
-            this.Update(RobotControl.Kinematic.KinematicState.Normal);
+            // shows "Not connected"; with a connected robot it shows the layout and bar for the
+            // current error state.
+            this.Update(Blackboard.Instance.KinErrorHandler.KinematicErrorState);
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
