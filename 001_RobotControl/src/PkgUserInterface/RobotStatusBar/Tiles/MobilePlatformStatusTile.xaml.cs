@@ -57,10 +57,13 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Tiles
         private void OnTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             UpdateValues();
-            if (m_timer != null)
+            Dispatcher.Invoke(() =>
             {
-                m_timer.Enabled = IsVisible;
-            }
+                if (m_timer != null)
+                {
+                    m_timer.Enabled = IsVisible;
+                }
+            });
         }
 
         private void UpdateValues()
