@@ -58,8 +58,27 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Tiles
             Kinematic.KinematicsManager.Instance.ConnectionChanged += OnConnectionChanged;
             OnConnectionChanged(Kinematic.KinematicsManager.Instance.Robot?.IsConnected ?? false);
             UpdateIpoType();
+            Loaded += OnTileLoaded;
+            Unloaded += OnTileUnloaded;
         }
         #endregion -------- ctor -------
+
+        private void OnTileLoaded(object sender, RoutedEventArgs e)
+        {
+            Kinematic.KinematicsManager.Instance.ConnectionChanged -= OnConnectionChanged;
+            Kinematic.KinematicsManager.Instance.ConnectionChanged += OnConnectionChanged;
+            OnConnectionChanged(Kinematic.KinematicsManager.Instance.Robot?.IsConnected ?? false);
+            UpdateIpoType();
+        }
+
+        private void OnTileUnloaded(object sender, RoutedEventArgs e)
+        {
+            Kinematic.KinematicsManager.Instance.ConnectionChanged -= OnConnectionChanged;
+            IpoType type = m_ipoType;
+            m_ipoType = IpoType.None;
+            UpdateIpoType();
+            m_ipoType = type;
+        }
 
         #region -------- Properties ---------
 
