@@ -412,12 +412,41 @@ namespace RobotControl.PkgUserInterface
         private void RobotStatusControl_Loaded(object sender, RoutedEventArgs e)
         {
             Hardware.ComCentral.Instance.KinErrorHandler.ResetErrors();
+            UnregisterEvents();
+            RegisterEvents();
             RefreshTimer.Start();
         }
 
         private void RobotStatusControl_Unloaded(object sender, RoutedEventArgs e)
         {
             RefreshTimer.Stop();
+            UnregisterEvents();
+        }
+
+        private void RegisterEvents()
+        {
+            Blackboard.Instance.ExpertModeChanged += Instance_ExpertModeChanged;
+            Kinematic.KinematicsManager.Instance.RobotListChanged += Instance_RobotListChanged;
+            Kinematic.KinematicsManager.Instance.ErrorMessageChanged += Instance_ErrorMessageChanged;
+            Kinematic.KinematicsManager.Instance.MotionEnabledChanged += Instance_MotionEnabledChanged;
+            Kinematic.KinematicsManager.Instance.ConnectionChanged += Instance_ConnectionChanged;
+            Hardware.ComCentral.Instance.KinErrorHandler.KinematicStatusChanged += Instance_KinematicStatusChanged;
+            Hardware.ComCentral.Instance.KinErrorHandler.VirtualBoxStatusChanged += Instance_VirtualBoxStatusChanged;
+            Hardware.ComCentral.Instance.KinematicCartSpeedChanged += KinematicCartSpeedChanged;
+            Scene.ProjectManager.Instance.ProjectLoaded += Instance_ProjectLoaded;
+        }
+
+        private void UnregisterEvents()
+        {
+            Blackboard.Instance.ExpertModeChanged -= Instance_ExpertModeChanged;
+            Kinematic.KinematicsManager.Instance.RobotListChanged -= Instance_RobotListChanged;
+            Kinematic.KinematicsManager.Instance.ErrorMessageChanged -= Instance_ErrorMessageChanged;
+            Kinematic.KinematicsManager.Instance.MotionEnabledChanged -= Instance_MotionEnabledChanged;
+            Kinematic.KinematicsManager.Instance.ConnectionChanged -= Instance_ConnectionChanged;
+            Hardware.ComCentral.Instance.KinErrorHandler.KinematicStatusChanged -= Instance_KinematicStatusChanged;
+            Hardware.ComCentral.Instance.KinErrorHandler.VirtualBoxStatusChanged -= Instance_VirtualBoxStatusChanged;
+            Hardware.ComCentral.Instance.KinematicCartSpeedChanged -= KinematicCartSpeedChanged;
+            Scene.ProjectManager.Instance.ProjectLoaded -= Instance_ProjectLoaded;
         }
 
         private void Instance_KinematicStatusChanged(Kinematic.KinematicState state)
