@@ -31,8 +31,8 @@ namespace RobotControl.PkgUserInterface
             Blackboard.Instance.SceneChanged += Redraw;
             KinematicsManager.Instance.ActiveFrameChanged += Redraw;
             KinematicsManager.Instance.MotionTypeChanged += Redraw;
-            // Subscribing before the GL startup means the visibility toggles are wired up even
-            // when the startup below fails.
+            // Subscribed before the GL startup; when the startup below fails, the handler leaves
+            // the error panel in place of the view and the hint.
             SceneManager.Instance.IsVisualizationEnabledChanged += OnVisualizationEnabledChanged;
 
             try
@@ -74,6 +74,8 @@ namespace RobotControl.PkgUserInterface
 
         private void OnVisualizationEnabledChanged(bool isEnabled)
         {
+            if (ErrorCouldNotLoad3DVisu.Visibility == Visibility.Visible)
+                return;
             glControl.Visibility = isEnabled ? Visibility.Visible : Visibility.Collapsed;
             InfoVisuDisabled.Visibility = isEnabled ? Visibility.Collapsed : Visibility.Visible;
         }
