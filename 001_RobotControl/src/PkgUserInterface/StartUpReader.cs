@@ -343,7 +343,10 @@ namespace RobotControl.PkgUserInterface
 			{
 				log.ErrorFormat(App.LoadString("ComCentral_ErrorUpdateProject", ex.Message));
 			}
-			AddRecentProject(projectFile);
+			if (!string.IsNullOrEmpty(projectFile) && projectFile != "n/a")
+			{
+				AddRecentProject(projectFile);
+			}
 		}
 
 		public static void UpdateLastConnectionRemote()
