@@ -88,6 +88,7 @@ namespace RobotControl.PkgUserInterface
       private void OnUnloaded(Object sender, RoutedEventArgs e)
       {
          KinematicsManager.Instance.RobotListChanged -= OnRobotListChanged;
+         KinematicsManager.Instance.ConnectionChanged -= OnConnectionChanged;
          KinematicsManager.Instance.NumberVariableAdded -= OnNumberVariableAdded;
          KinematicsManager.Instance.NumberVariableRemoved -= OnNumberVariableRemoved;
          KinematicsManager.Instance.PositionVariableAdded -= OnPositionVariableAdded;
