@@ -209,7 +209,7 @@ namespace RobotControl.PkgUserInterfaceNavigation
             missionLine.Stroke = Brushes.Gray;
 
             // register pose change listener
-            KinematicsManager.Instance.MapPoseChanged += RecomputeMissionSeed; ;
+            KinematicsManager.Instance.MapPoseChanged += OnMapPoseChanged; ;
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace RobotControl.PkgUserInterfaceNavigation
                     // draw particles
                     if ( m_bShowAMCLSwarm || !NavigationMaster.Instance.FoundPoseInMap )
                     {
-                        for (int i = 0; i < numParticles - 1; i++)
+                        for (int i = 0; i < numParticles; i++)
                         {
                             DrawPoseWithHeading(particles[i], Brushes.White, 0.15f, 0.03);
                         }
@@ -1023,6 +1023,17 @@ namespace RobotControl.PkgUserInterfaceNavigation
             else
             {
                 m_missionEndPoint = currentPose;
+            }
+        }
+
+        // Map pose changes shift the seed only while paused, and each drift is applied once.
+        private void OnMapPoseChanged( Pose currentPose)
+        {
+            RobotMaster robot = KinematicsManager.Instance.Robot;
+            if ( robot != null && robot.IsConnected && robot.CYVIREL.MissionRunState == RunState.Paused )
+            {
+                RecomputeMissionSeed( currentPose );
+                m_LastPose = new Pose( currentPose );
             }
         }
 
