@@ -44,7 +44,7 @@ namespace RobotControl.PkgUserInterfaceNavigation.Mission
         private List<MagneticMarker> m_markers;
 
         public List<MagneticMarker> Markers
-        { get; private set; }
+        { get { return m_markers; } private set { m_markers = value; } }
 
         public MagneticTrack()
         {
@@ -66,7 +66,7 @@ namespace RobotControl.PkgUserInterfaceNavigation.Mission
                 var result = saveFileDialog.ShowDialog();
                 if (result == true)
                 {
-                    filename = saveFileDialog.SafeFileName;
+                    filename = saveFileDialog.FileName;
                 }
             }
             if (!string.IsNullOrEmpty(filename))
@@ -116,7 +116,8 @@ namespace RobotControl.PkgUserInterfaceNavigation.Mission
                 }
                 rob.CYVIREL.UploadTrack(fullFilename, remoteFilename);
 
-                return filename;
+                // The name the controller knows the track by, which the follow-track step stores.
+                return remoteFilename;
             }
             return null;
         }
