@@ -83,7 +83,7 @@ public partial class CommandCtrlHolder
             }
             else
             {
-                MyBorder.Visibility = Visibility.Hidden;
+                MyBorder.Visibility = Visibility.Collapsed;
                 SymbolExpand.Visibility = Visibility.Visible;
                 SymbolContract.Visibility = Visibility.Collapsed;
             }
