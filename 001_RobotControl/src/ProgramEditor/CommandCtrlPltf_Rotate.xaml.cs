@@ -196,7 +196,7 @@ namespace RobotControl.ProgramEditor
             // The step whose cmdNr equals activeCmd + 1 is highlighted. For example, activeCmd 2
             // highlights cmdNr 3. It is drawn in yellow and 20% larger: the head radius grows from
             // 0.05 to 0.06 and the position radius from 0.125 to 0.15.
-            if (MyCommand.cmdNr == activeCmd + 1)
+            if (MyCommand != null && MyCommand.cmdNr == activeCmd + 1)
             {
                 color = Brushes.Yellow;
                 radiusHead *= 1.2f;
@@ -220,7 +220,7 @@ namespace RobotControl.ProgramEditor
            // Even when draw is false the heading is still advanced, so later steps start from the
            // right direction. For example, 90 plus an angle of 45 gives 135; 350 plus 20 gives
            // 370, because the value is not wrapped here.
-           pose.HeadingDeg += Command.Angle; 
+           if (MyCommand != null) pose.HeadingDeg += Command.Angle; 
 
             if (draw)
             {
