@@ -37,8 +37,8 @@ namespace RobotControl.ProgramEditor
         
         public CommandPltfTargetAlignment Command
         {
-            // Assigning a command refreshes the controls from it at once; the marker pose controls
-            // are refreshed only when the new command has MarkerPoseKnown set.
+            // Assigning a command refreshes the controls from it at once, the marker pose controls
+            // included, whether or not the new command has MarkerPoseKnown set.
             set
             {
                 MyCommand = value;
@@ -118,16 +118,12 @@ namespace RobotControl.ProgramEditor
                 MyLateralVelocity.Value = MyCommand.LateralVelocity;
                 MyAngularVelocity.Value = MyCommand.RotationalVelocity;
 
-                // The checkbox is set before the marker values; when the pose is not known,
-                // MarkerX, MarkerY and MarkerHeading keep whatever they showed before, while the
-                // command's MarkerPose is left as stored.
+                // The checkbox is set before the marker values; MarkerX, MarkerY and MarkerHeading
+                // always show the command's stored MarkerPose, whether the pose is known or not.
                 cbPosKnown.IsChecked = MyCommand.MarkerPoseKnown;
-                if (MyCommand.MarkerPoseKnown)
-                {
-                    MarkerX.Value = MyCommand.MarkerPose.x;
-                    MarkerY.Value = MyCommand.MarkerPose.y;
-                    MarkerHeading.Value = MyCommand.MarkerPose.HeadingDeg;
-                }
+                MarkerX.Value = MyCommand.MarkerPose.x;
+                MarkerY.Value = MyCommand.MarkerPose.y;
+                MarkerHeading.Value = MyCommand.MarkerPose.HeadingDeg;
             }
 
             IsUpdating = false;
@@ -143,10 +139,11 @@ namespace RobotControl.ProgramEditor
         override public Pose Draw(Canvas canvas, Pose pose, int activeCmd, bool last, bool draw)
         {
 
-            // The area is drawn only for the command whose cmdNr equals activeCmd + 1, e.g. with
-            // activeCmd 4 only the alignment step numbered 5 draws, and every other alignment step
-            // takes the else branch and clears the shared flag.
-            if (MyCommand.cmdNr == activeCmd + 1)
+            // The area is drawn only for the command whose cmdNr equals activeCmd + 1 and only when
+            // draw is set, e.g. with activeCmd 4 only the alignment step numbered 5 draws; every
+            // other alignment step takes the else branch and clears the shared flag only if its own
+            // area is highlighted.
+            if (draw && MyCommand.cmdNr == activeCmd + 1)
             {
                 // Compute AiO corners for target search
                 MyCommand.ComputeAiOCorners();
@@ -184,7 +181,7 @@ namespace RobotControl.ProgramEditor
                     canvas.Children.Add(myLine);
                 }
             }
-            else
+            else if (ReferenceEquals(SensorMaster.Instance.HighlightedArea, MyCommand.AiOCorners))
             {
                 // Disable Scan In Area String because command is not executed actively
                 SensorMaster.Instance.HighlightScanInArea = false;
