@@ -159,7 +159,7 @@ namespace RobotControl.ProgramEditor {
                 if (value != this._lateralVel) {
                     this._lateralVel = value;
                     if (this.PropertyChanged != null) {
-                        this.PropertyChanged(this, new PropertyChangedEventArgs("LateralVelocity"));
+                        this.PropertyChanged(this, new PropertyChangedEventArgs("LateralVel"));
                     }
                 }
             }
@@ -181,7 +181,7 @@ namespace RobotControl.ProgramEditor {
                 if (value != this._forwardVel) {
                     this._forwardVel = value;
                     if (this.PropertyChanged != null) {
-                        this.PropertyChanged(this, new PropertyChangedEventArgs("ForwardVelocity"));
+                        this.PropertyChanged(this, new PropertyChangedEventArgs("ForwardVel"));
                     }
                 }
             }
@@ -203,7 +203,7 @@ namespace RobotControl.ProgramEditor {
                 if (value != this._rotationVel) {
                     this._rotationVel = value;
                     if (this.PropertyChanged != null) {
-                        this.PropertyChanged(this, new PropertyChangedEventArgs("RotationalVelocity"));
+                        this.PropertyChanged(this, new PropertyChangedEventArgs("RotationalVel"));
                     }
                 }
             }
