@@ -36,6 +36,7 @@ namespace RobotControl.ProgramEditor
         public CommandCtrl_CopyUserFrame(CommandCopyUserFrame command, KinematicInfo kinematicInfo) : base(kinematicInfo)
         {
             this.InitializeComponent();
+            MySource.LostFocus += MySource_LostFocus;
             MyCommand = command;
             // This runs after InitializeComponent because UpdateLogic writes to the named controls
             // that it creates.
@@ -162,7 +163,7 @@ namespace RobotControl.ProgramEditor
             if (MyCommand != null)
             {
                 SignalBeginEdit();
-                MyCommand.SourceFrame = MySource.Text;
+                MyCommand.SourceFrame = MySource.SelectedItem?.ToString() ?? MySource.Text;
                 SignalCaptionChanged();
                 SignalEndEdit();
             }
@@ -174,6 +175,20 @@ namespace RobotControl.ProgramEditor
         private void MySource_DropDownClosed(object sender, EventArgs e)
         {
             if (MyCommand != null)
+            {
+                SignalBeginEdit();
+                MyCommand.SourceFrame = MySource.Text;
+                SignalCaptionChanged();
+                SignalEndEdit();
+            }
+        }
+
+        /// <summary>
+        /// Picks up a source name the user typed by hand.
+        /// </summary>
+        private void MySource_LostFocus(object sender, RoutedEventArgs e)
+        {
+            if (MyCommand != null && MyCommand.SourceFrame != MySource.Text)
             {
                 SignalBeginEdit();
                 MyCommand.SourceFrame = MySource.Text;
