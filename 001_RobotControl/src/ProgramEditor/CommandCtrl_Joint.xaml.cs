@@ -63,7 +63,7 @@ namespace RobotControl.ProgramEditor
         /// string "Variable", such as "Numerical", counts as constant, and TouchUpCommand checks
         /// the same condition again before reading the pose.
         /// </summary>
-        public override bool CanTouchUp { get { return MyCommand.coordSource != "Variable"; } }
+        public override bool CanTouchUp { get { return MyCommand != null && MyCommand.coordSource != "Variable"; } }
 
         public override void TouchUpCommand()
         {
@@ -146,7 +146,7 @@ namespace RobotControl.ProgramEditor
                 MyVariableTextBox.Text = UnitsProvider.Instance.NA;
                 MyVariableGroupBox.Visibility = System.Windows.Visibility.Hidden;
 
-                MySourceComboBox.SelectedItem = 0;
+                MySourceComboBox.SelectedIndex = 0;
                 MySourceGroupBox.IsEnabled = false;
 
                 // The parameter fields are disabled but filled with the Blackboard defaults
@@ -384,10 +384,10 @@ namespace RobotControl.ProgramEditor
                 MyVariableTextBox.Text = MyCommand.varName;
 
                 MyParamsGroupBox.IsEnabled = true;
-                // All three parameters are rounded to whole numbers for display. A velPercent of
-                // 37.6 shows as 38 even though MyVelocity is a DoubleUpDown.
+                // Acceleration and smoothing are rounded to whole numbers for display. The velocity
+                // keeps its fractional part, since MyVelocity is a DoubleUpDown.
                 MyAcceleration.Value = (int)Math.Round(MyCommand.accelerationPercent);
-                MyVelocity.Value = (int)Math.Round(MyCommand.velPercent);
+                MyVelocity.Value = MyCommand.velPercent;
                 MySmoothing.Value = (int)Math.Round(MyCommand.smoothness);
 
                 MyDescriptionGroupBox.IsEnabled = true;
@@ -610,8 +610,8 @@ namespace RobotControl.ProgramEditor
         }
 
         /// <summary>
-        /// The velocity is stored with its fractional part here, while UpdateLogic rounds it when
-        /// displaying.
+        /// The velocity is stored with its fractional part here, and UpdateLogic displays it
+        /// unrounded.
         /// </summary>
         private void MyVelocity_ValueChanged(object sender, System.EventArgs e)
         {
