@@ -73,13 +73,14 @@ namespace RobotControl.ProgramEditor
 		}
 
 		/// <summary>
-		/// Only the exact string "Variable" blocks touch-up; any other source value allows it.
+		/// With no command touch-up is unavailable; otherwise only the exact string "Variable"
+		/// blocks touch-up, and any other source value allows it.
 		/// </summary>
 		public override bool CanTouchUp
 		{
 			get
 			{
-				return (MyCommand.coordSource != "Variable");
+				return (MyCommand != null && MyCommand.coordSource != "Variable");
 			}
 		}
 
