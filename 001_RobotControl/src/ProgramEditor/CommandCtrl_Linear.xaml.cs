@@ -205,7 +205,7 @@ namespace RobotControl.ProgramEditor
                 MyConstantGroupBox.Visibility = Visibility.Hidden;
                 MyVariableTextBox.Text = UnitsProvider.Instance.NA;
                 MyVariableGroupBox.Visibility = Visibility.Hidden;
-                MySourceComboBox.SelectedItem = 0;
+                MySourceComboBox.SelectedIndex = 0;
                 MySourceGroupBox.IsEnabled = false;
 
                 // Params
