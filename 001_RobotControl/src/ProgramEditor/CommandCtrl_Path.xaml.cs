@@ -114,9 +114,9 @@ namespace RobotControl.ProgramEditor
         /// </summary>
         protected override void UpdateLogic()
         {
-            // Set while controls are loaded from the command. The change handlers in this class do
-            // not check it, so any assignment below that changes a control's value still runs its
-            // handler and writes that value back into MyCommand.
+            // Set while controls are loaded from the command. Apart from the smoothing handler, the
+            // change handlers in this class do not check it, so any other assignment below that
+            // changes a control's value still runs its handler and writes that value back into MyCommand.
             IsUpdating = true;
             // Caps the first velocity at the robot's Cartesian maximum, or leaves it unbounded
             // when no robot or kinematic info is loaded.
@@ -204,8 +204,8 @@ namespace RobotControl.ProgramEditor
 
 
 
-                 // Exact equality: only 1.0 selects "On". For example, 0.5 selects "Off", and if
-                 // that changes the index, the smoothing handler writes 0.0 back into the command.
+                 // Exact equality: only 1.0 selects "On". For example, 0.5 selects "Off"; the
+                 // smoothing handler ignores this change while IsUpdating is set.
                  if (MyCommand.Smoothing == 1.0)
                 {
                     MySmoothingComboBox.SelectedIndex = 0;
@@ -448,8 +448,8 @@ namespace RobotControl.ProgramEditor
         /// </summary>
         private void ComboBoxSmoothing_ValueChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Exit if no command selected
-            if (MyCommand != null)
+            // Exit if no command selected or controls are being loaded
+            if (MyCommand != null && !IsUpdating)
             {
                 SignalBeginEdit();
                 if (MySmoothingComboBox.SelectedIndex == 0)
