@@ -192,7 +192,7 @@ namespace RobotControl.ProgramEditor
                 SignalBeginEdit();
                 // Seconds become milliseconds, and the cast drops any fraction: 2.5 gives 2500,
                 // 0.0015 gives 1, and an empty field gives 0.
-                MyCommand.waitTime = (long) (1000 * MyTimeout.Value.GetValueOrDefault());
+                MyCommand.waitTime = (long) (1000m * (decimal) MyTimeout.Value.GetValueOrDefault());
                 SignalCaptionChanged();
                 SignalEndEdit();
             }
