@@ -142,7 +142,7 @@ namespace RobotControl.ProgramEditor.Validation
 				uint intAddress = ParseIpAddress(ip, out int maskLength);
 				if (intAddress==0)
 					return new ValidationResult(false, App.LoadString("ValidationRule_InvalidIP"));
-				uint bitpattern = CreateNetworkMask(Math.Max(maskLength,NetworkMaskLength));
+				uint bitpattern = CreateNetworkMask(ip.Contains("/") ? Math.Max(maskLength,NetworkMaskLength) : NetworkMaskLength);
 				if (bitpattern == 0)
 					return new ValidationResult(false, App.LoadString("ValidationRule_InvalidIPNetmask"));
 				// get network IDs
