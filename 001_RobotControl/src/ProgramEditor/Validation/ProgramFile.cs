@@ -29,7 +29,7 @@ namespace RobotControl.ProgramEditor.Validation
 		{
 			if (ch >= 128)
 				return false;
-			if (ch==':' || ch=='*' || ch=='"' || ch=='<' || ch=='>' || ch=='|')
+			if (ch==':' || ch=='*' || ch=='?' || ch=='"' || ch=='<' || ch=='>' || ch=='|')
 				return false;
 			return true;
 		}
