@@ -59,10 +59,9 @@ namespace RobotControl.Programs
             {
                 cmdNr = int.Parse(reader.GetAttribute("Nr"), CultureInfo.InvariantCulture);
                 Description = reader.GetAttribute("Descr") ?? "";
-                // App and Name are read without a fallback, so either may be null if its attribute
-                // is missing.
-                AppName = reader.GetAttribute("App");
-                FunctionName = reader.GetAttribute("Name");
+                // App and Name fall back to an empty string if their attribute is missing.
+                AppName = reader.GetAttribute("App") ?? "";
+                FunctionName = reader.GetAttribute("Name") ?? "";
                 // Walks every attribute by index; after the loop the reader is positioned on the
                 // last attribute rather than on the element.
                 for (int i = 0; i < reader.AttributeCount; i++)
