@@ -244,26 +244,26 @@ namespace RobotControl.Programs
 		public override int WriteXML(List<Command> cmdList, System.IO.StreamWriter sw)
 		{
 			// Attribute names match WriteToXml and ReadXML, so ReadXML can load either output.
-			// Numbers use ToString without a culture argument, unlike WriteToXml.
-			string str = "\t<Circular Nr=\"" + cmdNr.ToString() +
-				"\"  vel=\"" + velMms.ToString("0.#") +
-				"\" acc=\"" + accelerationPercent.ToString("0.#") +
-				"\" smooth=\"" + smoothness.ToString("0.#") +
-				"\" AbortCondition=\"" + AbortCondition +
+			// Numbers use the invariant culture, like WriteToXml.
+			string str = "\t<Circular Nr=\"" + cmdNr.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+				"\"  vel=\"" + velMms.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) +
+				"\" acc=\"" + accelerationPercent.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) +
+				"\" smooth=\"" + smoothness.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) +
+				"\" AbortCondition=\"" + System.Security.SecurityElement.Escape(AbortCondition) +
 				"\" UserFrame=\"" + frameOfReference +
-				"\" Descr=\"" + Description + "\"";
+				"\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
 			if (FromVariable)
 				str = str + " Source=\"Variable\"" + " VariableHelperName=\"" + VariableHelperName + "\"" + " VariableEndName=\"" + VariableEndName + "\"";
 			else
 				str = str + " Source=\"Constant\"" +
-					 " p1x=\"" + PosHelper.x.ToString("0.##") + "\" p1y=\"" + PosHelper.y.ToString("0.##") + "\"" + " p1z=\"" + PosHelper.z.ToString("0.##") + "\"" +
-					 " p2x=\"" + PosEnd.x.ToString("0.##") + "\" p2y=\"" + PosEnd.y.ToString("0.##") + "\"" + " p2z=\"" + PosEnd.z.ToString("0.##") + "\"" +
+					 " p1x=\"" + PosHelper.x.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\" p1y=\"" + PosHelper.y.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\"" + " p1z=\"" + PosHelper.z.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\"" +
+					 " p2x=\"" + PosEnd.x.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\" p2y=\"" + PosEnd.y.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\"" + " p2z=\"" + PosEnd.z.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\"" +
 
-					 " a=\"" + OriTarget.x.ToString("0.##") + "\" b=\"" + OriTarget.y.ToString("0.##") + "\"" + " c=\"" + OriTarget.z.ToString("0.##") + "\"" +
-					 " e1=\"" + ExtTarget[0].ToString("0.##") + "\" e2=\"" + ExtTarget[1].ToString("0.##") + "\"" + " e3=\"" + ExtTarget[2].ToString("0.##") + "\"";
+					 " a=\"" + OriTarget.x.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\" b=\"" + OriTarget.y.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\"" + " c=\"" + OriTarget.z.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\"" +
+					 " e1=\"" + ExtTarget[0].ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\" e2=\"" + ExtTarget[1].ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\"" + " e3=\"" + ExtTarget[2].ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\"";
 
-			str = str + " useAngle=\"" + UseAngle.ToString() + "\" angle=\"" + Angle.ToString("0.##") + "\"";
+			str = str + " useAngle=\"" + UseAngle.ToString() + "\" angle=\"" + Angle.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "\"";
 			str += "/>";
 			sw.WriteLine(str);
 
