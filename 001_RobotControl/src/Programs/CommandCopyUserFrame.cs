@@ -118,9 +118,9 @@ namespace RobotControl.Programs
         {
             int numEntries = 0;
             string str = "\t<CopyUserFrame Nr=\"" + cmdNr.ToString() + "\" "
-                + "Source=\"" + m_Source + "\" "
-                + "Destination=\"" + m_Destination
-                + "\" Descr=\"" + Description;
+                + "Source=\"" + System.Security.SecurityElement.Escape(m_Source) + "\" "
+                + "Destination=\"" + System.Security.SecurityElement.Escape(m_Destination)
+                + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description);
 
             str += "\" />";
             sw.WriteLine(str);
