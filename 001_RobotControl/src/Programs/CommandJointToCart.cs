@@ -275,9 +275,9 @@ namespace RobotControl.Programs
                 str += " Source=\"" + coordSource + "\" VariableName=\"" + varName + "\" "
                     + "velPercent=\"" + velPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" "
                     + "acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture) + "\" "
-                    + "AbortCondition=\"" + abortCondition + "\" "
+                    + "AbortCondition=\"" + System.Security.SecurityElement.Escape(abortCondition) + "\" "
                     + "UserFrame=\"" + frameOfReference
-                    + "\" Descr=\"" + Description + "\"";
+                    + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
                 // When set, a Successor attribute listing the three links is added; ReadXML does
                 // not read it.
@@ -300,9 +300,9 @@ namespace RobotControl.Programs
                     + " e1=\"" + targetPos.axis[6].ToString("0.##", CultureInfo.InvariantCulture) + "\" e2=\"" + targetPos.axis[7].ToString("0.##", CultureInfo.InvariantCulture) + "\" e3=\"" + targetPos.axis[8].ToString("0.##", CultureInfo.InvariantCulture) + "\""
                     + " velPercent=\"" + velPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\""
                     + " acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture) + "\""
-                    + " AbortCondition=\"" + abortCondition + "\" "
+                    + " AbortCondition=\"" + System.Security.SecurityElement.Escape(abortCondition) + "\" "
                     + "UserFrame=\"" + frameOfReference
-                    + "\" Descr=\"" + Description + "\"";
+                    + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
                 if (flagDebugSuccessor)
                 {
