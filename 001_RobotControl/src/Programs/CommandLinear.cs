@@ -235,9 +235,9 @@ namespace RobotControl.Programs
 								+ "\" vel=\"" + velMms.ToString("0.#", CultureInfo.InvariantCulture)
 								+ "\" acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture)
 								+ "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture)
-								+ "\" AbortCondition=\"" + abortCondition
+								+ "\" AbortCondition=\"" + System.Security.SecurityElement.Escape(abortCondition)
 								+ "\" UserFrame=\"" + frameOfReference
-								+ "\" Descr=\"" + Description + "\"";
+								+ "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 				// Debug-only attribute listing the three successor indices; ReadXML never reads
 				// it.
 				if (flagDebugSuccessor)
@@ -264,9 +264,9 @@ namespace RobotControl.Programs
 						+ "\" vel=\"" + velMms.ToString("0.#", CultureInfo.InvariantCulture)
 						+ "\" acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture)
 						+ "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture)
-						+ "\" AbortCondition=\"" + abortCondition
+						+ "\" AbortCondition=\"" + System.Security.SecurityElement.Escape(abortCondition)
 						+ "\" UserFrame=\"" + frameOfReference
-						+ "\" Descr=\"" + Description + "\"";
+						+ "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 				if (flagDebugSuccessor)
 				{
 					buffer = buffer + " Successor=\"" + Successor + " " + Successor2 + " " + Successor3 + "\"";
