@@ -155,8 +155,8 @@ namespace RobotControl.Programs
 					buffer = "<Loop Nr=\"";
 					buffer = buffer + cmdNr.ToString() + "\"";
 					buffer = buffer + " Mode=\"Count\" Times=\"" + loopCnt.ToString() + "\"";
-					buffer = buffer + " storageVariable=\"" + storageVariable + "\"";
-					buffer = buffer + " Descr=\"" + Description + "\"";
+					buffer = buffer + " storageVariable=\"" + System.Security.SecurityElement.Escape(storageVariable) + "\"";
+					buffer = buffer + " Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 					if (flagDebugSuccessor)
 					{
 						buffer = buffer + " Successor=\"" + Successor + " " + Successor2 + " " + Successor3 + "\"";
@@ -170,9 +170,9 @@ namespace RobotControl.Programs
 					buffer = "<Loop Nr=\"";
 					buffer = buffer + cmdNr.ToString() + "\"";
 					buffer += " Mode=\"DIn\"";
-					buffer = buffer + " Condition=\"" + expression + "\"";
-					buffer = buffer + " storageVariable=\"" + storageVariable + "\"";
-					buffer = buffer + " Descr=\"" + Description + "\"";
+					buffer = buffer + " Condition=\"" + System.Security.SecurityElement.Escape(expression) + "\"";
+					buffer = buffer + " storageVariable=\"" + System.Security.SecurityElement.Escape(storageVariable) + "\"";
+					buffer = buffer + " Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 					if (flagDebugSuccessor)
 					{
 						buffer = buffer + " Successor=\"" + Successor + " " + Successor2 + " " + Successor3 + "\"";
@@ -201,11 +201,11 @@ namespace RobotControl.Programs
 				// Example: a body of two commands plus one command after the loop gives 1 + 2 + 1
 				// = 4.
 				result = 1 + cnt[0] + cnt[1];
+
+				// Cleared once this write is done, so the next save writes the loop again.
+				writtenFlag = false;
 			}
 
-			// Cleared on every exit, including the skipped path, so the next save writes the loop
-			// again.
-			writtenFlag = false;
 			return result;
 		}
 		//*************************************************************************************
