@@ -120,10 +120,10 @@ namespace RobotControl.Programs
 
 			// A single self-closing line with a leading tab; there is no debug Successor attribute
 			// here.
-			buffer = "\t<MathOperator Nr=\"" + cmdNr.ToString() + "\" Function=\"" + function + "\"" +
-				" FirstOperand=\"" + firstOperandString +
-				"\" SecondOperand=\"" + secondOperandString +
-				"\" Descr=\"" + Description + "\" />";
+			buffer = "\t<MathOperator Nr=\"" + cmdNr.ToString() + "\" Function=\"" + System.Security.SecurityElement.Escape(function) + "\"" +
+				" FirstOperand=\"" + System.Security.SecurityElement.Escape(firstOperandString) +
+				"\" SecondOperand=\"" + System.Security.SecurityElement.Escape(secondOperandString) +
+				"\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\" />";
 
 			sw.WriteLine(buffer);
 
