@@ -156,13 +156,13 @@ namespace RobotControl.Programs
 				// Counts are concatenated with the current culture's integer format, unlike
 				// WriteToXml.
 				buffer = "\t<Matrix Nr=\"" + cmdNr.ToString() + "\" CntX=\"" + cntX + "\" CntY=\"" + cntY +
-						"\" VarPointA=\"" + varPointA +
-						"\" VarPointB=\"" + varPointB +
-						"\" VarPointC=\"" + varPointC +
-						"\" VarTargetPos=\"" + varTargetPos +
-						"\" VarCntX=\"" + varCntX +
-						"\" VarCntY=\"" + varCntY +
-						"\" Descr=\"" + Description + "\"";
+						"\" VarPointA=\"" + System.Security.SecurityElement.Escape(varPointA) +
+						"\" VarPointB=\"" + System.Security.SecurityElement.Escape(varPointB) +
+						"\" VarPointC=\"" + System.Security.SecurityElement.Escape(varPointC) +
+						"\" VarTargetPos=\"" + System.Security.SecurityElement.Escape(varTargetPos) +
+						"\" VarCntX=\"" + System.Security.SecurityElement.Escape(varCntX) +
+						"\" VarCntY=\"" + System.Security.SecurityElement.Escape(varCntY) +
+						"\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 				if (flagDebugSuccessor)
 				{
 					buffer = buffer + " Successor=\"" + Successor + " " + Successor2 + " " + Successor3 + "\"";
@@ -189,10 +189,11 @@ namespace RobotControl.Programs
 
 				// Example: a body of three commands and nothing after gives 1 + 3 + 0 = 4.
 				result = 1 + cnt[0] + cnt[1];
+
+				// Cleared when the outer write finishes, so the next save writes the block again.
+				writtenFlag = false;
 			}
 
-			// Cleared on every exit, so the next save writes the block again.
-			writtenFlag = false;
 			return result;
 		}
 		private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
