@@ -146,10 +146,10 @@ namespace RobotControl.Programs
 		/// <returns>Returns the number of write commands</returns>
 		public override int WriteXML(List<Command> cmdList, System.IO.StreamWriter sw)
 		{
-			string str = "\t<MatrixDefinition Nr=\"" + cmdNr.ToString() + "\" Name=\"" + MatrixName +
+			string str = "\t<MatrixDefinition Nr=\"" + cmdNr.ToString() + "\" Name=\"" + System.Security.SecurityElement.Escape(MatrixName) +
 				"\" CntX=\"" + CntX.ToString() + "\" CntY=\"" + CntY.ToString() +
 				"\" VarPointA=\"" + varPointA + "\" VarPointB=\"" + varPointB + "\" VarPointC=\"" + varPointC +
-				"\" Descr=\"" + Description + "\"";
+				"\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
 			// The debug Successor attribute lists Successor, Successor2 and Successor3 separated
 			// by spaces. ReadXML never reads it back.
@@ -268,9 +268,9 @@ namespace RobotControl.Programs
 		/// <returns>Returns the number of write commands</returns>
 		public override int WriteXML(List<Command> cmdList, System.IO.StreamWriter sw)
 		{
-			string str = "\t<MatrixQuery Nr=\"" + cmdNr.ToString() + "\" Name=\"" + MatrixName +
+			string str = "\t<MatrixQuery Nr=\"" + cmdNr.ToString() + "\" Name=\"" + System.Security.SecurityElement.Escape(MatrixName) +
 				"\" VarIndex=\"" + varIndex + "\" VarTargetPos=\"" + varTargetPos + "\" VarCntX=\"" + varCntX + "\" VarCntY=\"" + varCntY + 
-				"\" Descr=\"" + Description + "\"";
+				"\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
 			if (flagDebugSuccessor)
 				str += " Successor=\"" + Successor + " " + Successor2 + " " + Successor3 + "\"";
