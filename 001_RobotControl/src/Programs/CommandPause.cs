@@ -86,7 +86,7 @@ namespace RobotControl.Programs
 			// returns the chain's count plus one.
 			int zeilen = 0;
 			string str = "\t<Pause Nr=\"" + cmdNr.ToString();
-			str = str + "\" Descr=\"" + Description + "\"";
+			str = str + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 			if (flagDebugSuccessor)
 				str = str + " Successor=\"" + Successor + " " + Successor2 + " " + Successor3 + "\"";
 			str += "/>";
