@@ -57,6 +57,7 @@ namespace RobotControl.Programs
         public CommandPltfForward(RobotState state, double vel)
         {
             cmdType = CommandType.cmdTypePltf;
+            velMms = vel;
         }
 
 
