@@ -48,12 +48,13 @@ namespace RobotControl.Programs
         {
             cmdType = CommandType.cmdTypePltf;
             this.mAngle = angle;
-            // Of the code-side constructors, only this one sets a velocity, the fixed value 0.1.
+            // This constructor sets the velocity to the fixed value 0.1.
             this.velDegree = 0.1;
         }
         public CommandPltfRotate(RobotState dp, double vel)
         {
             cmdType = CommandType.cmdTypePltf;
+            this.velDegree = vel;
         }
         public CommandPltfRotate(XmlTextReader reader, bool silent)
         {
