@@ -122,6 +122,7 @@ namespace RobotControl.Programs
             /// </summary>
         public CommandPltfTargetAlignment()
         {
+            cmdType = CommandType.cmdTypePltf;
             m_targetPoseDiff = new Pose(0, 0, 0.0);
             // These default velocities are applied only by the parameterless constructor; ReadXML
             // overwrites them.
