@@ -397,15 +397,15 @@ namespace RobotControl.Programs
                 " OutputChannel=\"" + txt + "\"" +
                 " InputChannel=\"" + txt1 + "\"" +
                 " DeltaZ=\"" + DeltaZ.ToString("0.#") + "\"" +
-                "StartX=\"" + StartXString + "\"" +
-                "StartY=\"" + StartYString + "\"" +
-                "StartZ=\"" + StartZString + "\"" +
-                "EndX=\"" + EndXString + "\"" +
-                "EndY=\"" + EndYString + "\"" +
-                "EndZ=\"" + EndZString + "\"" +
-                "Frame=\"" + Frame + "\"" +
+                " StartX=\"" + StartXString + "\"" +
+                " StartY=\"" + StartYString + "\"" +
+                " StartZ=\"" + StartZString + "\"" +
+                " EndX=\"" + EndXString + "\"" +
+                " EndY=\"" + EndYString + "\"" +
+                " EndZ=\"" + EndZString + "\"" +
+                " Frame=\"" + Frame + "\"" +
 
-                "OnlyArea=\"" + OnlyArea.ToString() + "\"" +
+                " OnlyArea=\"" + OnlyArea.ToString() + "\"" +
 
                 " Descr=\"" + Description + "\"";
 
