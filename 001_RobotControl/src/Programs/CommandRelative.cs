@@ -400,7 +400,7 @@ namespace RobotControl.Programs
                     "\" y=\"" + deltaPos.mat[1, 3].ToString("0.##", CultureInfo.InvariantCulture) + "\" z=\"" + deltaPos.mat[2, 3].ToString("0.##", CultureInfo.InvariantCulture) +
                     "\" A=\"" + deltaPos.A.ToString("0.##", CultureInfo.InvariantCulture) + "\" B=\"" + deltaPos.B.ToString("0.##", CultureInfo.InvariantCulture) + "\" C=\"" + deltaPos.C.ToString("0.##", CultureInfo.InvariantCulture) +
                     "\" e1=\"" + deltaPos.axis[6].ToString("0.##", CultureInfo.InvariantCulture) + "\" e2=\"" + deltaPos.axis[7].ToString("0.##", CultureInfo.InvariantCulture) + "\" e3=\"" + deltaPos.axis[8].ToString("0.##", CultureInfo.InvariantCulture) +
-                    "\" vel=\"" + velMms.ToString("0.#", CultureInfo.InvariantCulture) + "\" acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture) + "\" AbortCondition=\"" + abortCondition + "\" UserFrame=\"" + FrameOfReference + "\" Descr=\"" + Description + "\"";
+                    "\" vel=\"" + velMms.ToString("0.#", CultureInfo.InvariantCulture) + "\" acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture) + "\" AbortCondition=\"" + System.Security.SecurityElement.Escape(abortCondition) + "\" UserFrame=\"" + System.Security.SecurityElement.Escape(FrameOfReference) + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
                 // The debug attribute lists all three successor indices, but only Successor is
                 // followed below.
                 if (flagDebugSuccessor)
@@ -413,7 +413,7 @@ namespace RobotControl.Programs
                     "\" y=\"" + deltaPos.mat[1, 3].ToString("0.##", CultureInfo.InvariantCulture) + "\" z=\"" + deltaPos.mat[2, 3].ToString("0.##", CultureInfo.InvariantCulture) +
                     "\" A=\"" + deltaPos.A.ToString("0.##", CultureInfo.InvariantCulture) + "\" B=\"" + deltaPos.B.ToString("0.##", CultureInfo.InvariantCulture) + "\" C=\"" + deltaPos.C.ToString("0.##", CultureInfo.InvariantCulture) +
                     "\" e1=\"" + deltaPos.axis[6].ToString("0.##", CultureInfo.InvariantCulture) + "\" e2=\"" + deltaPos.axis[7].ToString("0.##", CultureInfo.InvariantCulture) + "\" e3=\"" + deltaPos.axis[8].ToString("0.##", CultureInfo.InvariantCulture) +
-                    "\" vel=\"" + velMms.ToString("0.#", CultureInfo.InvariantCulture) + "\" acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture) + "\" AbortCondition=\"" + abortCondition + "\" Descr=\"" + Description + "\"";
+                    "\" vel=\"" + velMms.ToString("0.#", CultureInfo.InvariantCulture) + "\" acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture) + "\" AbortCondition=\"" + System.Security.SecurityElement.Escape(abortCondition) + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
                 if (flagDebugSuccessor)
                     CMDline += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
                 CMDline += "/>";
@@ -427,7 +427,7 @@ namespace RobotControl.Programs
                     "\" a3=\"" + deltaPos.axis[2].ToString("0.##", CultureInfo.InvariantCulture) + "\" a4=\"" + deltaPos.axis[3].ToString("0.##", CultureInfo.InvariantCulture) + "\" a5=\"" + deltaPos.axis[4].ToString("0.##", CultureInfo.InvariantCulture) +
                     "\" a6=\"" + deltaPos.axis[5].ToString("0.##", CultureInfo.InvariantCulture) +
                     "\" e1=\"" + deltaPos.axis[6].ToString("0.##", CultureInfo.InvariantCulture) + "\" e2=\"" + deltaPos.axis[7].ToString("0.##", CultureInfo.InvariantCulture) + "\" e3=\"" + deltaPos.axis[8].ToString("0.##", CultureInfo.InvariantCulture) +
-                    "\" velPercent=\"" + velPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture) + "\" AbortCondition=\"" + abortCondition + "\" Descr=\"" + Description + "\"";
+                    "\" velPercent=\"" + velPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" acc=\"" + accelerationPercent.ToString("0.#", CultureInfo.InvariantCulture) + "\" smooth=\"" + smoothness.ToString("0.#", CultureInfo.InvariantCulture) + "\" AbortCondition=\"" + System.Security.SecurityElement.Escape(abortCondition) + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
                 if (flagDebugSuccessor)
                     CMDline += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
                 CMDline += "/>";
