@@ -150,11 +150,11 @@ namespace RobotControl.Programs
             int command_count = 0;
 
             String line = "\t<Sound Nr=\"" + cmdNr.ToString() + "\"";
-            line += " SoundName=\"" + m_SoundName + "\"";
+            line += " SoundName=\"" + System.Security.SecurityElement.Escape(m_SoundName) + "\"";
             line += " Volume=\"" + this.m_Volume.ToString(CultureInfo.InvariantCulture) + "\"";
             line += " Pan=\"" + this.m_Pan.ToString(CultureInfo.InvariantCulture) + "\"";
             line += " Speed=\"" + this.m_Speed.ToString(CultureInfo.InvariantCulture) + "\"";
-            line += " Descr=\"" + this.Description + "\"";
+            line += " Descr=\"" + System.Security.SecurityElement.Escape(this.Description) + "\"";
             line += " IsAsync=\"" + this.m_IsAsync.ToString(CultureInfo.InvariantCulture) + "\"";
 
             // The debug flag adds the three successor indices as one space-separated Successor
