@@ -191,7 +191,7 @@ namespace RobotControl.Programs
             int command_count = 0;
 
             String line = "\t<Speak Nr=\"" + cmdNr.ToString() + "\"";
-            line += " Text=\"" + m_Text + "\"";
+            line += " Text=\"" + System.Security.SecurityElement.Escape(m_Text) + "\"";
             line += " Volume=\"" + this.m_Volume.ToString(CultureInfo.InvariantCulture) + "\"";
             line += " Pan=\"" + this.m_Pan.ToString(CultureInfo.InvariantCulture) + "\"";
             line += " Speed=\"" + this.m_Speed.ToString(CultureInfo.InvariantCulture) + "\"";
@@ -200,7 +200,7 @@ namespace RobotControl.Programs
             // The waveform is cast to uint so the number is written, not the enum name, matching
             // what ReadXML parses.
             line += " WaveForm=\"" + ((uint)this.m_WaveForm).ToString(CultureInfo.InvariantCulture) + "\"";
-            line += " Descr=\"" + this.Description + "\"";
+            line += " Descr=\"" + System.Security.SecurityElement.Escape(this.Description) + "\"";
             line += " IsAsync=\"" + this.m_IsAsync.ToString(CultureInfo.InvariantCulture) + "\"";
 
             if (flagDebugSuccessor)
