@@ -87,7 +87,7 @@ namespace RobotControl.Programs
 			// the number of elements written including this one.
 			int zeilen = 0;
 			string str = "\t<Stop Nr=\"" + cmdNr.ToString();
-			str = str + "\" Descr=\"" + Description + "\"";
+			str = str + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 			if (flagDebugSuccessor)
 				str = str + " Successor=\"" + Successor + " " + Successor2 + " " + Successor3 + "\"";
 			str += "/>";
