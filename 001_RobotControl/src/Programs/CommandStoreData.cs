@@ -273,7 +273,7 @@ namespace RobotControl.Programs
             int cnt = 0;
 
             // Commandline for the store command
-            string CMDline = "\t<Store Nr=\"" + cmdNr.ToString() + "\" Type=\"" + varType + "\" Name=\"" + varName + "\"";
+            string CMDline = "\t<Store Nr=\"" + cmdNr.ToString() + "\" Type=\"" + varType + "\" Name=\"" + System.Security.SecurityElement.Escape(varName) + "\"";
             CMDline += " Value=\"" + GetStringInitialValue() + "\"";
             // Added whenever the value is not "current", including for number variables, where
             // ReadXML does not read it.
@@ -281,7 +281,7 @@ namespace RobotControl.Programs
             {
                 CMDline += " ValueJoints=\"" + GetStringInitialValueJoints() + "\"";
             }
-            CMDline += " Descr=\"" + Description + "\"";
+            CMDline += " Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
             if (flagDebugSuccessor)
                 CMDline += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
             CMDline += " Persistent=\"" + (isPersistent? "true" : "false") + "\"";
