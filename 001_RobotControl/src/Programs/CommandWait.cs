@@ -209,16 +209,16 @@ namespace RobotControl.Programs
             if (type == 0)
             {
                 txtData += " Type=\"Time\"";
-                // Uses the current culture here, unlike WriteToXml.
-                txtData += " Seconds=\"" + (waitTime / 1000.0).ToString() + "\"";
-                txtData += " Descr=\"" + Description + "\"";
+                // Uses the invariant culture here, like WriteToXml.
+                txtData += " Seconds=\"" + (waitTime / 1000.0).ToString(CultureInfo.InvariantCulture) + "\"";
+                txtData += " Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
             }
             else if (type == 1)
             {
                 txtData += " Type=\"Conditional\"";
-                txtData += " Condition=\"" + expression + "\"";
-                txtData += " Descr=\"" + Description + "\"";
+                txtData += " Condition=\"" + System.Security.SecurityElement.Escape(expression) + "\"";
+                txtData += " Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
             }
 
             if (flagDebugSuccessor)
