@@ -313,14 +313,14 @@ namespace RobotControl.Scene
                 tmp.Normalize();
                 posRotationCenter.RotateFreeRad(tmp, (dx / 180.0) * Math.PI);
                 posRotationCenter.RotateZRad(-(dz / 180.0) * Math.PI);
+
+                m_orientationX += dx;
+                m_orientationZ += dz;
             }
             catch
             {
             }
             m_position = posRotationCenter + rotationCenter;
-
-            m_orientationX += dx;
-            m_orientationZ += dz;
 
             if (ViewChanged != null)
                 ViewChanged();
@@ -336,13 +336,16 @@ namespace RobotControl.Scene
                 var position = new Vector3((Position - rotPoint));
                 position.RotateFreeRad(pitch, -(dx / 180.0) * Math.PI);
                 position.RotateZRad(-(dz / 180.0) * Math.PI);
-                Position = position + rotPoint;
+                m_position = position + rotPoint;
             }
             catch
             {
             }
             m_orientationX += dx;
             m_orientationZ += dz;
+
+            if (ViewChanged != null)
+                ViewChanged();
         }
     }
 }
