@@ -560,6 +560,11 @@ namespace RobotControl.Scene
             // Stored as well as returned, so the last picked axis is kept in the instance.
             currentAxis = flagCoordinate;
 
+            if (flagCoordinate != 0)
+            {
+                ip = intersectPoint;
+            }
+
             // Returning 0 means nothing was hit, and lcs keeps the line from any earlier hit.
             return flagCoordinate;
         }
