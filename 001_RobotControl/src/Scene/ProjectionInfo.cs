@@ -78,7 +78,7 @@ namespace RobotControl.Scene
       public float ToZDepth(float worldSpaceDepth)
       {
         if (worldSpaceDepth < ClipNear) return 0;
-        if (worldSpaceDepth > ClipFar - ClipNear) return 1;
+        if (worldSpaceDepth > ClipFar) return 1;
 
         return (worldSpaceDepth - ClipNear) / (ClipFar - ClipNear);
       }
@@ -115,7 +115,16 @@ namespace RobotControl.Scene
       /// </summary>
       public Vector3 ToScreenSpace(Vector4 worldSpacePos)
       {
-        Matrix4 trans = View * Projection;
+        Matrix4 trans;
+        m_lock.EnterReadLock();
+        try
+        {
+          trans = View * Projection;
+        }
+        finally
+        {
+          m_lock.ExitReadLock();
+        }
 
         Vector4 vector = worldSpacePos * trans;
         double x = vector.X / vector.W;
