@@ -81,10 +81,10 @@ namespace RobotControl.Scene
             
             DataTypes.Vector3 ip_local = new DataTypes.Vector3();
             int nrObjects = Coll.TestIntersectionSegment(start, end, ref ip_local);
-            // The distance is measured from the ip passed in, not from start; ip and currDist are
+            // The distance is measured from start; ip and currDist are
             // overwritten only when this hit is closer, so repeated calls across elements keep the
             // closer result.
-            float objDist = (ip_local - ip).Magnitude();
+            float objDist = (ip_local - start).Magnitude();
             if (nrObjects > 0 && objDist < currDist)
             {
                 ip = ip_local;
