@@ -33,7 +33,7 @@ namespace RobotControl.Scene
       else
       {
         robotPath = Path.Combine(PathSingleton.Instance.DataDirectory, "Cell", geometry);
-        plattformPath = Path.Combine(robotPath, geometryPlattform);
+        plattformPath = Path.Combine(PathSingleton.Instance.DataDirectory, "Cell", geometryPlattform);
       }
 
       Name = name;
