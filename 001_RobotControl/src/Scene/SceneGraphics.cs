@@ -121,6 +121,7 @@ namespace RobotControl.Scene
             GL.GenerateMipmap(GenerateMipmapTarget.Texture2D);
 
             this.m_HelpTexture = LoadTexture(@"pack://application:,,,/RobotControl_GUI;component/Images/Scene/Help.png", out this.m_HelpTextureRatio);
+            Blackboard.Instance.flagBackgroundimageLoaded = this.m_BackgroundTexture != 0;
             GL.BindTexture(TextureTarget.Texture2D, this.m_HelpTexture);
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.LinearMipmapLinear);
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
@@ -200,17 +201,24 @@ namespace RobotControl.Scene
                 GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
 
                 // load graphic and convert to openGL format
-                Bitmap bitmap = GetBitmap(new BitmapImage(new Uri(filename, UriKind.Absolute)));
-                BitmapData data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
-                    ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                using (Bitmap bitmap = GetBitmap(new BitmapImage(new Uri(filename, UriKind.Absolute))))
+                {
+                    BitmapData data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                        ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                    try
+                    {
+                        // set ratio
+                        ratio = (float)bitmap.Width / (float)bitmap.Height;
 
-                // set ratio
-                ratio = (float)bitmap.Width / (float)bitmap.Height;
-
-                // write image to OpenGL
-                GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, data.Width, data.Height, 0,
-                    OpenTK.Graphics.OpenGL.PixelFormat.Bgra, PixelType.UnsignedByte, data.Scan0);
-                bitmap.UnlockBits(data);
+                        // write image to OpenGL
+                        GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, data.Width, data.Height, 0,
+                            OpenTK.Graphics.OpenGL.PixelFormat.Bgra, PixelType.UnsignedByte, data.Scan0);
+                    }
+                    finally
+                    {
+                        bitmap.UnlockBits(data);
+                    }
+                }
 
                 Blackboard.Instance.flagBackgroundimageLoaded = true;
                 return texture;
