@@ -418,8 +418,9 @@ namespace RobotControl.Visualization
                 shaderManager.Set(shaderPBR.ID, shaderPBR);
                 shaderManager.Set(ShaderIDDefault, shaderPBR);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                log.Error("Could not register default CADModel shaders", e);
             }
         }
 
