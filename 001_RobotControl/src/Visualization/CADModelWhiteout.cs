@@ -118,8 +118,9 @@ namespace RobotControl.Visualization
                 Shader shaderFlat = new Shader(ShaderIDFlatWhiteout, m_defaultVertexShaderCode, m_flatWhiteoutFragmentShaderCode);
                 shaderManager.Set(shaderFlat.ID, shaderFlat);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                log.Error("Could not register shader " + ShaderIDFlatWhiteout, ex);
             }
         }
 
