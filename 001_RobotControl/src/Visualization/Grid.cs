@@ -301,8 +301,9 @@ namespace RobotControl.Visualization
                 Shader shaderGrid = new Shader(ShaderID, m_vertexShaderCode, m_fragmentShaderCode);
                 shaderManager.Set(shaderGrid.ID, shaderGrid);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                log.Error(string.Format("Could not register shader \"{0}\"", ShaderID), ex);
             }
         }
 
