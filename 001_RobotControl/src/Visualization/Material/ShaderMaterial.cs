@@ -86,7 +86,8 @@ namespace RobotControl.Visualization.Material
                     specularCol.Equals(other.specularCol) &&
                     specularExponent == other.specularExponent &&
                     roughness == other.roughness &&
-                    metallic == other.metallic;
+                    metallic == other.metallic &&
+                    useVertexColors == other.useVertexColors;
             }
 
             public byte[] ToByteArray()
