@@ -243,7 +243,7 @@ namespace RobotControl.Visualization
             m_draggableAxes[1].UpdateTransformation(m4);
 
             //axis 2
-            m4 = Matrix4.CreateTranslation(0, lz1, 0) * m4;
+            m4 = Matrix4.CreateTranslation(lx1, lz1, 0) * m4;
             // Joints 2, 3 and 4 all rotate about local Z by the negated joint angle.
             m4 = Matrix4.CreateRotationZ((float)MathHelper.DegreesToRadians(- position.axis[1])) * m4;
             m_cadJoint2.Draw(trafoBuffer, m4, Visualization(2));
