@@ -232,7 +232,7 @@ namespace RobotControl.Visualization
             GL.Rotate(offsetOri.x, new Vector3d(0, 1, 0));
             GL.Translate(0, -lz5, 0);
 
-            jointsCAD[3].Draw(color, colorOutlines, SceneManager.Instance.VizualizationMode);
+            jointsCAD[3]?.Draw(color, colorOutlines, SceneManager.Instance.VizualizationMode);
 
             GL.PopMatrix();
 
