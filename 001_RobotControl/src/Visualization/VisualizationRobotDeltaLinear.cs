@@ -5,7 +5,7 @@
  * 240 degrees about z and stores them in per-chain arrays. Draw places each carriage at the rail
  * start plus joint value times direction, puts the flange at the pose translation less the coupled
  * external axes, and joins carriages and flange with paired rods. Draw reads arrays that only
- * PrepareKinematic fills, and Init reaches that step only when the configuration file exists.
+ * PrepareKinematic fills, and Init reaches that step whether or not the configuration file exists.
  */
 using log4net;
 using OpenTK;
@@ -97,6 +97,7 @@ namespace RobotControl.Visualization
             if (!File.Exists(path))
             {
                 log.Error("Could not read robot configuration file: file does not exist");
+                PrepareKinematic();
                 return;
             }
 
