@@ -125,6 +125,8 @@ namespace RobotControl.Visualization
         private void UpdateGraphicsCAD(float[] color, float[] colorOutlines)
         {
 			OpenTK.Graphics.OpenGL.GL.PushMatrix();
+			try
+			{
 			
 			// overall offsets and rotations induced by GUI
 			OpenTK.Graphics.OpenGL.GL.Rotate(90, 0 , 1, 0);
@@ -151,7 +153,11 @@ namespace RobotControl.Visualization
 			OpenTK.Graphics.OpenGL.GL.Translate(lx0, lz0, -position.axis[0]);
 			jointsCAD[1]?.Draw(color, colorOutlines, vizMode);
 	
-			OpenTK.Graphics.OpenGL.GL.PopMatrix();
+			}
+			finally
+			{
+				OpenTK.Graphics.OpenGL.GL.PopMatrix();
+			}
         }
 		
 		private void UpdateGraphicsCubes()
