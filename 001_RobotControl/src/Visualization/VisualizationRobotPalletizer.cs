@@ -304,7 +304,7 @@ namespace RobotControl.Visualization
             trans = Matrix4.CreateRotationZ((float)MathHelper.DegreesToRadians(-position.axis[2] + position.axis[1])) * trans;
             m_cadLowerArm?.Draw(trafoBuffer, trans, this.Visualization(3));
 
-            trans = Matrix4.CreateTranslation(0.0f, lx1, 0.0f) * trans;
+            trans = Matrix4.CreateTranslation(lx1, 0.0f, 0.0f) * trans;
             // +axis2 cancels the net −axis2, so the wrist always keeps the shoulder frame's
             // orientation; in the example above, −30 + 20 + 10 = 0.
             trans = Matrix4.CreateRotationZ((float)MathHelper.DegreesToRadians(position.axis[2])) * trans;
