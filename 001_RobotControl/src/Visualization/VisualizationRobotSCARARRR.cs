@@ -88,7 +88,8 @@ namespace RobotControl.Visualization
 
             try
             {
-                System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(path);
+                using (System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(path))
+                {
                 // With no resolver, the reader does not fetch external DTDs or entities referenced
                 // by the file.
                 reader.XmlResolver = null;
@@ -132,6 +133,7 @@ namespace RobotControl.Visualization
                     }
                 }
                 reader.Close();
+                }
             }
             catch (Exception e)
             {
