@@ -76,9 +76,10 @@ namespace CollisionDetection
 				return;
 			}
 
+			XmlTextReader xtr = null;
 			try
 			{
-				XmlTextReader xtr = new XmlTextReader(fn);
+				xtr = new XmlTextReader(fn);
 				xtr.XmlResolver = null;
 		
 				xtr.MoveToContent();
@@ -133,6 +134,11 @@ namespace CollisionDetection
 			catch (Exception exc)
 			{
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", exc.Message);
+			}
+			finally
+			{
+				if (xtr != null)
+					xtr.Close();
 			}
 			base.Init(fn);
 		}
