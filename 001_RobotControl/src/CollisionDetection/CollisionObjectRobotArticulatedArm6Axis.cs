@@ -88,9 +88,10 @@ namespace CollisionDetection
                 return;
             }
             
+            XmlTextReader textReader = null;
             try
             {
-                XmlTextReader textReader = new XmlTextReader(fn);
+                textReader = new XmlTextReader(fn);
                 textReader.MoveToContent();
                 while (textReader.Read())
                 {
@@ -154,6 +155,11 @@ namespace CollisionDetection
                 // Anything parsed or loaded before the exception stays in place, and base.Init
                 // still runs.
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", e.Message);
+            }
+            finally
+            {
+                if (textReader != null)
+                    textReader.Close();
             }
 
             // call the base class
