@@ -142,9 +142,10 @@ namespace CollisionDetection
                 return;
             }
 
+            XmlTextReader reader = null;
             try
             {
-                XmlTextReader reader = new XmlTextReader(fn);
+                reader = new XmlTextReader(fn);
                 reader.MoveToContent();
                 while (reader.Read())
                 {
@@ -254,6 +255,11 @@ namespace CollisionDetection
             catch (Exception ex)
             {
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", ex.Message);
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
             }
 
             // Runs whenever the file exists, even after a logged failure.
