@@ -145,9 +145,10 @@ namespace CollisionDetection
                 return;
             }
 
+            XmlTextReader reader = null;
             try
             {
-                XmlTextReader reader = new XmlTextReader(fn);
+                reader = new XmlTextReader(fn);
                 reader.MoveToContent();
                 while (reader.Read())
                 {
@@ -263,6 +264,11 @@ namespace CollisionDetection
             catch (Exception ex)
             {
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", ex.Message);
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
             }
 
             // Runs whenever the file exists, even after a read or load failure was logged.
