@@ -159,9 +159,10 @@ namespace CollisionDetection
                 return;
             }
 
+            XmlTextReader textReader = null;
             try
             {
-                XmlTextReader textReader = new XmlTextReader(fn);
+                textReader = new XmlTextReader(fn);
                 // With no resolver, external resources referenced by the document are not fetched.
                 textReader.XmlResolver = null;
                 // Read the file
@@ -306,6 +307,11 @@ namespace CollisionDetection
             {
                 // Logged rather than rethrown, so construction of the surrounding scene continues.
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", e.Message);
+            }
+            finally
+            {
+                if (textReader != null)
+                    textReader.Close();
             }
 
             // Reached after both success and a caught failure.
