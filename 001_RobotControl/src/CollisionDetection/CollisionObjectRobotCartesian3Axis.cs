@@ -92,9 +92,10 @@ namespace CollisionDetection
                 return;
             }
 
+            System.Xml.XmlTextReader reader = null;
             try
             {
-                System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(fn);
+                reader = new System.Xml.XmlTextReader(fn);
                 // With no resolver, DTDs and external entities referenced by the file are not
                 // fetched.
                 reader.XmlResolver = null;
@@ -240,6 +241,11 @@ namespace CollisionDetection
                 // it keep their values.
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", ex.Message);
 
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
             }
 
             // Runs whether or not the reading above succeeded, as long as the file exists.
