@@ -98,9 +98,10 @@ namespace CollisionDetection
 				return;
 			}
 
+			XmlTextReader xtr = null;
 			try
 			{
-				XmlTextReader xtr = new XmlTextReader(fn);
+				xtr = new XmlTextReader(fn);
 				// Clearing the resolver stops the reader from fetching external DTDs or entities
 				// that the file refers to.
 				xtr.XmlResolver = null;
@@ -164,6 +165,11 @@ namespace CollisionDetection
 			catch (Exception exc)
 			{
                 log.ErrorFormat("Could not read Robot configuration file: {0}. Using standard values", exc.Message);
+			}
+			finally
+			{
+				if (xtr != null)
+					xtr.Close();
 			}
 			base.Init(fn);
 		}
