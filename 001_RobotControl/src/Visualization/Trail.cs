@@ -586,7 +586,7 @@ namespace RobotControl.Visualization
             }
             catch (Exception e)
             {
-
+                log.Error(string.Format("Could not register shader \"{0}\"", ShaderID), e);
             }
         }
     }
