@@ -52,7 +52,7 @@ namespace RobotControl.Kinematic.Tools
                 {
                     // Lowercased so the match ignores case, e.g. "CobotPump" selects
                     // ToolCobotPump. A missing attribute gives null, which matches no case.
-                    string protocol = xmlInterface.Attributes["Protocol"]?.InnerText?.ToLower();
+                    string protocol = xmlInterface.Attributes["Protocol"]?.InnerText?.ToLowerInvariant();
                     Tool tool = null;
                     switch (protocol)
                     {
