@@ -63,6 +63,15 @@ public class CoreTests
     }
 
     [Fact]
+    public void Tool_WithoutMotionType_KeepsItsModel()
+    {
+        string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Fixed.xml");
+        File.WriteAllText(file, """<Tool><INTERFACE Protocol="none"/><CAD FileStandard="Fixed.obj"/></Tool>""");
+        var kinematic = Assert.IsType<Static>(ToolFactory.Load(file)!.GetKinematic());
+        Assert.Equal(new[] { "Fixed.mtl", "Fixed.obj", "FixedColl.obj" }, kinematic.Get3DFiles().Order());
+    }
+
+    [Fact]
     public void QuotedNames_AreSplitAndUnescaped()
     {
         // IO names as the controller sends them (LorviRel reads them in pairs of quotes), escaped as LorviRel writes them
