@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using RobotControl.DataTypes;
 using RobotControl.Hardware;
+using RobotControl.Hardware.AmpParameter;
 using RobotControl.PkgHardware;
 using Xunit;
 
@@ -61,6 +62,16 @@ public class HardwareTests
             File.Delete(old);
             File.Delete(recent);
         }
+    }
+
+    [Fact]
+    public void FirmwareParameter_WithMarkupInItsName_IsReadBackFromItsBackupLine()
+    {
+        string line = new FwParameterV2(2, 7, "Brake <on> & \"hold\"", 3, "mA").ToStringXML();
+        var reader = new System.Xml.XmlTextReader(new StringReader(line));
+        reader.MoveToContent();
+        var parameter = new FwParameterV2(reader);
+        Assert.Equal(("Brake <on> & \"hold\"", 3L, "mA"), (parameter.Name, parameter.Value, parameter.Unit));
     }
 
     [Fact]
