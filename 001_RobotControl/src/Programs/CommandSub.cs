@@ -153,8 +153,8 @@ namespace RobotControl.Programs
         {
             int larg = 0;
 
-            string txtData = "\t<Sub Nr=\"" + cmdNr.ToString() + "\"" + " File=\"" + FileName + "\"" +
-                " Descr=\"" + Description + "\"";
+            string txtData = "\t<Sub Nr=\"" + cmdNr.ToString() + "\"" + " File=\"" + System.Security.SecurityElement.Escape(FileName) + "\"" +
+                " Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
 
 
