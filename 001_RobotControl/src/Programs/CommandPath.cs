@@ -312,11 +312,11 @@ namespace RobotControl.Programs
             {
                 txt = "GSig" + (Channel + 1);
             }
-            // This layout uses the current culture for numbers, omits PathVelocity and names the
+            // This layout uses the invariant culture for numbers, omits PathVelocity and names the
             // element order attribute automElementOrder.
             string txtData = "\t<Path Nr=\"" + cmdNr.ToString() + "\"" + 
-                "  VelMMS=\"" + velMms.ToString("0.#") + "\""+
-                " File=\"" + File + "\"" +
+                "  VelMMS=\"" + velMms.ToString("0.#", CultureInfo.InvariantCulture) + "\""+
+                " File=\"" + System.Security.SecurityElement.Escape(File) + "\"" +
                 " OffsetX=\"" + OffsetXString + "\""+
                 " OffsetY=\"" + OffsetYString + "\"" +
                 " OffsetZ=\"" + OffsetZString + "\"" +
@@ -325,14 +325,14 @@ namespace RobotControl.Programs
                 " UsePointElements=\"" + UsePointElements.ToString() + "\"" +
                 " OffsetGamma=\"" + OffsetGammaString + "\"" +
                 " automElementOrder =\"" + AutomElementOrder.ToString() + "\"" +
-                " Smoothing=\"" + Smoothing.ToString() + "\"" +
-                " Scaling=\"" + Scaling.ToString("0.#") + "\"" +
+                " Smoothing=\"" + Smoothing.ToString(CultureInfo.InvariantCulture) + "\"" +
+                " Scaling=\"" + Scaling.ToString("0.#", CultureInfo.InvariantCulture) + "\"" +
                 " Channel=\"" + txt + "\"" +
-                " StartDist=\"" + StartDist.ToString("0.#") + "\"" +
-                " DeltaZ=\"" + DeltaZ.ToString("0.#") + "\"" +
-                " EndDist=\"" + EndDist.ToString("0.#") + "\"" +
-                " AngleResolution=\"" + AngleResolution.ToString("0.#") + "\"" +
-                " Descr=\"" + Description + "\"";
+                " StartDist=\"" + StartDist.ToString("0.#", CultureInfo.InvariantCulture) + "\"" +
+                " DeltaZ=\"" + DeltaZ.ToString("0.#", CultureInfo.InvariantCulture) + "\"" +
+                " EndDist=\"" + EndDist.ToString("0.#", CultureInfo.InvariantCulture) + "\"" +
+                " AngleResolution=\"" + AngleResolution.ToString("0.#", CultureInfo.InvariantCulture) + "\"" +
+                " Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
             sw.WriteLine(txtData);
 
