@@ -381,22 +381,22 @@ namespace RobotControl.Programs
             {
                 txt1 = "Wait" + InputChannel;
             }
-            // Numbers in this line use the current culture, unlike WriteToXml.
+            // Numbers in this line use the invariant culture, like WriteToXml.
             string txtData = "\t<PointSequence Nr=\"" + cmdNr.ToString() + "\"" +
-                "  VelMMS=\"" + velMms.ToString("0.#") + "\"" +
-                " acc=\"" + accelerationPercent.ToString() + "\"" +
-                " File=\"" + File + "\"" +
+                "  VelMMS=\"" + velMms.ToString("0.#", CultureInfo.InvariantCulture) + "\"" +
+                " acc=\"" + accelerationPercent.ToString(CultureInfo.InvariantCulture) + "\"" +
+                " File=\"" + System.Security.SecurityElement.Escape(File) + "\"" +
                 " OffsetX=\"" + OffsetXString + "\"" +
                 " OffsetY=\"" + OffsetYString + "\"" +
                 " OffsetZ=\"" + OffsetZString + "\"" +
                 " OffsetAlpha=\"" + OffsetAlphaString + "\"" +
                 " OffsetBeta=\"" + OffsetBetaString + "\"" +
                 " OffsetGamma=\"" + OffsetGammaString + "\"" +
-                " Scaling=\"" + Scaling.ToString("0.#") + "\"" +
+                " Scaling=\"" + Scaling.ToString("0.#", CultureInfo.InvariantCulture) + "\"" +
 
                 " OutputChannel=\"" + txt + "\"" +
                 " InputChannel=\"" + txt1 + "\"" +
-                " DeltaZ=\"" + DeltaZ.ToString("0.#") + "\"" +
+                " DeltaZ=\"" + DeltaZ.ToString("0.#", CultureInfo.InvariantCulture) + "\"" +
                 " StartX=\"" + StartXString + "\"" +
                 " StartY=\"" + StartYString + "\"" +
                 " StartZ=\"" + StartZString + "\"" +
@@ -407,7 +407,7 @@ namespace RobotControl.Programs
 
                 " OnlyArea=\"" + OnlyArea.ToString() + "\"" +
 
-                " Descr=\"" + Description + "\"";
+                " Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
             sw.WriteLine(txtData);
 
