@@ -170,7 +170,7 @@ namespace RobotControl.Programs
                 string str1 = "<Switch Nr=\"" + cmdNr.ToString() + "\" "
                     + "Variable=\"" + mySwitchCaseVariable + " \" "
                     + "NumberOfCases=\"" + NumberOfCases.ToString() + "\" "
-                    + "ValueMin=\"" + ValueMin.ToString() + "\" ValueMax=\"" + ValueMax.ToString() + "\" Descr=\"" + Description + "\"";
+                    + "ValueMin=\"" + ValueMin.ToString(CultureInfo.InvariantCulture) + "\" ValueMax=\"" + ValueMax.ToString(CultureInfo.InvariantCulture) + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
                 if (flagDebugSuccessor)
                 {
