@@ -49,6 +49,7 @@ namespace RobotControl.Programs
         public CommandPltfLateral(RobotState state, double vel)
         {
             cmdType = CommandType.cmdTypePltf;
+            velMms = vel;
         }
         public CommandPltfLateral(float distance)
         {
