@@ -27,13 +27,9 @@ namespace RobotControl.Programs
             set { mProgName = value; }
         }
 
-        /// <summary>
-        /// Unlike the other constructors, this one leaves cmdType at its default instead of
-        /// cmdTypePltf.
-        /// </summary>
         public CommandPltfExecuteProgram()
         {
-
+            cmdType = CommandType.cmdTypePltf;
         }
 
         public CommandPltfExecuteProgram(RobotState dp)
