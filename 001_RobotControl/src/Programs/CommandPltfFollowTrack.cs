@@ -23,11 +23,9 @@ namespace RobotControl.Programs
         // file which stores the track
         private string m_trackName;
 
-        /// <summary>
-        /// Unlike the other two constructors, this one does not set cmdType to cmdTypePltf.
-        /// </summary>
         public CommandPltfFollowTrack()
         {
+            cmdType = CommandType.cmdTypePltf;
             m_trackName = "";
             velDegree = 0.1;
             velMms = 0.1;
