@@ -77,6 +77,12 @@ public class ProgramFileTests
     }
 
     [Fact]
+    public void App_WithoutAppAttribute_IsSavedAgain()
+    {
+        Assert.Contains("<App Nr=\"1\" App=\"\" Name=\"f\"", Write(Read("<Program><App Nr=\"1\" Name=\"f\" Descr=\"\"/></Program>")));
+    }
+
+    [Fact]
     public void Program_IsUploadedWithItsSubprogramsAndPathFiles_UnderTheirNamesBelowThePrograms()
     {
         // as RobotMaster.UploadProgramWithSubPrograms names them for the controller
