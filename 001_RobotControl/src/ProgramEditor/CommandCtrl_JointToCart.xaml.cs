@@ -177,7 +177,7 @@ namespace RobotControl.ProgramEditor
 				MyVariableTextBox.Text = UnitsProvider.Instance.NA;
 				MyVariableGroupBox.Visibility = Visibility.Hidden;
 
-				MySourceComboBox.SelectedItem = (int)0;
+				MySourceComboBox.SelectedIndex = 0;
 				MySourceGroupBox.IsEnabled = false;
 				MyParamsGroupBox.IsEnabled = false;
 				MyAcceleration.Value = Blackboard.Instance.DefaultAcceleration;
