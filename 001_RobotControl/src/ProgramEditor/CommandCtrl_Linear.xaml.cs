@@ -64,15 +64,14 @@ namespace RobotControl.ProgramEditor
         }
 
         /// <summary>
-        /// Returns false only when coordSource is exactly Variable; any other string, including
-        /// Numerical, allows touch-up. MyCommand must not be null here, since coordSource is read
-        /// without a check.
+        /// Returns false with no command or when coordSource is exactly Variable; any other string,
+        /// including Numerical, allows touch-up.
         /// </summary>
         public override bool CanTouchUp
         {
             get
             {
-                return MyCommand.coordSource != "Variable";
+                return MyCommand != null && MyCommand.coordSource != "Variable";
             }
         }
 
