@@ -51,7 +51,7 @@ namespace RobotControl.ProgramEditor
     {
       // Touch-up only applies to fixed positions; a number, or a position that starts from the
       // current pose, has no stored values to overwrite.
-      get => MyCommand.varType == "position" && !MyCommand.InitializeWithCurrentPosition;
+      get => MyCommand != null && MyCommand.varType == "position" && !MyCommand.InitializeWithCurrentPosition;
     }
 
     /// <summary>
