@@ -419,7 +419,7 @@ namespace RobotControl.ProgramEditor
         }
         private void ComboBoxSmoothing_ValueChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (MyCommand != null)
+            if (MyCommand != null && !IsUpdating)
             {
                 SignalBeginEdit();
                 // "On" is index 0 and is stored as 1; "Off" and no selection are stored as 0.
