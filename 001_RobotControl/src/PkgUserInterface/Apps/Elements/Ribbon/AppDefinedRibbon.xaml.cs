@@ -204,10 +204,12 @@ namespace RobotControl.PkgUserInterface.Apps.Elements.Ribbon {
 
 													// now add the element to the list of elements
 													dropdownToAdd.AddElement (subElement);
-													// Dictionary.Add throws on a repeated or null
-													// identifier, which the outer catch turns into a log
-													// entry and an aborted build.
-													this.Elements.Add (subElement.Identifier, subElement);
+													// An item without a name is not registered. Dictionary.Add
+													// throws on a repeated identifier, which the outer catch
+													// turns into a log entry and an aborted build.
+													if (!string.IsNullOrEmpty (subElement.Identifier)) {
+														this.Elements.Add (subElement.Identifier, subElement);
+													}
 
 													// check if the element should be visible
 													bool subVisible = true;
