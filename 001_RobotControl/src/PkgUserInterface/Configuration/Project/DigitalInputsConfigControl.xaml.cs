@@ -183,7 +183,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
 		public void Apply(ref bool requiresRestartCore, ref bool requiresRestartGUI)
 		{
 			var robotMaster = Kinematic.KinematicsManager.Instance.Robot;
-			if (robotMaster?.IsConnected != true)
+			if (!IsConfigInitialized || robotMaster?.IsConnected != true)
 				return;
 
 			List<string> names = new List<string>();
