@@ -243,13 +243,13 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
         }
 
         /// <summary>
-        /// Does nothing when not connected and never sets the restart flags. Otherwise it sends
-        /// every row to the controller and makes the rows the new baseline.
+        /// Does nothing before loading or when not connected, and never sets the restart flags.
+        /// Otherwise it sends every row to the controller and makes the rows the new baseline.
         /// </summary>
         public void Apply(ref bool requiresRestartCore, ref bool requiresRestartGUI)
         {
             var robot = KinematicsManager.Instance.Robot;
-            if (robot?.IsConnected != true) return;
+            if (!IsConfigInitialized || robot?.IsConnected != true) return;
 
             var names = new List<string>();
             var resetStates = new List<DOutTargetState>();
