@@ -139,7 +139,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Scene
         /// <summary>
         /// Cleared while Init runs and set again at its end. Save sends nothing while it is false.
         /// </summary>
-        private bool m_isInited = true;
+        private bool m_isInited = false;
 
         /// <summary>
         /// Any single field change reapplies all five values, because SetPosition takes the whole
