@@ -152,7 +152,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Scene
         /// False while Init runs. It stays false if Init finds no robot element, and that makes
         /// Save skip sending.
         /// </summary>
-        private bool m_isInited = true;
+        private bool m_isInited = false;
         /// <summary>
         /// Holds the offsets read by the last Init that found a robot element. Restore writes them
         /// back.
