@@ -139,4 +139,17 @@ public class ConfigurationTests
             File.Delete(file);
         }
     }
+
+    [Fact]
+    public void GamepadJog_ACartesianChangeBeyondATenthOfAPercentIsSentAgain()
+    {
+        // The gamepad sends the jog vector again only when AxisDelta.Equals finds a change above
+        // 0.001 on some axis, Cartesian ones as the joints.
+        var sent = new AxisDelta();
+        var moved = new AxisDelta();
+        moved.CartTrans.x = 0.02f;
+        Assert.False(moved.Equals(sent));
+        moved.CartTrans.x = 0.0005f;
+        Assert.True(moved.Equals(sent));
+    }
 }
