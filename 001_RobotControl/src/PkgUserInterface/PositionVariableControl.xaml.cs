@@ -56,6 +56,13 @@ namespace RobotControl.PkgUserInterface
         {
             InitializeComponent();
             Unloaded += OnUnloaded;
+            Loaded += OnLoaded;
+            KinematicsManager.Instance.PositionVariableChanged += OnPositionVariableChanged;
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            KinematicsManager.Instance.PositionVariableChanged -= OnPositionVariableChanged;
             KinematicsManager.Instance.PositionVariableChanged += OnPositionVariableChanged;
         }
 
