@@ -116,16 +116,19 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Tiles
 
         /// <summary>
         /// Runs on a thread-pool thread. Both update calls marshal themselves to the UI thread, and
-        /// the timer is then re-armed, so the next tick comes 500 ms after this one finishes.
+        /// the timer is then re-armed there, so the next tick comes 500 ms after this one finishes.
         /// </summary>
         private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
             this.UpdateCartSpeed();
             this.UpdateOpMode();
-            if (this.m_timer != null)
+            this.Dispatcher.Invoke(() =>
             {
-                this.m_timer.Enabled = this.IsVisible;
-            }
+                if (this.m_timer != null)
+                {
+                    this.m_timer.Enabled = this.IsVisible;
+                }
+            });
         }
 
         /// <summary>
