@@ -21,6 +21,7 @@ namespace RobotControl.PkgUserInterface
 	{
 		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 		private string m_currentDirectory = "Maps";
+		private int m_listRequest = 0;
 
 		public RemotePlatformFilesWindow()
 		{
@@ -69,15 +70,22 @@ namespace RobotControl.PkgUserInterface
 
 		private void UpdatePlatformFilesList()
 		{
+			int request = ++m_listRequest;
+			string directory = m_currentDirectory;
 			Task.Factory.StartNew(() =>
 			{
 				try
 				{
-					Task<List<string>> silfiTask = QueryPlatformFilesListAsync(m_currentDirectory);
+					Task<List<string>> silfiTask = QueryPlatformFilesListAsync(directory);
 					silfiTask.Wait();
 					List<string> PlatformFiles = silfiTask.Result;
 					this.Dispatcher.InvokeAsync(() =>
 					{
+						// Only the newest listing fills the list; an older one may finish last.
+						if (request != m_listRequest)
+						{
+							return;
+						}
 						ListFiles.Items.Clear();
 						if (m_currentDirectory != "")
 						{
