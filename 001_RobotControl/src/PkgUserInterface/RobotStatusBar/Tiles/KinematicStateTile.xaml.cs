@@ -70,9 +70,9 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Tiles
             KinematicsManager.Instance.ConnectionChanged += this.OnConnectionChanged;
             Blackboard.Instance.KinErrorHandler.KinematicStatusChanged += this.OnKinematicStateChanged;
             // Draws an initial state without waiting for an event: with no connected robot it
-            // shows "Not connected"; with a connected robot it shows the Normal layout and the
-            // success bar until a state change arrives.
-            this.Update(RobotControl.Kinematic.KinematicState.Normal);
+            // shows "Not connected"; with a connected robot it shows the layout and bar for the
+            // current error state.
+            this.Update(Blackboard.Instance.KinErrorHandler.KinematicErrorState);
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
@@ -116,16 +116,19 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Tiles
 
         /// <summary>
         /// Runs on a thread-pool thread. Both update calls marshal themselves to the UI thread, and
-        /// the timer is then re-armed, so the next tick comes 500 ms after this one finishes.
+        /// the timer is then re-armed there, so the next tick comes 500 ms after this one finishes.
         /// </summary>
         private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
             this.UpdateCartSpeed();
             this.UpdateOpMode();
-            if (this.m_timer != null)
+            this.Dispatcher.Invoke(() =>
             {
-                this.m_timer.Enabled = this.IsVisible;
-            }
+                if (this.m_timer != null)
+                {
+                    this.m_timer.Enabled = this.IsVisible;
+                }
+            });
         }
 
         /// <summary>
