@@ -843,11 +843,11 @@ namespace RobotControl.PkgUserInterface.Configuration.FirmwareParameter {
       ///   Gets or sets the D of PID.
       /// </summary>
       public double PositionD {
-         // The D gain is read from and written to m_ositionD, its backing field.
-         get => m_ositionD;
+         // The D gain is read from and written to m_positionD, its backing field.
+         get => m_positionD;
          set {
-            if (m_ositionD != value) {
-               m_ositionD = value;
+            if (m_positionD != value) {
+               m_positionD = value;
                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PositionD)));
             }
          }
@@ -989,7 +989,7 @@ namespace RobotControl.PkgUserInterface.Configuration.FirmwareParameter {
       private int m_maxTemperature;
       private double m_positionP;
       private double m_positionI;
-      private double m_ositionD;
+      private double m_positionD;
       private double m_positionAWU;
       private int m_startArea;
       private int m_sgThreshold;
