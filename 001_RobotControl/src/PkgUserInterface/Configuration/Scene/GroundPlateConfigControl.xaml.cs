@@ -199,14 +199,14 @@ namespace RobotControl.PkgUserInterface.Configuration.Scene
         {
             // Without a robot or its CYVIREL client there is nowhere to send the values, so Save
             // returns early.
-            Hardware.LorviRel oPlcCirch = KinematicsManager.Instance.Robot?.CYVIREL;
+            Hardware.LorviRel cyvirel = KinematicsManager.Instance.Robot?.CYVIREL;
 
-            if (!m_isInited || oPlcCirch == null)
+            if (!m_isInited || cyvirel == null)
                 return;
 
             GroundPlateConfigControl_ViewModel vm = (GroundPlateConfigControl_ViewModel)DataContext;
             // Sends the view model's values, not the plate's own properties.
-            oPlcCirch.SetGroundPlate(vm.XMin, vm.XMax, vm.YMin, vm.YMax, vm.Z);
+            cyvirel.SetGroundPlate(vm.XMin, vm.XMax, vm.YMin, vm.YMax, vm.Z);
         }
     }
 }
