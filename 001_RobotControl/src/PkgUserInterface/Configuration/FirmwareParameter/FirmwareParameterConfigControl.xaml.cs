@@ -54,7 +54,7 @@ namespace RobotControl.PkgUserInterface.Configuration.FirmwareParameter
         {
             KinematicsManager.Instance.RobotListChanged += this.OnRobotListChanged;
             KinematicsManager.Instance.ConnectionChanged += this.OnConnectionChanged;
-            KinematicsManager.Instance.CYVIRELIsActiveChanged += this.OnIIsActiveChanged;
+            KinematicsManager.Instance.CYVIRELIsActiveChanged += this.OnCYVIRELIsActiveChanged;
 
             // Restores the saved filter, and any mode other than Advanced or All falls back to
             // Basic. Selecting an item raises SelectionChanged, which runs UpdateVisibility and
@@ -81,7 +81,7 @@ namespace RobotControl.PkgUserInterface.Configuration.FirmwareParameter
         {
             KinematicsManager.Instance.RobotListChanged -= this.OnRobotListChanged;
             KinematicsManager.Instance.ConnectionChanged -= this.OnConnectionChanged;
-            KinematicsManager.Instance.CYVIRELIsActiveChanged -= this.OnIIsActiveChanged;
+            KinematicsManager.Instance.CYVIRELIsActiveChanged -= this.OnCYVIRELIsActiveChanged;
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace RobotControl.PkgUserInterface.Configuration.FirmwareParameter
             this.UpdateEnabledButtons();
         }
 
-        private void OnIIsActiveChanged(bool value)
+        private void OnCYVIRELIsActiveChanged(bool value)
         {
             this.UpdateEnabledButtons();
         }
