@@ -162,7 +162,7 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                                 m_originalLogicProgramFile = viewModel.ProgramLogicFile;
 
                                 // Velocity override 0.0 .. 1.0
-                                viewModel.VelocityOverride = (double)robot.Override / 100.0;
+                                viewModel.VelocityOverride = robot.Override / 100.0;
                                 // Stored as a 0..1 fraction; for example a robot override of 75
                                 // becomes 0.75 here.
                                 m_originalVelocityOverride = viewModel.VelocityOverride;
