@@ -181,10 +181,10 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
             {
                 // Each array has 64 channel slots. Slots that no editor fills stay null or default
                 // and are sent as they are.
-                string[] inputNames = new string[ 64 ];
-                string[] outputNames = new string[ 64 ];
-                RobotControl.DataTypes.DOutTargetState[] resetStates = new RobotControl.DataTypes.DOutTargetState[ 64 ];
-                RobotControl.DataTypes.DOutTargetState[] errorStates = new RobotControl.DataTypes.DOutTargetState[ 64 ];
+                string[] inputNames = new string[ RobotMaster.DigitalInputCountMax ];
+                string[] outputNames = new string[ RobotMaster.DigitalOutputCountMax ];
+                RobotControl.DataTypes.DOutTargetState[] resetStates = new RobotControl.DataTypes.DOutTargetState[ RobotMaster.DigitalOutputCountMax ];
+                RobotControl.DataTypes.DOutTargetState[] errorStates = new RobotControl.DataTypes.DOutTargetState[ RobotMaster.DigitalOutputCountMax ];
                 // All five editors write into the shared arrays, whatever the module count is.
                 for ( int i = 0 ; i < this.m_cfgDIOModules.Count ; i++ )
                     this.m_cfgDIOModules[ i ].Apply( ref outputNames , ref inputNames , ref resetStates , ref errorStates );
