@@ -76,9 +76,9 @@ namespace RobotControl.PkgUserInterface
 			{
 				try
 				{
-					Task<List<string>> silfiTask = QueryPlatformFilesListAsync(directory);
-					silfiTask.Wait();
-					List<string> PlatformFiles = silfiTask.Result;
+					Task<List<string>> queryTask = QueryPlatformFilesListAsync(directory);
+					queryTask.Wait();
+					List<string> PlatformFiles = queryTask.Result;
 					this.Dispatcher.InvokeAsync(() =>
 					{
 						// Only the newest listing fills the list; an older one may finish last.
@@ -131,10 +131,10 @@ namespace RobotControl.PkgUserInterface
 			{
 				try
 				{
-					IReadOnlyList<string> plfis = await robot.CYVIREL.ListFilesAsync(directory, TimeSpan.FromSeconds(5));
-					foreach (string plfi in plfis)
+					IReadOnlyList<string> fileList = await robot.CYVIREL.ListFilesAsync(directory, TimeSpan.FromSeconds(5));
+					foreach (string file in fileList)
 					{
-						platformFiles.Add(plfi);
+						platformFiles.Add(file);
 					}
 				}
 				catch (Exception e)
