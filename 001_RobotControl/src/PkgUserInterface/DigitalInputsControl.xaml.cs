@@ -280,7 +280,7 @@ namespace RobotControl.PkgUserInterface
           }
           for (int i = 0; i < MyCheckBoxes.Count; i++)
           {
-            int row = (int)(i);
+            int row = i;
             int column = 0;
 
             MyPanel.Children.Add(MyCheckBoxes[i]);
@@ -592,7 +592,7 @@ namespace RobotControl.PkgUserInterface
           }
           for (int i = 0; i < MyCheckBoxes.Count; i++)
           {
-            int row = (int)(i);
+            int row = i;
             int column = 0;
 
             MyPanel.Children.Add(MyCheckBoxes[i]);
@@ -810,7 +810,7 @@ namespace RobotControl.PkgUserInterface
           }
           for (int i = 0; i < MyCheckBoxes.Count; i++)
           {
-            int row = (int)(i);
+            int row = i;
             int column = 0;
 
             MyPanel.Children.Add(MyCheckBoxes[i]);

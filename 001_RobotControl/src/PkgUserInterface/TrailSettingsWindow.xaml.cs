@@ -236,18 +236,18 @@ namespace RobotControl.PkgUserInterface
                 // Channels are shown from 1 as in the IO views (Init adds 1), so the stored channel
                 // is one less than the shown value, e.g. 3 becomes 2. An empty box gives -1, which
                 // is then stored as -2.
-                int chn = (int)(MyChannelNumericUpDown1.Value ?? -1);
+                int chn = MyChannelNumericUpDown1.Value ?? -1;
                 chn--;
                 settings.SetTrailSignalNumber(0, chn);
-                int chn2 = (int)(MyChannelNumericUpDown2.Value ?? -1);
+                int chn2 = MyChannelNumericUpDown2.Value ?? -1;
                 chn2--;
                 settings.SetTrailSignalNumber(1, chn2);
-                int chn3 = (int)(MyChannelNumericUpDown3.Value ?? -1);
+                int chn3 = MyChannelNumericUpDown3.Value ?? -1;
                 chn3--;
                 settings.SetTrailSignalNumber(2, chn3);
 
                 // An empty velocity box stores -1.
-                var velocity = (double)(MaxVelocityUpDown.Value ?? -1);
+                var velocity = MaxVelocityUpDown.Value ?? -1;
                 settings.VelocityMax = velocity;
 
                 ApplyToFile();
