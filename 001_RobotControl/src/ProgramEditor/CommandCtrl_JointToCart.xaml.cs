@@ -126,12 +126,12 @@ namespace RobotControl.ProgramEditor
 
 				// Each write raises that control's ValueChanged handler when the value differs.
 				// The handler stores the value into targetPos again and signals an edit.
-				MyCoordX.Value = (double)MyCommand.targetPos.mat[0, 3];
-				MyCoordY.Value = (double)MyCommand.targetPos.mat[1, 3];
-				MyCoordZ.Value = (double)MyCommand.targetPos.mat[2, 3];
-				MyCoordA.Value = (double)MyCommand.targetPos.A;
-				MyCoordB.Value = (double)MyCommand.targetPos.B;
-				MyCoordC.Value = (double)MyCommand.targetPos.C;
+				MyCoordX.Value = MyCommand.targetPos.mat[0, 3];
+				MyCoordY.Value = MyCommand.targetPos.mat[1, 3];
+				MyCoordZ.Value = MyCommand.targetPos.mat[2, 3];
+				MyCoordA.Value = MyCommand.targetPos.A;
+				MyCoordB.Value = MyCommand.targetPos.B;
+				MyCoordC.Value = MyCommand.targetPos.C;
 
 				// External axes sit at axis indices 6 to 8, after the six robot axes; only as many
 				// are copied as KinematicInfo declares.
@@ -144,7 +144,7 @@ namespace RobotControl.ProgramEditor
 
 				// Because this equals frameOfReference, a later CopyDestinationToCommand
 				// comparison finds nothing to change.
-				MyFrame.Text = (string)Command.frameOfReference;
+				MyFrame.Text = Command.frameOfReference;
 			}
 		}
 
@@ -198,12 +198,12 @@ namespace RobotControl.ProgramEditor
 				MyAbortConditionGroupBox.IsEnabled = true;
 				MyAbortCondition.Text = MyCommand.abortCondition;
 
-				MyCoordX.Value = (double)MyCommand.targetPos.mat[0, 3];
-				MyCoordY.Value = (double)MyCommand.targetPos.mat[1, 3];
-				MyCoordZ.Value = (double)MyCommand.targetPos.mat[2, 3];
-				MyCoordA.Value = (double)MyCommand.targetPos.A;
-				MyCoordB.Value = (double)MyCommand.targetPos.B;
-				MyCoordC.Value = (double)MyCommand.targetPos.C;
+				MyCoordX.Value = MyCommand.targetPos.mat[0, 3];
+				MyCoordY.Value = MyCommand.targetPos.mat[1, 3];
+				MyCoordZ.Value = MyCommand.targetPos.mat[2, 3];
+				MyCoordA.Value = MyCommand.targetPos.A;
+				MyCoordB.Value = MyCommand.targetPos.B;
+				MyCoordC.Value = MyCommand.targetPos.C;
 
 				// NOTE: Overwrite XAML limits, in case previously specified limits located this point
 				MyCoordX.Maximum = double.PositiveInfinity;
@@ -299,13 +299,13 @@ namespace RobotControl.ProgramEditor
 
 				// The variable name is loaded even in numeric mode, so switching the source back
 				// still shows it.
-				MyVariableTextBox.Text = (string)MyCommand.varName;
+				MyVariableTextBox.Text = MyCommand.varName;
 				MyParamsGroupBox.IsEnabled = true;
 				// Acceleration and smoothing are rounded for the integer controls, and Math.Round
 				// sends halves to even, so 2.5 shows as 2. If that changes the control's value,
 				// its handler then stores the rounded number in the command.
 				MyAcceleration.Value = (int)Math.Round(MyCommand.accelerationPercent);
-				MyVelocity.Value = (double)MyCommand.velPercent;
+				MyVelocity.Value = MyCommand.velPercent;
 				MySmoothing.Value = (int)Math.Round(MyCommand.smoothness);
 
 				MyDescriptionGroupBox.IsEnabled = true;
@@ -327,7 +327,7 @@ namespace RobotControl.ProgramEditor
 					MyFrame.Items.Add(Hardware.LorviRel.ToolFrame);
 				}
 
-				MyFrame.Text = (string)MyCommand.frameOfReference;
+				MyFrame.Text = MyCommand.frameOfReference;
 				MyFrame.IsEnabled = true;
 			}
 
@@ -419,7 +419,7 @@ namespace RobotControl.ProgramEditor
 				SignalBeginEdit();
 
 				// Every keystroke updates the command and the caption immediately.
-				MyCommand.varName = (string)MyVariableTextBox.Text;
+				MyCommand.varName = MyVariableTextBox.Text;
 
 				SignalCaptionChanged();
 				SignalEndEdit();
@@ -631,7 +631,7 @@ namespace RobotControl.ProgramEditor
 			if (MyCommand != null && MyCommand.frameOfReference != MyFrame.Text)
 			{
 				SignalBeginEdit();
-				MyCommand.frameOfReference = (string)MyFrame.Text;
+				MyCommand.frameOfReference = MyFrame.Text;
 				SignalCaptionChanged();
 				SignalEndEdit();
 			}

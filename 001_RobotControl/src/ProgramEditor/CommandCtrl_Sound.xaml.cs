@@ -59,8 +59,8 @@ namespace RobotControl.ProgramEditor
                     foreach(var iter in Master.CYVIREL.AudioWaves)
                     {
                         ComboBoxItem item = new ComboBoxItem();
-                        item.Tag = (string)iter;
-                        item.Content = (string)iter;
+                        item.Tag = iter;
+                        item.Content = iter;
                         MyNameCombo.Items.Add(item);
                     }
 
