@@ -97,8 +97,7 @@ namespace RobotControl.ProgramEditor
 
         private void UpdateVelocityLimit()
         {
-            var mk = Kinematic.KinematicsManager.Instance;
-            var robotMaster = mk.Robot;
+            var robotMaster = Kinematic.KinematicsManager.Instance.Robot;
 
             // Limits change only when a robot is present, a command exists and the joint indexes
             // an existing external axis; otherwise the box keeps its previous range.

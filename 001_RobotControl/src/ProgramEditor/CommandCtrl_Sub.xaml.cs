@@ -137,8 +137,7 @@ namespace RobotControl.ProgramEditor
 			Dlg.Multiselect = false;
 			Dlg.ShowReadOnly = true;
 
-			string progDir = PathSingleton.Instance.ProgramsBaseDir;
-			Dlg.InitialDirectory = progDir;
+			Dlg.InitialDirectory = PathSingleton.Instance.ProgramsBaseDir;
 
 			Dlg.FileName = MyFilename.Text;
 
