@@ -113,8 +113,8 @@ namespace RobotControl.Visualization.Tool
                 // The first finger is shifted by the travel along model Z before modelToWorld is
                 // applied, since OpenTK composes row-vector matrices left to right.
                 var ctrans = Matrix4.CreateTranslation(0, 0, (float)position);
-                var cllmR = ctrans * modelToWorld;
-                m_CADFinger?.Draw(trafoBuffer, cllmR, VizMode.Smooth);
+                var firstFingerTrafo = ctrans * modelToWorld;
+                m_CADFinger?.Draw(trafoBuffer, firstFingerTrafo, VizMode.Smooth);
 
                 var crot = Matrix4.CreateRotationY(MathHelper.DegreesToRadians(180f));
                 var crrrot = crot * modelToWorld;
