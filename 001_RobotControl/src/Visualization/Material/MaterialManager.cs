@@ -136,21 +136,21 @@ namespace RobotControl.Visualization.Material
                 // is merged by name. New names are added, materials that Equals reports as
                 // unchanged keep their existing instance, and changed ones are swapped in with the
                 // old instance queued for Unload.
-                var curries = m_materials[libraryName];
-                curries.IsOld = false;
+                var existingLibrary = m_materials[libraryName];
+                existingLibrary.IsOld = false;
                 foreach (var material in lib.GetAll())
                 {
                     var newmat = new ShaderMaterial(material);
-                    if (!curries.Materials.ContainsKey(material.name))
+                    if (!existingLibrary.Materials.ContainsKey(material.name))
                     {
                         // add to list of materials if not already in
-                        curries.Materials.Add(material.name, newmat);
+                        existingLibrary.Materials.Add(material.name, newmat);
                     }
-                    else if (!curries.Materials[material.name].Equals(newmat))
+                    else if (!existingLibrary.Materials[material.name].Equals(newmat))
                     {
                         // unload replaced items if different
-                        m_materialsToUnload.Add(curries.Materials[material.name]);
-                        curries.Materials[material.name] = newmat;
+                        m_materialsToUnload.Add(existingLibrary.Materials[material.name]);
+                        existingLibrary.Materials[material.name] = newmat;
                     }
                 }
             }
