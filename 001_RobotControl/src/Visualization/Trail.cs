@@ -144,21 +144,21 @@ namespace RobotControl.Visualization
 
             public void UpdateColorVelocity(float velocityMax)
             {
-                double rule = Velocity / velocityMax;
+                double ratio = Velocity / velocityMax;
 
-                if (rule < 0)
+                if (ratio < 0)
                 {
                     Color = VelocityColorLow;
                 }
-                else if (rule <= 0.5)
+                else if (ratio <= 0.5)
                 {
-                    rule *= 2;
-                    Color = (1 - rule) * VelocityColorLow + rule * VelocityColorMid;
+                    ratio *= 2;
+                    Color = (1 - ratio) * VelocityColorLow + ratio * VelocityColorMid;
                 }
-                else if (rule <= 1.0)
+                else if (ratio <= 1.0)
                 {
-                    rule = (rule - 0.5) * 2;
-                    Color = (1 - rule) * VelocityColorMid + rule * VelocityColorHigh;
+                    ratio = (ratio - 0.5) * 2;
+                    Color = (1 - ratio) * VelocityColorMid + ratio * VelocityColorHigh;
                 }
                 else
                 {
