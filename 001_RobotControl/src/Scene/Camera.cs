@@ -138,8 +138,8 @@ namespace RobotControl.Scene
             PivotDistance = PivotDistanceInitial;
             m_orientationX = OrientationXDefault;
             m_orientationZ = OrientationZDefault;
-            GetCameraSpace(out Vector3 dirk, out _, out _);
-            m_position = point - (PivotDistance * dirk);
+            GetCameraSpace(out Vector3 look, out _, out _);
+            m_position = point - (PivotDistance * look);
             if (ViewChanged != null)
                 ViewChanged();
         }
@@ -283,7 +283,7 @@ namespace RobotControl.Scene
         {
             float scale = 500.0F;
 
-            GetCameraSpace(out Vector3 robot, out Vector3 pitch, out Vector3 up);
+            GetCameraSpace(out Vector3 look, out Vector3 pitch, out Vector3 up);
 
             double maxD = Math.Min(viewWidth, viewHeight);
             double tX = -dx / maxD;
