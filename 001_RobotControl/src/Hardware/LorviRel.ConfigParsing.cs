@@ -524,18 +524,18 @@ namespace RobotControl.Hardware
                         string[] visibility = subMsg.Split(' ');
                         if (visibility.Length >= 8)
                         {
-                            string indigitalInVisibilityString = visibility[4];
-                            string outdigitalOutVisibilityString = visibility[5];
-                            string ingsigUpperVisibilityString = visibility[6];
-                            string outgsigLowerVisibilityString = visibility[7];
-                            if (ulong.TryParse(indigitalInVisibilityString, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var indigitalInVisibilityVal))
-                                DigitalInVisibility = indigitalInVisibilityVal;
-                            if (ulong.TryParse(outdigitalOutVisibilityString, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var outdigitalOutVisibilityVal))
-                                DigitalOutVisibility = outdigitalOutVisibilityVal;
-                            if (ulong.TryParse(ingsigUpperVisibilityString, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var ingsigUpperVisibilityVal))
-                                GsigUpperVisibility = ingsigUpperVisibilityVal;
-                            if (ulong.TryParse(outgsigLowerVisibilityString, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var outgsigLowerVisibilityVal))
-                                GsigLowerVisibility = outgsigLowerVisibilityVal;
+                            string digitalInVisibilityString = visibility[4];
+                            string digitalOutVisibilityString = visibility[5];
+                            string gsigUpperVisibilityString = visibility[6];
+                            string gsigLowerVisibilityString = visibility[7];
+                            if (ulong.TryParse(digitalInVisibilityString, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var digitalInVisibilityVal))
+                                DigitalInVisibility = digitalInVisibilityVal;
+                            if (ulong.TryParse(digitalOutVisibilityString, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var digitalOutVisibilityVal))
+                                DigitalOutVisibility = digitalOutVisibilityVal;
+                            if (ulong.TryParse(gsigUpperVisibilityString, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var gsigUpperVisibilityVal))
+                                GsigUpperVisibility = gsigUpperVisibilityVal;
+                            if (ulong.TryParse(gsigLowerVisibilityString, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var gsigLowerVisibilityVal))
+                                GsigLowerVisibility = gsigLowerVisibilityVal;
                         }
                     }
                     break;
