@@ -898,11 +898,11 @@ namespace RobotControl.Hardware
                     if (msgParts.Length > 6)
                     {
                         m_embeddedConfiguratorFound = bool.Parse(msgParts[4]);
-                        string[] aingVersion = msgParts[5].Split('.');
-                        if (aingVersion.Count() >= 1)
-                            m_embeddedConfiguratorVersionMajor = int.Parse(aingVersion[0]);
-                        if (aingVersion.Count() >= 2)
-                            m_embeddedConfiguratorVersionMinor = int.Parse(aingVersion[1]);
+                        string[] splitVersion = msgParts[5].Split('.');
+                        if (splitVersion.Count() >= 1)
+                            m_embeddedConfiguratorVersionMajor = int.Parse(splitVersion[0]);
+                        if (splitVersion.Count() >= 2)
+                            m_embeddedConfiguratorVersionMinor = int.Parse(splitVersion[1]);
                     }
                     break;
 
