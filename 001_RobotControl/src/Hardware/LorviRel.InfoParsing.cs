@@ -506,12 +506,12 @@ namespace RobotControl.Hardware
                         i++; // skip this token
                         string name = fields[i++];
                         positionVariableNames.Add(name);
-                        var posOval = new double[15];
+                        var posValues = new double[15];
                         for (int j = 0; j < 15; j++)
                         {
-                            posOval[j] = double.Parse(fields[i++], CultureInfo.InvariantCulture);
+                            posValues[j] = double.Parse(fields[i++], CultureInfo.InvariantCulture);
                         }
-                        var value = new PositionVariable(posOval);
+                        var value = new PositionVariable(posValues);
                         Variables.SetPositionVariable(name, value);
                     }
                     else
@@ -558,12 +558,12 @@ namespace RobotControl.Hardware
             else if (fields[3] == "ValuePosVariable")
             {
                 string name = fields[4];
-                double[] posOval = new double[15];
+                double[] posValues = new double[15];
                 for (int i = 0; i < 15; i++)
                 {
-                    posOval[i] = double.Parse(fields[5 + i], CultureInfo.InvariantCulture);
+                    posValues[i] = double.Parse(fields[5 + i], CultureInfo.InvariantCulture);
                 }
-                var value = new PositionVariable(posOval);
+                var value = new PositionVariable(posValues);
                 Variables.SetPositionVariable(name, value);
             }
             else if (fields[3] == "ValueSystemVariable")
