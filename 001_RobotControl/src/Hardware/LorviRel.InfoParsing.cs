@@ -782,7 +782,7 @@ namespace RobotControl.Hardware
         /// <param name="length">Length of data field</param>
         public override void SendCANMessage(int id, byte[] data, int length)
         {
-            string html = "CANBridge"
+            string cmd = "CANBridge"
                 + " Msg"
                 + " ID " + id.ToString()
                 + " Len " + length.ToString() + " Data "
@@ -794,7 +794,7 @@ namespace RobotControl.Hardware
                 + data[5] + " "
                 + data[6] + " "
                 + data[7];
-            SendCommand(html);
+            SendCommand(cmd);
         }
 
         /// <summary>
