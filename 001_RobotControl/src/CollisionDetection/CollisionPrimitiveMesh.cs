@@ -92,13 +92,13 @@ public class CollisionPrimitiveMesh : CollisionPrimitive {
         }
 
         if (cad != null) {
-            bool byphass = false;
+            bool collVariantRead = false;
             // The plain file is read when the Coll variant is missing or its ReadFile returns
             // false.
             if (File.Exists(fn2)) {
-                byphass = cad.ReadFile(fn2);
+                collVariantRead = cad.ReadFile(fn2);
             }
-            if (!byphass) {
+            if (!collVariantRead) {
                 cad.ReadFile(fn1);
             }
         }
