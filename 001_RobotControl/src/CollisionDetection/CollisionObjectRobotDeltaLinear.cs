@@ -192,7 +192,7 @@ namespace CollisionDetection
             Vector3 lAEnd = new Vector3(radius2, 0, mountZ - distZ1 - distZ2);
             Vector3 lADiff = new Vector3(lAEnd - lAStart);
             Vector3 tcpO = new Vector3(tcpRadius, 0, tcpHeight);
-            Vector3 joignO = new Vector3(0, distJoint / 2, 0);
+            Vector3 jointO = new Vector3(0, distJoint / 2, 0);
 
             for (int i = 0; i < 3; i++)
             {
@@ -209,7 +209,7 @@ namespace CollisionDetection
                 {
                 }
                 tcpOffsets[i] = new Vector3(tcpO);
-                jointOffsets[i] = new Vector3(joignO);
+                jointOffsets[i] = new Vector3(jointO);
                 // Rail i is rail 0 turned about Z by 0, 120 or 240 degrees.
                 linAxisStart[i].RotateZDeg(i * 120);
                 linAxisEnd[i].RotateZDeg(i * 120);
