@@ -41,10 +41,10 @@ namespace RobotControl.Programs
             }
             // ProgramsBaseDir takes priority, so a file under it always maps relative to it, even
             // when a different baseDir is passed.
-            string barsDir = PathSingleton.Instance.ProgramsBaseDir.Replace('\\', '/') + "/";
-            if (localFile.StartsWith(barsDir))
+            string programsBaseDir = PathSingleton.Instance.ProgramsBaseDir.Replace('\\', '/') + "/";
+            if (localFile.StartsWith(programsBaseDir))
             {
-                return localFile.Substring(barsDir.Length);
+                return localFile.Substring(programsBaseDir.Length);
             }
             // The length check keeps a localFile equal to baseDir itself from mapping to an empty
             // name; such a file falls through to the rules below.
