@@ -227,15 +227,15 @@ namespace RobotControl.Programs
                 m_lateralVelocity = float.Parse(reader.GetAttribute("vel_lateral"), CultureInfo.InvariantCulture);
                 m_rotationalVelocity = float.Parse(reader.GetAttribute("vel_rotational"), CultureInfo.InvariantCulture);
 
-                string tmpKnownPossible = reader.GetAttribute("knownX");
+                string tmpKnownX = reader.GetAttribute("knownX");
                 string tmpKnownY = reader.GetAttribute("knownY");
                 string tmpKnownH = reader.GetAttribute("knownHeading");
 
                 // The known marker is optional and is used only if all three attributes exist;
                 // otherwise the flag and the pose keep their earlier values.
-                if (tmpKnownPossible != null && tmpKnownY != null && tmpKnownH != null)
+                if (tmpKnownX != null && tmpKnownY != null && tmpKnownH != null)
                 {
-                    float knownX = float.Parse(tmpKnownPossible, CultureInfo.InvariantCulture);
+                    float knownX = float.Parse(tmpKnownX, CultureInfo.InvariantCulture);
                     float knownY = float.Parse(tmpKnownY, CultureInfo.InvariantCulture);
                     float knownH = float.Parse(tmpKnownH, CultureInfo.InvariantCulture);
                     m_knownMarkerPose.x = knownX;
