@@ -81,8 +81,7 @@ namespace CollisionDetection
 
                 string[] temp = fn.Split('\\');
                 int q = temp[temp.Length - 1].Length;
-                string s = fn.Remove(fn.Length - q);
-                string path = s;
+                string path = fn.Remove(fn.Length - q);
                 string fileName;
 
                 //load all meshes
