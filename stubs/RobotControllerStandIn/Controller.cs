@@ -1,7 +1,7 @@
 // Stand-in for the robot controller (a device and its control core), not a rebuild of it.
 // The state the stand-in keeps (joints, last commanded Cartesian pose, I/O, variables, a loaded
 // program, a small configuration) and the commands that change it. Every reply has the layout the
-// client's parsers read (LorviRel.2-7.cs). Moves jump to their target; there is no kinematic model,
+// client's parsers read (the LorviRel.*Parsing.cs pieces). Moves jump to their target; there is no kinematic model,
 // so joints and Cartesian pose are reported separately as last commanded. No licence is granted.
 using System;
 using System.Collections.Generic;
@@ -162,7 +162,7 @@ namespace RobotControllerStandIn
                     if (sub == "Status" || sub == "SetMute") Send("AUDIO IsMuted " + (m_muted ? "1" : "0"));
                     if (sub == "Status" || sub == "ListWaves") Send(Join("AUDIO Waves", FileNames(Path.Combine(DataDir, "Audio")).Where(n => n.EndsWith(".wav"))));
                     break;
-                case "APP":     // no apps run on the stand-in: an empty list (LorviRel.3.cs ParseAppList)
+                case "APP":     // no apps run on the stand-in: an empty list (LorviRel.MessageAndAppParsing.cs ParseAppList)
                     if (sub == "List") Send("APP List");
                     else Program.Log("Not handled: APP {0}", sub);
                     break;
@@ -304,7 +304,7 @@ namespace RobotControllerStandIn
             }
         }
 
-        /// <summary>The variable commands of LorviRel.2.cs and VAR SetVariablePosCart; the caller sends the new VARIABLES list.</summary>
+        /// <summary>The variable commands of LorviRel.NavigationAndDispatch.cs and VAR SetVariablePosCart; the caller sends the new VARIABLES list.</summary>
         private void ChangeVariables(string sub, string[] w)
         {
             string name = w.Length > 2 ? w[2] : "";
@@ -439,7 +439,7 @@ namespace RobotControllerStandIn
         }
 
         /// <summary>
-        /// STATUS with the positional fields LorviRel.5.cs ParseStatusString reads ([0] CRISTART .. [112], then CRIEND),
+        /// STATUS with the positional fields LorviRel.StatusParsing.cs ParseStatusString reads ([0] CRISTART .. [112], then CRIEND),
         /// then RUNSTATE MAIN and LOGIC. Slots the client does not read carry a label or 0.
         /// </summary>
         private void SendStatus()
