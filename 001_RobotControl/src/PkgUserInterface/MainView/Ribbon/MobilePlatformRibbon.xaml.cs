@@ -104,7 +104,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
             bool isConnected = robot?.IsConnected ?? false;
             bool motorsEnabled = robot?.IsMotorsEnabled ?? false;
             bool cyvirelPortActive = robot?.CYVIREL.IsConnectionActive ?? false;
-            bool isTabGenerator = false;
+            bool isTabModified = false;
             bool isProgramLoaded = false;
 
             // The editor tab is read only while connected; otherwise both tab flags stay false,
@@ -114,7 +114,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
                 ProgramEditor.ProgramTabItem tab = ProgramEditor.ProgramEditorSingleton.Instance.ProgramEditor.MyTabControl.SelectedItem as ProgramEditor.ProgramTabItem;
                 // True when the selected tab's program has unsaved modifications; no selected tab
                 // gives false.
-                isTabGenerator = tab?.ProgramControl.IsModified ?? false;
+                isTabModified = tab?.ProgramControl.IsModified ?? false;
                 // A selected tab with zero commands, or no tab at all, counts as no program
                 // loaded.
                 isProgramLoaded = (tab?.ProgramControl.CommandCount ?? 0) != 0;
@@ -130,7 +130,7 @@ namespace RobotControl.PkgUserInterface.MainView.Ribbon
             this.ButtonStopMission.IsEnabled = isConnected && cyvirelPortActive && (robot?.CYVIREL.MissionRunState != RunState.Stopped);
             this.MenuReplayMode.IsEnabled = isConnected && cyvirelPortActive;
 
-            this.ButtonSaveMission.IsEnabled = isConnected && cyvirelPortActive && isTabGenerator;
+            this.ButtonSaveMission.IsEnabled = isConnected && cyvirelPortActive && isTabModified;
             this.ButtonLoadMission.IsEnabled = isConnected && cyvirelPortActive;
             this.ButtonUnloadMission.IsEnabled = isConnected && cyvirelPortActive && isProgramLoaded;
 
