@@ -37,10 +37,10 @@ namespace RobotControl.PkgUserInterfaceNavigation
                 filename = System.IO.Path.Combine(PathSingleton.Instance.TracksBaseDir, filename);
             }
 
-            string left = m_TrackDefinition.LoadFromXML(filename);
-            if (!String.IsNullOrEmpty(left))
+            string trackName = m_TrackDefinition.LoadFromXML(filename);
+            if (!String.IsNullOrEmpty(trackName))
             {
-                m_name = left;
+                m_name = trackName;
             }
 
             for (int i = 0; i < m_TrackDefinition.Count(); i++)
@@ -75,11 +75,11 @@ namespace RobotControl.PkgUserInterfaceNavigation
             m_TrackDefinition.Clear();
             ResetSelection();
 
-            string left = m_TrackDefinition.UserLoadFromXML();
+            string trackName = m_TrackDefinition.UserLoadFromXML();
 
-            if (!String.IsNullOrEmpty(left))
+            if (!String.IsNullOrEmpty(trackName))
             {
-                m_name = left;
+                m_name = trackName;
             }
 
             for (int i = 0; i < m_TrackDefinition.Count(); i++)
