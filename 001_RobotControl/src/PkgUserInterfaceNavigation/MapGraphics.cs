@@ -1505,42 +1505,42 @@ namespace RobotControl.PkgUserInterfaceNavigation
 
             ContextMenuStrip menu = new ContextMenuStrip();
 
-            ToolStripMenuItem addRotateItem = new ToolStripMenuItem( App.LoadString("MapGraphics_AddRotate") );
-            addRotateItem.Click += delegate(Object sender, EventArgs eventArgs)
+            ToolStripMenuItem menuItem = new ToolStripMenuItem( App.LoadString("MapGraphics_AddRotate") );
+            menuItem.Click += delegate(Object sender, EventArgs eventArgs)
             {
                 flagCalcAngle = true;
                 this.flagMouseRightPressed = false;
             };
 
-            menu.Items.Add(addRotateItem);
+            menu.Items.Add(menuItem);
 
             // option to add forward part
-            addRotateItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddForward") );
-            addRotateItem.Click += delegate (Object sender, EventArgs eventArgs)
+            menuItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddForward") );
+            menuItem.Click += delegate (Object sender, EventArgs eventArgs)
             {
                 flagCalcVector = true;
                 this.flagMouseRightPressed = false;
             };
 
-            menu.Items.Add(addRotateItem);
+            menu.Items.Add(menuItem);
 
             // option to add wait part
-            addRotateItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddWait") );
-            addRotateItem.Click += delegate (Object sender, EventArgs eventArgs)
+            menuItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddWait") );
+            menuItem.Click += delegate (Object sender, EventArgs eventArgs)
             {
                 ProgramEditorSingleton.Instance.ProgramEditor.AddCommandPltfWait(1.0f);
             };
 
-            menu.Items.Add(addRotateItem);
+            menu.Items.Add(menuItem);
 
-            addRotateItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddLateral") );
-            addRotateItem.Click += delegate(Object sender, EventArgs eventArgs)
+            menuItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddLateral") );
+            menuItem.Click += delegate(Object sender, EventArgs eventArgs)
             {
                 flagCalcLatVector = true;
                 this.flagMouseRightPressed = false;
             };
 
-            menu.Items.Add(addRotateItem);
+            menu.Items.Add(menuItem);
 
             // The track, alignment and move-to entries appear only with a connected robot and the
             // matching sensor. Move-to also needs SLAM active, and it only arms
@@ -1549,8 +1549,8 @@ namespace RobotControl.PkgUserInterfaceNavigation
             {
                 if (SensorMaster.Instance.MagTrackSensor)
                 {
-                    addRotateItem = new ToolStripMenuItem( App.LoadString("MapGraphics_FollowTrack"));
-                    addRotateItem.Click += delegate (Object sender, EventArgs eventArgs)
+                    menuItem = new ToolStripMenuItem( App.LoadString("MapGraphics_FollowTrack"));
+                    menuItem.Click += delegate (Object sender, EventArgs eventArgs)
                     {
                         // If the track dialog throws, the error is logged and a follow-track
                         // command is still added with an empty name.
@@ -1569,35 +1569,35 @@ namespace RobotControl.PkgUserInterfaceNavigation
 
                         ProgramEditorSingleton.Instance.ProgramEditor.AddCommandFollowTrack(tagName);
                     };
-                    menu.Items.Add(addRotateItem);
+                    menu.Items.Add(menuItem);
                 }
 
                 if ( SensorMaster.Instance.ContourSensor )
                 {
-                    addRotateItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddTargetAlignment") );
-                    addRotateItem.Click += delegate (Object sender, EventArgs eventArts)
+                    menuItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddTargetAlignment") );
+                    menuItem.Click += delegate (Object sender, EventArgs eventArts)
                     {
                         ProgramEditorSingleton.Instance.ProgramEditor.AddCommandTargetAlignment();
                     };
                     
-                    menu.Items.Add(addRotateItem);
+                    menu.Items.Add(menuItem);
 
                     if ( NavigationMaster.Instance.SLAMactive )
                     {
-                        addRotateItem = new ToolStripMenuItem( App.LoadString("MapGraphics_AddMoveToCommand") );
-                        addRotateItem.Click += delegate (Object sender, EventArgs eventArgs)
+                        menuItem = new ToolStripMenuItem( App.LoadString("MapGraphics_AddMoveToCommand") );
+                        menuItem.Click += delegate (Object sender, EventArgs eventArgs)
                         {
                             m_waitForMoveToPose = true;
                         };
 
-                        menu.Items.Add(addRotateItem);
+                        menu.Items.Add(menuItem);
                     }
                 }
             }
 
             // option to add mission with navigation
-            addRotateItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddRobotProgram") );
-            addRotateItem.Click += delegate (Object sender, EventArgs eventArgs)
+            menuItem = new ToolStripMenuItem ( App.LoadString("MapGraphics_AddRobotProgram") );
+            menuItem.Click += delegate (Object sender, EventArgs eventArgs)
             {
                 try
                 {
@@ -1628,7 +1628,7 @@ namespace RobotControl.PkgUserInterfaceNavigation
                 }
             };
 
-            menu.Items.Add(addRotateItem);
+            menu.Items.Add(menuItem);
             return menu;
         }
         #endregion
