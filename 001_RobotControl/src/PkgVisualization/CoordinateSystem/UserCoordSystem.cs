@@ -78,8 +78,8 @@ namespace RobotControl.PkgVisualization.CoordinateSystem
                 {
                     try
                     {
-                        PositionVariable master = robot.CYVIREL.Variables.GetPositionVariable("#userframe-a");
-                        m_positionMarker.SetPosition(new Vector3(master.X, -master.Y, master.Z), new Vector3());
+                        PositionVariable pointVariable = robot.CYVIREL.Variables.GetPositionVariable("#userframe-a");
+                        m_positionMarker.SetPosition(new Vector3(pointVariable.X, -pointVariable.Y, pointVariable.Z), new Vector3());
                     
                         m_positionMarker.Draw(trafoBuffer, modelToWorld);
                     }
@@ -87,8 +87,8 @@ namespace RobotControl.PkgVisualization.CoordinateSystem
 
                     try
                     {
-                        PositionVariable master = robot.CYVIREL.Variables.GetPositionVariable("#userframe-b");
-                        m_positionMarker.SetPosition(new Vector3(master.X, -master.Y, master.Z), new Vector3());
+                        PositionVariable pointVariable = robot.CYVIREL.Variables.GetPositionVariable("#userframe-b");
+                        m_positionMarker.SetPosition(new Vector3(pointVariable.X, -pointVariable.Y, pointVariable.Z), new Vector3());
 
                         m_positionMarker.Draw(trafoBuffer, modelToWorld);
                     }
@@ -96,8 +96,8 @@ namespace RobotControl.PkgVisualization.CoordinateSystem
 
                     try
                     {
-                        PositionVariable master = robot.CYVIREL.Variables.GetPositionVariable("#userframe-c");
-                        m_positionMarker.SetPosition(new Vector3(master.X, -master.Y, master.Z), new Vector3());
+                        PositionVariable pointVariable = robot.CYVIREL.Variables.GetPositionVariable("#userframe-c");
+                        m_positionMarker.SetPosition(new Vector3(pointVariable.X, -pointVariable.Y, pointVariable.Z), new Vector3());
 
                         m_positionMarker.Draw(trafoBuffer, modelToWorld);
                     }
