@@ -297,7 +297,7 @@ namespace RobotControl.PkgUserInterface.RobotStatusBar.Tiles
         }
         private void OnClick()
         {
-            ((Window)Prog.ProgramEditorSingleton.Instance.ProgramEditor).Show();
+            Prog.ProgramEditorSingleton.Instance.ProgramEditor.Show();
         }
 
         #region -------- UserControl_Click -------
