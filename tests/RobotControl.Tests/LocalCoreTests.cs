@@ -12,7 +12,7 @@ public class LocalCoreTests
     [Fact]
     public void LocalCore_StartsServesAndStops()
     {
-        string exe = Directory.GetFiles(Path.Combine(UpdaterTests.Root, "001_RobotControl/bin"), "RobotControllerStandIn.exe", SearchOption.AllDirectories)
+        string exe = Directory.GetFiles(Path.Combine(UpdaterTests.Root, "RobotControl/bin"), "RobotControllerStandIn.exe", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
         string data = Directory.CreateTempSubdirectory("core").FullName;
         var output = new List<CoreProcessController.LogEntry>();

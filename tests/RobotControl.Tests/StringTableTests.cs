@@ -10,7 +10,7 @@ public class StringTableTests
     [Fact]
     public void Table_HoldsEveryKeyTheCodeUses()
     {
-        string src = Path.Combine(UpdaterTests.Root, "001_RobotControl/src");
+        string src = Path.Combine(UpdaterTests.Root, "RobotControl/src");
         var used = new SortedSet<string>();
         foreach (string file in Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories))
             foreach (Match m in Regex.Matches(File.ReadAllText(file), @"LoadString\(\s*""([^""]+)"""))

@@ -4,7 +4,7 @@ using Xunit;
 namespace RobotControl.Tests;
 
 /// <summary>
-/// The updater (002_Hardware/src/LorviRel) started as the program runs: under Mono and Xvfb, against the board
+/// The updater (Hardware/src/LorviRel) started as the program runs: under Mono and Xvfb, against the board
 /// stand-in (this machine's OpenSSH server, set up by tests/board-standin.sh).
 /// </summary>
 public class UpdaterTests
@@ -36,7 +36,7 @@ public class UpdaterTests
     /// <summary>A copy of the updater's build output, so a test can change its configuration file.</summary>
     private static string UpdaterCopy(string boardAddress = "127.0.0.1")
     {
-        string built = Directory.GetFiles(Path.Combine(Root, "002_Hardware/src/LorviRel/bin"), "LorviRel.exe", SearchOption.AllDirectories)
+        string built = Directory.GetFiles(Path.Combine(Root, "Hardware/src/LorviRel/bin"), "LorviRel.exe", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
         string dir = Directory.CreateTempSubdirectory("updater").FullName;
         Run("cp", $"-r {Path.GetDirectoryName(built)}/. {dir}");
