@@ -984,7 +984,8 @@ namespace RobotControl.Hardware
 
                     log.InfoFormat("File \"{0}\" downloaded via CYVIREL", remoteFile);
 
-                    MoveDownloadedFileIfDifferent(tempFileName, localFile, warnIfExists);
+                    if (download.DownloadSuccess)
+                        MoveDownloadedFileIfDifferent(tempFileName, localFile, warnIfExists);
 
                     return download.DownloadSuccess;
                 }
