@@ -547,7 +547,8 @@ namespace RobotControl.Hardware
 
                             bool result = rServices.DownloadFileFromRemoteServer("Data/" + remoteFile, tmpPath, true, true);
 
-                            MoveDownloadedFileIfDifferent(tmpPath, localFile, warnIfExists);
+                            if (result)
+                                MoveDownloadedFileIfDifferent(tmpPath, localFile, warnIfExists);
 
                             return result;
                         }
