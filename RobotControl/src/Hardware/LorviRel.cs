@@ -280,6 +280,7 @@ namespace RobotControl.Hardware
             * that a 0 value sent by robot control is interpreted as unused
             */
         private int sendCnt = 1;
+        private readonly object m_sendLock = new object();
 
         private readonly Dictionary<int, CmdAck> CmdAcknowledgements = new Dictionary<int, CmdAck>();
 
@@ -737,31 +738,34 @@ namespace RobotControl.Hardware
                 return -4;
             }
 
-            int outMsgCnt = sendCnt;
-            string msg = TOKEN_CRISTART + " " + outMsgCnt + " " + cmd + " " + TOKEN_CRIEND;
-            if (msg.Length > REMOTE_BUFFER_LENGTH_WARNING)
+            lock (m_sendLock)
             {
-                log.WarnFormat("CYVIREL message may be longer than the Core's receive buffer! Length: {0}, Message: \"{1}...\"", msg.Length, msg.Substring(0, Math.Min(32, msg.Length)));
-            }
-
-            try
-            {
-                byte[] sendBytes = Encoding.UTF8.GetBytes(msg);
-
-                s.Write(sendBytes, 0, sendBytes.Length);
-                s.Flush();
-                sendCnt++;
-                //-- Restart counter at some point
-                if (sendCnt >= 10000)
+                int outMsgCnt = sendCnt;
+                string msg = TOKEN_CRISTART + " " + outMsgCnt + " " + cmd + " " + TOKEN_CRIEND;
+                if (msg.Length > REMOTE_BUFFER_LENGTH_WARNING)
                 {
-                    sendCnt = 1;
+                    log.WarnFormat("CYVIREL message may be longer than the Core's receive buffer! Length: {0}, Message: \"{1}...\"", msg.Length, msg.Substring(0, Math.Min(32, msg.Length)));
                 }
-                return outMsgCnt;
-            }
-            catch (Exception e)
-            {
-                log.ErrorFormat("Could not write to robot controller: {0}", e.Message);
-                IsStopRequested = true;
+
+                try
+                {
+                    byte[] sendBytes = Encoding.UTF8.GetBytes(msg);
+
+                    s.Write(sendBytes, 0, sendBytes.Length);
+                    s.Flush();
+                    sendCnt++;
+                    //-- Restart counter at some point
+                    if (sendCnt >= 10000)
+                    {
+                        sendCnt = 1;
+                    }
+                    return outMsgCnt;
+                }
+                catch (Exception e)
+                {
+                    log.ErrorFormat("Could not write to robot controller: {0}", e.Message);
+                    IsStopRequested = true;
+                }
             }
             return -3;
         }
