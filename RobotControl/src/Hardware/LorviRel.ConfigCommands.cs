@@ -29,7 +29,7 @@ namespace RobotControl.Hardware
 				RequestDOutDefaults();
 				DateTime timestamp = DateTime.Now;
 				DateTime timestampStart = timestamp;
-				while (DOutResetStates == null && DOutErrorStates == null && timestamp - timestampStart < timeout)
+				while ((DOutResetStates == null || DOutErrorStates == null) && timestamp - timestampStart < timeout)
 				{
 					System.Threading.Thread.Sleep(20);
 					if (!IsConnected) throw new ConnectionLostException();
