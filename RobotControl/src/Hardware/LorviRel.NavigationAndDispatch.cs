@@ -712,8 +712,8 @@ namespace RobotControl.Hardware
                     int i_start = msg_rest.IndexOf(TOKEN_CRISTART);
                     int i_end = msg_rest.IndexOf(TOKEN_CRIEND) + TOKEN_CRIEND.Length;
                     int msg_length = i_end - i_start;
-                    string msg_parse = msg_rest.Substring(0, msg_length);
-                    msg_rest = msg_rest.Remove(0, msg_length);
+                    string msg_parse = msg_rest.Substring(i_start, msg_length);
+                    msg_rest = msg_rest.Remove(0, i_end);
                     numMessagesParsed++;
 
                     //Msg always Cristart, Robotid, Msgtype
