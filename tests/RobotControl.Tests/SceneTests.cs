@@ -228,6 +228,26 @@ public class SceneTests
     }
 
     [Theory]
+    [InlineData("Cartesian1Axis")]
+    [InlineData("Cartesian2AxisPlane")]
+    public void CartesianFrame_SideBetweenTheFarCorners_SpansTheFrameAlongY(string kinematicType)
+    {
+        // a 2 x 3 base frame of segments; only segment 8 (between corners x 2, y 0 and x 2, y 3) has a mesh, the cube
+        var robot = Robot($"<Kinematic Type=\"{kinematicType}\" xOffset=\"0\" yOffset=\"0\" zOffset=\"0\" /><VariableJoints OffsetX0=\"0\" " +
+            "OffsetY0=\"0\" OffsetZ0=\"0\" LengthX0=\"2\" LengthY0=\"3\" OffsetX1=\"0\" OffsetY1=\"0\" OffsetZ1=\"0\" OffsetX3=\"0\" OffsetY3=\"0\" " +
+            "OffsetZ3=\"0\" LengthZ3=\"1\" />", null, "Joint0_8.obj");
+        Blackboard.Instance.SetPose("Robot", robot.Type, new RobotState { IsValid = true });
+        int Hit(double x, double y)
+        {
+            var ip = new Vector3();
+            float dist = float.MaxValue;
+            return robot.TestForSelection(new Vector3(x, y, 1000), new Vector3(x, y, -1000), ref ip, ref dist);
+        }
+        Assert.Equal(0, Hit(50, 250)); // stretched 3 times along y: x 2..102, y 1.5..301.5
+        Assert.Equal(-1, Hit(150, 50));
+    }
+
+    [Theory]
     [InlineData(0, true)]       // folded: links 2 and 5 in one place
     [InlineData(500, false)]    // stretched
     public void Robot_CollidingWithItself_IsFlagged(int lx2, bool collides)

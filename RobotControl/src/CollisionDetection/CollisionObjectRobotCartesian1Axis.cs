@@ -547,7 +547,7 @@ namespace CollisionDetection
                 mt7t.SetTranslation(-m_OffsetX0 + m_LengthX0, -m_OffsetY0 + 0.500f * m_LengthY0, m_OffsetZ0);
 
                 Matrix44 mt7s = new Matrix44();
-                mt7s[0, 0] = m_LengthX0;
+                mt7s[1, 1] = m_LengthY0;
                 m_VariableJoint0[7].SetPosition(mt7s * mt7t * matPos);
 
                 Matrix44 mt8 = new Matrix44();

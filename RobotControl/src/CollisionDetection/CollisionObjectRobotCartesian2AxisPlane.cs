@@ -516,7 +516,7 @@ namespace CollisionDetection
                 Matrix44 m11 = new Matrix44();
                 m11.SetTranslation(m_LengthX0, 0.5f * m_LengthY0, 0.0f);
                 Matrix44 dim11 = new Matrix44();
-                dim11[0, 0] = m_LengthX0;
+                dim11[1, 1] = m_LengthY0;
                 m_VariableJoint0[7].SetPosition(dim11 * m11 * mat);
 
                 // m_VariableJoint0[8]
