@@ -230,6 +230,7 @@ public class SceneTests
     [Theory]
     [InlineData("Cartesian1Axis")]
     [InlineData("Cartesian2AxisPlane")]
+    [InlineData("Cartesian3Axis")]
     public void CartesianFrame_SideBetweenTheFarCorners_SpansTheFrameAlongY(string kinematicType)
     {
         // a 2 x 3 base frame of segments; only segment 8 (between corners x 2, y 0 and x 2, y 3) has a mesh, the cube

@@ -475,7 +475,7 @@ namespace CollisionDetection
                 Matrix44 trans6 = new Matrix44();
                 trans6.SetTranslation(m_LengthX0, 0.5f * m_LengthY0, 0.0f);
                 Matrix44 matDeltaLength6 = new Matrix44();
-                matDeltaLength6[0, 0] = (double)m_LengthX0;
+                matDeltaLength6[1, 1] = (double)m_LengthY0;
                 m_VariableJoint0[7].SetPosition(matDeltaLength6 * trans6 * matOrthoTemp);
 
                 trans.SetTranslation(m_LengthX0, m_LengthY0, 0.0f);
