@@ -22,6 +22,16 @@ public class HardwareTests
         Assert.Equal(text, new AxisModule { ErrorCode = code }.ErrorCodeStringShort);
     }
 
+    [Theory]
+    [InlineData("FRERR_5", true, false)]
+    [InlineData("ESTOP", false, true)]
+    public void FairinoState_TellsErrorsFromWarnings(string status, bool error, bool warning)
+    {
+        var state = new PkgHardware.HardwareState.HardwareStateFairino(status);
+        Assert.Equal(error, state.IsError());
+        Assert.Equal(warning, state.IsWarning());
+    }
+
     [Fact]
     public void RemoteCoreLog_KeepsLinesUntilStartedThenWritesThemInOrder()
     {

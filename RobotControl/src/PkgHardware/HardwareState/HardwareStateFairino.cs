@@ -133,7 +133,7 @@ namespace RobotControl.PkgHardware.HardwareState
 
         public bool IsError()
         {
-            return (State & ~(Mask(StatusBits.IS_NOT_CONNECTED) | Mask(StatusBits.IS_ERROR_CODE) |
+            return (State & (Mask(StatusBits.IS_NOT_CONNECTED) | Mask(StatusBits.IS_ERROR_CODE) |
             Mask(StatusBits.IS_EXTENSION_AXIS_ERROR_CODE) | Mask(StatusBits.IS_SERVO_AXIS_ERROR_CODE) |
             Mask(StatusBits.IS_COMMAND_POINT_ERROR_OTHER) | Mask(StatusBits.IS_DRIVE_FAULT_OTHER) |
             Mask(StatusBits.IS_SOFT_LIMIT_EXCEEDED_OTHER) | Mask(StatusBits.IS_COLLISION_FAULT_OTHER) |
