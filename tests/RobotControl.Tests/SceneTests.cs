@@ -228,15 +228,16 @@ public class SceneTests
     }
 
     [Theory]
-    [InlineData("Cartesian1Axis")]
-    [InlineData("Cartesian2AxisPlane")]
-    [InlineData("Cartesian3Axis")]
-    public void CartesianFrame_SideBetweenTheFarCorners_SpansTheFrameAlongY(string kinematicType)
+    [InlineData("Cartesian1Axis", "Joint0_8.obj", 250, 0)]  // stretched 3 times along y: x 2..102, y 1.5..301.5
+    [InlineData("Cartesian2AxisPlane", "Joint0_8.obj", 250, 0)]
+    [InlineData("Cartesian3Axis", "Joint0_8.obj", 250, 0)]
+    [InlineData("Cartesian1Axis", "Joint3_2.obj", 50, 3)]   // the z column's middle: x 0..100, y 0..100
+    public void CartesianSegments_ArePickedWhereTheyStand(string kinematicType, string mesh, double y, int part)
     {
-        // a 2 x 3 base frame of segments; only segment 8 (between corners x 2, y 0 and x 2, y 3) has a mesh, the cube
+        // a 2 x 3 base frame of segments (8 between corners x 2, y 0 and x 2, y 3) and a z column of 1; only the named one has a mesh, the cube
         var robot = Robot($"<Kinematic Type=\"{kinematicType}\" xOffset=\"0\" yOffset=\"0\" zOffset=\"0\" /><VariableJoints OffsetX0=\"0\" " +
             "OffsetY0=\"0\" OffsetZ0=\"0\" LengthX0=\"2\" LengthY0=\"3\" OffsetX1=\"0\" OffsetY1=\"0\" OffsetZ1=\"0\" OffsetX3=\"0\" OffsetY3=\"0\" " +
-            "OffsetZ3=\"0\" LengthZ3=\"1\" />", null, "Joint0_8.obj");
+            "OffsetZ3=\"0\" LengthZ3=\"1\" />", null, mesh);
         Blackboard.Instance.SetPose("Robot", robot.Type, new RobotState { IsValid = true });
         int Hit(double x, double y)
         {
@@ -244,7 +245,7 @@ public class SceneTests
             float dist = float.MaxValue;
             return robot.TestForSelection(new Vector3(x, y, 1000), new Vector3(x, y, -1000), ref ip, ref dist);
         }
-        Assert.Equal(0, Hit(50, 250)); // stretched 3 times along y: x 2..102, y 1.5..301.5
+        Assert.Equal(part, Hit(50, y));
         Assert.Equal(-1, Hit(150, 50));
     }
 

@@ -428,8 +428,8 @@ namespace CollisionDetection
                 }
                 if (m_bVariableJoints)
                 {
-                    // Only slot 0 of the A3 segments is tested here.
-                    for (int i = 0; i < 1; i++)
+                    // All three A3 segments are tested, as Draw draws them.
+                    for (int i = 0; i < 3; i++)
                     {
                         dist = m_VariableJoint3[i].TestIntersectionWithSegment(start, end, ref intp);
                         if (dist >= 0 && dist < mindist)
