@@ -16,8 +16,9 @@ namespace RobotControl.Tests;
 
 /// <summary>
 /// The rules of the main window and its screens that load no WPF type: the variable-name filter of
-/// the footer, the natural sort order, the app description XML, the app UI events sent to the
-/// controller, the license rules and the kinematic error state of the status bar.
+/// the footer and the variables' rename tracking, the natural sort order, the app description XML,
+/// the app UI events sent to the controller, the license rules and the kinematic error state of the
+/// status bar.
 /// </summary>
 public class UserInterfaceRuleTests
 {
@@ -53,6 +54,19 @@ public class UserInterfaceRuleTests
     public void OnlyUserVariables_AreEditable(string name, bool editable)
     {
         Assert.Equal(editable, VariableNameFilter.CheckEditable(name));
+    }
+
+    [Fact]
+    public void VariableRefresh_ForgetsAPendingRename()
+    {
+        // as the variable controls' refresh from the robot does after binding the view model to a name
+        var number = new NumberVariableControl_ViewModel { VariableName = "a" };
+        number.VariableName = "b";
+        number.OldName = "";
+        var position = new PositionVariableControl_ViewModel { VariableName = "a" };
+        position.VariableName = "b";
+        position.OldName = "";
+        Assert.Equal(("", ""), (number.OldName, position.OldName));
     }
 
     [Theory]

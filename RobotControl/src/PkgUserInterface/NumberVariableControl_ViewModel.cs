@@ -2,7 +2,8 @@
  * Binds numeric values to text and tracks renames of a variable. StringDoubleConverter shows a
  * double with one decimal in invariant culture and parses text back, accepting a comma as decimal
  * mark. The view model raises PropertyChanged for name and value changes, and OldName keeps the
- * name from before the first rename until the variable is renamed back to it.
+ * name from before the first rename until the variable is renamed back to it or OldName is
+ * cleared.
  */
 using System;
 using System.CodeDom;
@@ -92,9 +93,9 @@ namespace RobotControl.PkgUserInterface
             }
             set
             {
-                // Write-once: later writes are ignored until OldName is cleared, which happens
-                // only when the variable is renamed back to it.
-                if (string.IsNullOrEmpty(m_oldName))
+                // Write-once: later names are ignored until OldName is cleared, by writing an
+                // empty name or by renaming the variable back to it.
+                if (string.IsNullOrEmpty(m_oldName) || string.IsNullOrEmpty(value))
                 {
                     m_oldName = value;
                 }

@@ -51,8 +51,8 @@ namespace RobotControl.PkgUserInterface
                 // An equal name leaves the rename tracking untouched and raises no event.
                 if (m_variableName != value)
                 {
-                    // The OldName setter writes only while the stored old name is null or empty,
-                    // so it keeps the name from before the first change in a run of renames.
+                    // The OldName setter records a name only while the stored old name is null or
+                    // empty, so it keeps the name from before the first change in a run of renames.
                     // Trace: set "P1" while the name is null, and null is stored. Set "P2", and
                     // "P1" is stored because null counts as empty. Set "P3", and "P1" is kept. Set
                     // "P1" again, and the old name is cleared to "" because the rename was undone.
@@ -76,10 +76,10 @@ namespace RobotControl.PkgUserInterface
             get { return m_oldName; }
             set
             {
-                // Write-once guard: a value already recorded is never overwritten here, even by an
-                // explicit assignment from outside. It is only reset through the VariableName
-                // setter, which writes the field directly.
-                if (string.IsNullOrEmpty(m_oldName))
+                // Write-once guard: a name already recorded is never overwritten here, even by an
+                // explicit assignment from outside. It is only reset by writing an empty name, or
+                // through the VariableName setter, which writes the field directly.
+                if (string.IsNullOrEmpty(m_oldName) || string.IsNullOrEmpty(value))
                 {
                     m_oldName = value;
                 }
