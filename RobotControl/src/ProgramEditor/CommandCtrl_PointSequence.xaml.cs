@@ -167,7 +167,7 @@ namespace RobotControl.ProgramEditor
                 else if (MyCommand.OutputType == false)
                     MyOutputTypeComboBox.SelectedIndex = 1;                
 
-                MyInputTypeComboBox.SelectedItem = MyCommand.InputType;
+                MyInputTypeComboBox.SelectedIndex = MyCommand.InputType;
                 
                 // InputType 0, 1 and 2 match the DIN, GSIG and Time items. Any other value leaves
                 // the current selection as it is.
