@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RobotControl.Tests;
 
-/// <summary>Program files: every command type written by WriteToXml and read back by Command.FromXML, as the editor saves and loads them.</summary>
+/// <summary>Program files: every command type written by WriteToXml and read back by Command.FromXML, as the editor saves and loads them; the WriteXML listing of a command chain.</summary>
 public class ProgramFileTests
 {
     private static string Write(IEnumerable<Command> commands)
@@ -67,6 +67,18 @@ public class ProgramFileTests
         Assert.Equal(first, Write(back));
         // the block markers (Fake*) carry no values to validate
         Assert.All(back.Where(c => !c.GetType().Name.StartsWith("Fake")), c => Assert.True(c.valid, c.GetType().Name));
+    }
+
+    [Fact]
+    public void SwitchCase_ListsTheCommandsAfterItOnce_BehindItsEnd()
+    {
+        // WriteXML lists a command and the chain of its successors
+        var program = new List<Command> { new CommandSwitchCase { Successor = 1 }, new CommandStop() };
+        var stream = new MemoryStream();
+        using (var writer = new StreamWriter(stream))
+            Assert.Equal(2, program[0].WriteXML(program, writer));
+        var elements = Encoding.UTF8.GetString(stream.ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(' ')[0].Trim());
+        Assert.Equal(new[] { "<Switch", "<CaseValue/>", "<DefaultCase/>", "<EndSwitchCase/>", "<Stop" }, elements);
     }
 
     [Fact]

@@ -202,13 +202,9 @@ namespace RobotControl.Programs
                     numEntries[1] = cmdList[Successor3].WriteXML(cmdList, sw);
                 }
 
-                // The DefaultCase marker precedes the Successor chain.
+                // The DefaultCase and EndSwitchCase markers precede the Successor chain.
                 str1 = "<DefaultCase/>";
                 sw.WriteLine(str1);
-                if (Successor > 0)
-                {
-                    numEntries[2] = cmdList[Successor].WriteXML(cmdList, sw);
-                }
 
                 str1 = "<EndSwitchCase/>";
                 sw.WriteLine(str1);
@@ -217,9 +213,9 @@ namespace RobotControl.Programs
                     numEntries[3] = cmdList[Successor].WriteXML(cmdList, sw);
                 }
             }
-            // Counts 1 for the Switch element plus the Successor2, Successor3 and default-branch
-            // counts; the marker lines are not counted.
-            return 1 + numEntries[0] + numEntries[1] + numEntries[2];
+            // Counts 1 for the Switch element plus the Successor2, Successor3, default-branch and
+            // Successor counts; the marker lines are not counted.
+            return 1 + numEntries[0] + numEntries[1] + numEntries[2] + numEntries[3];
         }
 
         public override string ToString()
