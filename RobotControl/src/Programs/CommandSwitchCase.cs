@@ -4,9 +4,9 @@
  * every writer treats like any non-positive value, meaning no link. ReadXML fills the fields from
  * an element. Unlike CopyUserFrame, it rethrows a parse failure after logging it. WriteXML emits a
  * Switch line, CaseValue separators, DefaultCase and EndSwitchCase markers, interleaved with the
- * branches written recursively. writtenFlag keeps an object from writing its block twice.
- * AddNewCase and DeleteLastCase only raise AddOrDeleteNumberOfCasesEvent for subscribers to act
- * on.
+ * branches written recursively. writtenFlag keeps an object from writing its block twice in one
+ * write. AddNewCase and DeleteLastCase only raise AddOrDeleteNumberOfCasesEvent for subscribers
+ * to act on.
  */
 using log4net;
 using RobotControl.DataTypes;
@@ -73,8 +73,8 @@ namespace RobotControl.Programs
         #endregion
 
         /// <summary>
-        /// Set on the first WriteXML call and never cleared in this class, so later calls on the
-        /// same object write nothing and return 1.
+        /// Set while WriteXML writes this block, so a call that comes back into it during that
+        /// write writes nothing and returns 1.
         /// </summary>
         private bool writtenFlag;//is false if the command has not yet been written in the XML file
 
@@ -212,6 +212,9 @@ namespace RobotControl.Programs
                 {
                     numEntries[3] = cmdList[Successor].WriteXML(cmdList, sw);
                 }
+
+                // Cleared once this write is done, so the next save writes the switch again.
+                writtenFlag = false;
             }
             // Counts 1 for the Switch element plus the Successor2, Successor3, default-branch and
             // Successor counts; the marker lines are not counted.
