@@ -157,8 +157,8 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                 }
                 catch (Exception e)
                 {
-                    // Any exception from sending or from a sub-page is logged with its message and
-                    // not rethrown.
+                    // Any exception from sending (a refused module list included) or from a
+                    // sub-page is logged with its message and not rethrown.
                     var s = App.LoadString("DIOConfigCtrl_ApplyFailed", e.Message);
                     log.Error(s);
                 }
@@ -211,11 +211,14 @@ namespace RobotControl.PkgUserInterface.Configuration.Project
                         }
                     }
                 }
-                // Don't send the DIO module config if a message ID conflict was found
+                // Don't send the DIO module config if a message ID conflict was found; the
+                // exception keeps Apply from applying the sub-pages and storing the count
                 if (!wasErrorFound)
                     Robot.CYVIREL.SendDIOModules(newMessageIDs);
+                else
+                    throw new InvalidOperationException("CAN ID conflict");
             }
-            else log.Error($"Could not write DIO module configuration: No robot");
+            else throw new InvalidOperationException("No robot");
         }
 
 
