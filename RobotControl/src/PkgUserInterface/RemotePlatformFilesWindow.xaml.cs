@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -251,10 +252,10 @@ namespace RobotControl.PkgUserInterface
 				return;
 			}
 
-			// No or multiple items selected
+			// No or multiple items selected; the double dot directory is not deleted among them either
 			ButtonSelectFile.IsEnabled = false;
 			ButtonSelectFile.Visibility = Visibility.Visible;
-			ButtonDelete.IsEnabled = true;
+			ButtonDelete.IsEnabled = !items.Cast<TextBlock>().Any(item => item.Text == "..");
 		}
 
 		//**************************************************************************************
