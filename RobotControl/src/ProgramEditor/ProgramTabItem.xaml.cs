@@ -114,7 +114,7 @@ namespace RobotControl.ProgramEditor
                          m_closeButton = (Button)Template.FindName("bProgramTabClose", this);
                         if (m_closeButton != null)
                         {
-                            // Hooked only once: the loop stops as soon as the button is found.
+                            // Hooked once per load: the loop stops as soon as the button is found.
                             m_closeButton.Click += OnButtonCloseClicked;
                         }
 
@@ -150,6 +150,8 @@ namespace RobotControl.ProgramEditor
             if (m_closeButton != null)
             {
                 m_closeButton.Click -= OnButtonCloseClicked;
+                // Looked up and hooked again when the tab is loaded again
+                m_closeButton = null;
             }
         }
 
@@ -178,7 +180,7 @@ namespace RobotControl.ProgramEditor
                     // Only cuts off the base directory when the file lies below it; the extra 1
                     // skips the separator after the base path.
                     if (fileDir.Length > basePath.Length)
-                        relativePath = Path.Combine(fileDir.Substring(basePath.Length + 1), ProgramControl.FileName);
+                        relativePath = Path.Combine(fileDir.Substring(basePath.Length + 1), Path.GetFileName(programPath));
                     else
                         relativePath = ProgramControl.FileName;
 
