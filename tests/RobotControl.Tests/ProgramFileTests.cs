@@ -73,13 +73,14 @@ public class ProgramFileTests
     public void SwitchCase_ListsTheCommandsAfterItOnceBehindItsEnd_EachTime()
     {
         // WriteXML lists a command and the chain of its successors
-        var program = new List<Command> { new CommandSwitchCase { Successor = 1 }, new CommandStop() };
+        var program = new List<Command> { new CommandSwitchCase { Successor = 1, mySwitchCaseVariable = "n" }, new CommandStop() };
         var stream = new MemoryStream();
         using (var writer = new StreamWriter(stream))
             Assert.Equal(2, program[0].WriteXML(program, writer));
         Assert.Equal(2, program[0].WriteXML(program, StreamWriter.Null));     // and again the next time
         var elements = Encoding.UTF8.GetString(stream.ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(' ')[0].Trim());
         Assert.Equal(new[] { "<Switch", "<CaseValue/>", "<DefaultCase/>", "<EndSwitchCase/>", "<Stop" }, elements);
+        Assert.Contains("Variable=\"n\" ", Encoding.UTF8.GetString(stream.ToArray()));
     }
 
     [Fact]

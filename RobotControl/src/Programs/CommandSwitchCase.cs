@@ -168,7 +168,7 @@ namespace RobotControl.Programs
             {
                 writtenFlag = true;
                 string str1 = "<Switch Nr=\"" + cmdNr.ToString() + "\" "
-                    + "Variable=\"" + mySwitchCaseVariable + " \" "
+                    + "Variable=\"" + mySwitchCaseVariable + "\" "
                     + "NumberOfCases=\"" + NumberOfCases.ToString() + "\" "
                     + "ValueMin=\"" + ValueMin.ToString(CultureInfo.InvariantCulture) + "\" ValueMax=\"" + ValueMax.ToString(CultureInfo.InvariantCulture) + "\" Descr=\"" + System.Security.SecurityElement.Escape(Description) + "\"";
 
