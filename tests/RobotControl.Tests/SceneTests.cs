@@ -65,6 +65,7 @@ public class SceneTests
         Assert.Equal(coll, robot.Coll.GetType().Name);
         Assert.Equal(offset, robot.Vis.OffsetTrans);
         Assert.Equal(offset, robot.Coll.OffsetTrans);
+        robot.Coll.SetPosition(new RobotState());   // from the defaults where the file names no geometry
     }
 
     [Theory]

@@ -2,10 +2,9 @@
  * Models a delta robot whose three carriages ride on linear rails as a set of collision meshes.
  * The constructor creates the link, tool and rail meshes with default geometry. Init replaces that
  * geometry from the Kinematic element of an XML file and loads the meshes from the file's folder.
- * PrepareKinematic, called from Init, turns the scalar geometry into three rail start points and
- * directions set 120 degrees apart. SetPosition then reads those rail arrays together with a
- * RobotState to place the base, the three carriages and the rail meshes, so Init must have
- * succeeded before SetPosition is called.
+ * PrepareKinematic, called from the constructor and Init, turns the scalar geometry into three rail
+ * start points and directions set 120 degrees apart. SetPosition then reads those rail arrays
+ * together with a RobotState to place the base, the three carriages and the rail meshes.
  */
 using System;
 using System.Reflection;
@@ -86,6 +85,9 @@ namespace CollisionDetection
 				transMat[i] = new Matrix44();
 				transMat[i].SetColumnVector(3,dist[i]);
 			}
+
+			// Rails from the defaults until Init reads the configuration, as in the two-rail Delta
+			PrepareKinematic();
 		}
 
 		public override void Init (string fn)
@@ -112,7 +114,7 @@ namespace CollisionDetection
 				{
 					// Every Kinematic element is applied in turn, so the last one wins. A missing
 					// attribute makes float.Parse throw; the attributes already read stay stored,
-					// and both PrepareKinematic and mesh loading are skipped.
+					// the rails keep those built by the constructor, and mesh loading is skipped.
 					if ((xtr.NodeType == XmlNodeType.Element) && (xtr.Name == "Kinematic"))
 					{
 								mountZ       = float.Parse(xtr.GetAttribute("mountZ"), CultureInfo.InvariantCulture);
