@@ -309,6 +309,7 @@ namespace RobotControl.Hardware {
           if(!ExecuteCommand(command, flagSilent, sudo, out output, TimeSpan.FromSeconds(1))) {
             log.Error("Failed to copy file with root permissions:");
             log.Error(output);
+            return false;
           }
         }
 
